@@ -1,0 +1,9 @@
+using MarketPos.Domain;
+
+namespace MarketPos.Data;
+
+public enum CostMethod
+{
+    Last = 0,
+    Average = 1,
+}

@@ -1,0 +1,8 @@
+namespace MarketPos.Domain;
+
+public enum BlockAlign
+{
+    Left,
+    Center,
+    Right,
+}

@@ -1,0 +1,9 @@
+namespace MarketPos.Domain;
+
+public enum BlockKind
+{
+    Text,
+    Rule,
+    Space,
+    Qr,
+}

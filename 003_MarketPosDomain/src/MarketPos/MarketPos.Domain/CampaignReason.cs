@@ -1,0 +1,11 @@
+namespace MarketPos.Domain;
+
+public enum CampaignReason
+{
+    Normal,
+    Opening,
+    Transfer,
+    Relocation,
+    LineOfBusinessChange,
+    Liquidation,
+}

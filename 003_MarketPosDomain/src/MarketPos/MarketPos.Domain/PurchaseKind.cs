@@ -1,0 +1,7 @@
+namespace MarketPos.Domain;
+
+public enum PurchaseKind
+{
+    Purchase,
+    Return,
+}

@@ -1,0 +1,10 @@
+namespace MarketPos.Domain;
+
+public enum ReportGrain
+{
+    Sale,
+    Line,
+    Payment,
+    Waste,
+    Count,
+}

@@ -1,0 +1,7 @@
+namespace MarketPos.Hardware.Detection;
+
+/// <summary>Sistemde görünen seri port adlarını (ör. <c>COM3</c>) listeler.</summary>
+public interface ISerialPortList
+{
+    IReadOnlyList<string> Names();
+}
