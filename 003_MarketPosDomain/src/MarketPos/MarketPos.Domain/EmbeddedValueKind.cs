@@ -1,6 +1,6 @@
 namespace MarketPos.Domain;
 
-public enum EmbeddedValueKind
+public enum ScaleValueKind
 {
     Weight,
     Price,
