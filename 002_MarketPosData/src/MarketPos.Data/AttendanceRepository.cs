@@ -195,9 +195,9 @@ public sealed class AttendanceRepository
                 reader.GetString(2),
                 ParseUtc(reader.GetString(3)),
                 reader.IsDBNull(4) ? null : ParseUtc(reader.GetString(4)),
-                reader.IsDBNull(5) ? null : reader.GetInt32(5),
                 reader.IsDBNull(6) ? null : reader.GetString(6),
-                reader.GetString(7)));
+                reader.GetString(7),
+                reader.IsDBNull(5) ? 0 : reader.GetInt32(5)));
         }
         return result;
     }

@@ -49,11 +49,11 @@ public sealed class CashStatusRepository
                         sales += positive;
                         refunds += negative;
                         break;
-                    case PaymentKind.Card:
-                    case PaymentKind.Voucher:
+                    case PaymentKind.CreditCard:
+                    case PaymentKind.MealCard:
                         sales_credit += positive - negative;
                         break;
-                    case PaymentKind.CustomerBalance:
+                    case PaymentKind.OnAccount:
                         collections += positive - negative;
                         break;
                 }
@@ -160,14 +160,14 @@ public sealed class CashStatusRepository
         using var reader = command.ExecuteReader();
         while (reader.Read())
         {
-            if (reader.GetInt32(0) == (int)CustomerKind.Regular)
+            if (reader.GetInt32(0) == (int)PartyKind.Customer)
             {
                 credit = reader.GetInt64(1);
+                count = reader.GetInt32(2);
             }
             else
             {
                 owed = reader.GetInt64(1);
-                count = reader.GetInt32(2);
             }
         }
 

@@ -145,12 +145,12 @@ public sealed class ColdChainRepository
                 PointId: reader.GetInt64(1),
                 PointName: reader.GetString(2),
                 CelsiusX10: reader.GetInt32(3),
-                MinAtReadingX10: reader.GetInt32(4),
-                MaxAtReadingX10: reader.GetInt32(5),
+                MinAtReading: reader.GetInt32(4),
+                MaxAtReading: reader.GetInt32(5),
                 InRange: reader.GetInt32(6) == 1,
                 Note: reader.IsDBNull(7) ? null : reader.GetString(7),
                 UserName: reader.IsDBNull(8) ? null : reader.GetString(8),
-                CreatedAtUtc: DateTime.Parse(reader.GetString(9), null, System.Globalization.DateTimeStyles.RoundtripKind)));
+                CreatedAt: DateTime.Parse(reader.GetString(9), null, System.Globalization.DateTimeStyles.RoundtripKind)));
         }
         return result;
     }
@@ -172,9 +172,9 @@ public sealed class ColdChainRepository
                 List<ColdReading> pointToday = today.Where(reading => reading.PointId == point.Id).ToList();
                 return new ColdPointStatus(
                     Point: point,
-                    TodayReading: pointToday.FirstOrDefault() ?? LastReading(point.Id),
-                    TodayReadingCount: pointToday.Count,
-                    TodayBreachCount: pointToday.Count(reading => !reading.InRange));
+                    Last: pointToday.FirstOrDefault() ?? LastReading(point.Id),
+                    TodayCount: pointToday.Count,
+                    TodayBreaches: pointToday.Count(reading => !reading.InRange));
             })
             .ToList();
     }

@@ -74,7 +74,7 @@ SELECT last_insert_rowid();
             command.Parameters.AddWithValue(
                 "$note", (object?)customerNote ?? DBNull.Value);
             command.Parameters.AddWithValue(
-                "$total", lines.Sum(line => line.UnitPriceCents * line.QuantityMilli / 1000));
+                "$total", lines.Sum(line => Quantity.LineTotal(line.UnitPriceCents, line.QuantityMilli)));
             command.Parameters.AddWithValue(
                 "$raw", (object?)rawJson ?? DBNull.Value);
             command.Parameters.AddWithValue(
@@ -227,7 +227,7 @@ ORDER BY id DESC LIMIT $l
         using var command = connection.CreateCommand();
         command.CommandText = """
 SELECT l.id, l.order_id, l.external_code, l.name, l.quantity_milli,
-       l.unit_price_cents, l.product_id, p.name
+       l.unit_price_cents, l.product_id, p.name, p.barcode
 FROM delivery_order_line l
 LEFT JOIN product p ON p.id = l.product_id
 WHERE l.order_id = $o
@@ -247,7 +247,8 @@ ORDER BY l.line_no, l.id
                 reader.GetInt64(4),
                 reader.GetInt64(5),
                 reader.IsDBNull(6) ? null : reader.GetInt64(6),
-                reader.IsDBNull(7) ? null : reader.GetString(7)));
+                reader.IsDBNull(7) ? null : reader.GetString(7),
+                reader.IsDBNull(8) ? null : reader.GetString(8)));
         }
 
         return rows;

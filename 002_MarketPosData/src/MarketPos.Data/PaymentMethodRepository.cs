@@ -16,20 +16,20 @@ public sealed class PaymentMethodRepository
         bool OpensDrawer, bool CountsAsCash, bool BlocksRestricted, int SortOrder)[] Defaults =
     {
         ("nakit",         "Nakit",               PaymentKind.Cash,     true,  true,  false,  10),
-        ("kredi_karti",   "Kredi Kartı",         PaymentKind.Card,     false, false, false,  20),
-        ("banka_karti",   "Banka Kartı",         PaymentKind.Card,     false, false, false,  30),
-        ("qr",            "QR ile Ödeme",        PaymentKind.Card,     false, false, false,  40),
-        ("multinet",      "Multinet",            PaymentKind.Voucher,  false, false, true,  100),
-        ("sodexo",        "Sodexo (Pluxee)",     PaymentKind.Voucher,  false, false, true,  110),
-        ("setcard",       "Setcard",             PaymentKind.Voucher,  false, false, true,  120),
-        ("ticket",        "Ticket (Edenred)",    PaymentKind.Voucher,  false, false, true,  130),
-        ("metropol",      "Metropol",            PaymentKind.Voucher,  false, false, true,  140),
-        ("istanbulkart",  "İstanbulkart",        PaymentKind.Card,     false, false, false, 200),
-        ("gida_bankasi",  "Gıda Bankası Kartı",   PaymentKind.Card,     false, false, true,  210),
+        ("kredi_karti",   "Kredi Kartı",         PaymentKind.CreditCard,     false, false, false,  20),
+        ("banka_karti",   "Banka Kartı",         PaymentKind.CreditCard,     false, false, false,  30),
+        ("qr",            "QR ile Ödeme",        PaymentKind.CreditCard,     false, false, false,  40),
+        ("multinet",      "Multinet",            PaymentKind.MealCard,  false, false, true,  100),
+        ("sodexo",        "Sodexo (Pluxee)",     PaymentKind.MealCard,  false, false, true,  110),
+        ("setcard",       "Setcard",             PaymentKind.MealCard,  false, false, true,  120),
+        ("ticket",        "Ticket (Edenred)",    PaymentKind.MealCard,  false, false, true,  130),
+        ("metropol",      "Metropol",            PaymentKind.MealCard,  false, false, true,  140),
+        ("istanbulkart",  "İstanbulkart",        PaymentKind.CreditCard,     false, false, false, 200),
+        ("gida_bankasi",  "Gıda Bankası Kartı",   PaymentKind.CreditCard,     false, false, true,  210),
         ("veresiye",      "Veresiye",            PaymentKind.OnAccount, false, false, false, 300),
-        ("cek",           "Çek",                 PaymentKind.Charge,   false, false, false, 310),
+        ("cek",           "Çek",                 PaymentKind.Cheque,   false, false, false, 310),
         ("personel",      "Personel Harcaması",  PaymentKind.OnAccount, false, false, false, 320),
-        ("ikram",         "İkram",               PaymentKind.Ikram,    false, false, false, 400),
+        ("ikram",         "İkram",               PaymentKind.Complimentary,    false, false, false, 400),
     };
 
     private Database _database;

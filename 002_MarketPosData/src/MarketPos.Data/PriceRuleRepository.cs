@@ -36,7 +36,7 @@ public sealed class PriceRuleRepository
     /// <summary>Kapsam eslesmesi. Bolge/sehir/format karsilastirmalari OrdinalIgnoreCase.</summary>
     private static bool InScope(PriceRule rule, Store? store, HashSet<long> groups)
     {
-        if (rule.Scope == RuleScope.Everyone)
+        if (rule.Scope == RuleScope.All)
         {
             return true;
         }
@@ -46,7 +46,7 @@ public sealed class PriceRuleRepository
         }
         return rule.Scope switch
         {
-            RuleScope.Branch => rule.ScopeValue == store.Code,
+            RuleScope.Store => rule.ScopeValue == store.Code,
             RuleScope.Region => Eq(rule.ScopeValue, store.Region),
             RuleScope.City => Eq(rule.ScopeValue, store.City),
             RuleScope.Format => Eq(rule.ScopeValue, store.Format),

@@ -450,7 +450,7 @@ ORDER BY CAST(code AS INTEGER)";
         if (!cartonBarcodeGirili && p.CartonMultiplier != 0)
             throw new ArgumentException(
                 "Koli carpani girildiyse koli barkodu da girilmeli.", nameof(p));
-        if (cartonBarcodeGirili && p.Unit != Unit.Adet)
+        if (cartonBarcodeGirili && p.Unit != Unit.Piece)
             throw new ArgumentException(
                 "Koli barkodu yalnizca adetli urunlerde tanimlanabilir; tartili/olculu urunde carpan anlamsizdir.", nameof(p));
 

@@ -33,11 +33,11 @@ public sealed class QuickButtonRepository
         {
             result.Add(new QuickButton(
                 Id: reader.GetInt64(0), Page: reader.GetInt32(1), Position: reader.GetInt32(2),
-                ProductId: reader.GetInt64(3), ProductName: reader.GetString(4),
+                ProductId: reader.GetInt64(3), Name: reader.GetString(4),
                 Label: reader.IsDBNull(5) ? null : reader.GetString(5),
                 Color: reader.IsDBNull(6) ? null : reader.GetString(6),
                 Image: reader.IsDBNull(7) ? null : reader.GetString(7),
-                PriceCents: reader.GetInt64(8), ProductUnit: (Unit)reader.GetInt32(9)));
+                PriceCents: reader.GetInt64(8), Unit: (Unit)reader.GetInt32(9)));
         }
         return result;
     }

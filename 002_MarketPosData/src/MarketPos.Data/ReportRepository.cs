@@ -249,12 +249,12 @@ public sealed class ReportRepository
     private static string KindName(PaymentKind kind) => kind switch
     {
         PaymentKind.Cash => "Nakit",
-        PaymentKind.Card => "Kart",
-        PaymentKind.Voucher => "Yemek Karti",
-        PaymentKind.Check => "Cek",
-        PaymentKind.Credit => "Veresiye",
-        PaymentKind.FreeOfCharge => "Bedava",
-        PaymentKind.NoCharge => "Ikram",
+        PaymentKind.CreditCard => "Kart",
+        PaymentKind.MealCard => "Yemek Karti",
+        PaymentKind.Cheque => "Cek",
+        PaymentKind.OnAccount => "Veresiye",
+        PaymentKind.Free => "Bedava",
+        PaymentKind.Complimentary => "Ikram",
         _ => "Diger",
     };
 
@@ -432,6 +432,60 @@ public sealed class ReportRepository
     // Genel rapor motoru: grain (satis, satir, odeme, fire, sayim) basina gruplu sorgular
     // ---------------------------------------------------------------------
 
+    /// <summary>
+    /// Genel rapor: secilen metrikler (hepsi ayni grain'den) verilen boyuta gore gruplanir.
+    /// Gecersiz secim (metrik yok, farkli grain'ler, grain'e uymayan boyut) ArgumentException.
+    /// </summary>
+    public List<ReportRow> RunEngine(IReadOnlyList<ReportMetric> metrics, ReportDimension dimension, ReportFilter filter)
+    {
+        var grain = EngineGrain(metrics, dimension);
+        return grain switch
+        {
+            ReportGrain.Sale => RunSaleGrain(metrics, dimension, filter),
+            ReportGrain.Line => RunLineGrain(metrics, dimension, filter),
+            ReportGrain.Payment => RunPaymentGrain(metrics, dimension, filter),
+            ReportGrain.Waste => RunWasteGrain(metrics, dimension, filter),
+            ReportGrain.Count => RunCountGrain(metrics, dimension, filter),
+            _ => throw new ArgumentException($"'{grain}' desteklenmiyor.", nameof(metrics)),
+        };
+    }
+
+    /// <summary>Iki boyutlu (satir x sutun) rapor; ayni kurallar, ustune ValidatePivotDimensions.</summary>
+    public ReportPivotResult RunEnginePivot(IReadOnlyList<ReportMetric> metrics, ReportDimension rowDimension, ReportDimension columnDimension, ReportFilter filter)
+    {
+        ReportCatalog.ValidatePivotDimensions(rowDimension, columnDimension);
+        var grain = EngineGrain(metrics, rowDimension);
+        EngineGrain(metrics, columnDimension);
+        var cells = grain switch
+        {
+            ReportGrain.Sale => RunSaleGrainPivot(metrics, rowDimension, columnDimension, filter),
+            ReportGrain.Line => RunLineGrainPivot(metrics, rowDimension, columnDimension, filter),
+            ReportGrain.Payment => RunPaymentGrainPivot(metrics, rowDimension, columnDimension, filter),
+            ReportGrain.Waste => RunWasteGrainPivot(metrics, rowDimension, columnDimension, filter),
+            ReportGrain.Count => RunCountGrainPivot(metrics, rowDimension, columnDimension, filter),
+            _ => throw new ArgumentException($"'{grain}' desteklenmiyor.", nameof(metrics)),
+        };
+
+        var grand = new Dictionary<ReportMetric, long>();
+        foreach (var metric in metrics)
+        {
+            grand[metric] = cells.Sum(cell => cell.Values.TryGetValue(metric, out var value) ? value : 0);
+        }
+        return BuildPivotResult(cells, rowDimension, columnDimension, metrics[0], grand);
+    }
+
+    private static ReportGrain EngineGrain(IReadOnlyList<ReportMetric> metrics, ReportDimension dimension)
+    {
+        if (metrics.Count == 0)
+            throw new ArgumentException("En az bir metrik secilmeli.", nameof(metrics));
+        var grain = ReportCatalog.GrainOf(metrics[0]);
+        if (metrics.Any(metric => ReportCatalog.GrainOf(metric) != grain))
+            throw new ArgumentException("Secilen metrikler ayni gruptan (grain) olmali.", nameof(metrics));
+        if (!ReportCatalog.DimensionSupportsGrain(dimension, grain))
+            throw new ArgumentException($"'{dimension}' boyutu {grain} metrikleriyle kullanilamaz.", nameof(dimension));
+        return grain;
+    }
+
     private static readonly string[] WeekdayNames = ["Pazar", "Pazartesi", "Sali", "Carsamba", "Persembe", "Cuma", "Cumartesi"];
 
     private List<ReportRow> RunSaleGrain(IReadOnlyList<ReportMetric> metrics, ReportDimension dimension, ReportFilter filter)
@@ -443,20 +497,20 @@ public sealed class ReportRepository
         string joins = "";
         switch (dimension)
         {
-            case ReportDimension.Total:
+            case ReportDimension.None:
             {
                 break;
             }
             case ReportDimension.Day:
                 groupExpr = "DATE(s.completed_at, 'localtime')";
                 break;
-            case ReportDimension.HourOfDay:
+            case ReportDimension.Hour:
                 groupExpr = "CAST(strftime('%H', datetime(s.completed_at, 'localtime')) AS INTEGER)";
                 break;
             case ReportDimension.Weekday:
                 groupExpr = "CAST(strftime('%w', datetime(s.completed_at, 'localtime')) AS INTEGER)"; // 0=Pazar..6=Cumartesi
                 break;
-            case ReportDimension.Cashier:
+            case ReportDimension.User:
                 joins = "LEFT JOIN app_user u ON u.id = s.user_id";
                 groupExpr = "COALESCE(s.user_id, -1)";
                 break;
@@ -480,13 +534,13 @@ public sealed class ReportRepository
         string selectKey;
         switch (dimension)
         {
-            case ReportDimension.Cashier:
+            case ReportDimension.User:
                 selectKey = ", s.user_id AS raw_key, u.name AS raw_name";
                 break;
             case ReportDimension.Customer:
                 selectKey = ", s.customer_id AS raw_key, c.name AS raw_name";
                 break;
-            case ReportDimension.Total:
+            case ReportDimension.None:
                 selectKey = ", NULL AS raw_key, NULL AS raw_name";
                 break;
             default:
@@ -504,7 +558,7 @@ public sealed class ReportRepository
             FROM sale s
             {joins}
             WHERE {string.Join(" AND ", predicates)}
-            {(dimension == ReportDimension.Total ? "" : $"GROUP BY {groupExpr}")}
+            {(dimension == ReportDimension.None ? "" : $"GROUP BY {groupExpr}")}
             """;
 
         command.Parameters.AddWithValue("$from", filter.FromUtc.ToString("O"));
@@ -529,9 +583,9 @@ public sealed class ReportRepository
                 {
                     ReportMetric.SaleCount => saleCount,
                     ReportMetric.RefundCount => refundCount,
-                    ReportMetric.GrossSales => grossSales,
-                    ReportMetric.Refunds => refunds,
-                    ReportMetric.Discounts => discounts,
+                    ReportMetric.GrossCents => grossSales,
+                    ReportMetric.RefundCents => refunds,
+                    ReportMetric.DiscountCents => discounts,
                     _ => throw new ArgumentOutOfRangeException(nameof(metric)),
                 };
             }
@@ -552,14 +606,14 @@ public sealed class ReportRepository
         string groupExpr = "";
         switch (dimension)
         {
-            case ReportDimension.Total:
+            case ReportDimension.None:
             {
                 break;
             }
             case ReportDimension.Day:
                 groupExpr = "DATE(l.completed_at, 'localtime')";
                 break;
-            case ReportDimension.HourOfDay:
+            case ReportDimension.Hour:
                 groupExpr = "CAST(strftime('%H', datetime(l.completed_at, 'localtime')) AS INTEGER)";
                 break;
             case ReportDimension.Weekday:
@@ -592,7 +646,7 @@ public sealed class ReportRepository
             case ReportDimension.Category:
                 selectKey = ", l.category_id AS raw_key, l.category_name AS raw_name";
                 break;
-            case ReportDimension.Total:
+            case ReportDimension.None:
                 selectKey = ", NULL AS raw_key, NULL AS raw_name";
                 break;
             default:
@@ -624,7 +678,7 @@ public sealed class ReportRepository
                 LEFT JOIN product_group pg ON pg.id = p.group_id
                 WHERE {string.Join(" AND ", predicates)}
             ) l
-            {(dimension == ReportDimension.Total ? "" : $"GROUP BY {groupExpr}")}
+            {(dimension == ReportDimension.None ? "" : $"GROUP BY {groupExpr}")}
             """;
 
         command.Parameters.AddWithValue("$from", filter.FromUtc.ToString("O"));
@@ -650,10 +704,10 @@ public sealed class ReportRepository
             {
                 values[metric] = metric switch
                 {
-                    ReportMetric.Quantity => quantityMilli,
-                    ReportMetric.NetRevenue => revenue,
-                    ReportMetric.Cost => cost,
-                    ReportMetric.Profit => revenueWithCost - cost,
+                    ReportMetric.QuantityMilli => quantityMilli,
+                    ReportMetric.LineRevenueCents => revenue,
+                    ReportMetric.CostCents => cost,
+                    ReportMetric.ProfitCents => revenueWithCost - cost,
                     ReportMetric.LineCount => lineCount,
                     _ => throw new ArgumentOutOfRangeException(nameof(metric)),
                 };
@@ -675,20 +729,20 @@ public sealed class ReportRepository
         string groupExpr = "";
         switch (dimension)
         {
-            case ReportDimension.Total:
+            case ReportDimension.None:
             {
                 break;
             }
             case ReportDimension.Day:
                 groupExpr = "DATE(s.completed_at, 'localtime')";
                 break;
-            case ReportDimension.HourOfDay:
+            case ReportDimension.Hour:
                 groupExpr = "CAST(strftime('%H', datetime(s.completed_at, 'localtime')) AS INTEGER)";
                 break;
             case ReportDimension.Weekday:
                 groupExpr = "CAST(strftime('%w', datetime(s.completed_at, 'localtime')) AS INTEGER)";
                 break;
-            case ReportDimension.PaymentMethodOrKind:
+            case ReportDimension.PaymentMethod:
                 groupExpr = "p.method_id, p.kind";
                 break;
             default:
@@ -707,10 +761,10 @@ public sealed class ReportRepository
         string selectKey;
         switch (dimension)
         {
-            case ReportDimension.PaymentMethodOrKind:
+            case ReportDimension.PaymentMethod:
                 selectKey = ", p.method_id AS raw_key, m.name AS raw_name, p.kind AS raw_kind";
                 break;
-            case ReportDimension.Total:
+            case ReportDimension.None:
                 selectKey = ", NULL AS raw_key, NULL AS raw_name, NULL AS raw_kind";
                 break;
             default:
@@ -727,7 +781,7 @@ public sealed class ReportRepository
             JOIN sale s ON s.id = p.sale_id
             LEFT JOIN payment_method m ON m.id = p.method_id
             WHERE {string.Join(" AND ", predicates)}
-            {(dimension == ReportDimension.Total ? "" : $"GROUP BY {groupExpr}")}
+            {(dimension == ReportDimension.None ? "" : $"GROUP BY {groupExpr}")}
             """;
 
         command.Parameters.AddWithValue("$from", filter.FromUtc.ToString("O"));
@@ -748,18 +802,18 @@ public sealed class ReportRepository
             {
                 values[metric] = metric switch
                 {
-                    ReportMetric.AmountReceived => receivedCents,
-                    ReportMetric.AmountGiven => givenCents,
+                    ReportMetric.PaymentAmountCents => receivedCents,
+                    ReportMetric.PaymentRefundCents => givenCents,
                     ReportMetric.PaymentCount => paymentCount,
                     _ => throw new ArgumentOutOfRangeException(nameof(metric)),
                 };
             }
 
-            if (dimension == ReportDimension.Total)
+            if (dimension == ReportDimension.None)
             {
                 rows.Add(new ReportRow("toplam", "Toplam", values));
             }
-            else if (dimension == ReportDimension.PaymentMethodOrKind)
+            else if (dimension == ReportDimension.PaymentMethod)
             {
                 long? methodId = reader.IsDBNull(3) ? null : reader.GetInt64(3);
                 string? methodName = reader.IsDBNull(4) ? null : reader.GetString(4);
@@ -790,14 +844,14 @@ public sealed class ReportRepository
         string groupExpr = "";
         switch (dimension)
         {
-            case ReportDimension.Total:
+            case ReportDimension.None:
             {
                 break;
             }
             case ReportDimension.Day:
                 groupExpr = "DATE(w.created_at, 'localtime')";
                 break;
-            case ReportDimension.HourOfDay:
+            case ReportDimension.Hour:
                 groupExpr = "CAST(strftime('%H', datetime(w.created_at, 'localtime')) AS INTEGER)";
                 break;
             case ReportDimension.Weekday:
@@ -806,7 +860,7 @@ public sealed class ReportRepository
             case ReportDimension.Product:
                 groupExpr = "w.product_id";
                 break;
-            case ReportDimension.Cashier:
+            case ReportDimension.User:
                 groupExpr = "COALESCE(w.user_id, -1)";
                 break;
             case ReportDimension.Reason:
@@ -834,7 +888,7 @@ public sealed class ReportRepository
             case ReportDimension.Product:
                 selectKey = ", w.product_id AS raw_key, w.product_name AS raw_name";
                 break;
-            case ReportDimension.Cashier:
+            case ReportDimension.User:
                 selectKey = ", w.user_id AS raw_key, w.user_name AS raw_name";
                 break;
             case ReportDimension.Reason:
@@ -843,7 +897,7 @@ public sealed class ReportRepository
             case ReportDimension.Terminal:
                 selectKey = ", w.terminal_id AS raw_key, w.terminal_id AS raw_name";
                 break;
-            case ReportDimension.Total:
+            case ReportDimension.None:
                 selectKey = ", NULL AS raw_key, NULL AS raw_name";
                 break;
             default:
@@ -858,7 +912,7 @@ public sealed class ReportRepository
                    {selectKey}
             FROM waste w
             WHERE {string.Join(" AND ", predicates)}
-            {(dimension == ReportDimension.Total ? "" : $"GROUP BY {groupExpr}")}
+            {(dimension == ReportDimension.None ? "" : $"GROUP BY {groupExpr}")}
             """;
 
         command.Parameters.AddWithValue("$from", filter.FromUtc.ToString("O"));
@@ -880,9 +934,9 @@ public sealed class ReportRepository
             {
                 values[metric] = metric switch
                 {
-                    ReportMetric.WasteQuantity => quantityMilli,
-                    ReportMetric.WasteCost => costCents,
-                    ReportMetric.WasteEntryCount => entryCount,
+                    ReportMetric.WasteQuantityMilli => quantityMilli,
+                    ReportMetric.WasteCostCents => costCents,
+                    ReportMetric.WasteCount => entryCount,
                     _ => throw new ArgumentOutOfRangeException(nameof(metric)),
                 };
             }
@@ -907,14 +961,14 @@ public sealed class ReportRepository
         string groupExpr = "";
         switch (dimension)
         {
-            case ReportDimension.Total:
+            case ReportDimension.None:
             {
                 break;
             }
             case ReportDimension.Day:
                 groupExpr = "DATE(sc.completed_at, 'localtime')";
                 break;
-            case ReportDimension.HourOfDay:
+            case ReportDimension.Hour:
                 groupExpr = "CAST(strftime('%H', datetime(sc.completed_at, 'localtime')) AS INTEGER)";
                 break;
             case ReportDimension.Weekday:
@@ -923,7 +977,7 @@ public sealed class ReportRepository
             case ReportDimension.Product:
                 groupExpr = "scl.product_id";
                 break;
-            case ReportDimension.Cashier:
+            case ReportDimension.User:
                 groupExpr = "COALESCE(sc.user_id, -1)";
                 break;
             case ReportDimension.Terminal:
@@ -950,13 +1004,13 @@ public sealed class ReportRepository
             case ReportDimension.Product:
                 selectKey = ", scl.product_id AS raw_key, scl.name AS raw_name";
                 break;
-            case ReportDimension.Cashier:
+            case ReportDimension.User:
                 selectKey = ", sc.user_id AS raw_key, sc.user_name AS raw_name";
                 break;
             case ReportDimension.Terminal:
                 selectKey = ", sc.terminal_id AS raw_key, sc.terminal_id AS raw_name";
                 break;
-            case ReportDimension.Total:
+            case ReportDimension.None:
                 selectKey = ", NULL AS raw_key, NULL AS raw_name";
                 break;
             default:
@@ -972,7 +1026,7 @@ public sealed class ReportRepository
             FROM stock_count_line scl
             JOIN stock_count sc ON sc.id = scl.count_id
             WHERE {string.Join(" AND ", predicates)}
-            {(dimension == ReportDimension.Total ? "" : $"GROUP BY {groupExpr}")}
+            {(dimension == ReportDimension.None ? "" : $"GROUP BY {groupExpr}")}
             """;
 
         command.Parameters.AddWithValue("$from", filter.FromUtc.ToString("O"));
@@ -994,9 +1048,9 @@ public sealed class ReportRepository
             {
                 values[metric] = metric switch
                 {
-                    ReportMetric.CountNetQuantity => netQuantityMilli,
-                    ReportMetric.CountNetValue => netValue,
-                    ReportMetric.CountLineCount => countLineCount,
+                    ReportMetric.CountDiffMilli => netQuantityMilli,
+                    ReportMetric.CountDiffCostCents => netValue,
+                    ReportMetric.CountedLineCount => countLineCount,
                     _ => throw new ArgumentOutOfRangeException(nameof(metric)),
                 };
             }
@@ -1016,12 +1070,12 @@ public sealed class ReportRepository
     {
         switch (dimension)
         {
-            case ReportDimension.Total:
+            case ReportDimension.None:
                 return ("toplam", "Toplam");
             case ReportDimension.Day:
                 string day = Convert.ToString(rawKeyValue) ?? "";
                 return (day, day);
-            case ReportDimension.HourOfDay:
+            case ReportDimension.Hour:
                 long hour = Convert.ToInt64(rawKeyValue ?? 0L);
                 return (hour.ToString(), $"{hour:00}:00");
             case ReportDimension.Weekday:
@@ -1043,7 +1097,7 @@ public sealed class ReportRepository
         dimension switch
         {
             ReportDimension.Day => rows.OrderBy(r => r.Key, StringComparer.Ordinal).ToList(),
-            ReportDimension.HourOfDay => rows.OrderBy(r => int.Parse(r.Key)).ToList(),
+            ReportDimension.Hour => rows.OrderBy(r => int.Parse(r.Key)).ToList(),
             ReportDimension.Weekday => rows.OrderBy(r => WeekdayOrder(int.Parse(r.Key))).ToList(),
             _ => rows.OrderByDescending(r => r.Values[primaryMetric]).ToList(),
         };
@@ -1122,7 +1176,7 @@ public sealed class ReportRepository
         dimension switch
         {
             ReportDimension.Day => keys.OrderBy(k => k, StringComparer.Ordinal).ToList(),
-            ReportDimension.HourOfDay => keys.OrderBy(int.Parse).ToList(),
+            ReportDimension.Hour => keys.OrderBy(int.Parse).ToList(),
             ReportDimension.Weekday => keys.OrderBy(k => WeekdayOrder(int.Parse(k))).ToList(),
             _ => keys.OrderByDescending(k => totalsOf(k)[primaryMetric]).ToList(),
         };
@@ -1134,9 +1188,9 @@ public sealed class ReportRepository
         dimension switch
         {
             ReportDimension.Day => ("DATE(s.completed_at, 'localtime')", null),
-            ReportDimension.HourOfDay => ("CAST(strftime('%H', datetime(s.completed_at, 'localtime')) AS INTEGER)", null),
+            ReportDimension.Hour => ("CAST(strftime('%H', datetime(s.completed_at, 'localtime')) AS INTEGER)", null),
             ReportDimension.Weekday => ("CAST(strftime('%w', datetime(s.completed_at, 'localtime')) AS INTEGER)", null),
-            ReportDimension.Cashier => ("COALESCE(s.user_id, -1)", "u.name"),
+            ReportDimension.User => ("COALESCE(s.user_id, -1)", "u.name"),
             ReportDimension.Customer => ("COALESCE(s.customer_id, -1)", "c.name"),
             _ => throw new ArgumentException($"'{dimension}' Sale grain'de pivotta desteklenmiyor.", nameof(dimension)),
         };
@@ -1195,9 +1249,9 @@ public sealed class ReportRepository
                 {
                     ReportMetric.SaleCount => saleCount,
                     ReportMetric.RefundCount => refundCount,
-                    ReportMetric.GrossSales => grossSales,
-                    ReportMetric.Refunds => refunds,
-                    ReportMetric.Discounts => discounts,
+                    ReportMetric.GrossCents => grossSales,
+                    ReportMetric.RefundCents => refunds,
+                    ReportMetric.DiscountCents => discounts,
                     _ => throw new ArgumentOutOfRangeException(nameof(metric)),
                 };
             }
@@ -1219,7 +1273,7 @@ public sealed class ReportRepository
         dimension switch
         {
             ReportDimension.Day => ("DATE(l.completed_at, 'localtime')", null),
-            ReportDimension.HourOfDay => ("CAST(strftime('%H', datetime(l.completed_at, 'localtime')) AS INTEGER)", null),
+            ReportDimension.Hour => ("CAST(strftime('%H', datetime(l.completed_at, 'localtime')) AS INTEGER)", null),
             ReportDimension.Weekday => ("CAST(strftime('%w', datetime(l.completed_at, 'localtime')) AS INTEGER)", null),
             ReportDimension.Product => ("l.product_id", "l.product_name"),
             ReportDimension.Category => ("l.category_id", "l.category_name"),
@@ -1293,10 +1347,10 @@ public sealed class ReportRepository
             {
                 values[metric] = metric switch
                 {
-                    ReportMetric.Quantity => quantityMilli,
-                    ReportMetric.NetRevenue => revenue,
-                    ReportMetric.Cost => cost,
-                    ReportMetric.Profit => revenueWithCost - cost,
+                    ReportMetric.QuantityMilli => quantityMilli,
+                    ReportMetric.LineRevenueCents => revenue,
+                    ReportMetric.CostCents => cost,
+                    ReportMetric.ProfitCents => revenueWithCost - cost,
                     ReportMetric.LineCount => lineCount,
                     _ => throw new ArgumentOutOfRangeException(nameof(metric)),
                 };
@@ -1319,9 +1373,9 @@ public sealed class ReportRepository
         dimension switch
         {
             ReportDimension.Day => (["DATE(s.completed_at, 'localtime')"], null, false),
-            ReportDimension.HourOfDay => (["CAST(strftime('%H', datetime(s.completed_at, 'localtime')) AS INTEGER)"], null, false),
+            ReportDimension.Hour => (["CAST(strftime('%H', datetime(s.completed_at, 'localtime')) AS INTEGER)"], null, false),
             ReportDimension.Weekday => (["CAST(strftime('%w', datetime(s.completed_at, 'localtime')) AS INTEGER)"], null, false),
-            ReportDimension.PaymentMethodOrKind => (["p.method_id", "p.kind"], "m.name", true),
+            ReportDimension.PaymentMethod => (["p.method_id", "p.kind"], "m.name", true),
             _ => throw new ArgumentException($"'{dimension}' Payment grain'de pivotta desteklenmiyor.", nameof(dimension)),
         };
 
@@ -1410,8 +1464,8 @@ public sealed class ReportRepository
             {
                 values[metric] = metric switch
                 {
-                    ReportMetric.AmountReceived => amountReceived,
-                    ReportMetric.AmountGiven => amountGiven,
+                    ReportMetric.PaymentAmountCents => amountReceived,
+                    ReportMetric.PaymentRefundCents => amountGiven,
                     ReportMetric.PaymentCount => paymentCount,
                     _ => throw new ArgumentOutOfRangeException(nameof(metric)),
                 };
@@ -1430,10 +1484,10 @@ public sealed class ReportRepository
         dimension switch
         {
             ReportDimension.Day => ("DATE(w.created_at, 'localtime')", null),
-            ReportDimension.HourOfDay => ("CAST(strftime('%H', datetime(w.created_at, 'localtime')) AS INTEGER)", null),
+            ReportDimension.Hour => ("CAST(strftime('%H', datetime(w.created_at, 'localtime')) AS INTEGER)", null),
             ReportDimension.Weekday => ("CAST(strftime('%w', datetime(w.created_at, 'localtime')) AS INTEGER)", null),
             ReportDimension.Product => ("w.product_id", "w.product_name"),
-            ReportDimension.Cashier => ("COALESCE(w.user_id, -1)", "w.user_name"),
+            ReportDimension.User => ("COALESCE(w.user_id, -1)", "w.user_name"),
             ReportDimension.Reason => ("w.reason", "w.reason"),
             ReportDimension.Terminal => ("w.terminal_id", "w.terminal_id"),
             _ => throw new ArgumentException($"'{dimension}' Waste grain'de pivotta desteklenmiyor.", nameof(dimension)),
@@ -1486,9 +1540,9 @@ public sealed class ReportRepository
             {
                 values[metric] = metric switch
                 {
-                    ReportMetric.WasteQuantity => quantityMilli,
-                    ReportMetric.WasteCost => costCents,
-                    ReportMetric.WasteEntryCount => entryCount,
+                    ReportMetric.WasteQuantityMilli => quantityMilli,
+                    ReportMetric.WasteCostCents => costCents,
+                    ReportMetric.WasteCount => entryCount,
                     _ => throw new ArgumentOutOfRangeException(nameof(metric)),
                 };
             }
@@ -1511,10 +1565,10 @@ public sealed class ReportRepository
         dimension switch
         {
             ReportDimension.Day => ("DATE(sc.completed_at, 'localtime')", null),
-            ReportDimension.HourOfDay => ("CAST(strftime('%H', datetime(sc.completed_at, 'localtime')) AS INTEGER)", null),
+            ReportDimension.Hour => ("CAST(strftime('%H', datetime(sc.completed_at, 'localtime')) AS INTEGER)", null),
             ReportDimension.Weekday => ("CAST(strftime('%w', datetime(sc.completed_at, 'localtime')) AS INTEGER)", null),
             ReportDimension.Product => ("scl.product_id", "scl.name"),
-            ReportDimension.Cashier => ("COALESCE(sc.user_id, -1)", "sc.user_name"),
+            ReportDimension.User => ("COALESCE(sc.user_id, -1)", "sc.user_name"),
             ReportDimension.Terminal => ("sc.terminal_id", "sc.terminal_id"),
             _ => throw new ArgumentException($"'{dimension}' Count grain'de pivotta desteklenmiyor.", nameof(dimension)),
         };
@@ -1569,9 +1623,9 @@ public sealed class ReportRepository
             {
                 values[metric] = metric switch
                 {
-                    ReportMetric.CountNetQuantity => netQuantityMilli,
-                    ReportMetric.CountNetValue => netValue,
-                    ReportMetric.CountLineCount => countLineCount,
+                    ReportMetric.CountDiffMilli => netQuantityMilli,
+                    ReportMetric.CountDiffCostCents => netValue,
+                    ReportMetric.CountedLineCount => countLineCount,
                     _ => throw new ArgumentOutOfRangeException(nameof(metric)),
                 };
             }

@@ -491,12 +491,12 @@ VALUES ($sale, $kind, $method, $amount, $tendered, $voucher, $created)";
 
     /// <summary>Loads a sale with its lines by database id, or null when there is none.</summary>
     public Sale? FindById(long saleId) => Load(
-        "SELECT id, receipt_no, terminal_id, user_id, customer_id, status, discount_cents, created_at, completed_at, kind, original_sale_id, reason FROM sale WHERE id = $id LIMIT 1",
+        "SELECT id, receipt_no, terminal_id, user_id, customer_id, status, discount_cents, created_at, completed_at, kind, original_sale_id, reason, shift_id, client_uid FROM sale WHERE id = $id LIMIT 1",
         command => command.Parameters.AddWithValue("$id", saleId));
 
     /// <summary>Loads a sale with its lines by terminal and receipt number, or null when there is none.</summary>
     public Sale? FindByReceiptNo(string terminalId, long receiptNo) => Load(
-        "SELECT id, receipt_no, terminal_id, user_id, customer_id, status, discount_cents, created_at, completed_at, kind, original_sale_id, reason FROM sale WHERE terminal_id = $t AND receipt_no = $r LIMIT 1",
+        "SELECT id, receipt_no, terminal_id, user_id, customer_id, status, discount_cents, created_at, completed_at, kind, original_sale_id, reason, shift_id, client_uid FROM sale WHERE terminal_id = $t AND receipt_no = $r LIMIT 1",
         command =>
         {
             command.Parameters.AddWithValue("$t", terminalId);
@@ -534,6 +534,8 @@ VALUES ($sale, $kind, $method, $amount, $tendered, $voucher, $created)";
                 Kind = (SaleKind)reader.GetInt32(9),
                 OriginalSaleId = reader.IsDBNull(10) ? null : reader.GetInt64(10),
                 Reason = reader.IsDBNull(11) ? null : reader.GetString(11),
+                ShiftId = reader.IsDBNull(12) ? null : reader.GetInt64(12),
+                ClientUid = reader.IsDBNull(13) ? null : reader.GetString(13),
             };
         }
 
@@ -571,6 +573,32 @@ FROM sale_line WHERE sale_id = $s ORDER BY line_no";
                     CostSource = reader.IsDBNull(16) ? null : reader.GetString(16),
                     PriceOverridden = reader.GetInt32(17) == 1,
                     PriceBeforeOverrideCents = reader.IsDBNull(18) ? null : reader.GetInt64(18),
+                });
+            }
+        }
+
+        using (var command = connection.CreateCommand())
+        {
+            command.CommandText =
+                @"SELECT p.id, p.kind, p.method_id, m.name, p.amount_cents, p.tendered_cents,
+       p.created_at, p.gift_voucher_id
+FROM sale_payment p LEFT JOIN payment_method m ON m.id = p.method_id
+WHERE p.sale_id = $s ORDER BY p.id";
+            command.Parameters.AddWithValue("$s", sale.Id);
+            using var reader = command.ExecuteReader();
+            while (reader.Read())
+            {
+                sale.Payments.Add(new SalePayment
+                {
+                    Id = reader.GetInt64(0),
+                    SaleId = sale.Id,
+                    Kind = (PaymentKind)reader.GetInt32(1),
+                    MethodId = reader.IsDBNull(2) ? null : reader.GetInt64(2),
+                    MethodName = reader.IsDBNull(3) ? null : reader.GetString(3),
+                    AmountCents = reader.GetInt64(4),
+                    TenderedCents = reader.IsDBNull(5) ? null : reader.GetInt64(5),
+                    CreatedAt = DateTime.Parse(reader.GetString(6), null, DateTimeStyles.RoundtripKind),
+                    GiftVoucherId = reader.IsDBNull(7) ? null : reader.GetInt64(7),
                 });
             }
         }
@@ -764,7 +792,7 @@ VALUES ($product, $kind, $quantity, $balance, $reference, $created)";
             // İade stoğu geri getirir — lot defteri tutulan urunde lotsuz bir kayit olarak eklenir
             ProductBatchLedger.Add(
                 connection, transaction, line.ProductId,
-                lot: null, expiryDate: null,
+                batchNo: null, expiryDate: null,
                 quantityMilli: -line.QuantityMilli,
                 purchaseId: null, DateTime.UtcNow.Date);
         }

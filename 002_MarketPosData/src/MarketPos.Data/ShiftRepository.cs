@@ -181,7 +181,7 @@ public sealed class ShiftRepository(Database database)
     /// </summary>
     public void AddCashMovement(long? shiftId, string terminalId, string kind, long amountCents,
                                 string reason, long? userId, string? category = null,
-                                PaymentKind paymentKind = PaymentKind.Nakit)
+                                PaymentKind paymentKind = PaymentKind.Cash)
     {
         if (kind is not ("giris" or "cikis" or "masraf" or "virman"))
             throw new ArgumentException("Kasa hareketi 'giris', 'cikis', 'masraf' veya 'virman' olmali.", nameof(kind));
@@ -253,7 +253,7 @@ public sealed class ShiftRepository(Database database)
                 var kind = (PaymentKind)r.GetInt32(0);
                 long gross = r.GetInt64(1), refund = r.GetInt64(2);
                 payments.Add((kind, gross - refund, r.GetInt32(3)));
-                if (kind == PaymentKind.Nakit) { cashGross += gross; cashRefund += refund; }
+                if (kind == PaymentKind.Cash) { cashGross += gross; cashRefund += refund; }
             }
         }
 
@@ -302,7 +302,7 @@ public sealed class ShiftRepository(Database database)
                 WHERE shift_id = $s AND payment_kind = $nakit GROUP BY kind
                 """;
             cmd.Parameters.AddWithValue("$s", shift.Id);
-            cmd.Parameters.AddWithValue("$nakit", (int)PaymentKind.Nakit);
+            cmd.Parameters.AddWithValue("$nakit", (int)PaymentKind.Cash);
             using var r = cmd.ExecuteReader();
             while (r.Read())
                 { if (r.GetString(0) == "giris") moveIn += r.GetInt64(1); else moveOut += r.GetInt64(1); }

@@ -111,7 +111,7 @@ VALUES ($purchase, $product, $name, $barcode, $unit, $quantity, $cost,
         command.CommandText = @"INSERT INTO audit_log (at, user_id, user_name, terminal_id, action, entity,
     entity_id, new_value)
 VALUES ($at, $uid, $uname, $terminal, $action, 'purchase', $id, $value)";
-        command.Parameters.AddWithValue("$action", purchase.Kind == PurchaseKind.Iade ? "alis.iade" : "alis.kaydet");
+        command.Parameters.AddWithValue("$action", purchase.Kind == PurchaseKind.Return ? "alis.iade" : "alis.kaydet");
         command.Parameters.AddWithValue("$id", purchase.Id);
         command.Parameters.AddWithValue("$value", Money.Format(purchase.TotalCents));
         command.Parameters.AddWithValue("$uid", (object?)purchase.UserId ?? DBNull.Value);
@@ -142,7 +142,7 @@ VALUES ($at, $uid, $uname, $terminal, $action, 'purchase', $id, $value)";
             if (!reader.Read())
                 throw new InvalidOperationException($"Tedarikci {supplierId} bulunamadi.");
             balance = reader.GetInt64(0);
-            if ((CustomerKind)reader.GetInt32(1) != CustomerKind.Supplier)
+            if ((PartyKind)reader.GetInt32(1) != PartyKind.Supplier)
                 throw new InvalidOperationException(
                     $"Cari {supplierId} tedarikci degil; alis faturasina baglanamaz.");
         }
@@ -150,7 +150,7 @@ VALUES ($at, $uid, $uname, $terminal, $action, 'purchase', $id, $value)";
         var owed = purchase.RemainingCents;
         if (owed == 0L) return;
 
-        var kind = purchase.Kind == PurchaseKind.Iade ? "tahsilat" : "borc";
+        var kind = purchase.Kind == PurchaseKind.Return ? "tahsilat" : "borc";
         balance += kind == "borc" ? owed : -owed;
         var now = DateTime.UtcNow.ToString("O");
         var note = ("Alis faturasi " + (purchase.DocumentNo ?? "#" + purchase.Id)).Trim();
@@ -210,7 +210,7 @@ VALUES ($c, $kind, $amount, $balance, NULL, $note, $uid, $uname, $terminal, $at)
             costBasis = reader.GetInt64(3);
         }
 
-        var signed = purchase.Kind == PurchaseKind.Iade ? -line.QuantityMilli : line.QuantityMilli;
+        var signed = purchase.Kind == PurchaseKind.Return ? -line.QuantityMilli : line.QuantityMilli;
 
         if (tracksStock)
         {
@@ -231,14 +231,14 @@ VALUES ($c, $kind, $amount, $balance, NULL, $note, $uid, $uname, $terminal, $at)
     reference, note, created_at)
 VALUES ($product, $kind, $quantity, $balance, $reference, $note, $at)";
                 command.Parameters.AddWithValue("$product", line.ProductId);
-                command.Parameters.AddWithValue("$kind", purchase.Kind == PurchaseKind.Iade ? "alis_iade" : "alis");
+                command.Parameters.AddWithValue("$kind", purchase.Kind == PurchaseKind.Return ? "alis_iade" : "alis");
                 command.Parameters.AddWithValue("$quantity", signed);
                 command.Parameters.AddWithValue("$balance", stockMilli);
                 command.Parameters.AddWithValue("$reference", $"alis:{purchase.Id}");
                 command.Parameters.AddWithValue("$note", (object?)purchase.DocumentNo ?? DBNull.Value);
                 command.Parameters.AddWithValue("$at", DateTime.UtcNow.ToString("O"));
                 command.ExecuteNonQuery();
-                if (purchase.Kind == PurchaseKind.Iade)
+                if (purchase.Kind == PurchaseKind.Return)
                     ProductBatchLedger.ConsumeFefo(connection, transaction, line.ProductId,
                         line.QuantityMilli);
                 else if (line.BatchNo != null || line.ExpiryDate != null)
@@ -258,7 +258,7 @@ VALUES ($product, $kind, $quantity, $balance, $reference, $note, $at)";
     -- burada dogar; satirda bu kaynak gorunsun.
     cost_source = 'alis',
     updated_at = $at WHERE id = $id";
-            var basis = Method == CostMethod.Average && purchase.Kind != PurchaseKind.Iade && tracksStock
+            var basis = Method == CostMethod.Average && purchase.Kind != PurchaseKind.Return && tracksStock
                 ? Quantity.AverageCostBasis(stockMilli - signed, costBasis, line.QuantityMilli, line.NetCents)
                 : Quantity.CostBasis(line.NetCents, line.QuantityMilli);
             command.Parameters.AddWithValue("$basis", basis);

@@ -92,8 +92,8 @@ ON CONFLICT(barkod) DO NOTHING";
 
     private static BarkodKatalogKaydi Map(SqliteDataReader reader) => new(
         Barcode: reader.GetString(0),
-        Name: reader.GetString(1),
+        Ad: reader.GetString(1),
         Source: reader.GetString(2),
-        HasValidCheck: reader.GetInt32(3) == 1,
+        GecerliKontrolHane: reader.GetInt32(3) == 1,
         UpdatedAt: DateTime.Parse(reader.GetString(4), null, System.Globalization.DateTimeStyles.RoundtripKind));
 }
