@@ -1,0 +1,154 @@
+using MarketPos.Domain;
+using MarketPos.Hardware.Detection;
+using MarketPos.Hardware.Drivers;
+using MarketPos.Hardware.PaymentTerminal;
+using MarketPos.Hardware.Printing;
+using MarketPos.Hardware.Scale;
+using MarketPos.Stubs;
+
+namespace MarketPos.Tests;
+
+public class DeviceDetectionTests
+{
+    [Theory]
+    [InlineData(@"USB\VID_0403&PID_6001&REV_0600", "Ports", true, DeviceRole.SerialBridge, "FTDI")]
+    [InlineData(@"USB\VID_0922&PID_8003", "HIDClass", false, DeviceRole.Scale, null)]
+    [InlineData(@"HID\VID_0C2E&PID_0B61&HID_DEVICE_SYSTEM_KEYBOARD", "Keyboard", false, DeviceRole.BarcodeScanner, null)]
+    public void UsbIdentity_GivesRole(string hardwareId, string deviceClass, bool driverMissing, DeviceRole role, string? chip)
+    {
+        var device = new PnpDevice { InstanceId = "X", DeviceClass = deviceClass, HardwareIds = [hardwareId], DriverMissing = driverMissing };
+
+        var candidate = DeviceClassifier.ClassifyOne(device)!;
+
+        Assert.Equal(role, candidate.Role);
+        Assert.Equal(chip, candidate.ChipName);
+        Assert.Equal(driverMissing, candidate.NeedsDriver);
+    }
+
+    [Fact]
+    public void OrdinaryKeyboard_IsNotReported() =>
+        Assert.Null(DeviceClassifier.ClassifyOne(new PnpDevice
+        {
+            InstanceId = "X", DeviceClass = "Keyboard", HardwareIds = [@"HID\VID_046D&PID_C31C&HID_DEVICE_SYSTEM_KEYBOARD"],
+        }));
+
+    [Fact]
+    public void BridgeChipNames_MatchDriverCatalog() =>
+        Assert.All(DriverCatalog.Default, package =>
+            Assert.Equal(package.ChipName, KnownUsbVendors.SerialBridgeName(new UsbIdentity(package.VendorId, 0))));
+
+    [Fact]
+    public void Scan_DoesNotProbeConfiguredPorts()
+    {
+        var probe = new RecordingProbe();
+        var detector = new HardwareDetector(new NoDevices(), probe, new Ports("COM1", "COM3"));
+
+        var result = detector.Scan(new ScanOptions { SkipPorts = ["com3"] });
+
+        Assert.Equal(["COM1"], probe.Probed);
+        Assert.Single(result.Notes, note => note.StartsWith("COM3"));
+    }
+
+    private sealed class NoDevices : IPnpDeviceSource
+    {
+        public IReadOnlyList<PnpDevice> Enumerate(CancellationToken ct = default) => [];
+    }
+
+    private sealed class Ports(params string[] names) : ISerialPortList
+    {
+        public IReadOnlyList<string> Names() => names;
+    }
+
+    private sealed class RecordingProbe : ISerialProbe
+    {
+        public List<string> Probed { get; } = [];
+
+        public SerialProbeResult Probe(string portName, int baudRate, ProbeMode mode, CancellationToken ct = default)
+        {
+            Probed.Add(portName);
+            return new SerialProbeResult(portName, baudRate, DeviceRole.Unknown, null);
+        }
+    }
+}
+
+public class EscPosTests
+{
+    private static ReceiptPayload Receipt(int paperMm, bool drawer = false) => new()
+    {
+        Kagit = paperMm,
+        MagazaAdi = "MARKET",
+        Tarih = "01.03.2025 10:00",
+        FisNo = 7,
+        Kalemler = [new ReceiptLine { Ad = "Ekmek", MiktarMilli = 2000, Birim = Unit.Piece, BirimFiyatCents = 1000, TutarCents = 2000, KdvOrani = 1 }],
+        AraToplamCents = 2000,
+        ToplamCents = 2000,
+        Odemeler = [new ReceiptPayment { Tip = PaymentKind.Cash, TutarCents = 2000, AlinanCents = 5000 }],
+        CekmeceAc = drawer,
+    };
+
+    [Theory]
+    [InlineData(58, 32)]
+    [InlineData(80, 48)]
+    public void Receipt_FitsPaperWidth(int paperMm, int columns)
+    {
+        var lines = EscPosBuilder.ToPlainText(EscPosBuilder.Build(Receipt(paperMm))).Split('\n');
+
+        Assert.Contains(new string('-', columns), lines);
+        Assert.Contains("  2 ad x 10,00".PadRight(columns - 5) + "20,00", lines);
+        Assert.Contains("  PARA USTU".PadRight(columns - 5) + "30,00", lines);
+        Assert.All(lines, line => Assert.True(line.Length <= columns, line));
+    }
+
+    [Fact]
+    public void Receipt_StartsWithInitAndEndsWithCutThenDrawerKick()
+    {
+        var bytes = EscPosBuilder.Build(Receipt(80, drawer: true));
+
+        Assert.Equal(new byte[] { 0x1B, 0x40, 0x1B, 0x74, 13 }, bytes[..5]);
+        Assert.Equal(new byte[] { 0x1D, 0x56, 66, 0, 0x1B, 0x70, 0, 25, 250 }, bytes[^9..]);
+    }
+
+    [Fact]
+    public void DrawerOnly_PrintsNothing() =>
+        Assert.Equal(new byte[] { 0x1B, 0x40, 0x1B, 0x74, 13, 0x1B, 0x70, 0, 25, 250 },
+            EscPosBuilder.Build(new ReceiptPayload { Tip = "kasa" }));
+
+    [Fact]
+    public async Task NetworkPrinter_ReceivesBytesAtHostAndPort()
+    {
+        using var printer = new NetworkPrinterStub();
+        var bytes = EscPosBuilder.Build(Receipt(80));
+
+        await PrinterTransport.SendAsync(new PrinterTarget { Ad = "test", BaglantiTip = "ag", Ip = $"127.0.0.1:{printer.Port}" },
+            bytes, CancellationToken.None);
+
+        for (var i = 0; i < 50 && printer.Received.Length < bytes.Length; i++) await Task.Delay(20);
+        Assert.Equal(bytes, printer.Received);
+    }
+}
+
+public class ScaleAndTerminalTests
+{
+    [Theory]
+    [InlineData("ST,GS,+001.250kg", 1250L, true)]
+    [InlineData("US,NT,+0.98kg\r", 980L, false)]
+    [InlineData("ST,GS,+750g", 750L, true)]
+    public void ScaleFrame_GivesWeightAndStability(string frame, long grams, bool stable) =>
+        Assert.Equal(new ScaleReading(grams, stable), ScaleReader.Parse(frame));
+
+    [Fact]
+    public void OverloadFrame_IsNotAReading() => Assert.Null(ScaleReader.Parse("OL,GS,+9999.99kg"));
+
+    [Theory]
+    [InlineData("onayla", true, null)]
+    [InlineData("reddet", false, "reddedildi")]
+    [InlineData("zamanAsimi", false, "zaman asimi")]
+    public async Task FakeTerminal_AnswersAsSettingSays(string behaviour, bool approved, string? error)
+    {
+        var result = await new FakeCardTerminal { Davranis = behaviour }.ChargeAsync(1000);
+
+        Assert.Equal(approved, result.Approved);
+        Assert.Equal(approved, result.AuthCode is not null);
+        if (error is not null) Assert.Contains(error, result.Error);
+    }
+}
