@@ -107,12 +107,12 @@ public sealed class DeliverySyncService
         var batch = _delivery.PendingStockUpdates(1000);
         if (batch.Count == 0) return 0;
 
-        var items = batch.Select(x => (x.Barcode, x.PriceCents, x.Quantity)).ToList();
+        var items = batch.Select(x => (x.Barcode, x.PriceCents, x.StockMilli)).ToList();
         await tgo.UpdatePriceAndStockAsync(items, ct);
 
         // Yalniz basariyla kabul edilen paketteki satirlari temizle — diger
         // kuyruk icerigi (bu donguden sonra gelenler) bozulmasin.
-        _delivery.ClearStockQueue(batch.Select(x => x.Id).ToList());
+        _delivery.ClearStockQueue(batch.Select(x => x.ProductId).ToList());
         _logger.LogInformation("Pazaryerine {Count} urun stok/fiyati gonderildi", batch.Count);
         return batch.Count;
     }

@@ -117,7 +117,7 @@ public sealed class LabelPrintOrchestrator
     private static ShelfLabelPayload BuildPayloadFromProduct(Product product) => new()
     {
         UrunAdi = product.Name, Ozellik = product.Attributes, FiyatCents = product.PriceCents,
-        BirimFiyatCents = product.PriceCents, BirimEk = product.Unit.UnitSuffix(),
+        BirimFiyatCents = product.PriceCents, BirimEk = Quantity.UnitSuffix(product.Unit),
         Mensei = product.Origin, YerliUretim = product.Domestic, DepozitoCents = product.DepositCents,
         Barkod = product.Barcode, Bicim = LabelFormat.Shelf,
     };
@@ -131,7 +131,7 @@ public sealed class LabelPrintOrchestrator
             FiyatCents      = row.Price,
             BirimFiyatCents = row.Price,
 
-            BirimEk         = product.Unit.UnitSuffix(),
+            BirimEk         = Quantity.UnitSuffix(product.Unit),
             Mensei          = product.Origin,
             YerliUretim     = product.Domestic,
             DepozitoCents   = product.DepositCents,

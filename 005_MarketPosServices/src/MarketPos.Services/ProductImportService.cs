@@ -18,7 +18,7 @@ public sealed class ProductImportService
         ColumnMap map = new ColumnMap();
         for (int c = 0; c < header.Cells.Count; c++)
         {
-            string h = header[c].ToLowerInvariant().Replace("ı", "i").Trim();
+            string h = header[c].ToLowerInvariant().Replace("ı", "i").Replace("İ", "i").Replace("ş", "s").Replace("ç", "c").Replace("ğ", "g").Replace("ö", "o").Replace("ü", "u").Trim();
             if (map.Barcode < 0 && (h.Contains("barkod") || h.Contains("barcode"))) { map.Barcode = c; continue; }
             if (map.Code < 0 && (h.Contains("plu") || h == "kod" || h.Contains("urun kod"))) { map.Code = c; continue; }
             if (map.Name < 0 && (h.Contains("ad") || h.Contains("isim") || h.Contains("name"))) { map.Name = c; continue; }
@@ -80,7 +80,7 @@ public sealed class ProductImportService
 
         string unitText = map.Unit >= 0 ? row[map.Unit].Trim() : "";
         Unit unit = ParseUnit(unitText);
-        if (error == null && unitText.Length > 0 && unit == Unit.Adet && !IsPieceText(unitText)) error = "Birim taninmadi: '" + unitText + "' (adet, kg, lt, m)";
+        if (error == null && unitText.Length > 0 && unit == Unit.Piece && !IsPieceText(unitText)) error = "Birim taninmadi: '" + unitText + "' (adet, kg, lt, m)";
 
         string stockText = map.Stock >= 0 ? row[map.Stock].Trim() : "";
         long? stock = stockText.Length > 0 ? Quantity.TryParse(stockText, unit) : null;
@@ -111,10 +111,10 @@ public sealed class ProductImportService
         string u = text.ToLowerInvariant().Replace("ı", "i").Trim();
         return u switch
         {
-            "kg" or "kilo" or "kilogram" => Unit.Kg,
-            "lt" or "litre" or "l" => Unit.Lt,
-            "mt" or "metre" or "m" => Unit.Mt,
-            _ => Unit.Adet
+            "kg" or "kilo" or "kilogram" => Unit.Kilogram,
+            "lt" or "litre" or "l" => Unit.Litre,
+            "mt" or "metre" or "m" => Unit.Metre,
+            _ => Unit.Piece
         };
     }
 

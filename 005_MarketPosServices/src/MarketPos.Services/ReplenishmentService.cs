@@ -107,7 +107,7 @@ public sealed class ReplenishmentService
             output.Sum(r => r.IdleCapitalCents),
             historyDays,
             output.Count(r => r.SoldMilli == 0));
-        return new ReplenishmentResult(output, summary, historyDays, horizonDays, servicePercent, FallbackLeadTimeDays);
+        return new ReplenishmentResult(output, summary, windowDays, horizonDays, servicePercent, FallbackLeadTimeDays);
     }
 
     /// <summary>Stok, gecmisle olusan talep, son kullanma tarihi ve gelecegi

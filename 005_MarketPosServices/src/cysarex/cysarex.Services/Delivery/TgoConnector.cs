@@ -66,7 +66,8 @@ public sealed class TgoConnector : IDeliveryConnector
         StoreId: settings.Get("tgo.store_id"),
         AgentName: settings.GetOrDefault("tgo.agent_name", "SelfIntegration"),
         ExecutorUser: settings.GetOrDefault("tgo.executor_user", ""),
-        IsStage: settings.GetOrDefault("tgo.environment", "prod") == "stage");
+        IsStage: settings.GetOrDefault("tgo.environment", "prod") == "stage",
+        BaseUrlOverride: settings.Get("tgo.base_url"));
 
     private HttpRequestMessage Build(HttpMethod method, string path, TgoSettings config)
     {
@@ -343,7 +344,7 @@ public sealed class TgoConnector : IDeliveryConnector
     /// Paketi hazırla (fatura/fiş bildirimi).
     /// </summary>
     public async Task InvoiceAsync(string packageId, long? invoiceAmountCents, long taxAmountCents,
-        int? bagCount, string? receiptLink, CancellationToken ct = default)
+        int? bagCount = null, string? receiptLink = null, CancellationToken ct = default)
     {
         var config = Read();
         if (!State.Configured)

@@ -11,7 +11,7 @@ public sealed class GetirConnector : IDeliveryConnector
     public ConnectorCapabilities Capabilities => new(false, false, false, false, false);
 
     public ConnectorState State => new(
-        IsReady: false,
+        Configured: false,
         Message: "Getir Carsi entegrasyonu icin bayi hesabinizdan alinan API dokumantasyonu ve kimlik bilgileri gerekiyor. Resmi gelistirici sayfasina programla erisilemedigi icin uc noktalar tanimlanmadi.");
 
     public Task<IReadOnlyList<IncomingOrder>> FetchAsync(CancellationToken ct = default) =>

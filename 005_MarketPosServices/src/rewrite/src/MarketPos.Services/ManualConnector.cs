@@ -10,7 +10,7 @@ public sealed class ManualConnector : IDeliveryConnector
 
     public ConnectorCapabilities Capabilities => new(false, false, true, false, true);
 
-    public ConnectorState State => new(IsReady: true, Message: "Siparisler elle girilir.");
+    public ConnectorState State => new(Configured: true, Message: "Siparisler elle girilir.");
 
     public Task<IReadOnlyList<IncomingOrder>> FetchAsync(CancellationToken ct = default) =>
         Task.FromResult<IReadOnlyList<IncomingOrder>>(Array.Empty<IncomingOrder>());

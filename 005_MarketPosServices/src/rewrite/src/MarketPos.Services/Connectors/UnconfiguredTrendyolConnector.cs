@@ -9,7 +9,7 @@ internal sealed class UnconfiguredTrendyolConnector : IDeliveryConnector
     public ConnectorCapabilities Capabilities => new(false, false, false, false, false);
 
     public ConnectorState State => new(
-        IsReady: false,
+        Configured: false,
         Message: "Trendyol Carsi baglayicisi baslatilamadi (ayar servisi yok).");
 
     public Task<IReadOnlyList<IncomingOrder>> FetchAsync(CancellationToken ct = default) =>
