@@ -33,7 +33,7 @@ public sealed partial class PosBridge
         userId = row.UserId,
         userName = row.UserName,
         startedAt = row.StartedAt.ToLocalTime().ToString("HH:mm"),
-        duration = SureMetni((int)(DateTime.UtcNow - row.StartedAt).TotalMinutes)
+        duration = ShiftClockFormat((int)(DateTime.UtcNow - row.StartedAt).TotalMinutes)
     };
 
     private static (long UserId, string? UserName) ShiftUser(StaffShift shift) => (shift.UserId, shift.UserName);

@@ -24,6 +24,8 @@ public partial class App : System.Windows.Application
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        // Giris penceresi kapaninca uygulama kapanmasin; ana pencere acilinca ona baglanir.
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
         if (Aktivasyon.Oku() == null)
         {
@@ -66,107 +68,7 @@ public partial class App : System.Windows.Application
                 .UseSerilog()
                 .ConfigureServices(services =>
                 {
-                    services.AddSingleton(_ => Database.Default());
-                    services.AddSingleton<ProductRepository>();
-                    services.AddSingleton<ProductStockLevelRepository>();
-                    services.AddSingleton<ProductGroupRepository>();
-                    services.AddSingleton<SaleRepository>();
-                    services.AddSingleton(sp =>
-                    {
-                        SettingsRepository? settings = null;
-                        settings = new SettingsRepository(
-                            sp.GetRequiredService<Database>(),
-                            AlanSifrelemeAnahtari: () => AlanSifreleme.AlanSifrelemeAnahtari(VeriAnahtari.Al()),
-                            KesinMod: () => settings!.GetOrDefault("sifreleme.kesin_mod", "0") == "1");
-                        return settings;
-                    });
-                    services.AddSingleton<ParkedSaleRepository>();
-                    services.AddSingleton<ShiftRepository>();
-                    services.AddSingleton<UserRepository>();
-                    services.AddSingleton(sp => new CustomerRepository(
-                        sp.GetRequiredService<Database>(),
-                        AlanSifrelemeAnahtari: () => AlanSifreleme.AlanSifrelemeAnahtari(VeriAnahtari.Al()),
-                        TelefonHmacAnahtari: () => AlanSifreleme.TelefonHmacAnahtari(VeriAnahtari.Al()),
-                        KesinMod: () => sp.GetRequiredService<SettingsRepository>().GetOrDefault("sifreleme.kesin_mod", "0") == "1"));
-                    services.AddSingleton<PurchaseRepository>();
-                    services.AddSingleton<ProductBatchRepository>();
-                    services.AddSingleton<StockCountRepository>();
-                    services.AddSingleton<CashStatusRepository>();
-                    services.AddSingleton<ReceiptArchiveRepository>();
-                    services.AddSingleton<QuickButtonRepository>();
-                    services.AddSingleton<PurchaseOrderRepository>();
-                    services.AddSingleton<CampaignRepository>();
-                    services.AddSingleton<PayrollRepository>();
-                    services.AddSingleton<AttendanceRepository>();
-                    services.AddSingleton<PrintTemplateRepository>();
-                    services.AddSingleton<LabelTemplateRepository>();
-                    services.AddSingleton<LabelPlaceholderResolver>();
-                    services.AddSingleton<PaymentMethodRepository>();
-                    services.AddSingleton<GiftVoucherRepository>();
-                    services.AddSingleton<StoreRepository>();
-                    services.AddSingleton<PriceRuleRepository>();
-                    services.AddSingleton<PriceListRepository>();
-                    services.AddSingleton<CountImportService>();
-                    services.AddSingleton<SmsRepository>();
-                    services.AddSingleton<SmsService>();
-                    services.AddSingleton(new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(30) });
-                    services.AddSingleton<ImageStore>();
-                    services.AddSingleton<PeripheralService>();
-                    services.AddSingleton<CustomerScreenAdRepository>();
-                    services.AddSingleton<CustomerScreenAdStore>();
-                    services.AddSingleton<ReportRepository>();
-                    services.AddSingleton<SavedReportRepository>();
-                    services.AddSingleton<IPnpDeviceSource, PowerShellPnpDeviceSource>();
-                    services.AddSingleton<ISerialProbe, SerialPortProbe>();
-                    services.AddSingleton<ISerialPortList, SystemSerialPortList>();
-                    services.AddSingleton<HardwareDetector>();
-                    services.AddSingleton<IWindowsUpdateSource, PowerShellWindowsUpdateSource>();
-                    services.AddSingleton<DriverInstaller>();
-                    services.AddSingleton<ForecastRepository>();
-                    services.AddSingleton<ReplenishmentService>();
-                    services.AddSingleton<WasteRepository>();
-                    services.AddSingleton<ProductionRepository>();
-                    services.AddSingleton<ChainRepository>();
-                    services.AddSingleton<StoreMetricRepository>();
-                    services.AddSingleton<DestructionReportRepository>();
-                    services.AddSingleton<ColdChainRepository>();
-                    services.AddSingleton<DeliveryRepository>();
-                    services.AddSingleton<TgoConnector>();
-                    services.AddSingleton<DeliveryConnectorRegistry>(provider => new DeliveryConnectorRegistry(
-                        provider.GetRequiredService<TgoConnector>()));
-                    services.AddSingleton<DeliverySyncService>();
-                    services.AddSingleton<DeliverySyncTimer>();
-                    services.AddSingleton<IOkcSurucu, TokenOkcSurucu>();
-                    services.AddSingleton<OkcService>();
-                    services.AddSingleton(sp => new BackupService(
-                        sp.GetRequiredService<Database>(),
-                        VeriAnahtari.Al,
-                        KurtarmaZarfiToplayici: () => KurtarmaDeposu.ZarfBaytlariniOkuVarsa(KurtarmaDeposu.DosyaYolu)));
-                    services.AddSingleton<ICardTerminal, FakeCardTerminal>();
-                    services.AddSingleton<CardTerminalService>();
-                    services.AddSingleton<SessionService>();
-                    services.AddSingleton<PriceHistoryRepository>();
-                    services.AddSingleton<LabelQueueRepository>();
-                    services.AddSingleton<PosSebepRepository>();
-                    services.AddSingleton<AuditLogRepository>();
-                    services.AddSingleton<AuthorizationLogRepository>();
-                    services.AddSingleton<CalendarRepository>();
-                    services.AddSingleton<SaleService>();
-                    services.AddSingleton(provider =>
-                    {
-                        PrintService printService = ActivatorUtilities.CreateInstance<PrintService>(provider);
-                        printService.GecikmisleriKaydet();
-                        return printService;
-                    });
-                    services.AddSingleton<MarketPos.Hardware.Printing.ILabelTextRenderer, GdiLabelTextRenderer>();
-                    services.AddSingleton<MarketPos.Hardware.Printing.ILabelSpooler, GdiLabelSpooler>();
-                    services.AddSingleton<LabelPrintOrchestrator>();
-                    services.AddSingleton<IReceiptLogoLoader, GdiReceiptLogoLoader>();
-                    services.AddSingleton<ProductImportService>();
-                    services.AddSingleton<ScaleExportService>();
-                    services.AddSingleton<BarkodKatalogRepository>();
-                    services.AddSingleton<BarkodKatalogImportService>();
-                    services.AddSingleton<PosBridge>();
+                    AppComposition.AddServices(services, AppPaths.DatabasePath, VeriAnahtari.Al);
                     services.AddSingleton<MainWindow>();
                     services.AddSingleton<CustomerDisplayWindow>();
                 })
@@ -180,39 +82,12 @@ public partial class App : System.Windows.Application
                 GirisPenceresi.SunucuOku(),
                 CancellationToken.None));
 
-            _host.Services.GetRequiredService<Database>().Migrate();
-            _host.Services.GetRequiredService<PaymentMethodRepository>().EnsureDefaults();
-            Log.Information("Veritabani hazir: {Path}", AppPaths.DatabasePath);
-
-            ShiftRepository shiftStore = _host.Services.GetRequiredService<ShiftRepository>();
-            SettingsRepository settingsStore = _host.Services.GetRequiredService<SettingsRepository>();
-            SaleService sales = _host.Services.GetRequiredService<SaleService>();
-            sales.CurrentShiftId = () => shiftStore.CurrentShiftId(settingsStore.TerminalId());
-            PosBridge bridgeForAuth = _host.Services.GetRequiredService<PosBridge>();
-            sales.Authorize = bridgeForAuth.CheckPermission;
-            SessionService sessionService = _host.Services.GetRequiredService<SessionService>();
-            sales.CurrentUser = () => (sessionService.CurrentUserName, sessionService.CurrentUserId);
-            ApplyBusinessRules(sales, settingsStore);
-            ApplyCostMethod(_host.Services.GetRequiredService<PurchaseRepository>(), settingsStore);
-            _host.Services.GetRequiredService<PeripheralService>().Connect();
-            try
-            {
-                BackupInfo? backup = _host.Services.GetRequiredService<BackupService>().CreateDailyIfNeeded();
-                if (backup is not null) Log.Information("Gunluk yedek alindi: {Path}", backup.Path);
-            }
-            catch (Exception ex)
-            {
-                Log.Error(ex, "Gunluk yedek alinamadi");
-            }
-            _host.Services.GetRequiredService<DeliverySyncTimer>();
-
-            SeedData.EnsureDemoData(
-                _host.Services.GetRequiredService<ProductRepository>(),
-                _host.Services.GetRequiredService<ProductGroupRepository>(),
-                _host.Services.GetRequiredService<SettingsRepository>(),
-                _host.Services.GetRequiredService<Microsoft.Extensions.Logging.ILogger<SaleService>>());
+            AppComposition.Prepare(_host.Services);
+            AppComposition.Start(_host.Services);
 
             MainWindow mainWindow = _host.Services.GetRequiredService<MainWindow>();
+            MainWindow = mainWindow;
+            ShutdownMode = ShutdownMode.OnMainWindowClose;
             mainWindow.Show();
 
             // Ikinci monitor varsa musteri ekrani orada acilir.
@@ -249,26 +124,5 @@ public partial class App : System.Windows.Application
         Log.Information("Uygulama kapandi");
         await Log.CloseAndFlushAsync();
         base.OnExit(e);
-    }
-
-    internal static void ApplyBusinessRules(SaleService sales, MarketPos.Data.SettingsRepository settings)
-    {
-        sales.AllowZeroPrice = settings.GetOrDefault("kural.sifir_fiyat", "0") == "1";
-        sales.NegativeStockAction = SaleService.ParseNegativeStockAction(settings.Get("kural.eksi_stok"));
-        sales.ResetTareAfterSale = settings.GetOrDefault("kural.dara_sifirla", "1") == "1";
-        sales.AllowQrCodes = settings.GetOrDefault("kural.karekod", "1") == "1";
-        sales.LimitAction = settings.GetOrDefault("kural.limit_asimi", "onay") switch
-        {
-            "engelle" => CreditLimitAction.Block,
-            "uyar" => CreditLimitAction.Warn,
-            _ => CreditLimitAction.RequireApproval,
-        };
-    }
-
-    internal static void ApplyCostMethod(PurchaseRepository purchases, MarketPos.Data.SettingsRepository settings)
-    {
-        purchases.Method = settings.GetOrDefault("kural.maliyet_yontemi", "son") == "ortalama"
-            ? CostMethod.WeightedAverage
-            : CostMethod.LastPrice;
     }
 }

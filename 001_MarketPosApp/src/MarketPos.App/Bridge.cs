@@ -26,7 +26,7 @@ public sealed partial class PosBridge
 
         MarketPos.Data.PaymentMethod method = ResolveMethod(p, (PaymentKind)kind);
 
-        var res = bzz.AddPayment((PaymentKind)kind, Long(p, "tutarKurus"), tendered,
+        var res = _sales.AddPayment((PaymentKind)kind, Long(p, "tutarKurus"), tendered,
             method?.Id, method?.Name, method?.BlocksRestricted ?? false,
             sebepId: OptionalLong(p, "sebepId"), hediyeKodu: OptionalString(p, "hediyeKodu"));
         if (!res.Ok) throw new BridgeException(res.Error);
@@ -35,14 +35,40 @@ public sealed partial class PosBridge
 
     private async Task<object> FinalizeSaleAsync(JsonElement p)
     {
-        if (bzz.Current.Lines.Count == 0) throw new BridgeException("Sepet bos.");
-        if (!bzz.Current.PaymentBalanced()) throw new BridgeException("Odeme tutari yetersiz.");
+        if (_sales.Current.Lines.Count == 0) throw new BridgeException("Sepet bos.");
+        if (!_sales.Current.PaymentBalanced()) throw new BridgeException("Odeme tutari yetersiz.");
 
-        SaleResult result = bzz.CompleteSale();
+        var basketError = _okc.ValidateBasket(_sales.Current);
+        if (basketError != null)
+            throw new BridgeException(basketError);
+
+        // Yazarkasa fisi kesilemezse satis kaydedilmez (OkcService).
+        string? okcReceiptNo = null;
+        if (_okc.IsEnabled)
+        {
+            var outcome = await _okc.SendSaleAsync(_sales.Current, default);
+            if (!outcome.Ok) throw new BridgeException(outcome.Error);
+            okcReceiptNo = outcome.ReceiptNo;
+        }
+
+        var appliedRules = _sales.AppliedRuleDiscounts.ToList();
+        SaleResult result = _sales.CompleteSale();
         if (!result.Ok) throw new BridgeException($"Satis tamamlanamadi: {result.Error}");
 
         var sale = result.Sale!;
-        cci.LogInformation("Satis tamamlandi. Fis No {ReceiptNo}, tutar {TotalCents} kurus", sale.ReceiptNo, sale.TotalCents);
+        _logger.LogInformation("Satis tamamlandi. Fis No {ReceiptNo}, tutar {TotalCents} kurus", sale.ReceiptNo, sale.TotalCents);
+
+        if (appliedRules.Count > 0)
+        {
+            try
+            {
+                _priceRules.SaveApplied(sale.Id, appliedRules);
+            }
+            catch (Exception error)
+            {
+                _logger.LogError(error, "Indirim dokumu yazilamadi. Fis {ReceiptNo}", sale.ReceiptNo);
+            }
+        }
 
         // Pazaryeri siparisi: "hazirlandi" bildirimi gonderilemezse odeme alinmaz.
         string? deliveryFailure = await CompleteDeliveryOrderAsync(sale);
@@ -50,7 +76,7 @@ public sealed partial class PosBridge
 
         MarketPos.Services.PrintService.PrintResult? printResult = null;
         if (p.TryGetProperty("yazdir", out var pr) && pr.ValueKind == JsonValueKind.True &&
-            cao.IsEnabled)
+            _printer.IsConfigured)
         {
             printResult = await PrintSaleReceiptAsync(sale);
         }
@@ -60,7 +86,8 @@ public sealed partial class PosBridge
             ok = true, mode = Mode(),
             receiptNo = sale.ReceiptNo,
             totalCents = sale.TotalCents,
-            change = bzz.Current.ChangeCents(),
+            okcReceiptNo,
+            change = sale.ChangeCents(),
             printed = printResult is { Ok: true },
             warning = result.Warning,
             giftVoucher = result.GiftVoucher,
@@ -73,20 +100,20 @@ public sealed partial class PosBridge
         if (activeDeliveryOrderId is not { } orderId) return null;
         activeDeliveryOrderId = null;
 
-        DeliveryOrder? order = cbw.Find(orderId);
+        DeliveryOrder? order = _delivery.Find(orderId);
         if (order is null) return null;
 
         try
         {
-            cbw.SetStatus(orderId, "tamamlandi", completed.Id);
+            _delivery.SetStatus(orderId, "tamamlandi", completed.Id);
         }
         catch (Exception ex)
         {
-            cci.LogError(ex, "Teslimat siparisi {Order} tamamlanmis isaretlenemedi", orderId);
+            _logger.LogError(ex, "Teslimat siparisi {Order} tamamlanmis isaretlenemedi", orderId);
             return "Siparis durumu guncellenemedi: " + ex.Message;
         }
 
-        if (cbx.Find(order.Provider) is not TgoConnector connector) return null;
+        if (_connectors.Find(order.Provider) is not TgoConnector connector) return null;
         if (!connector.State.Configured) return null;
 
         try
@@ -97,14 +124,14 @@ public sealed partial class PosBridge
                 VatSummary.Build(completed.Lines.Select(l => (l.VatRate, l.LineTotalCents)), completed.DiscountCents)
                     .Sum(g => g.VatCents),
                 null, null, default);
-            ccf.Write("teslimat.hazirlandi", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+            _audit.Write("teslimat.hazirlandi", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
                 "delivery_order", orderId, null, order.ExternalNo + " — " + Money.Format(invoiceCents), null, null);
             return null;
         }
         catch (Exception ex)
         {
-            cci.LogError(ex, "Teslimat hazirlandi bildirimi gonderilemedi: {Order}", order.ExternalNo);
-            ccf.Write("teslimat.bildirimHatasi", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+            _logger.LogError(ex, "Teslimat hazirlandi bildirimi gonderilemedi: {Order}", order.ExternalNo);
+            _audit.Write("teslimat.bildirimHatasi", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
                 "delivery_order", orderId, null, ex.Message, null, null);
             return "Pazaryerine 'hazirlandi' bildirimi gonderilemedi — bu bildirim yapilmadan odeme alinmaz. Pazaryeri ekranindan tekrar deneyin. (" + ex.Message + ")";
         }
@@ -121,24 +148,24 @@ public sealed partial class PosBridge
         }
         catch (JsonException ex)
         {
-            cci.LogWarning(ex, "Teslimat siparisinin ham yaniti okunamadi: {Order}", order.ExternalNo);
+            _logger.LogWarning(ex, "Teslimat siparisinin ham yaniti okunamadi: {Order}", order.ExternalNo);
         }
         return 0L;
     }
 
     private object Park(JsonElement p)
     {
-        if (bzz.Current.Lines.Count == 0) throw new BridgeException("Sepet bos.");
+        if (_sales.Current.Lines.Count == 0) throw new BridgeException("Sepet bos.");
         string? label = OptionalString(p, "etiket");
-        Sale snapshot = bzz.TakeForParking();
-        long id = cae.Park(snapshot, label);
-        cci.LogInformation("Satis bekletmeye alindi. Id {Id}, {LineCount} kalem, {Total} kurus", id, snapshot.Lines.Count, snapshot.TotalCents);
-        return new { id, state = CartState(), parked = cae.Count(cad.TerminalId()) };
+        Sale snapshot = _sales.TakeForParking();
+        long id = _parked.Park(snapshot, label);
+        _logger.LogInformation("Satis bekletmeye alindi. Id {Id}, {LineCount} kalem, {Total} kurus", id, snapshot.Lines.Count, snapshot.TotalCents);
+        return new { id, state = CartState(), parked = _parked.Count(_settings.TerminalId()) };
     }
 
     private object ParkedList()
     {
-        var list = cae.List(cad.TerminalId());
+        var list = _parked.List(_settings.TerminalId());
         return new
         {
             adet = list.Count,
@@ -152,32 +179,32 @@ public sealed partial class PosBridge
 
     private object ResumeParked(long id)
     {
-        if (bzz.Current.Lines.Count > 0) cae.Park(bzz.TakeForParking(), "otomatik");
-        Sale sale = cae.Resume(id, cad.TerminalId())
+        if (_sales.Current.Lines.Count > 0) _parked.Park(_sales.TakeForParking(), "otomatik");
+        Sale sale = _parked.Resume(id, _settings.TerminalId())
             ?? throw new BridgeException("Bekletilen fis bulunamadi.");
-        bzz.ResumeSale(sale);
-        return new { state = CartState(), parked = cae.Count(cad.TerminalId()) };
+        _sales.ResumeSale(sale);
+        return new { state = CartState(), parked = _parked.Count(_settings.TerminalId()) };
     }
 
     private object DiscardParked(long id, long? reasonId)
     {
         if (reasonId is null)
         {
-            if (ccg.ZorunluMu("iptal")) throw new BridgeException("Iptal sebebi secilmeli.");
+            if (_sebeps.ZorunluMu("iptal")) throw new BridgeException("Iptal sebebi secilmeli.");
         }
         else
         {
-            string? reasonError = ccg.Validate(reasonId.Value, "iptal");
+            string? reasonError = _sebeps.Validate(reasonId.Value, "iptal");
             if (reasonError is not null) throw new BridgeException(reasonError);
         }
 
-        using var connection = ccb.OpenConnection();
+        using var connection = _database.OpenConnection();
         using var tx = connection.BeginTransaction();
         try
         {
-            ccf.Write("fis.iptal", cad.TerminalId(), connection, null, null,
+            _audit.Write("fis.iptal", _settings.TerminalId(), connection, null, null,
                 "parked_sale", id, null, null, "Bekletilen fis silindi", reasonId);
-            cae.Discard(id, cad.TerminalId(), connection);
+            _parked.Discard(id, _settings.TerminalId(), connection);
             tx.Commit();
         }
         catch { tx.Rollback(); throw; }
@@ -188,11 +215,11 @@ public sealed partial class PosBridge
     private object PriceCheck(string barcode)
     {
         barcode = barcode.Trim();
-        var format = cad.ScaleBarcodeFormat();
+        var format = _settings.ScaleBarcodeFormat();
         var scale  = ScaleBarcodeParser.TryParse(barcode, format);
         Product? product = scale is not null
-            ? cab.FindByCode(scale.ProductCode)
-            : cab.FindByBarcode(barcode) ?? cab.FindByCode(barcode);
+            ? _products.FindByCode(scale.ProductCode)
+            : _products.FindByBarcode(barcode) ?? _products.FindByCode(barcode);
 
         if (product is null) throw new BridgeException("Urun bulunamadi: " + barcode);
 
@@ -201,7 +228,7 @@ public sealed partial class PosBridge
             ad = product.Name,
             fiyat = Money.Format(product.PriceCents),
             birim = Quantity.UnitSuffix(product.Unit),
-            teraziMi = product.Unit != ProductUnit.PIECE,
+            teraziMi = product.Unit != Unit.Piece,
             vat = product.VatRate,
             stok = Quantity.Format(product.StockMilli, product.Unit),
             kod = product.Barcode ?? product.Code
@@ -210,13 +237,13 @@ public sealed partial class PosBridge
 
     private object FindReceipt(long receiptNo)
     {
-        Sale? sale = caa.FindByReceiptNo(cad.TerminalId(), receiptNo)
+        Sale? sale = _saleStore.FindByReceiptNo(_settings.TerminalId(), receiptNo)
             ?? throw new BridgeException($"Fis bulunamadi: {receiptNo}");
-        if (sale.Kind == SaleKind.RETURN)
+        if (sale.Kind == SaleKind.Refund)
             throw new BridgeException("Bu bir iade fisi, iade edilemez.");
 
-        var refundedByLine = caa.RefundedByLine(sale.Id);
-        var legacyByProduct = caa.RefundedQuantities(sale.Id);
+        var refundedByLine = _saleStore.RefundedByLine(sale.Id);
+        var legacyByProduct = _saleStore.RefundedQuantities(sale.Id);
 
         return new
         {
@@ -225,14 +252,13 @@ public sealed partial class PosBridge
             toplam = Money.Format(sale.TotalCents),
             kalemler = sale.Lines.Select((line, i) =>
             {
-                long now = refundedByLine.GetValueOrDefault(line.Id,
-                    legacyByProduct.GetValueOrDefault(line.ProductId, 0L));
+                long now = RefundedQuantityMilli(line, refundedByLine, legacyByProduct);
                 long max = line.QuantityMilli - now;
                 return new
                 {
-                    sira = i, urunId = line.ProductId, ad = line.NameSnapshot,
+                    sira = i, urunId = line.ProductId, ad = line.Name,
                     miktarMilli = line.QuantityMilli, miktar = Quantity.Format(line.QuantityMilli, line.Unit),
-                    fiyatKurus = line.PriceCents, fiyat = Money.Format(line.PriceCents),
+                    fiyatKurus = line.UnitPriceCents, fiyat = Money.Format(line.UnitPriceCents),
                     toplamKurus = line.LineTotalCents, maliyetKurus = line.CostCents,
                     maxIadeMilli = max, maxIade = Quantity.Format(max, line.Unit)
                 };
@@ -249,9 +275,8 @@ public sealed partial class PosBridge
     {
         PaymentKind[] order =
         {
-            PaymentKind.POINTS, PaymentKind.CRED_CARD, PaymentKind.DEBT, PaymentKind.GIFT_CARD,
-            PaymentKind.CASH, PaymentKind.EMERGENCY_CASH, PaymentKind.CREDIT_NOTE,
-            PaymentKind.BANK_TRANSFER
+            PaymentKind.CreditCard, PaymentKind.OnAccount, PaymentKind.GiftVoucher,
+            PaymentKind.Cash
         };
         var distribution = new List<SaleRepository.RefundablePayment>();
         var used = new HashSet<(PaymentKind Kind, long? MethodId, long? MethodPayment)>();
@@ -267,10 +292,10 @@ public sealed partial class PosBridge
 
         void Take(SaleRepository.RefundablePayment entry)
         {
-            var key = (entry.Kind, entry.MethodId, entry.MethodPayment);
+            var key = (entry.Kind, entry.MethodId, entry.GiftVoucherId);
             if (remaining <= 0 || !used.Add(key)) return;
-            long take = Math.Min(entry.Amount, remaining);
-            distribution.Add(entry with { Amount = take });
+            long take = Math.Min(entry.AmountCents, remaining);
+            distribution.Add(entry with { AmountCents = take });
             remaining -= take;
         }
     }
@@ -330,7 +355,7 @@ public sealed partial class PosBridge
 
     private object PendingLabels()
     {
-        var rows = cam.Pending(500);
+        var rows = _labelQueue.Pending(500);
         return new
         {
             adet = rows.Count,
@@ -368,9 +393,9 @@ public sealed partial class PosBridge
     private async Task<object> PrintLabelViaTemplateAsync(long productId, string format,
         MarketPos.Hardware.Printing.LabelFormat labelFormat, LabelTemplate template)
     {
-        Product product = cab.FindById(productId) ?? throw new BridgeException("Urun bulunamadi.");
+        Product product = _products.FindById(productId) ?? throw new BridgeException("Urun bulunamadi.");
         var route = MarketPos.Hardware.Printing.LabelOperationalMap.Resolve(format);
-        string? printerName = cad.Get(route.PrinterSettingKey);
+        string? printerName = _settings.Get(route.PrinterSettingKey);
         if (string.IsNullOrWhiteSpace(printerName))
         {
             bool miniPoster = format is "miniafis_a4" or "miniafis_a5";
@@ -379,33 +404,33 @@ public sealed partial class PosBridge
                 : "Barkod yazicisi tanimlanmamis (Ayarlar > Yazici > Barkod).");
         }
 
-        var result = await Task.Run(() => cap.PrintQueued(product, labelFormat, template, printerName));
+        var result = await Task.Run(() => _labelPrintOrchestrator.PrintQueued(product, labelFormat, template, printerName));
         if (!result.Ok) throw new BridgeException(result.Error);
 
-        ccf.Write("etiket.bas", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        _audit.Write("etiket.bas", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             "product", productId, null, null, "sablon:" + template.Id, null);
         return PendingLabels();
     }
 
     private async Task<object> PrintLabelViaCustomTemplateAsync(long productId, string sablonId)
     {
-        Product product = cab.FindById(productId) ?? throw new BridgeException("Urun bulunamadi.");
-        var sablon = cbg.Get(sablonId) ?? throw new BridgeException("Sablon bulunamadi.");
-        string? printerName = cad.Get("yazici.miniafis");
+        Product product = _products.FindById(productId) ?? throw new BridgeException("Urun bulunamadi.");
+        var sablon = _labelTemplates.Get(sablonId) ?? throw new BridgeException("Sablon bulunamadi.");
+        string? printerName = _settings.Get("yazici.miniafis");
         if (string.IsNullOrWhiteSpace(printerName))
             throw new BridgeException("Mini afis yazicisi tanimlanmamis (Ayarlar > Yazici > Mini afis).");
 
-        var result = await Task.Run(() => cap.PrintQueued(product, sablon, printerName));
+        var result = await Task.Run(() => _labelPrintOrchestrator.PrintQueued(product, sablon, printerName));
         if (!result.Ok) throw new BridgeException(result.Error);
 
-        ccf.Write("etiket.bas", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        _audit.Write("etiket.bas", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             "product", productId, null, null, "etiketSablon:" + sablonId, null);
         return PendingLabels();
     }
 
     private async Task<object> PrintAllPendingLabelsAsync()
     {
-        var rows = cam.Pending(500);
+        var rows = _labelQueue.Pending(500);
         int printed = 0;
         var failed = new List<string>();
         foreach (var row in rows)
@@ -433,24 +458,24 @@ public sealed partial class PosBridge
     {
         if (!CheckPermission("kasa")) return PermissionResponse("kasa");
 
-        var result = await cao.OpenDrawerAsync(default);
+        var result = await _printer.OpenDrawerAsync(default);
         if (!result.Ok) throw new BridgeException(result.Error);
 
-        ccf.Write("kasa.ac", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        _audit.Write("kasa.ac", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             null, null, null, null, null, null);
         return new { ok = true };
     }
 
     private object MarkLabelPrinted(long productId)
     {
-        cam.MarkPrinted(productId, DateTime.UtcNow);
-        ccf.Write("etiket.bas", cad.TerminalId(), null, null, "product", productId, null, null, null, null);
+        _labelQueue.MarkPrinted(productId, DateTime.UtcNow);
+        _audit.Write("etiket.bas", _settings.TerminalId(), null, null, "product", productId, null, null, null, null);
         return PendingLabels();
     }
 
     private object ShiftState()
     {
-        Shift? shift = caf.Current(cad.TerminalId());
+        Shift? shift = _shifts.Current(_settings.TerminalId());
         if (shift is null) return new { acik = false };
         return new
         {
@@ -464,18 +489,18 @@ public sealed partial class PosBridge
 
     private object OpenShift(JsonElement p)
     {
-        if (caf.Current(cad.TerminalId()) is not null)
+        if (_shifts.Current(_settings.TerminalId()) is not null)
             throw new BridgeException("Zaten acik bir vardiya var.");
         long opening = Long(p, "acilisKurus");
         if (opening < 0) throw new BridgeException("Acilis tutari negatif olamaz.");
 
-        Shift shift = caf.Open(cad.TerminalId(), opening, null, OptionalString(p, "kullanici"));
-        cci.LogInformation("Vardiya acildi. Id {Id}, acilis kasasi {Opening} kurus", shift.Id, opening);
+        Shift shift = _shifts.Open(_settings.TerminalId(), opening, null, OptionalString(p, "kullanici"));
+        _logger.LogInformation("Vardiya acildi. Id {Id}, acilis kasasi {Opening} kurus", shift.Id, opening);
         return ShiftState();
     }
 
     private object ShiftDenominations() =>
-        caf.ActiveDenominations()
+        _shifts.ActiveDenominations()
             .Select(d => new { degerKurus = d.ValueCents, etiket = d.Label })
             .ToArray();
 

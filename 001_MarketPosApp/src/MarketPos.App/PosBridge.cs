@@ -10,87 +10,9 @@ namespace MarketPos.App.Bridge;
 
 public sealed partial class PosBridge
 {
-    private async Task<object> FinalizeSaleAsync(JsonElement data)
-    {
-        var appliedRules = cart.AppliedRuleDiscounts.ToList();
-        var printReceipt = !data.TryGetProperty("yazdir", out var yazdir) || yazdir.ValueKind != JsonValueKind.False;
-
-        var basketError = okc.ValidateBasket(cart.Current);
-        if (basketError != null)
-            throw new BridgeException(basketError);
-
-        var (result, sale) = cart.Finalize();
-        if (!result.Ok)
-            throw new BridgeException(result.Error!);
-        var warning = result.Warning;
-
-        var cashCents = sale.Payments
-            .Where(payment => payment.Method == PaymentMethod.Cash)
-            .Sum(payment => payment.AmountCents);
-
-        if (appliedRules.Count > 0)
-        {
-            try
-            {
-                ruleDiscounts.SaveApplied(sale.Id, appliedRules);
-            }
-            catch (Exception error)
-            {
-                bridgeLog.LogError(error, "Indirim dokumu yazilamadi. Fis {ReceiptNo}", sale.ReceiptNo);
-            }
-        }
-
-        string? printError = null;
-        var printed = false;
-        if (printReceipt)
-        {
-            try
-            {
-                if (print.IsConfigured)
-                {
-                    var printResult = await PrintSaleReceiptAsync(sale);
-                    printed = printResult.Ok;
-                    printError = printResult.Error;
-                }
-            }
-            catch (Exception error)
-            {
-                bridgeLog.LogWarning(error, "Fis basilamadi. Fis no {ReceiptNo}", sale.ReceiptNo);
-                printError = error.Message;
-            }
-        }
-
-        string? okcError = null;
-        string? okcReceiptNo = null;
-        if (okc.IsEnabled)
-        {
-            var outcome = await okc.SendSaleAsync(sale, default);
-            okcError = outcome.Error;
-            okcReceiptNo = outcome.ReceiptNo;
-        }
-
-        var delivery = await CompleteDeliveryOrderAsync(sale);
-
-        return new
-        {
-            receiptNo = sale.ReceiptNo,
-            totalCents = sale.TotalCents,
-            total = Money.Format(sale.TotalCents),
-            cashCents,
-            cash = Money.Format(cashCents),
-            printed,
-            printError,
-            okcReceiptNo,
-            okcError,
-            delivery,
-            warning,
-            cart = CartState(null),
-        };
-    }
-
     private async Task<object> PrintLabelAsync(long productId, string format)
     {
-        if (TryResolveTemplate(format, settings, out var template, out var templateFormat))
+        if (TryResolveTemplate(format, _settings, out var template, out var templateFormat))
             return await PrintLabelViaTemplateAsync(productId, format, templateFormat, template);
 
         var labelFormat = format switch
@@ -101,33 +23,33 @@ public sealed partial class PosBridge
         };
         var shelfLabel = labelFormat == LabelFormat.Shelf;
 
-        var product = products.FindById(productId) ?? throw new BridgeException("Urun bulunamadi.");
-        var lastChange = priceHistory.History(productId, 1).FirstOrDefault();
+        var product = _products.FindById(productId) ?? throw new BridgeException("Urun bulunamadi.");
+        var lastChange = _priceHistory.History(productId, 1).FirstOrDefault();
         var since = lastChange?.ValidFrom ?? DateTime.UtcNow;
         var shortShelfLife = product.ShelfLifeDays is > 0 and <= 30;
-        var oldPrice = priceHistory.ReferencePrice(productId, since, shortShelfLife)
-            ?? labelQueue.QueuedOldPrice(productId);
+        var oldPrice = _priceHistory.ReferencePrice(productId, since, shortShelfLife)
+            ?? _labelQueue.QueuedOldPrice(productId);
 
-        var payload = print.BuildLabel(product, oldPrice, lastChange?.ValidFrom) with
+        var payload = _printer.BuildLabel(product, oldPrice, lastChange?.ValidFrom) with
         {
             GecerlilikTarihi = lastChange?.ValidFrom.ToLocalTime().ToString("dd.MM.yyyy"),
             Bicim = labelFormat,
-            Barkod = labelFormat == LabelFormat.Barcode || settings.GetOrDefault("etiket.barkod", "1") == "1"
+            Barkod = labelFormat == LabelFormat.Barcode || _settings.GetOrDefault("etiket.barkod", "1") == "1"
                 ? product.Barcode
                 : null,
         };
         var priceCents = product.PriceCents;
 
-        var result = await print.PrintShelfLabelAsync(payload, default);
+        var result = await _printer.PrintShelfLabelAsync(payload, default);
         if (!result.Ok)
             throw new BridgeException(result.Error!);
 
-        auditLog.Write("etiket.bas", settings.TerminalId(), authentication.CurrentUserName,
-            authentication.CurrentUserId, "product", productId, null, null, labelFormat.ToString(), null);
+        _audit.Write("etiket.bas", _settings.TerminalId(), _session.CurrentUserName,
+            _session.CurrentUserId, "product", productId, null, null, labelFormat.ToString(), null);
 
-        if (shelfLabel && !labelQueue.MarkPrintedIf(productId, priceCents, DateTime.UtcNow))
+        if (shelfLabel && !_labelQueue.MarkPrintedIf(productId, priceCents, DateTime.UtcNow))
         {
-            bridgeLog.LogInformation(
+            _logger.LogInformation(
                 "Etiket basildi ama kuyruk satiri degismis (urun {Product}); fiyat yeniden degistigi icin yeni etiket kuyrukta kaldi.",
                 productId);
         }
@@ -135,7 +57,7 @@ public sealed partial class PosBridge
     }
 
     private LabelPrintOrchestrator.Result PrintQueuedLabel(Product product, LabelTemplateDocument sablon, string printerName)
-        => labelPrinting.PrintQueued(product, sablon, printerName, printerNames.Resolve);
+        => _labelPrintOrchestrator.PrintQueued(product, sablon, printerName, _labelPlaceholders.Resolve);
 
     private static int LoyaltyPointsOf(SaleLine line)
         => line.LoyaltyPoints * (int)(Math.Abs(line.QuantityMilli) / 1000L);
@@ -195,14 +117,14 @@ public sealed partial class PosBridge
                         WorkTime.Calculate(shift.StartedAt, shift.EndedAt!.Value, shift.BreakMinutes).WorkedMinutes))
                     .ToList();
                 var overtime = WorkTime.WeeklyOvertimeMinutesRounded(perDay.Sum(), perDay);
-                var hourlyRate = WorkTime.HourlyRateCents(staff.SalaryCentsAt(userId, week.Key));
+                var hourlyRate = WorkTime.HourlyRateCents(_payroll.SalaryCentsAt(userId, week.Key));
                 return (OvertimeMinutes: overtime, HourlyRateCents: hourlyRate);
             })
             .ToList();
 
         var overtimeMinutes = weeks.Sum(w => w.OvertimeMinutes);
         var overtimePay = WorkTime.OvertimePayCentsForPeriod(weeks.Select(w => (w.OvertimeMinutes, w.HourlyRateCents)));
-        var currentHourlyRate = WorkTime.HourlyRateCents(staff.SalaryCents(userId));
+        var currentHourlyRate = WorkTime.HourlyRateCents(_payroll.SalaryCents(userId));
         var workedMinutes = days.Sum(day => day.WorkedMinutes);
         var yearly = yearlyOvertime.GetValueOrDefault(userId);
 
@@ -211,17 +133,17 @@ public sealed partial class PosBridge
             userId,
             name = group.Key.Name,
             shiftCount = days.Count,
-            worked = SureMetni(workedMinutes),
+            worked = ShiftClockFormat(workedMinutes),
             workedMinutes,
-            breakTime = SureMetni(days.Sum(day => day.BreakMinutes)),
-            overtime = SureMetni(overtimeMinutes),
+            breakTime = ShiftClockFormat(days.Sum(day => day.BreakMinutes)),
+            overtime = ShiftClockFormat(overtimeMinutes),
             overtimeMinutes,
             overtimePay = Money.Format(overtimePay),
             hourlyRate = Money.Format(currentHourlyRate),
             dailyLimitViolations = WorkTime.DailyLimitViolationDays(dailyMinutes),
-            yearlyOvertime = SureMetni(yearly),
+            yearlyOvertime = ShiftClockFormat(yearly),
             yearlyOvertimePercent = WorkTime.YearlyOvertimeUsedPercent(yearly),
-            yearlyOvertimeRemaining = SureMetni(WorkTime.RemainingYearlyOvertimeMinutes(yearly)),
+            yearlyOvertimeRemaining = ShiftClockFormat(WorkTime.RemainingYearlyOvertimeMinutes(yearly)),
             yearlyOvertimeExceeded = WorkTime.ExceedsYearlyOvertime(yearly),
         };
     }

@@ -79,6 +79,12 @@ public sealed class SaleService
     /// <summary>Sepete uygulanan kampanya (fiyat kurali) indirimleri.</summary>
     public IEnumerable<RuleDiscount> AppliedRuleDiscounts { get; private set; } = [];
 
+    /// <summary>Ayarlanan dara (binde bir); kasa ekrani gosterir.</summary>
+    public long TareMilli => tareMilli;
+
+    /// <summary>Elle secilen fiyat listesi (null = otomatik).</summary>
+    public long? ChosenPriceListId => chosenPriceListId;
+
     public static NegativeStockAction ParseNegativeStockAction(string? text) => text switch
     {
         "engelle" => NegativeStockAction.Block,

@@ -16,9 +16,9 @@ public sealed partial class PosBridge
     {
         if (!CheckPermission("rapor")) return PermissionResponse("rapor");
         var (from, to) = ReadRange(p, defaultDays: 0);
-        var summary = caj.Summary(from, to);
+        var summary = _reports.Summary(from, to);
         var unknown = summary.UnknownCostLineCount;
-        var missingCosts = caj.ProductsWithoutCost();
+        var missingCosts = _reports.ProductsWithoutCost();
         object Row(ProductSalesRow row) => new
         {
             urunAdi = row.Name,
@@ -43,27 +43,27 @@ public sealed partial class PosBridge
             maliyetBilinenCiro = Money.Format(summary.KnownCostRevenueCents),
             maliyetsizSatir = unknown,
             maliyetsizCiro = Money.Format(summary.UnknownCostRevenueCents),
-            urunler30 = caj.TopProducts(from, to, 20).Select(Row).ToArray(),
-            kategoriKirilimi = caj.ByGroup(from, to).Select(row => new
+            urunler30 = _reports.TopProducts(from, to, 20).Select(Row).ToArray(),
+            kategoriKirilimi = _reports.ByGroup(from, to).Select(row => new
             {
                 kategori = row.Item1,
                 ciro = Money.Format(row.Item2),
                 islem = row.Item3,
             }).ToArray(),
-            odemeKirilimi = caj.ByPaymentKind(from, to).Select(row => new
+            odemeKirilimi = _reports.ByPaymentKind(from, to).Select(row => new
             {
                 odeme = OdemeAdi(row.Item1),
                 tutar = Money.Format(row.Item2),
                 islem = row.Item3,
             }).ToArray(),
-            saatlikDagilim = caj.ByHour(from, to).Select(row => new
+            saatlikDagilim = _reports.ByHour(from, to).Select(row => new
             {
                 saat = row.Hour.ToString("00") + ":00",
                 adet = row.SaleCount,
                 tutar = Money.Format(row.TotalCents),
                 tutarKurus = row.TotalCents,
             }).ToArray(),
-            kasiyerKirilimi = caj.ByUser(from, to).Select(row => new
+            kasiyerKirilimi = _reports.ByUser(from, to).Select(row => new
             {
                 kasiyer = row.Item1,
                 satisAdedi = row.Item2,
@@ -76,7 +76,7 @@ public sealed partial class PosBridge
     {
         if (!CheckPermission("rapor")) return PermissionResponse("rapor");
         var threshold = OptionalLong(p, "esikMilli") ?? 5_000;
-        return caj.LowStock(threshold, 100).Select(row => new
+        return _reports.LowStock(threshold, 100).Select(row => new
         {
             urunId = row.ProductId,
             urunAdi = row.Name,
@@ -129,7 +129,7 @@ public sealed partial class PosBridge
         List<ReportRow> rows;
         try
         {
-            rows = caj.RunEngine(metrics, dimension, filter);
+            rows = _reports.RunEngine(metrics, dimension, filter);
         }
         catch (ArgumentException ex)
         {
@@ -185,7 +185,7 @@ public sealed partial class PosBridge
         ReportPivotResult result;
         try
         {
-            result = caj.RunEnginePivot(metrics, rowDimension, columnDimension, filter);
+            result = _reports.RunEnginePivot(metrics, rowDimension, columnDimension, filter);
         }
         catch (ArgumentException ex)
         {
@@ -264,9 +264,9 @@ public sealed partial class PosBridge
         {
             result = preset.Dimension2 is { } dimension2
                 ? BuildPivotResult(ReportDimensionNames[preset.Dimension], ReportDimensionNames[dimension2],
-                    metrics, caj.RunEnginePivot(metrics, preset.Dimension, dimension2, filter))
+                    metrics, _reports.RunEnginePivot(metrics, preset.Dimension, dimension2, filter))
                 : BuildRowsResult(ReportDimensionNames[preset.Dimension],
-                    metrics, caj.RunEngine(metrics, preset.Dimension, filter));
+                    metrics, _reports.RunEngine(metrics, preset.Dimension, filter));
         }
         catch (ArgumentException ex)
         {
@@ -287,7 +287,7 @@ public sealed partial class PosBridge
         if (!CheckPermission("rapor")) return PermissionResponse("rapor");
         return new
         {
-            raporlar = ccj.List().Select(r => new
+            raporlar = _savedReports.List().Select(r => new
             {
                 id = r.Id,
                 ad = r.Name,
@@ -333,19 +333,19 @@ public sealed partial class PosBridge
             UserId = OptionalLong(p, "kasiyerId"),
             TerminalId = OptionalString(p, "terminalId"),
             DefaultDays = Int(p, "varsayilanGun"),
-            CreatedByUserId = cal.CurrentUserId,
-            CreatedByName = cal.CurrentUserName,
+            CreatedByUserId = _session.CurrentUserId,
+            CreatedByName = _session.CurrentUserName,
         };
         long id;
         try
         {
-            id = ccj.Save(report);
+            id = _savedReports.Save(report);
         }
         catch (ArgumentException ex)
         {
             throw new BridgeException(ex.Message);
         }
-        ccf.Write("rapor.kayitliKaydet", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        _audit.Write("rapor.kayitliKaydet", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             entityType: "saved_report", entityId: id, entity: report.Name);
         return new { id };
     }
@@ -355,26 +355,26 @@ public sealed partial class PosBridge
         if (!CheckPermission("rapor")) return PermissionResponse("rapor");
         try
         {
-            ccj.Delete(id);
+            _savedReports.Delete(id);
         }
         catch (InvalidOperationException ex)
         {
             throw new BridgeException(ex.Message);
         }
-        ccf.Write("rapor.kayitliSil", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        _audit.Write("rapor.kayitliSil", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             entityType: "saved_report", entityId: id);
         return new { ok = true };
     }
 
     private object SavedReportRunEndpoint(JsonElement p)
     {
-        var user = cal.CurrentUser ?? throw new BridgeException("Oturum acik degil.");
+        var user = _session.CurrentUser ?? throw new BridgeException("Oturum acik degil.");
         var id = Long(p, "id");
         var gun = OptionalLong(p, "gun");
         SavedReportRunResult result;
         try
         {
-            result = ccj.Run(id, user, gun is null ? null : (int)gun.Value);
+            result = _savedReports.Run(id, user, gun is null ? null : (int)gun.Value);
         }
         catch (InvalidOperationException ex)
         {

@@ -31,12 +31,12 @@ public sealed partial class PosBridge
             return PermissionResponse("kullanici");
         }
 
-        var skip = new[] { cad.Get("terazi.port"), cad.Get("musteri_ekran.port"), cad.Get("cekmece.port") }
+        var skip = new[] { _settings.Get("terazi.port"), _settings.Get("musteri_ekran.port"), _settings.Get("cekmece.port") }
             .Where(port => !string.IsNullOrWhiteSpace(port))
             .Select(port => port!)
             .ToArray();
 
-        var result = cck.Scan(new ScanOptions { SkipPorts = skip });
+        var result = _hardwareDetector.Scan(new ScanOptions { SkipPorts = skip });
 
         return new
         {
@@ -72,18 +72,18 @@ public sealed partial class PosBridge
             return PermissionResponse("kullanici");
         }
 
-        if (ccn is null)
+        if (_driverInstaller is null)
         {
             throw new BridgeException("Surucu kurulumu bu oturumda kullanilamiyor.");
         }
 
-        var available = ccn.Search();
-        var skip = new[] { cad.Get("terazi.port"), cad.Get("musteri_ekran.port"), cad.Get("cekmece.port") }
+        var available = _driverInstaller.Search();
+        var skip = new[] { _settings.Get("terazi.port"), _settings.Get("musteri_ekran.port"), _settings.Get("cekmece.port") }
             .Where(port => !string.IsNullOrWhiteSpace(port))
             .Select(port => port!)
             .ToArray();
-        var scan = cck.Scan(new ScanOptions { SkipPorts = skip });
-        var matches = ccn.Match(available, scan.Devices);
+        var scan = _hardwareDetector.Scan(new ScanOptions { SkipPorts = skip });
+        var matches = _driverInstaller.Match(available, scan.Devices);
 
         return new
         {
@@ -111,7 +111,7 @@ public sealed partial class PosBridge
             return PermissionResponse("kullanici");
         }
 
-        if (ccn is null)
+        if (_driverInstaller is null)
         {
             throw new BridgeException("Surucu kurulumu bu oturumda kullanilamiyor.");
         }
@@ -123,13 +123,13 @@ public sealed partial class PosBridge
                    .ToArray()
               : Array.Empty<string>();
 
-        var outcome = ccn.Install(ids);
+        var outcome = _driverInstaller.Install(ids);
         return new
         {
             result = outcome.Outcome.ToString(),
             message = outcome.Message,
             deviceReady = outcome.DeviceReady,
-            isSuccess = outcome.Outcome == DriverInstallOutcome.Success,
+            isSuccess = outcome.Outcome == DriverInstallOutcome.Kuruldu,
             titles = outcome.Titles,
         };
     }
@@ -140,7 +140,7 @@ public sealed partial class PosBridge
     /// </summary>
     private object ProductDetail(long id)
     {
-        var product = cab.FindById(id) ?? throw new BridgeException("Urun bulunamadi.");
+        var product = _products.FindById(id) ?? throw new BridgeException("Urun bulunamadi.");
 
         return new
         {
@@ -171,7 +171,7 @@ public sealed partial class PosBridge
             maxStock = Quantity.Format(product.MaxStockMilli, product.Unit),
             optimalStockMilli = product.OptimalStockMilli,
             optimalStock = Quantity.Format(product.OptimalStockMilli, product.Unit),
-            storeLevels = cch.ListForProduct(product.Id)
+            storeLevels = _stockLevels.ListForProduct(product.Id)
                 .Select(row => new
                 {
                     storeId = row.StoreId,
@@ -182,7 +182,7 @@ public sealed partial class PosBridge
                     optimalStockMilli = row.OptimalStockMilli,
                 })
                 .ToArray(),
-            stores = cbm.List(true)
+            stores = _stores.List(true)
                 .Select(store => new { id = store.Id, code = store.Code, name = store.Name })
                 .ToArray(),
             expiry = product.ExpiryDate?.ToString("yyyy-MM-dd"),
@@ -197,7 +197,7 @@ public sealed partial class PosBridge
             loyaltyPoints = product.LoyaltyPoints,
             marginPercent = product.MarginPercent,
             sellsAtLoss = product.SellsAtLoss,
-            image = cba.DataUri(product.Image),
+            image = _images.DataUri(product.Image),
             cartonBarcode = product.CartonBarcode,
             cartonMultiplier = product.CartonMultiplier,
             custom1 = product.Custom1,
@@ -255,7 +255,7 @@ public sealed partial class PosBridge
             return new { ok = false };
         }
 
-        var preview = caq.Preview(dialog.FileName);
+        var preview = _importer.Preview(dialog.FileName);
         _pendingImport = preview.Rows;
 
         return new
@@ -286,11 +286,11 @@ public sealed partial class PosBridge
         }
 
         var updateExisting = Bool(p, "mevcutlariGuncelle");
-        var (added, updated, skipped) = caq.Import(_pendingImport, updateExisting, cal.CurrentUserId);
+        var (added, updated, skipped) = _importer.Import(_pendingImport, updateExisting, _session.CurrentUserId);
 
-        ccf.Write("urun.iceriAktar", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        _audit.Write("urun.iceriAktar", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             message: $"{added} eklendi, {updated} guncellendi, {skipped} atlandi");
-        cci.LogInformation("Urun aktarimi: {Added} eklendi, {Updated} guncellendi, {Skipped} atlandi",
+        _logger.LogInformation("Urun aktarimi: {Added} eklendi, {Updated} guncellendi, {Skipped} atlandi",
             added, updated, skipped);
 
         _pendingImport = new System.Collections.Generic.List<ProductImportService.ImportRow>();
@@ -309,7 +309,7 @@ public sealed partial class PosBridge
             return new { found = false };
         }
 
-        var kayit = cas.FindByBarcode(barcode.Trim());
+        var kayit = _barkodKatalog.FindByBarcode(barcode.Trim());
         if (kayit is null)
         {
             return new { found = false };
@@ -328,7 +328,7 @@ public sealed partial class PosBridge
     private object CampaignList(JsonElement p)
     {
         var status = OptionalLong(p, "durum") is { } s ? (CampaignStatus)(int)s : (CampaignStatus?)null;
-        return cay.List(status).Select(ToDto).ToArray();
+        return _campaigns.List(status).Select(ToDto).ToArray();
     }
 
     private static object ToDto(Campaign c) => new
@@ -381,15 +381,15 @@ public sealed partial class PosBridge
 
         try
         {
-            var id = cay.Create(
+            var id = _campaigns.Create(
                 name,
                 starts,
                 ends,
-                cad.TerminalId(),
-                cal.CurrentUserName,
+                _settings.TerminalId(),
+                _session.CurrentUserName,
                 reason);
 
-            ccf.Write("kampanya.ac", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+            _audit.Write("kampanya.ac", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
                 entityType: "campaign", entityId: id, message: name);
             return new { id };
         }
@@ -436,11 +436,11 @@ public sealed partial class PosBridge
             return PermissionResponse("fiyat");
         }
 
-        var product = cab.FindById(Long(p, "urunId")) ?? throw new BridgeException("Urun bulunamadi.");
+        var product = _products.FindById(Long(p, "urunId")) ?? throw new BridgeException("Urun bulunamadi.");
 
         try
         {
-            cay.SetLine(Long(p, "id"), product, Long(p, "fiyatKurus"));
+            _campaigns.SetLine(Long(p, "id"), product, Long(p, "fiyatKurus"));
         }
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
         {
@@ -457,17 +457,17 @@ public sealed partial class PosBridge
             return PermissionResponse("fiyat");
         }
 
-        cay.RemoveLine(Long(p, "id"), Long(p, "urunId"));
+        _campaigns.RemoveLine(Long(p, "id"), Long(p, "urunId"));
         return CampaignDetail(Long(p, "id"));
     }
 
     private object CampaignDetail(long id)
     {
-        var campaign = cay.Find(id) ?? throw new BridgeException("Kampanya bulunamadi.");
+        var campaign = _campaigns.Find(id) ?? throw new BridgeException("Kampanya bulunamadi.");
         return new
         {
             campaign = ToDto(campaign),
-            lines = cay.Lines(id).Select(line => new
+            lines = _campaigns.Lines(id).Select(line => new
             {
                 productId = line.ProductId,
                 name = line.Name,
@@ -491,14 +491,14 @@ public sealed partial class PosBridge
 
         try
         {
-            cay.Cancel(id, cal.CurrentUserId);
+            _campaigns.Cancel(id, _session.CurrentUserId);
         }
         catch (InvalidOperationException ex)
         {
             throw new BridgeException(ex.Message);
         }
 
-        ccf.Write("kampanya.iptal", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        _audit.Write("kampanya.iptal", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             entityType: "campaign", entityId: id);
         return new { ok = true };
     }
@@ -508,13 +508,13 @@ public sealed partial class PosBridge
     /// </summary>
     private object ApplyDueCampaigns()
     {
-        var (started, finished, changed) = cay.ApplyDue(DateTime.Now, cal.CurrentUserId);
+        var (started, finished, changed) = _campaigns.ApplyDue(DateTime.Now, _session.CurrentUserId);
 
         if (started > 0 || finished > 0)
         {
-            ccf.Write("kampanya.uygula", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+            _audit.Write("kampanya.uygula", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
                 message: $"{started} basladi, {finished} bitti, {changed} urun");
-            cci.LogInformation("Kampanya: {Started} basladi, {Finished} bitti, {Changed} urun",
+            _logger.LogInformation("Kampanya: {Started} basladi, {Finished} bitti, {Changed} urun",
                 started, finished, changed);
         }
 
@@ -526,7 +526,7 @@ public sealed partial class PosBridge
     private object OrderList(JsonElement p)
     {
         var status = OptionalLong(p, "durum") is { } s ? (OrderStatus)(int)s : (OrderStatus?)null;
-        return cax.List(status).Select(ToDto).ToArray();
+        return _orders.List(status).Select(ToDto).ToArray();
     }
 
     private static object ToDto(PurchaseOrder o) => new
@@ -572,17 +572,17 @@ public sealed partial class PosBridge
         var supplierId = OptionalLong(p, "tedarikciId");
         if (supplierId is { } sid)
         {
-            var customer = cah.FindById(sid);
+            var customer = _customers.FindById(sid);
             if (customer is null || customer.Kind != PartyKind.Supplier)
             {
                 throw new BridgeException("Secilen cari tedarikci degil.");
             }
         }
 
-        var id = cax.Create(supplierId, Trimmed(p, "aciklama"), expected,
-            cad.TerminalId(), cal.CurrentUserId, cal.CurrentUserName);
+        var id = _orders.Create(supplierId, Trimmed(p, "aciklama"), expected,
+            _settings.TerminalId(), _session.CurrentUserId, _session.CurrentUserName);
 
-        ccf.Write("siparis.ac", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        _audit.Write("siparis.ac", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             entityType: "purchase_order", entityId: id);
         return new { id };
     }
@@ -598,11 +598,11 @@ public sealed partial class PosBridge
             return PermissionResponse("urun");
         }
 
-        var product = cab.FindById(Long(p, "urunId")) ?? throw new BridgeException("Urun bulunamadi.");
+        var product = _products.FindById(Long(p, "urunId")) ?? throw new BridgeException("Urun bulunamadi.");
 
         try
         {
-            cax.SetLine(Long(p, "id"), product, Long(p, "miktarMilli"),
+            _orders.SetLine(Long(p, "id"), product, Long(p, "miktarMilli"),
                 OptionalLong(p, "alisKurus") ?? product.PurchasePriceCents);
         }
         catch (ArgumentOutOfRangeException ex)
@@ -620,17 +620,17 @@ public sealed partial class PosBridge
             return PermissionResponse("urun");
         }
 
-        cax.RemoveLine(Long(p, "id"), Long(p, "urunId"));
+        _orders.RemoveLine(Long(p, "id"), Long(p, "urunId"));
         return OrderDetail(Long(p, "id"));
     }
 
     private object OrderDetail(long orderId)
     {
-        var order = cax.Find(orderId) ?? throw new BridgeException("Siparis bulunamadi.");
+        var order = _orders.Find(orderId) ?? throw new BridgeException("Siparis bulunamadi.");
         return new
         {
             order = ToDto(order),
-            lines = cax.Lines(orderId).Select(line => new
+            lines = _orders.Lines(orderId).Select(line => new
             {
                 productId = line.ProductId,
                 name = line.Name,
@@ -652,8 +652,8 @@ public sealed partial class PosBridge
             return PermissionResponse("urun");
         }
 
-        cax.Cancel(orderId);
-        ccf.Write("siparis.iptal", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        _orders.Cancel(orderId);
+        _audit.Write("siparis.iptal", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             entityType: "purchase_order", entityId: orderId);
         return new { ok = true };
     }
@@ -671,7 +671,7 @@ public sealed partial class PosBridge
         var supplierId = OptionalLong(p, "tedarikciId");
         if (supplierId is { } sid)
         {
-            var customer = cah.FindById(sid);
+            var customer = _customers.FindById(sid);
             if (customer is null || customer.Kind != PartyKind.Supplier)
             {
                 throw new BridgeException("Secilen cari tedarikci degil.");
@@ -680,7 +680,7 @@ public sealed partial class PosBridge
 
         try
         {
-            cax.SetSupplier(Long(p, "id"), supplierId);
+            _orders.SetSupplier(Long(p, "id"), supplierId);
         }
         catch (InvalidOperationException ex)
         {

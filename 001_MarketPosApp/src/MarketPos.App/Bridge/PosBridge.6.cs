@@ -36,14 +36,14 @@ public sealed partial class PosBridge
         DateTime day = ParseDate(p, "tarih");
         System.Nullable<int> start = ParseMinute(OptionalString(p, "basla"));
         System.Nullable<int> end = ParseMinute(OptionalString(p, "bitir"));
-        cbs.SetRoster(personnelId, day, start, end, Trimmed(p, "not"), cal.CurrentUserName);
+        _chain.SetRoster(personnelId, day, start, end, Trimmed(p, "not"), _session.CurrentUserName);
         return RosterGrid(p);
     }
 
     private object StoreAnnouncements()
     {
         var store = CurrentStore();
-        var items = cbs.AnnouncementsFor(store, 100);
+        var items = _chain.AnnouncementsFor(store, 100);
         return new
         {
             magazaKodu = store?.Code,
@@ -65,7 +65,7 @@ public sealed partial class PosBridge
     {
         var store = CurrentStore();
         if (store == null) throw new BridgeException("Magaza kodu tanimli degil; okundu bilgisi gonderilemez.");
-        cbs.MarkAnnouncementRead(Long(p, "id"), store.Code, cal.CurrentUserName);
+        _chain.MarkAnnouncementRead(Long(p, "id"), store.Code, _session.CurrentUserName);
         return StoreAnnouncements();
     }
 
@@ -79,10 +79,10 @@ public sealed partial class PosBridge
 
         var store = CurrentStore();
         if (store != null)
-            cbt.RebuildRange(store.Code, to.AddDays(-Math.Min(days, 90) + 1), to);
+            _metrics.RebuildRange(store.Code, to.AddDays(-Math.Min(days, 90) + 1), to);
 
-        var metrics = cbt.TotalsByStore(from, to);
-        var stores = cbm.List();
+        var metrics = _metrics.TotalsByStore(from, to);
+        var stores = _stores.List();
         var byCode = stores.ToDictionary(store => store.Code, StringComparer.OrdinalIgnoreCase);
         var magazalar = metrics.Select(metric =>
         {
@@ -138,16 +138,16 @@ public sealed partial class PosBridge
     private object HqStaff()
     {
         RequireHeadquarters();
-        var staff = cbs.Staff();
-        var usernames = cag.Usernames();
-        var storeNames = cbm.List().ToDictionary(store => store.Id, store => store.Code + " — " + store.Name);
+        var staff = _chain.Staff(null);
+        var usernames = _users.Usernames();
+        var storeNames = _stores.List().ToDictionary(store => store.Id, store => store.Code + " — " + store.Name);
         return new
         {
-            magazalar = cbm.List().Select(store => new { id = store.Id, ad = store.Code + " — " + store.Name }).ToArray(),
+            magazalar = _stores.List().Select(store => new { id = store.Id, ad = store.Code + " — " + store.Name }).ToArray(),
             unvanlar = MarketPos.Domain.StoreRole.All.Select(role => new { kod = role, ad = MarketPos.Domain.StoreRole.Label(role) }).ToArray(),
-            bolgeler = cbm.List().Select(store => store.Region).Where(name => !string.IsNullOrWhiteSpace(name))
+            bolgeler = _stores.List().Select(store => store.Region).Where(name => !string.IsNullOrWhiteSpace(name))
                           .Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(name => name, StringComparer.CurrentCulture).ToArray(),
-            siradakiSicil = cbs.NextStaffNo(),
+            siradakiSicil = _chain.NextStaffNo(),
             personel = staff.Select(person => new
             {
                 id = person.UserId,
@@ -178,9 +178,9 @@ public sealed partial class PosBridge
         if (role == "bolgeYoneticisi" && string.IsNullOrWhiteSpace(region))
             throw new BridgeException("Bolge yoneticisine bir bolge atanmalidir.");
         string? personnelNo = Trimmed(p, "personelNo");
-        cbs.AssignToStore(personId, storeId, role, Trimmed(p, "gorev"), personnelNo);
-        cbs.SetRegion(personId, role == "bolgeYoneticisi" ? region : null);
-        ccf.Write("merkez.personelAta", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        _chain.AssignToStore(personId, storeId, role, Trimmed(p, "gorev"), personnelNo);
+        _chain.SetRegion(personId, role == "bolgeYoneticisi" ? region : null);
+        _audit.Write("merkez.personelAta", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             entityType: "app_user", entityId: personId, summary: MarketPos.Domain.StoreRole.Label(role) + " / magaza " + (storeId?.ToString() ?? "-"));
         return HqStaff();
     }
@@ -191,8 +191,8 @@ public sealed partial class PosBridge
         long storeId = Long(p, "magazaId");
         string code = String(p, "sifre");
         if (code.Trim().Length < 6) throw new BridgeException("Magaza sifresi en az 6 karakter olmali.");
-        cbs.SetStoreAccessCode(storeId, code.Trim());
-        ccf.Write("merkez.magazaSifre", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        _chain.SetStoreAccessCode(storeId, code.Trim());
+        _audit.Write("merkez.magazaSifre", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             entityType: "store", entityId: storeId, summary: "sifre degistirildi");
         return new { ok = true };
     }
@@ -210,9 +210,9 @@ public sealed partial class PosBridge
         string? value = Trimmed(p, "hedefDeger");
         if (target != "hepsi" && string.IsNullOrWhiteSpace(value)) throw new BridgeException("Hedef secilmeden duyuru yayinlanamaz.");
         int priority = (int)(OptionalLong(p, "oncelik") ?? 0);
-        long id = cbs.PublishAnnouncement(title, body, Math.Clamp(priority, 0, 2), target, value,
-            OptionalDate(p, "baslangic"), OptionalDate(p, "bitis"), cal.CurrentUserName);
-        ccf.Write("merkez.duyuru", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        long id = _chain.PublishAnnouncement(title, body, Math.Clamp(priority, 0, 2), target, value,
+            OptionalDate(p, "baslangic"), OptionalDate(p, "bitis"), _session.CurrentUserName);
+        _audit.Write("merkez.duyuru", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             entityType: "announcement", entityId: id, summary: title);
         return HqAnnouncements();
     }
@@ -220,7 +220,7 @@ public sealed partial class PosBridge
     private object HqAnnouncements()
     {
         RequireHeadquarters();
-        var items = cbs.AnnouncementsFor(null, 200);
+        var items = _chain.AnnouncementsFor(null, 200);
         return new
         {
             liste = items.Select(item => new
@@ -234,7 +234,7 @@ public sealed partial class PosBridge
                 bitis = item.EndsOn?.ToString("dd.MM.yyyy"),
                 olusturan = item.CreatedBy,
                 tarih = item.CreatedAt.ToLocalTime().ToString("dd.MM.yyyy HH:mm"),
-                okuyan = cbs.AnnouncementReaders(item.Id).Count,
+                okuyan = _chain.AnnouncementReaders(item.Id).Count,
             }).ToArray(),
         };
     }
@@ -242,7 +242,7 @@ public sealed partial class PosBridge
     private object HqAnnouncementReaders(JsonElement p)
     {
         RequireHeadquarters();
-        return cbs.AnnouncementReaders(Long(p, "id")).Select(reader => new
+        return _chain.AnnouncementReaders(Long(p, "id")).Select(reader => new
         {
             personel = reader.Item1,
             magaza = reader.Item2,
@@ -253,7 +253,7 @@ public sealed partial class PosBridge
     private object Replenishment(JsonElement p)
     {
         if (!CheckPermission("rapor")) return PermissionResponse("rapor");
-        var result = cbq.Build(
+        var result = _replenishment.Build(
             OptionalLong(p, "pencere") is long window ? (int)window : 28,
             OptionalLong(p, "ufuk") is long horizon ? (int)horizon : 10,
             OptionalLong(p, "hizmet") is long service ? (int)service : 95,
@@ -321,25 +321,25 @@ public sealed partial class PosBridge
         if (!p.TryGetProperty("satirlar", out var lines) || lines.ValueKind != JsonValueKind.Array || lines.GetArrayLength() == 0)
             throw new BridgeException("Siparise eklenecek urun secilmedi.");
         long? supplierId = OptionalLong(p, "tedarikciId");
-        long orderId = cax.Create(supplierId, OptionalString(p, "not"), null, cad.TerminalId(),
-            cal.CurrentUserId, cal.CurrentUserName);
+        long orderId = _orders.Create(supplierId, OptionalString(p, "not"), null, _settings.TerminalId(),
+            _session.CurrentUserId, _session.CurrentUserName);
         int count = 0;
         foreach (var item in lines.EnumerateArray())
         {
             long productId = Long(item, "urunId");
             long quantity = Long(item, "miktarMilli");
             if (quantity <= 0) continue;
-            var product = cab.FindById(productId);
+            var product = _products.FindById(productId);
             if (product == null) continue;
-            cax.SetLine(orderId, product, quantity, product.PurchasePriceCents);
+            _orders.SetLine(orderId, product, quantity, product.PurchasePriceCents);
             count++;
         }
         if (count == 0)
         {
-            cax.Cancel(orderId);
+            _orders.Cancel(orderId);
             throw new BridgeException("Gecerli miktarli urun bulunamadi.");
         }
-        ccf.Write("siparis.oneriden", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        _audit.Write("siparis.oneriden", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             entityType: "purchase_order", entityId: orderId, summary: count + " urun");
         return new { siparisId = orderId, satir = count };
     }

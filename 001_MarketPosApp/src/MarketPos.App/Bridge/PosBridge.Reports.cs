@@ -17,7 +17,7 @@ public sealed partial class PosBridge
         var days = Math.Clamp((int)(OptionalLong(p, "gun") ?? 30), 1, 365);
         var start = DateTime.Now.Date.AddDays(-days + 1).ToUniversalTime();
         var end = DateTime.Now.Date.AddDays(1).ToUniversalTime();
-        var rows = ccd.List(start, end, 100)
+        var rows = _production.List(start, end, 100)
             .Select(entry => new
             {
                 id = entry.Id,
@@ -26,7 +26,7 @@ public sealed partial class PosBridge
                 note = entry.Note,
                 user = entry.UserName,
                 at = entry.CreatedAt.ToLocalTime().ToString("dd.MM.yyyy HH:mm"),
-                lines = ccd.Lines(entry.Id)
+                lines = _production.Lines(entry.Id)
                     .Select(line => new
                     {
                         name = line.ProductName,
@@ -51,8 +51,8 @@ public sealed partial class PosBridge
         var days = Math.Clamp((int)(OptionalLong(p, "gun") ?? 180), 7, 1095);
         var dayEnd = DateTime.Now.Date.AddDays(1);
         var start = dayEnd.AddDays(-days);
-        var prices = cbr.SupplierPrices(start, dayEnd);
-        var products = cbr.Products().ToDictionary(x => x.ProductId);
+        var prices = _forecasts.SupplierPrices(start, dayEnd);
+        var products = _forecasts.Products().ToDictionary(x => x.ProductId);
 
         var rows = prices.GroupBy(row => row.ProductId)
             .Where(group => group.Select(x => x.SupplierName).Distinct().Count() > 1)
@@ -101,8 +101,8 @@ public sealed partial class PosBridge
         var start = DateTime.Now.Date.AddDays(-days + 1).ToUniversalTime();
         var end = DateTime.Now.Date.AddDays(1).ToUniversalTime();
 
-        var receipts = caj.ByUser(start, end).ToDictionary(row => row.user, row => row.count);
-        var rows = BehaviourStats.Compare(receipts, ccf.ActionCountsByUser(start, end));
+        var receipts = _reports.ByUser(start, end).ToDictionary(row => row.User, row => row.SaleCount);
+        var rows = BehaviourStats.Compare(receipts, _audit.ActionCountsByUser(start, end));
         return new
         {
             gun = days,
@@ -142,21 +142,21 @@ public sealed partial class PosBridge
         var days = Math.Clamp((int)(OptionalLong(p, "gun") ?? 30), 1, 365);
         var start = DateTime.Now.Date.AddDays(-days + 1).ToUniversalTime();
         var end = DateTime.Now.Date.AddDays(1).ToUniversalTime();
-        var receipts = caj.ReceiptCount(start, end);
-        var pairs = caj.BasketPairs(start, end, 3, 40);
+        var receipts = _reports.ReceiptCount(start, end);
+        var pairs = _reports.BasketPairs(start, end, 3, 40);
 
         var rows = pairs
             .Select(pair =>
             {
-                var support = receipts > 0 ? 100.0 * pair.both / receipts : 0;
-                var confidence = pair.leftCount > 0 ? 100.0 * pair.both / pair.leftCount : 0;
-                var expected = receipts > 0 ? pair.leftCount * (double)pair.rightCount / receipts : 0;
-                var lift = expected > 0 ? pair.both / expected : 0;
+                var support = receipts > 0 ? 100.0 * pair.Together / receipts : 0;
+                var confidence = pair.InFirst > 0 ? 100.0 * pair.Together / pair.InFirst : 0;
+                var expected = receipts > 0 ? pair.InFirst * (double)pair.InSecond / receipts : 0;
+                var lift = expected > 0 ? pair.Together / expected : 0;
                 return new
                 {
-                    a = pair.left,
-                    b = pair.right,
-                    adet = pair.both,
+                    a = pair.First,
+                    b = pair.Second,
+                    adet = pair.Together,
                     destek = Math.Round(support, 1),
                     guven = Math.Round(confidence, 1),
                     lift = Math.Round(lift, 2),
@@ -170,40 +170,40 @@ public sealed partial class PosBridge
 
     private object OkcStatus() => new
     {
-        etkin = cbz.IsEnabled,
-        baglandi = cbz.IsConnected,
-        mahalKimlik = cbz.FiscalId,
-        surucu = cad.GetOrDefault("okc.surucuYolu", ""),
-        firma = cad.GetOrDefault("okc.firmaAdi", "MARKETPOS"),
-        zamanAsimi = cad.GetInt("okc.zamanAsimiSn", 600),
-        bolumler = cbz.Sections.Select(s => new { no = s.SectionNo, oran = s.TaxPercent / 100 }).ToArray(),
+        etkin = _okc.IsEnabled,
+        baglandi = _okc.IsConnected,
+        mahalKimlik = _okc.FiscalId,
+        surucu = _settings.GetOrDefault("okc.surucuYolu", ""),
+        firma = _settings.GetOrDefault("okc.firmaAdi", "MARKETPOS"),
+        zamanAsimi = _settings.GetInt("okc.zamanAsimiSn", 600),
+        bolumler = _okc.Sections.Select(s => new { no = s.SectionNo, oran = s.TaxPercent / 100 }).ToArray(),
     };
 
     private object SaveOkcSettings(JsonElement p)
     {
         if (!CheckPermission("kullanici")) return PermissionResponse("kullanici");
-        cad.Set("okc.etkin", Bool(p, "etkin") ? "1" : "0");
-        cad.Set("okc.surucuYolu", OptionalString(p, "surucuYolu")?.Trim() ?? "");
-        cad.Set("okc.firmaAdi", OptionalString(p, "firmaAdi")?.Trim() is { Length: > 0 } firma ? firma : "MARKETPOS");
+        _settings.Set("okc.etkin", Bool(p, "etkin") ? "1" : "0");
+        _settings.Set("okc.surucuYolu", OptionalString(p, "surucuYolu")?.Trim() ?? "");
+        _settings.Set("okc.firmaAdi", OptionalString(p, "firmaAdi")?.Trim() is { Length: > 0 } firma ? firma : "MARKETPOS");
         var timeout = (int)(OptionalLong(p, "zamanAsimi") ?? 600);
-        cad.Set("okc.zamanAsimiSn", Math.Clamp(timeout, 30, 3600).ToString());
-        ccf.Write("okc.ayar", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        _settings.Set("okc.zamanAsimiSn", Math.Clamp(timeout, 30, 3600).ToString());
+        _audit.Write("okc.ayar", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             detail: Bool(p, "etkin") ? "acildi" : "kapatildi");
         return OkcStatus();
     }
 
     private async Task<object> TestOkcAsync()
     {
-        if (!cbz.IsEnabled)
+        if (!_okc.IsEnabled)
         {
             return new { ok = false, message = "Yazarkasa kapali. Once acin ve kaydedin." };
         }
-        var connected = await cbz.TryConnectAsync();
+        var connected = await _okc.TryConnectAsync();
         return new
         {
             ok = connected,
             message = connected
-                ? $"Baglandi. Mali kimlik: {cbz.FiscalId ?? "(bildirilmedi)"}, {cbz.Sections.Count} KDV kismi okundu."
+                ? $"Baglandi. Mali kimlik: {_okc.FiscalId ?? "(bildirilmedi)"}, {_okc.Sections.Count} KDV kismi okundu."
                 : "Baglanamadi. Surucu klasorunu ve kabloyu kontrol edin.",
             status = OkcStatus(),
         };
@@ -211,20 +211,20 @@ public sealed partial class PosBridge
 
     private object CardTerminalStatus() => new
     {
-        aktif = cca.IsEnabled,
-        davranis = cad.GetOrDefault("kartcihazi.sahteDavranis", "onayla"),
+        aktif = _cardTerminal.IsEnabled,
+        davranis = _settings.GetOrDefault("kartcihazi.sahteDavranis", "onayla"),
     };
 
     private object SaveCardTerminalSettings(JsonElement p)
     {
         if (!CheckPermission("kullanici")) return PermissionResponse("kullanici");
-        cad.Set("kartcihazi.etkin", Bool(p, "etkin") ? "1" : "0");
+        _settings.Set("kartcihazi.etkin", Bool(p, "etkin") ? "1" : "0");
         var behavior = OptionalString(p, "sahteDavranis")?.Trim() ?? "onayla";
         if (behavior is not ("onayla" or "reddet" or "zamanAsimi"))
             throw new BridgeException("Gecersiz sahte terminal davranisi.");
-        cad.Set("kartcihazi.sahteDavranis", behavior);
+        _settings.Set("kartcihazi.sahteDavranis", behavior);
 
-        ccf.Write("kartcihazi.ayar", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        _audit.Write("kartcihazi.ayar", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             detail: Bool(p, "etkin") ? "acildi" : "kapatildi");
         return CardTerminalStatus();
     }
@@ -234,8 +234,8 @@ public sealed partial class PosBridge
         var amount = Long(p, "tutarKurus");
         if (amount <= 0) throw new BridgeException("Tutar sifirdan buyuk olmali.");
 
-        var outcome = await cca.ChargeAsync(amount);
-        ccf.Write("kartcihazi.tahsilat", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        var outcome = await _cardTerminal.ChargeAsync(amount);
+        _audit.Write("kartcihazi.tahsilat", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             detail: (outcome.Approved
                 ? $"onaylandi — {Money.Format(amount)} — yetki {outcome.AuthCode ?? "(yok)"}"
                 : $"reddedildi — {Money.Format(amount)} — {outcome.Error}"));
@@ -248,7 +248,7 @@ public sealed partial class PosBridge
     {
         if (!CheckPermission("urun")) return PermissionResponse("urun");
 
-        var product = cab.FindById(Long(p, "urunId")) ??
+        var product = _products.FindById(Long(p, "urunId")) ??
                       throw new BridgeException("Urun bulunamadi.");
         var quantity = Long(p, "miktarMilli");
         if (quantity <= 0) throw new BridgeException("Fire miktari sifirdan buyuk olmali.");
@@ -265,14 +265,14 @@ public sealed partial class PosBridge
         (long id, long cost) saved;
         try
         {
-            saved = ccc.Save(product, quantity, reason, Trimmed(p, "aciklama"),
-                cad.TerminalId(), cal.CurrentUserId, cal.CurrentUserName);
+            saved = _waste.Save(product, quantity, reason, Trimmed(p, "aciklama"),
+                _settings.TerminalId(), _session.CurrentUserId, _session.CurrentUserName);
         }
         catch (ArgumentException error)
         {
             throw new BridgeException(error.Message);
         }
-        ccf.Write("fire.kaydet", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        _audit.Write("fire.kaydet", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             entityType: "waste", entityId: saved.id,
             detail: $"{product.Name} — {Quantity.Format(quantity, product.Unit)} " +
                     $"({WasteReason.Label(reason)}) {Money.Format(saved.cost)}");
@@ -289,7 +289,7 @@ public sealed partial class PosBridge
         var end = DateTime.Now.Date.AddDays(1).ToUniversalTime();
         var start = DateTime.Now.Date.AddDays(-days + 1).ToUniversalTime();
 
-        var list = cbu.Candidates(start, end);
+        var list = _destruction.Candidates(start, end);
         return new
         {
             gun = days,
@@ -333,14 +333,14 @@ public sealed partial class PosBridge
         DestructionReport report;
         try
         {
-            report = cbu.Create(list, Trimmed(p, "yer"), Trimmed(p, "sekil"), witness1,
-                Trimmed(p, "imza2"), Trimmed(p, "not"), cal.CurrentUserName, DateTime.Now);
+            report = _destruction.Create(list, Trimmed(p, "yer"), Trimmed(p, "sekil"), witness1,
+                Trimmed(p, "imza2"), Trimmed(p, "not"), _session.CurrentUserName, DateTime.Now);
         }
         catch (Exception error) when (error is ArgumentException or InvalidOperationException)
         {
             throw new BridgeException(error.Message);
         }
-        ccf.Write("imha.tutanak", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        _audit.Write("imha.tutanak", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             entityType: "waste_report", entityId: report.Id,
             detail: $"{report.ReportNo} — {report.LineCount} kalem, {Money.Format(report.TotalCents)}");
         return DestructionReportList();
@@ -351,7 +351,7 @@ public sealed partial class PosBridge
         if (!CheckPermission("rapor")) return PermissionResponse("rapor");
         return new
         {
-            tutanaklar = cbu.List(100)
+            tutanaklar = _destruction.List(100)
                 .Select(report => new
                 {
                     id = report.Id,
@@ -373,7 +373,7 @@ public sealed partial class PosBridge
     {
         if (!CheckPermission("rapor")) return PermissionResponse("rapor");
         var id = Long(p, "id");
-        var report = cbu.Find(id) ?? throw new BridgeException("Tutanak bulunamadi.");
+        var report = _destruction.Find(id) ?? throw new BridgeException("Tutanak bulunamadi.");
         return new
         {
             report = report.ReportNo,
@@ -386,7 +386,7 @@ public sealed partial class PosBridge
             hazirlayan = report.CreatedBy,
             tarih = report.CreatedAt.ToLocalTime().ToString("dd.MM.yyyy HH:mm"),
             toplam = Money.Format(report.TotalCents),
-            kalemler = cbu.Lines(id)
+            kalemler = _destruction.Lines(id)
                 .Select(line => new
                 {
                     urun = line.ProductName,
@@ -403,12 +403,12 @@ public sealed partial class PosBridge
     private async Task<object> PrintDestructionReportAsync(long id)
     {
         if (!CheckPermission("rapor")) return PermissionResponse("rapor");
-        var report = cbu.Find(id) ?? throw new BridgeException("Tutanak bulunamadi.");
-        var result = await cao.PrintDestructionReportAsync(report, cbu.Lines(id),
-            cad.GetOrDefault("magaza.ad", "MAGAZA"), cad.GetOrDefault("magaza.adres", ""),
-            cad.GetOrDefault("magaza.vergi_no", ""));
+        var report = _destruction.Find(id) ?? throw new BridgeException("Tutanak bulunamadi.");
+        var result = await _printer.PrintDestructionReportAsync(report, _destruction.Lines(id),
+            _settings.GetOrDefault("magaza.ad", "MAGAZA"), _settings.GetOrDefault("magaza.adres", ""),
+            _settings.GetOrDefault("magaza.vergi_no", ""));
         if (!result.Ok) throw new BridgeException(result.Error ?? "Yazdirilamadi.");
-        ccf.Write("imha.yazdir", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        _audit.Write("imha.yazdir", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             entityType: "waste_report", entityId: id, detail: report.ReportNo);
         return new { ok = true };
     }

@@ -11,11 +11,11 @@ public sealed partial class PosBridge
 {
     private async Task<PrintService.PrintResult> PrintSaleReceiptAsync(Sale sale)
     {
-        var template = _printTemplates.Default("fis");
+        var template = _templates.Default("fis");
         var payload = new ReceiptPayload
         {
             Tip = "satis",
-            Kagit = _print.PaperWidth,
+            Kagit = _printer.PaperWidth,
             UstBloklar = template?.Header ?? new List<PrintBlock>(),
             AltBloklar = template?.Footer ?? new List<PrintBlock>(),
             MagazaAdi = _settings.GetOrDefault("magaza.ad", "MAGAZA ADI"),
@@ -23,8 +23,8 @@ public sealed partial class PosBridge
             Telefon = _settings.Get("magaza.telefon"),
             Tarih = (sale.CompletedAt ?? DateTime.UtcNow).ToLocalTime().ToString("dd.MM.yyyy HH:mm"),
             FisNo = sale.ReceiptNo,
-            Kasiyer = _auth.CurrentUserName,
-            Logo = _print.LoadReceiptLogo(),
+            Kasiyer = _session.CurrentUserName,
+            Logo = _printer.LoadReceiptLogo(),
             Kalemler = sale.Lines.Select(line => new ReceiptLine
             {
                 Ad = line.Name,
@@ -43,16 +43,16 @@ public sealed partial class PosBridge
                 TutarCents = payment.AmountCents,
                 AlinanCents = payment.TenderedCents
             }).ToList(),
-            CekmeceAc = sale.Payments.Any(payment => payment.Kind == PaymentKind.Nakit),
+            CekmeceAc = sale.Payments.Any(payment => payment.Kind == PaymentKind.Cash),
             MaliBelge = false
         };
         try
         {
-            return await _print.PrintReceiptAsync(payload);
+            return await _printer.PrintReceiptAsync(payload);
         }
         catch (Exception ex)
         {
-            _log.LogWarning(ex, "Fis basilamadi. Fis no {ReceiptNo}", sale.ReceiptNo);
+            _logger.LogWarning(ex, "Fis basilamadi. Fis no {ReceiptNo}", sale.ReceiptNo);
             return new PrintService.PrintResult(false, ex.Message);
         }
     }
@@ -69,15 +69,15 @@ public sealed partial class PosBridge
         var reasonId = OptionalLong(p, "sebepId");
         if (reasonId is null)
         {
-            if (_reasons.ZorunluMu("iptal"))
+            if (_sebeps.ZorunluMu("iptal"))
                 throw new BridgeException("Iade sebebi secilmeli.");
         }
         else
         {
-            var err = _reasons.Validate(reasonId.Value, "iptal");
+            var err = _sebeps.Validate(reasonId.Value, "iptal");
             if (err != null) throw new BridgeException(err);
         }
-        var original = _sales.FindByReceiptNo(_settings.TerminalId(), receiptNo)
+        var original = _saleStore.FindByReceiptNo(_settings.TerminalId(), receiptNo)
             ?? throw new BridgeException($"Fis bulunamadi: {receiptNo}");
         var clientUid = OptionalString(p, "clientUid");
 
@@ -85,8 +85,8 @@ public sealed partial class PosBridge
             || items.ValueKind != JsonValueKind.Array || items.GetArrayLength() == 0)
             throw new BridgeException("Iade edilecek kalem secilmedi.");
 
-        var refunded = _sales.RefundedByLine(original.Id);
-        var byProduct = _sales.RefundedQuantities(original.Id);
+        var refunded = _saleStore.RefundedByLine(original.Id);
+        var byProduct = _saleStore.RefundedQuantities(original.Id);
 
         var requested = new Dictionary<int, long>();
         foreach (var item in items.EnumerateArray())
@@ -143,8 +143,8 @@ public sealed partial class PosBridge
                 VatRate = line.VatRate,
                 FromScale = line.FromScale,
                 TareMilli = line.TareMilli,
-                AddedByUserId = _auth.CurrentUserId,
-                AddedByName = _auth.CurrentUserName
+                AddedByUserId = _session.CurrentUserId,
+                AddedByName = _session.CurrentUserName
             });
         }
 
@@ -152,20 +152,20 @@ public sealed partial class PosBridge
 
         var total = Math.Abs(refundLines.Sum(line =>
             Quantity.LineTotal(line.UnitPriceCents, line.QuantityMilli) - line.DiscountCents));
-        var refundable = _sales.RefundablePayments(original.Id);
+        var refundable = _saleStore.RefundablePayments(original.Id);
         var refundPayments = DistributeRefund(refundable, total);
 
-        using var connection = _db.OpenConnection();
+        using var connection = _database.OpenConnection();
         using var transaction = connection.BeginTransaction();
 
         Sale refund;
         try
         {
-            _auditRecorder.Write("iade", _settings.TerminalId(), connection,
-                _auth.CurrentUserName, _auth.CurrentUserId, "sale", original.Id,
+            _audit.Write("iade", _settings.TerminalId(), connection,
+                _session.CurrentUserName, _session.CurrentUserId, "sale", original.Id,
                 $"Fis {original.ReceiptNo}", Money.Format(total), reason, reasonId);
-            refund = _sales.Refund(original, refundLines, reason, refundPayments,
-                _settings.TerminalId(), connection, transaction, _auth.CurrentUserId,
+            refund = _saleStore.Refund(original, refundLines, reason, refundPayments,
+                _settings.TerminalId(), connection, transaction, _session.CurrentUserId,
                 _shifts.CurrentShiftId(_settings.TerminalId()), clientUid);
             transaction.Commit();
         }
@@ -175,13 +175,13 @@ public sealed partial class PosBridge
             throw;
         }
 
-        var creditRefund = refundPayments.Where(payment => payment.Kind == PaymentKind.Veresiye).Sum(payment => payment.AmountCents);
+        var creditRefund = refundPayments.Where(payment => payment.Kind == PaymentKind.OnAccount).Sum(payment => payment.AmountCents);
         if (creditRefund > 0)
         {
             var refundCustomer = original.CustomerId
                 ?? throw new BridgeException("Veresiye iadesi icin fise bagli musteri yok.");
-            _credits.AddTransaction(refundCustomer, "tahsilat", creditRefund, refund.Id,
-                $"Iade fisi {refund.ReceiptNo}", _auth.CurrentUserId, _auth.CurrentUserName, _settings.TerminalId());
+            _customers.AddTransaction(refundCustomer, "tahsilat", creditRefund, refund.Id,
+                $"Iade fisi {refund.ReceiptNo}", _session.CurrentUserId, _session.CurrentUserName, _settings.TerminalId());
         }
         // Iade edilen urunlerin puani da geri alinmali
         if (original.CustomerId is { } refundCustId)
@@ -189,25 +189,25 @@ public sealed partial class PosBridge
             int refundPoints = refundLines.Sum(line => line.LoyaltyPoints * (int)(Math.Abs(line.QuantityMilli) / 1000));
             if (refundPoints > 0)
             {
-                try { _credits.AddPoints(refundCustId, -refundPoints, refund.Id, $"Iade fisi {refund.ReceiptNo}", _auth.CurrentUserName ?? ""); }
-                catch (Exception ex) { _log.LogWarning(ex, "Iade puani geri alinamadi. Iade fisi {ReceiptNo}", refund.ReceiptNo); }
+                try { _customers.AddPoints(refundCustId, -refundPoints, refund.Id, $"Iade fisi {refund.ReceiptNo}", _session.CurrentUserName ?? ""); }
+                catch (Exception ex) { _logger.LogWarning(ex, "Iade puani geri alinamadi. Iade fisi {ReceiptNo}", refund.ReceiptNo); }
             }
         }
 
-        _log.LogInformation(
+        _logger.LogInformation(
             "Iade kesildi. Orijinal fis {Original}, iade fisi {Refund}, tutar {Amount} kurus",
             original.ReceiptNo, refund.ReceiptNo, Math.Abs(refund.SubtotalCents));
 
         // Iade de fiscal bir olay. Reddedildiginde iade basarisiz sayilmaz.
         string? refundError = null;
         string? okcReceiptNo = null;
-        if (_receiptSender.IsEnabled)
+        if (_okc.IsEnabled)
         {
-            var outcome = await _receiptSender.SendSaleAsync(refund);
+            var outcome = await _okc.SendSaleAsync(refund);
             refundError = outcome.Error;
             okcReceiptNo = outcome.ReceiptNo;
             if (refundError is not null)
-                _log.LogError("Iade OKC'ye gonderilemedi. Iade fisi {Refund}: {Error}",
+                _logger.LogError("Iade OKC'ye gonderilemedi. Iade fisi {Refund}: {Error}",
                     refund.ReceiptNo, refundError);
         }
 

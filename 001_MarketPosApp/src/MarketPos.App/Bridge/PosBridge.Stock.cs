@@ -13,18 +13,18 @@ public sealed partial class PosBridge
         if (!CheckPermission("urun"))
             return PermissionResponse("urun");
         var orderId = Long(p, "id");
-        var order = cax.Find(orderId) ?? throw new BridgeException("Siparis bulunamadi.");
+        var order = _orders.Find(orderId) ?? throw new BridgeException("Siparis bulunamadi.");
         if (order.Status != OrderStatus.Open)
             throw new BridgeException("Yalnizca acik siparis faturaya donusturulebilir.");
-        var lines = cax.Lines(orderId);
+        var lines = _orders.Lines(orderId);
         if (lines.Count == 0)
             throw new BridgeException("Sipariste kalem yok.");
 
         var purchase = new Purchase
         {
-            TerminalId = cad.TerminalId(),
-            UserId = cal.CurrentUserId,
-            UserName = cal.CurrentUserName,
+            TerminalId = _settings.TerminalId(),
+            UserId = _session.CurrentUserId,
+            UserName = _session.CurrentUserName,
             SupplierId = order.SupplierId,
             DocumentNo = OptionalString(p, "belgeNo"),
             VatIncluded = Bool(p, "kdvDahil"),
@@ -34,7 +34,7 @@ public sealed partial class PosBridge
         };
         foreach (var line in lines)
         {
-            var product = cab.FindById(line.ProductId) ?? throw new BridgeException("Urun bulunamadi: " + line.Name);
+            var product = _products.FindById(line.ProductId) ?? throw new BridgeException("Urun bulunamadi: " + line.Name);
             purchase.Lines.Add(new PurchaseLine
             {
                 ProductId = line.ProductId, Name = product.Name, Barcode = product.Barcode,
@@ -43,27 +43,27 @@ public sealed partial class PosBridge
             });
         }
         long purchaseId;
-        try { purchaseId = cai.Save(purchase); }
+        try { purchaseId = _purchases.Save(purchase); }
         catch (InvalidOperationException ex) { throw new BridgeException(ex.Message); }
-        try { cax.Close(orderId, purchaseId); }
+        try { _orders.Close(orderId, purchaseId); }
         catch (InvalidOperationException ex)
         {
-            cci.LogWarning("Fatura {Purchase} yazildi ama siparis {Order} kapatilamadi: {Message}", purchaseId, orderId, ex.Message);
+            _logger.LogWarning("Fatura {Purchase} yazildi ama siparis {Order} kapatilamadi: {Message}", purchaseId, orderId, ex.Message);
             return new { id = purchaseId, message = "Fatura kaydedildi ancak siparis kapatilamadi: " + ex.Message };
         }
-        ccf.Write("siparis.faturaYap", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        _audit.Write("siparis.faturaYap", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             "purchase_order", orderId, null, $"Fatura #{purchaseId}, {Money.Format(purchase.TotalCents)}");
         return new { id = purchaseId, message = Money.Format(purchase.TotalCents) };
     }
 
-    private object OrderSuggestions() => cax.Suggestions(100, CurrentStoreId()).Select(item => new
+    private object OrderSuggestions() => _orders.Suggestions(100, CurrentStoreId()).Select(item => new
     {
         productId = item.Product.Id,
         product = item.Product.Name,
         currentStock = Quantity.Format(item.Product.StockMilli, item.Product.Unit),
         minimumStock = Quantity.Format(item.Product.MinStockMilli, item.Product.Unit),
-        suggestedMilli = item.Suggested,
-        suggestedQuantity = Quantity.Format(item.Suggested, item.Product.Unit),
+        suggestedMilli = item.SuggestedMilli,
+        suggestedQuantity = Quantity.Format(item.SuggestedMilli, item.Product.Unit),
         estimatedCostCents = item.Product.PurchasePriceCents,
         estimatedCost = Money.Format(item.Product.PurchasePriceCents),
     }).ToArray();
@@ -76,8 +76,8 @@ public sealed partial class PosBridge
         var endExclusive = DateTime.Now.Date.AddDays(1).ToUniversalTime();
         var from = DateTime.Now.Date.AddDays(-Math.Abs(days) + 1).ToUniversalTime();
         var receiptNo = OptionalLong(p, "fisNo");
-        var rows = cav.List(cad.TerminalId(), from, endExclusive, receiptNo, 200);
-        var summary = cav.Summary(cad.TerminalId(), from, endExclusive);
+        var rows = _archive.List(_settings.TerminalId(), from, endExclusive, receiptNo, 200);
+        var summary = _archive.Summary(_settings.TerminalId(), from, endExclusive);
         return new
         {
             receipts = rows.Select(r => new
@@ -95,7 +95,7 @@ public sealed partial class PosBridge
                 hasRefund = r.HasRefund,
             }).ToArray(),
             total = summary.Count,
-            sum = Money.Format(summary.Sum),
+            sum = Money.Format(summary.Turnover),
         };
     }
 
@@ -103,7 +103,7 @@ public sealed partial class PosBridge
     {
         if (!CheckPermission("rapor"))
             return PermissionResponse("rapor");
-        var sale = caa.FindByReceiptNo(cad.TerminalId(), receiptNo) ?? throw new BridgeException($"Fis bulunamadi: {receiptNo}");
+        var sale = _saleStore.FindByReceiptNo(_settings.TerminalId(), receiptNo) ?? throw new BridgeException($"Fis bulunamadi: {receiptNo}");
         return new
         {
             receiptNo = sale.ReceiptNo,
@@ -136,17 +136,17 @@ public sealed partial class PosBridge
     {
         if (!CheckPermission("rapor"))
             return PermissionResponse("rapor");
-        var sale = caa.FindByReceiptNo(cad.TerminalId(), receiptNo) ?? throw new BridgeException($"Fis bulunamadi: {receiptNo}");
-        var customer = sale.CustomerId is { } customerId ? cah.FindById(customerId) : null;
+        var sale = _saleStore.FindByReceiptNo(_settings.TerminalId(), receiptNo) ?? throw new BridgeException($"Fis bulunamadi: {receiptNo}");
+        var customer = sale.CustomerId is { } customerId ? _customers.FindById(customerId) : null;
         var vatGroups = VatSummary.Build(sale.Lines.Select(line => (line.VatRate, line.LineTotalCents)), sale.DiscountCents);
         return new
         {
             receiptNo = sale.ReceiptNo,
             title = sale.Kind == SaleKind.Refund ? "Iade Bilgi Fisi" : "Bilgi Fisi",
             dateTime = sale.CompletedAt?.ToLocalTime().ToString("dd.MM.yyyy HH:mm"),
-            cashier = sale.UserId is { } userId ? cag.FindById(userId)?.Name : null,
+            cashier = sale.UserId is { } userId ? _users.FindById(userId)?.Name : null,
             disclaimer = "BU BELGE MALI FATURA DEGILDIR - BILGI AMACLIDIR",
-            company = new { name = cad.GetOrDefault("magaza.ad", "MAGAZA ADI"), address = cad.Get("magaza.adres"), phone = cad.Get("magaza.telefon"), taxOffice = cad.Get("magaza.vergi_dairesi"), taxNumber = cad.Get("magaza.vergi_no") },
+            company = new { name = _settings.GetOrDefault("magaza.ad", "MAGAZA ADI"), address = _settings.Get("magaza.adres"), phone = _settings.Get("magaza.telefon"), taxOffice = _settings.Get("magaza.vergi_dairesi"), taxNumber = _settings.Get("magaza.vergi_no") },
             customer = customer is null ? null : new { name = customer.Name, address = customer.Address, phone = customer.Phone, taxNumber = customer.TaxNumber },
             lines = sale.Lines.Select(line => new
             {
@@ -181,7 +181,7 @@ public sealed partial class PosBridge
         if (!CheckPermission("rapor"))
             return PermissionResponse("rapor");
         var days = (int)(OptionalLong(p, "gun") ?? 30);
-        var rows = cav.Expiring(days, DateTime.Now.Date);
+        var rows = _archive.Expiring(days, DateTime.Now.Date);
         return new
         {
             rows = rows.Select(row => new
@@ -203,19 +203,19 @@ public sealed partial class PosBridge
 
     private object RecipeList() => new
     {
-        recipes = ccd.Recipes(true).Select(r => new { id = r.Id, name = r.Name, note = r.Note, count = r.LineCount }).ToArray(),
+        recipes = _production.Recipes(true).Select(r => new { id = r.Id, name = r.Name, note = r.Note, count = r.LineCount }).ToArray(),
     };
 
     private object RecipeDetail(long id)
     {
-        var recipe = ccd.Recipes(false).FirstOrDefault(r => r.Id == id) ?? throw new BridgeException("Recete bulunamadi.");
-        var lines = ccd.RecipeLines(id);
+        var recipe = _production.Recipes(false).FirstOrDefault(r => r.Id == id) ?? throw new BridgeException("Recete bulunamadi.");
+        var lines = _production.RecipeLines(id);
         return new
         {
             recipe.Id, recipe.Name, recipe.Note,
             lines = lines.Select(line =>
             {
-                var product = cab.FindById(line.ProductId);
+                var product = _products.FindById(line.ProductId);
                 return new
                 {
                     productId = line.ProductId, product = product?.Name ?? "(silinmis urun)",
@@ -239,10 +239,10 @@ public sealed partial class PosBridge
         long id;
         try
         {
-            id = ccd.SaveRecipe(OptionalLong(p, "id"), name, Trimmed(p, "aciklama"), lines);
+            id = _production.SaveRecipe(OptionalLong(p, "id"), name, Trimmed(p, "aciklama"), lines);
         }
         catch (InvalidOperationException ex) { throw new BridgeException(ex.Message); }
-        ccf.Write("recete.kaydet", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId, "recipe", id, null, name);
+        _audit.Write("recete.kaydet", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId, "recipe", id, null, name);
         return RecipeList();
     }
 
@@ -268,8 +268,8 @@ public sealed partial class PosBridge
     {
         if (!CheckPermission("urun"))
             return PermissionResponse("urun");
-        ccd.DeleteRecipe(id);
-        ccf.Write("recete.sil", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId, "recipe", id, null, null);
+        _production.DeleteRecipe(id);
+        _audit.Write("recete.sil", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId, "recipe", id, null, null);
         return RecipeList();
     }
 
@@ -322,11 +322,11 @@ public sealed partial class PosBridge
         long id;
         try
         {
-            id = ccd.Apply(OptionalLong(p, "receteId"), Trimmed(p, "receteAdi"), inputs, outputs,
-                Trimmed(p, "aciklama"), cad.TerminalId(), cal.CurrentUserId, cal.CurrentUserName);
+            id = _production.Apply(OptionalLong(p, "receteId"), Trimmed(p, "receteAdi"), inputs, outputs,
+                Trimmed(p, "aciklama"), _settings.TerminalId(), _session.CurrentUserId, _session.CurrentUserName);
         }
         catch (InvalidOperationException ex) { throw new BridgeException(ex.Message); }
-        ccf.Write("uretim.uygula", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        _audit.Write("uretim.uygula", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             "production", id, null, $"{inputs.Count} girdi -> {outputs.Count} cikti");
         return new { id };
     }
@@ -351,7 +351,7 @@ public sealed partial class PosBridge
             return list;
         foreach (var item in array.EnumerateArray())
         {
-            var product = cab.FindById(Long(item, "urunId")) ?? throw new BridgeException("Urun bulunamadi.");
+            var product = _products.FindById(Long(item, "urunId")) ?? throw new BridgeException("Urun bulunamadi.");
             list.Add(new ProductionItem(product, Long(item, "miktarMilli")));
         }
         return list;

@@ -13,9 +13,10 @@ public static class Permissions
     public const string Reports = "rapor";
     public const string ProductEdit = "urun";
     public const string UserAdmin = "kullanici";
+    public const string CreditLimitOverride = "limit_asimi";
 
     public static readonly string[] All =
-        [PriceOverride, Discount, LineRemove, SaleCancel, Refund, CashDrawer, Shift, Reports, ProductEdit, UserAdmin];
+        [PriceOverride, Discount, LineRemove, SaleCancel, Refund, CashDrawer, Shift, Reports, ProductEdit, UserAdmin, CreditLimitOverride];
 
     public static readonly string[] CashierDefaults = [LineRemove, SaleCancel, CashDrawer];
 
@@ -31,6 +32,7 @@ public static class Permissions
         Reports => "rapor goruntuleme",
         ProductEdit => "urun duzenleme",
         UserAdmin => "kullanici yonetimi",
+        CreditLimitOverride => "veresiye limit asimi",
         _ => permission,
     };
 }

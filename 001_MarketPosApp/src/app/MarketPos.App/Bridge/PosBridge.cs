@@ -17,13 +17,13 @@ public sealed partial class PosBridge
             .AddMonths(-offset);
         var end = monthStart.AddMonths(1);
 
-        var daily = caj.Daily(monthStart, end);
+        var daily = _reports.Daily(monthStart, end);
         var firstWeekday = ((int)monthStart.DayOfWeek + 6) % 7; // Pazartesi = 0
-        var monthTotal = daily.Sum(row => row.Cents);
-        var saleDayCount = daily.Count(row => row.Cents != 0);
+        var monthTotal = daily.Sum(row => row.Amount);
+        var saleDayCount = daily.Count(row => row.Amount != 0);
 
         var byWeekday = daily.GroupBy(row => ((int)row.Day.DayOfWeek + 6) % 7)
-            .ToDictionary(group => group.Key, group => group.Sum(row => row.Cents));
+            .ToDictionary(group => group.Key, group => group.Sum(row => row.Amount));
 
         return new
         {
@@ -35,8 +35,8 @@ public sealed partial class PosBridge
                 gun = row.Day.Day,
                 tarih = row.Day.ToString("dd.MM.yyyy"),
                 pozisyon = ((int)row.Day.DayOfWeek + 6) % 7,
-                kurus = row.Cents,
-                tutar = Money.Format(row.Cents),
+                kurus = row.Amount,
+                tutar = Money.Format(row.Amount),
                 gelecek = row.Day > DateTime.Now.Date,
             }).ToArray(),
             toplamKurus = monthTotal,
@@ -50,7 +50,7 @@ public sealed partial class PosBridge
                 kurus = byWeekday.GetValueOrDefault(day),
                 tutar = Money.Format(byWeekday.GetValueOrDefault(day)),
             }).ToArray(),
-            enYogunKurus = daily.Count == 0 ? 0 : daily.Max(row => row.Cents),
+            enYogunKurus = daily.Count == 0 ? 0 : daily.Max(row => row.Amount),
         };
     }
 
@@ -64,9 +64,9 @@ public sealed partial class PosBridge
         var utcStart = rangeStart.ToUniversalTime();
         var utcEnd = rangeEnd.ToUniversalTime();
 
-        var daily = caj.Daily(rangeStart, rangeEnd);
-        var averageCents = daily.Count == 0 ? 0 : daily.Sum(row => row.Cents) / daily.Count;
-        var byHour = caj.ByHour(utcStart, utcEnd);
+        var daily = _reports.Daily(rangeStart, rangeEnd);
+        var averageCents = daily.Count == 0 ? 0 : daily.Sum(row => row.Amount) / daily.Count;
+        var byHour = _reports.ByHour(utcStart, utcEnd);
 
         return new
         {
@@ -74,14 +74,14 @@ public sealed partial class PosBridge
             {
                 tarih = row.Day.ToString("dd.MM"),
                 etiket = row.Day.ToString("dd MMMM dddd", TrCulture),
-                kurus = row.Cents,
-                tutar = Money.Format(row.Cents),
+                kurus = row.Amount,
+                tutar = Money.Format(row.Amount),
                 hafta = row.Day.DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday,
             }).ToArray(),
             ortalamaKurus = averageCents,
             ortalamaTutar = Money.Format(averageCents),
-            toplamTutar = Money.Format(daily.Sum(row => row.Cents)),
-            eksenler = AxisLabels(daily.Count == 0 ? 0 : daily.Max(row => row.Cents)),
+            toplamTutar = Money.Format(daily.Sum(row => row.Amount)),
+            eksenler = AxisLabels(daily.Count == 0 ? 0 : daily.Max(row => row.Amount)),
             gunluk = daily.GroupBy(row => row.Day.DayOfWeek)
                 .Select(group => new
                 {
@@ -96,13 +96,13 @@ public sealed partial class PosBridge
                         DayOfWeek.Saturday => "Cumartesi",
                         _ => "Pazar",
                     },
-                    kurus = (long)group.Average(row => row.Cents),
-                    tutar = Money.Format((long)group.Average(row => row.Cents)),
+                    kurus = (long)group.Average(row => row.Amount),
+                    tutar = Money.Format((long)group.Average(row => row.Amount)),
                 })
                 .OrderBy(row => row.sira)
                 .ToArray(),
-            kategoriler = caj.ByCategory(utcStart, utcEnd, 12)
-                .Select(row => new { ad = row.Name, kurus = row.Cents, tutar = Money.Format(row.Cents) })
+            kategoriler = _reports.ByCategory(utcStart, utcEnd, 12)
+                .Select(row => new { ad = row.Name, kurus = row.RevenueCents, tutar = Money.Format(row.RevenueCents) })
                 .ToArray(),
             saatler = Enumerable.Range(0, 24).Select(hour =>
             {
@@ -115,8 +115,8 @@ public sealed partial class PosBridge
                     fis = found?.SaleCount ?? 0,
                 };
             }).ToArray(),
-            odemeler = caj.ByPaymentKind(utcStart, utcEnd)
-                .Select(row => new { tur = OdemeAdi(row.Kind), tutarKurus = row.Cents, tutar = Money.Format(row.Cents), sayi = row.Count })
+            odemeler = _reports.ByPaymentKind(utcStart, utcEnd)
+                .Select(row => new { tur = OdemeAdi(row.Kind), tutarKurus = row.AmountCents, tutar = Money.Format(row.AmountCents), sayi = row.Count })
                 .OrderByDescending(row => row.tutarKurus)
                 .ToArray(),
         };
@@ -144,8 +144,8 @@ public sealed partial class PosBridge
 
     private object ReadScale()
     {
-        if (!cbb.ScaleConnected) return new { bagli = false };
-        var last = cbb.LastWeight;
+        if (!_peripherals.ScaleConnected) return new { bagli = false };
+        var last = _peripherals.LastWeight;
         // Kararsiz agirlik okunmaz.
         if (last is not null && !last.Stable) return new { bagli = true, tartildi = false, kararsiz = true };
         return new
@@ -154,15 +154,15 @@ public sealed partial class PosBridge
             tartildi = last is not null,
             kararsiz = false,
             gramaj = last?.WeightMilli ?? 0,
-            metin = last is null ? null : Quantity.Format(last.WeightMilli, Unit.KiloGram),
+            metin = last is null ? null : Quantity.Format(last.WeightMilli, Unit.Kilogram),
         };
     }
 
     private object ConnectPeripherals()
     {
         if (!CheckPermission("kullanici")) return PermissionResponse("kullanici");
-        cbb.Connect();
-        return new { terazi = cbb.ScaleConnected, ekran = cbb.DisplayConnected };
+        _peripherals.Connect();
+        return new { terazi = _peripherals.ScaleConnected, ekran = _peripherals.DisplayConnected };
     }
 
     private object StockMovements(JsonElement p)
@@ -174,8 +174,8 @@ public sealed partial class PosBridge
         var productId = OptionalLong(p, "urunId");
         var kind = Trimmed(p, "tip");
         var limit = 500;
-        var all = caj.Movements(start, from, productId, kind, limit);
-        var summary = caj.MovementSummary(start, from, productId);
+        var all = _reports.Movements(start, from, productId, kind, limit);
+        var summary = _reports.MovementSummary(start, from, productId);
         var capped = all.Count > limit;
         var movements = capped ? all.Take(limit).ToList() : all;
         return new
@@ -242,12 +242,12 @@ public sealed partial class PosBridge
         var today = DateTime.Now.Date;
         var from = today.ToUniversalTime();
         var to = today.AddDays(1).ToUniversalTime();
-        var (saleCount, cash) = caa.DailySummary(from, to);
-        var byKind = caj.ByPaymentKind(from, to);
-        long K(params PaymentKind[] ks) => ks.Select(k => byKind.FirstOrDefault(r => r.Kind == k).Cents).Sum();
-        var card = K(PaymentKind.Card);
-        var community = K(PaymentKind.MealVoucher, PaymentKind.Ticket);
-        var total = byKind.Sum(row => row.Cents);
+        var (saleCount, cash) = _saleStore.DailySummary(from, to);
+        var byKind = _reports.ByPaymentKind(from, to);
+        long K(params PaymentKind[] ks) => ks.Select(k => byKind.FirstOrDefault(r => r.Kind == k).AmountCents).Sum();
+        var card = K(PaymentKind.CreditCard);
+        var community = K(PaymentKind.MealCard);
+        var total = byKind.Sum(row => row.AmountCents);
         var other = total - card - community;
         return new
         {
@@ -260,67 +260,67 @@ public sealed partial class PosBridge
             topluluk = Money.Format(community),
             digerKurus = other,
             diger = Money.Format(other),
-            sonFis = caa.LastReceiptNo(cad.TerminalId()),
+            sonFis = _saleStore.LastReceiptNo(_settings.TerminalId()),
         };
     }
 
     private object StoreSettings() => new
     {
-        ad = cad.GetOrDefault("magaza.ad", "MAGAZA ADI"),
-        adres = cad.GetOrDefault("magaza.adres", ""),
-        telefon = cad.GetOrDefault("magaza.telefon", ""),
-        kod = cad.GetOrDefault("magaza.kod", ""),
-        terminal = cad.TerminalId(),
-        tgoAktif = cca.IsEnabled,
-        tgoSaglayici = cad.GetOrDefault("tgo.supplier_id", ""),
-        tgoMagaza = cad.GetOrDefault("tgo.store_id", ""),
-        agentAd = cad.GetOrDefault("tgo.agent_name", "SelfIntegration"),
-        executorUser = cad.GetOrDefault("tgo.executor_user", ""),
-        ortam = cad.GetOrDefault("tgo.environment", "prod"),
-        apiKeyVar = !string.IsNullOrWhiteSpace(cad.Get("tgo.api_key")),
-        apiSecretVar = !string.IsNullOrWhiteSpace(cad.Get("tgo.api_secret")),
-        tavanYuzde = cad.GetInt("indirim.tavan_yuzde", 100),
-        onek = cad.GetOrDefault("terazi.barkod.onek", "27"),
-        kodUzunluk = cad.GetInt("terazi.barkod.kod_uzunluk", 5),
-        degerUzunluk = cad.GetInt("terazi.barkod.deger_uzunluk", 5),
-        degerTipi = cad.GetOrDefault("terazi.barkod.deger_tipi", "agirlik"),
-        yaziciBaglanti = cad.GetOrDefault("yazici.baglanti", ""),
-        miniYazici = cad.GetOrDefault("yazici.miniafis", ""),
-        etiketYazici = cad.GetOrDefault("yazici.etiketbarkod", ""),
-        yaziciAdres = cad.GetOrDefault("yazici.adres", ""),
-        kagitGenislik = cad.GetInt("yazici.kagit", 80),
-        fisLogo = cad.GetOrDefault("fis.logo_yolu", ""),
-        ekranKlavye = cad.GetOrDefault("ekran.klavye", "0"),
-        tartiLiman = cad.GetOrDefault("terazi.port", ""),
-        tartiHiz = cad.GetInt("terazi.baud", 9600),
-        musteriPort = cad.GetOrDefault("musteri_ekran.port", ""),
-        musteriHiz = cad.GetInt("musteri_ekran.baud", 9600),
-        cekmecePort = cad.GetOrDefault("cekmece.port", ""),
-        vergiDairesi = cad.Get("magaza.vergi_dairesi"),
-        vergiNo = cad.Get("magaza.vergi_no"),
-        smsUrl = cad.GetOrDefault("sms.url", "https://api.netgsm.com.tr/sms/send/get"),
-        smsKod = cad.Get("sms.kullanici"),
-        smsBaslik = cad.Get("sms.baslik"),
-        smsSifreVar = !string.IsNullOrWhiteSpace(cad.Get("sms.sifre")),
-        sifirFiyat = cad.GetOrDefault("kural.sifir_fiyat", "0"),
-        eksiStok = SaleService.NegativeStockActionToText(SaleService.ParseNegativeStockAction(cad.Get("kural.eksi_stok"))),
-        limitAsimi = cad.GetOrDefault("kural.limit_asimi", "onay"),
-        maliyetYontemi = cad.GetOrDefault("kural.maliyet_yontemi", "son"),
-        karekod = cad.GetOrDefault("kural.karekod", "1"),
-        terazi = cad.GetOrDefault("modul.terazi", "1"),
-        tarTusu = cad.GetOrDefault("kural.dara_sifirla", "1"),
-        fisQr = cad.GetOrDefault("fis.qr", "0"),
-        fisKdv = cad.GetOrDefault("fis.kdv_detay", "1"),
-        etiketBar = cad.GetOrDefault("etiket.barkod", "1"),
-        etiketTarih = cad.GetOrDefault("etiket.tarih", "1"),
-        ozelAlan1 = cad.GetOrDefault("urun.ozel1.baslik", ""),
-        ozelAlan2 = cad.GetOrDefault("urun.ozel2.baslik", ""),
-        ozelAlan3 = cad.GetOrDefault("urun.ozel3.baslik", ""),
-        ozelAlan4 = cad.GetOrDefault("urun.ozel4.baslik", ""),
-        ozelAlan5 = cad.GetOrDefault("urun.ozel5.baslik", ""),
-        musteriOzel1 = cad.GetOrDefault("musteri.ozel1.baslik", ""),
-        musteriOzel2 = cad.GetOrDefault("musteri.ozel2.baslik", ""),
-        musteriOzel3 = cad.GetOrDefault("musteri.ozel3.baslik", ""),
+        ad = _settings.GetOrDefault("magaza.ad", "MAGAZA ADI"),
+        adres = _settings.GetOrDefault("magaza.adres", ""),
+        telefon = _settings.GetOrDefault("magaza.telefon", ""),
+        kod = _settings.GetOrDefault("magaza.kod", ""),
+        terminal = _settings.TerminalId(),
+        tgoAktif = _connectors.All.OfType<TgoConnector>().Any(connector => connector.State.Configured),
+        tgoSaglayici = _settings.GetOrDefault("tgo.supplier_id", ""),
+        tgoMagaza = _settings.GetOrDefault("tgo.store_id", ""),
+        agentAd = _settings.GetOrDefault("tgo.agent_name", "SelfIntegration"),
+        executorUser = _settings.GetOrDefault("tgo.executor_user", ""),
+        ortam = _settings.GetOrDefault("tgo.environment", "prod"),
+        apiKeyVar = !string.IsNullOrWhiteSpace(_settings.Get("tgo.api_key")),
+        apiSecretVar = !string.IsNullOrWhiteSpace(_settings.Get("tgo.api_secret")),
+        tavanYuzde = _settings.GetInt("indirim.tavan_yuzde", 100),
+        onek = _settings.GetOrDefault("terazi.barkod.onek", "27"),
+        kodUzunluk = _settings.GetInt("terazi.barkod.kod_uzunluk", 5),
+        degerUzunluk = _settings.GetInt("terazi.barkod.deger_uzunluk", 5),
+        degerTipi = _settings.GetOrDefault("terazi.barkod.deger_tipi", "agirlik"),
+        yaziciBaglanti = _settings.GetOrDefault("yazici.baglanti", ""),
+        miniYazici = _settings.GetOrDefault("yazici.miniafis", ""),
+        etiketYazici = _settings.GetOrDefault("yazici.etiketbarkod", ""),
+        yaziciAdres = _settings.GetOrDefault("yazici.adres", ""),
+        kagitGenislik = _settings.GetInt("yazici.kagit", 80),
+        fisLogo = _settings.GetOrDefault("fis.logo_yolu", ""),
+        ekranKlavye = _settings.GetOrDefault("ekran.klavye", "0"),
+        tartiLiman = _settings.GetOrDefault("terazi.port", ""),
+        tartiHiz = _settings.GetInt("terazi.baud", 9600),
+        musteriPort = _settings.GetOrDefault("musteri_ekran.port", ""),
+        musteriHiz = _settings.GetInt("musteri_ekran.baud", 9600),
+        cekmecePort = _settings.GetOrDefault("cekmece.port", ""),
+        vergiDairesi = _settings.Get("magaza.vergi_dairesi"),
+        vergiNo = _settings.Get("magaza.vergi_no"),
+        smsUrl = _settings.GetOrDefault("sms.url", "https://api.netgsm.com.tr/sms/send/get"),
+        smsKod = _settings.Get("sms.kullanici"),
+        smsBaslik = _settings.Get("sms.baslik"),
+        smsSifreVar = !string.IsNullOrWhiteSpace(_settings.Get("sms.sifre")),
+        sifirFiyat = _settings.GetOrDefault("kural.sifir_fiyat", "0"),
+        eksiStok = SaleService.NegativeStockActionToText(SaleService.ParseNegativeStockAction(_settings.Get("kural.eksi_stok"))),
+        limitAsimi = _settings.GetOrDefault("kural.limit_asimi", "onay"),
+        maliyetYontemi = _settings.GetOrDefault("kural.maliyet_yontemi", "son"),
+        karekod = _settings.GetOrDefault("kural.karekod", "1"),
+        terazi = _settings.GetOrDefault("modul.terazi", "1"),
+        tarTusu = _settings.GetOrDefault("kural.dara_sifirla", "1"),
+        fisQr = _settings.GetOrDefault("fis.qr", "0"),
+        fisKdv = _settings.GetOrDefault("fis.kdv_detay", "1"),
+        etiketBar = _settings.GetOrDefault("etiket.barkod", "1"),
+        etiketTarih = _settings.GetOrDefault("etiket.tarih", "1"),
+        ozelAlan1 = _settings.GetOrDefault("urun.ozel1.baslik", ""),
+        ozelAlan2 = _settings.GetOrDefault("urun.ozel2.baslik", ""),
+        ozelAlan3 = _settings.GetOrDefault("urun.ozel3.baslik", ""),
+        ozelAlan4 = _settings.GetOrDefault("urun.ozel4.baslik", ""),
+        ozelAlan5 = _settings.GetOrDefault("urun.ozel5.baslik", ""),
+        musteriOzel1 = _settings.GetOrDefault("musteri.ozel1.baslik", ""),
+        musteriOzel2 = _settings.GetOrDefault("musteri.ozel2.baslik", ""),
+        musteriOzel3 = _settings.GetOrDefault("musteri.ozel3.baslik", ""),
     };
 
     private static object SerialPorts()
@@ -342,22 +342,22 @@ public sealed partial class PosBridge
         {
             magaza = store is null ? null : new { store.Code, store.Name },
             surum = typeof(PosBridge).Assembly.GetName().Version?.ToString(3) ?? "?",
-            yazici = cao.IsConfigured,
-            terazi = cbb.ScaleConnected,
-            musteriEkrani = cbb.DisplayConnected,
-            bekleyenEtiket = cam.Pending(500).Count,
+            yazici = _printer.IsConfigured,
+            terazi = _peripherals.ScaleConnected,
+            musteriEkrani = _peripherals.DisplayConnected,
+            bekleyenEtiket = _labelQueue.Pending(500).Count,
         };
     }
 
     private Store? CurrentStore()
     {
-        var code = cad.Get("magaza.kod");
-        return string.IsNullOrWhiteSpace(code) ? null : cbm.FindByCode(code);
+        var code = _settings.Get("magaza.kod");
+        return string.IsNullOrWhiteSpace(code) ? null : _stores.FindByCode(code);
     }
 
     private object PaymentMethods() => new
     {
-        yontemler = cbi.List(true).Select(row => new
+        yontemler = _methods.List(true).Select(row => new
         {
             row.Id, row.Code, row.Name, kategori = (int)row.Kind,
             cekmeceAcar = row.OpensDrawer, kasayaGirer = row.CountsAsCash,
@@ -367,7 +367,7 @@ public sealed partial class PosBridge
     };
 
     /// <summary>Tahsilat hareketi icin secilebilecek carilerin listesi.</summary>
-    private object SettlementAccounts() => cah.SettlementAccounts()
+    private object SettlementAccounts() => _customers.SettlementAccounts()
         .Select(c => new { id = c.Id, ad = c.Name, bakiye = c.BalanceCents })
         .ToArray();
 
@@ -382,24 +382,24 @@ public sealed partial class PosBridge
         long id;
         try
         {
-            id = cbi.Save(OptionalLong(p, "id"), code, name, (PaymentKind)kind,
-                active: !Bool(p, "pasif"), sort: (int)(OptionalLong(p, "sira") ?? 500),
+            id = _methods.Save(OptionalLong(p, "id"), code, name, (PaymentKind)kind,
+                isActive: !Bool(p, "pasif"), sortOrder: (int)(OptionalLong(p, "sira") ?? 500),
                 opensDrawer: Bool(p, "cekmeceAcar"), countsAsCash: Bool(p, "kasayaGirer"),
-                blocks: Bool(p, "yasSinirliEngeller"),
-                commission: (int)(OptionalLong(p, "komisyonBinde") ?? 0),
-                settlementCustomer: OptionalLong(p, "tahsilatCarisiId"));
+                blocksRestricted: Bool(p, "yasSinirliEngeller"),
+                commissionBasisPoints: (int)(OptionalLong(p, "komisyonBinde") ?? 0),
+                settlementCustomerId: OptionalLong(p, "tahsilatCarisiId"));
         }
         catch (Microsoft.Data.Sqlite.SqliteException ex) when (ex.SqliteErrorCode == 19)
         { throw new BridgeException("Bu kod baska bir aracta kayitli: " + code); }
-        this.ccf.Write("odeme.arac", cad.TerminalId(), cal.CurrentUserName,
-            this.cal.CurrentUserId, "payment_method", id, targetLabel: name);
+        this._audit.Write("odeme.arac", _settings.TerminalId(), _session.CurrentUserName,
+            this._session.CurrentUserId, "payment_method", id, targetLabel: name);
         return PaymentMethods();
     }
 
     private object VerifyGiftVoucher(JsonElement p)
     {
         var code = String(p, "kod").Trim();
-        var card = cbj.FindByCode(code) ?? throw new BridgeException("Hediye çeki bulunamadı: '" + code + "'.");
+        var card = _giftVouchers.FindByCode(code) ?? throw new BridgeException("Hediye çeki bulunamadı: '" + code + "'.");
         var expired = card.ExpiresAt is { } e && e < DateTime.UtcNow;
         return new
         {

@@ -50,10 +50,21 @@ public sealed class AuditLogRepository
         string? oldValue = null,
         string? newValue = null,
         string? note = null,
-        long? reasonId = null)
+        long? reasonId = null,
+        string? entityType = null,
+        string? detail = null,
+        string? summary = null,
+        string? message = null,
+        string? targetLabel = null,
+        string? reason = null)
     {
+        // Kopru cagrilari: entityType kayit turu (verilmisse entity etiket olarak nota gecer),
+        // targetLabel yeni deger; detail/summary/message/reason aciklama metnine eklenir.
+        var notes = new[] { entityType is null ? null : entity, note, detail, summary, message, reason }
+            .Where(text => !string.IsNullOrEmpty(text)).ToArray();
         using SqliteConnection connection = _db.OpenConnection();
-        Write(action, terminalId, connection, userName, userId, entity, entityId, oldValue, newValue, note, reasonId);
+        Write(action, terminalId, connection, userName, userId, entityType ?? entity, entityId, oldValue,
+            newValue ?? targetLabel, notes.Length == 0 ? null : string.Join(" — ", notes), reasonId);
     }
 
     /// <summary>

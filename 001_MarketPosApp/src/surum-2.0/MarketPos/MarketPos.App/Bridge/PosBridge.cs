@@ -16,11 +16,11 @@ public sealed partial class PosBridge
             return PermissionResponse("urun");
         var purchase = new Purchase
         {
-            TerminalId = cad.TerminalId(),
-            UserId = cal.CurrentUserId,
-            UserName = cal.CurrentUserName,
+            TerminalId = _settings.TerminalId(),
+            UserId = _session.CurrentUserId,
+            UserName = _session.CurrentUserName,
             SupplierId = OptionalLong(p, "tedarikciId"),
-            Kind = OptionalLong(p, "tur") == 1 ? PurchaseKind.Return : PurchaseKind.Receipt,
+            Kind = OptionalLong(p, "tur") == 1 ? PurchaseKind.Return : PurchaseKind.Purchase,
             DocumentNo = OptionalString(p, "belgeNo"),
             VatIncluded = Bool(p, "kdvDahil"),
             Note = OptionalString(p, "aciklama"),
@@ -37,7 +37,7 @@ public sealed partial class PosBridge
             purchase.DocumentDate = parsed.Date;
         }
         FillPurchaseLines(purchase, p);
-        cai.Save(purchase);
+        _purchases.Save(purchase);
         return new { fatura = ToDto(purchase) };
     }
 
@@ -48,7 +48,7 @@ public sealed partial class PosBridge
         foreach (var row in rows.EnumerateArray())
         {
             var productId = Long(row, "urunId");
-            var product = cab.FindById(productId)
+            var product = _products.FindById(productId)
                 ?? throw new BridgeException($"Urun bulunamadi (#{productId}).");
             purchase.Lines.Add(new PurchaseLine
             {
@@ -71,7 +71,7 @@ public sealed partial class PosBridge
     {
         var purchase = new Purchase
         {
-            TerminalId = cad.TerminalId(),
+            TerminalId = _settings.TerminalId(),
             VatIncluded = Bool(p, "kdvDahil"),
         };
         FillPurchaseLines(purchase, p);
@@ -110,7 +110,7 @@ public sealed partial class PosBridge
     {
         if (!CheckPermission("urun"))
             return PermissionResponse("urun");
-        var product = cab.FindById(Long(p, "urunId"))
+        var product = _products.FindById(Long(p, "urunId"))
             ?? throw new BridgeException("Urun bulunamadi.");
         var quantity = Long(p, "miktarMilli");
         if (quantity <= 0)
@@ -118,9 +118,9 @@ public sealed partial class PosBridge
         var cost = OptionalLong(p, "alisKurus");
         var purchase = new Purchase
         {
-            TerminalId = cad.TerminalId(),
-            UserId = cal.CurrentUserId,
-            UserName = cal.CurrentUserName,
+            TerminalId = _settings.TerminalId(),
+            UserId = _session.CurrentUserId,
+            UserName = _session.CurrentUserName,
             Note = "Hizli stok girisi",
             VatIncluded = Bool(p, "kdvDahil"),
         };
@@ -139,9 +139,9 @@ public sealed partial class PosBridge
             SalePriceCents = OptionalLong(p, "satisKurus"),
         });
         long id;
-        try { id = cai.Save(purchase); }
+        try { id = _purchases.Save(purchase); }
         catch (InvalidOperationException ex) { throw new BridgeException(ex.Message); }
-        var fresh = cab.FindById(product.Id)!;
+        var fresh = _products.FindById(product.Id)!;
         return new
         {
             id,
@@ -161,11 +161,11 @@ public sealed partial class PosBridge
         var from = until.AddDays(-Math.Abs(days));
         var supplier = OptionalLong(p, "tedarikciId");
         var limit = (int)(OptionalLong(p, "limit") ?? 200);
-        var rows = cai.List(from, until, supplier, limit + 1);
+        var rows = _purchases.List(from, until, supplier, limit + 1);
         var truncated = rows.Count > limit;
         if (truncated) rows.RemoveRange(limit, rows.Count - limit);
         // S24: özet, yüklenen rows listesinden DEĞİL tamamından hesaplanır (tavan şeffaf).
-        var (count, totalCents) = cai.Summary(from, until, supplier);
+        var (count, totalCents) = _purchases.Summary(from, until, supplier);
         return new
         {
             liste = rows.Select(ToDto).ToArray(),
@@ -179,11 +179,11 @@ public sealed partial class PosBridge
 
     private object PurchaseDetail(long id)
     {
-        var purchase = cai.FindById(id) ?? throw new BridgeException("Fatura bulunamadi.");
+        var purchase = _purchases.FindById(id) ?? throw new BridgeException("Fatura bulunamadi.");
         return new
         {
             fatura = ToDto(purchase),
-            satirlar = cai.Lines(id).Select(l => new
+            satirlar = _purchases.Lines(id).Select(l => new
             {
                 urunId = l.ProductId,
                 urun = l.Name,
@@ -235,7 +235,7 @@ public sealed partial class PosBridge
         long? customerId = p.ValueKind == JsonValueKind.Object
             && p.TryGetProperty("musteriId", out var c) && c.ValueKind == JsonValueKind.Number
             ? c.GetInt64() : null;
-        var result = bzz.SetCustomer(customerId);
+        var result = _sales.SetCustomer(customerId);
         if (!result.Ok) throw new BridgeException(result.Error!);
         return CartState(null);
     }
@@ -252,19 +252,19 @@ public sealed partial class PosBridge
     /// hep görünüyordu).</summary>
     private object SessionState()
     {
-        var staff = cal.CurrentUserId is { } uid
-            ? cbs.Staff().FirstOrDefault(s => s.UserId == uid) : null;
+        var staff = _session.CurrentUserId is { } uid
+            ? _chain.Staff(null).FirstOrDefault(s => s.UserId == uid) : null;
         return new
         {
-            requiresSignIn = cal.RequiresSignIn,
-            signedIn = cal.IsSignedIn,
-            name = cal.CurrentUserName,
-            manager = cal.CurrentUser?.Role == UserRole.Manager,
-            permissions = cal.CurrentUser?.Granted.ToArray() ?? Array.Empty<string>(),
-            initials = Initials(cal.CurrentUserName),
+            requiresSignIn = _session.RequiresSignIn,
+            signedIn = _session.IsSignedIn,
+            name = _session.CurrentUserName,
+            manager = _session.CurrentUser?.Role == UserRole.Manager,
+            permissions = _session.CurrentUser?.Granted.ToArray() ?? Array.Empty<string>(),
+            initials = Initials(_session.CurrentUserName),
             staffNo = staff?.StaffNo,
             storeRole = staff?.StoreRole ?? "personel",
-            canManageStore = !cal.RequiresSignIn || StoreRole.CanManageStore(staff?.StoreRole)
+            canManageStore = !_session.RequiresSignIn || StoreRole.CanManageStore(staff?.StoreRole)
                 || CurrentScope() == "merkez",
             scope = CurrentScope(),
             headquarters = CurrentScope() == "merkez",
@@ -284,15 +284,15 @@ public sealed partial class PosBridge
     /// tanımlı değilken yönetici.</summary>
     private string CurrentScope()
     {
-        if (!cal.RequiresSignIn) return "merkez"; // PIN'siz tek kasa kurulumu
-        if (cal.CurrentUserId is not { } userId) return "magaza";
-        using var connection = ccb.OpenConnection();
+        if (!_session.RequiresSignIn) return "merkez"; // PIN'siz tek kasa kurulumu
+        if (_session.CurrentUserId is not { } userId) return "magaza";
+        using var connection = _database.OpenConnection();
         using var command = connection.CreateCommand();
         command.CommandText = "SELECT COALESCE(scope, 'magaza') FROM app_user WHERE id = $id";
         command.Parameters.AddWithValue("$id", userId);
         var scope = command.ExecuteScalar() as string ?? "magaza";
         if (scope == "merkez") return scope;
-        return cal.CurrentUser?.Role == UserRole.Manager && !HeadquartersDefined()
+        return _session.CurrentUser?.Role == UserRole.Manager && !HeadquartersDefined()
             ? "merkez" : scope;
     }
 
@@ -300,7 +300,7 @@ public sealed partial class PosBridge
     /// Son merkez kullanıcı şubeye çevrilirse/pasifleştirilirse magazalar yetim kalır.</summary>
     private bool LastActiveHeadquarters(long userId)
     {
-        using var connection = ccb.OpenConnection();
+        using var connection = _database.OpenConnection();
         using var command = connection.CreateCommand();
         command.CommandText = "SELECT COUNT(*) FROM app_user\r\nWHERE scope = 'merkez' AND is_active = 1 AND id <> $id";
         command.Parameters.AddWithValue("$id", userId);
@@ -310,7 +310,7 @@ public sealed partial class PosBridge
     /// <summary>İşletmede EN AZ BİR aktif merkez kullanıcı tanımlı mı? (ilk kurulum kapısı)</summary>
     private bool HeadquartersDefined()
     {
-        using var connection = ccb.OpenConnection();
+        using var connection = _database.OpenConnection();
         using var command = connection.CreateCommand();
         command.CommandText = "SELECT EXISTS(SELECT 1 FROM app_user WHERE scope = 'merkez' AND is_active = 1)";
         return Convert.ToInt64(command.ExecuteScalar()) == 1;
@@ -319,7 +319,7 @@ public sealed partial class PosBridge
     private void SetScope(long userId, string scope)
     {
         if (!UserScope.IsValid(scope)) throw new BridgeException("Gecersiz kapsam.");
-        using var connection = ccb.OpenConnection();
+        using var connection = _database.OpenConnection();
         using var command = connection.CreateCommand();
         command.CommandText = "UPDATE app_user SET scope = $s WHERE id = $id";
         command.Parameters.AddWithValue("$s", scope);
@@ -329,7 +329,7 @@ public sealed partial class PosBridge
 
     private string ScopeOf(long userId)
     {
-        using var connection = ccb.OpenConnection();
+        using var connection = _database.OpenConnection();
         using var command = connection.CreateCommand();
         command.CommandText = "SELECT COALESCE(scope, 'magaza') FROM app_user WHERE id = $id";
         command.Parameters.AddWithValue("$id", userId);
@@ -338,7 +338,7 @@ public sealed partial class PosBridge
 
     private object SignIn(string pin)
     {
-        if (!cal.SignIn(pin))
+        if (!_session.SignIn(pin))
             throw new BridgeException("PIN hatali.");
         return SessionState();
     }
@@ -348,27 +348,27 @@ public sealed partial class PosBridge
     {
         var username = String(p, "kullaniciAdi").Trim();
         var password = String(p, "sifre");
-        if (!cal.SignInWithPassword(username, password))
+        if (!_session.SignInWithPassword(username, password))
             throw new BridgeException("Kullanici adi veya sifre hatali.");
         return SessionState();
     }
 
     private object SignOut()
     {
-        var shift = caf.Current(cad.TerminalId());
-        if (shift is not null && cal.CurrentUserName is { } currentName &&
+        var shift = _shifts.Current(_settings.TerminalId());
+        if (shift is not null && _session.CurrentUserName is { } currentName &&
             string.Equals(shift.UserName, currentName, StringComparison.Ordinal))
         {
             throw new BridgeException(
                 "Vardiyaniz acik. Cikis icin once cekme belgesi (Z raporu) alip kasa sayimini tamamlayin.");
         }
-        cal.SignOut();
+        _session.SignOut();
         return SessionState();
     }
 
     private object ManagerApprove(string pin, string permission)
     {
-        if (!cal.ManagerOverride(pin, permission, null))
+        if (!_session.ManagerOverride(pin, permission, null))
             throw new BridgeException("Onay verilemedi: PIN hatali veya bu yetkisi yok.");
         _pendingApproval = permission;
         return new { onay = true };
@@ -378,7 +378,7 @@ public sealed partial class PosBridge
     /// satış/iade/para çekme/gider isteği tekrar PIN sormadan işleniyordu.</summary>
     internal bool CheckPermission(string permission)
     {
-        if (cal.Can(permission))
+        if (_session.Can(permission))
             return true;
         if (_pendingApproval == permission)
         {
@@ -398,11 +398,11 @@ public sealed partial class PosBridge
 
     private object UserList()
     {
-        var usernames = cag.Usernames();
+        var usernames = _users.Usernames();
         return new
         {
             musteri = CurrentScope() == "merkez",
-            liste = cag.All(includeInactive: false).Select(user => new
+            liste = _users.All(onlyActive: true).Select(user => new
             {
                 id = user.Id,
                 ad = user.Name,
@@ -423,7 +423,7 @@ public sealed partial class PosBridge
         if (name.Length < 3) throw new BridgeException("Kullanici adi en az 3 karakter olmali.");
         if (!name.All(c => c is >= 'a' and <= 'z' or >= '0' and <= '9' or '_' or '.'))
             throw new BridgeException("Kullanici adi yalnizca ingilizce harf, rakam, nokta ve alt cizgi icerebilir (ornek: kasiyer1, kasa.01).");
-        var owner = cag.UsernameOwner(name);
+        var owner = _users.UsernameOwner(name);
         if (owner.HasValue && owner != excludeUserId)
             throw new BridgeException($"'{name}' kullanici adi baska bir personelde.");
         return name;
@@ -442,19 +442,19 @@ public sealed partial class PosBridge
         var manager = Bool(p, "yonetici");
         var perms = ReadPermissions(p);
         var username = NormalizeUsername(p, null);
-        var id = cag.Insert(new AppUser
+        var id = _users.Insert(new AppUser
         {
             Name = name,
             Role = manager ? UserRole.Manager : UserRole.Cashier,
             Granted = manager ? new List<string>() : perms,
         }, pin);
         if (username is not null)
-            cag.SetUsername(id, username);
+            _users.SetUsername(id, username);
         // Kapsam yalnız merkez kullanıcının elindedir.
         if (CurrentScope() == "merkez" && OptionalString(p, "kapsam") is { } newScope)
             SetScope(id, newScope);
-        ccf.Write("personel.ekle", cad.TerminalId(), cal.CurrentUserName,
-            cal.CurrentUserId, "app_user", id, newValue: name);
+        _audit.Write("personel.ekle", _settings.TerminalId(), _session.CurrentUserName,
+            _session.CurrentUserId, "app_user", id, newValue: name);
         return UserList();
     }
 
@@ -463,7 +463,7 @@ public sealed partial class PosBridge
         if (!CheckPermission("kullanici"))
             return PermissionResponse("kullanici");
         var id = Long(p, "id");
-        var user = cag.FindById(id) ?? throw new BridgeException("Personel bulunamadi.");
+        var user = _users.FindById(id) ?? throw new BridgeException("Personel bulunamadi.");
         user.Name = String(p, "ad").Trim();
         user.Role = Bool(p, "yonetici") ? UserRole.Manager : UserRole.Cashier;
         user.IsActive = Bool(p, "aktif");
@@ -482,12 +482,12 @@ public sealed partial class PosBridge
         var losingHq = before == "merkez" && (next == "magaza" || !user.IsActive);
         if (losingHq && LastActiveHeadquarters(id))
             throw new BridgeException("Bu, tanimli tek merkez kullanicisi. Once baska bir merkez kullanicisi tanimlayin.");
-        cag.Update(user, string.IsNullOrWhiteSpace(pin) ? null : pin.Trim());
-        cag.SetUsername(id, username);
+        _users.Update(user, string.IsNullOrWhiteSpace(pin) ? null : pin.Trim());
+        _users.SetUsername(id, username);
         if (next is not null)
             SetScope(id, next);
-        ccf.Write("personel.guncelle", cad.TerminalId(), cal.CurrentUserName,
-            cal.CurrentUserId, "app_user", id, newValue: user.Name);
+        _audit.Write("personel.guncelle", _settings.TerminalId(), _session.CurrentUserName,
+            _session.CurrentUserId, "app_user", id, newValue: user.Name);
         return UserList();
     }
 
@@ -519,18 +519,18 @@ public sealed partial class PosBridge
         var lengthKeys = key == "terazi.barkod.kod_uzunluk" || key == "terazi.barkod.deger_uzunluk";
         if (lengthKeys && (!int.TryParse(value, out var len) || len < 1 || len > 9))
             throw new BridgeException("Hane uzunlugu 1-9 arasinda olmali.");
-        if (key == "fis.logo_yolu" && value.Trim().Length > 0 && !cao.ValidateReceiptLogo(value))
+        if (key == "fis.logo_yolu" && value.Trim().Length > 0 && !_printer.ValidateReceiptLogo(value))
             throw new BridgeException("Logo dosyasi okunamadi (bulunamadi, cok buyuk (>5MB), cok yuksek cozunurluklu (>8 milyon piksel) veya desteklenmeyen/bozuk bicimde olabilir).");
-        cad.Set(key, value);
-        ccf.Write("ayar.degistir", cad.TerminalId(),
-            cal.CurrentUserName, cal.CurrentUserId,
+        _settings.Set(key, value);
+        _audit.Write("ayar.degistir", _settings.TerminalId(),
+            _session.CurrentUserName, _session.CurrentUserId,
             "setting",
             newValue: SettingsRepository.AuditValue(key, value));
         if (key.StartsWith("kural.", StringComparison.Ordinal))
         {
             // Çalışan kasaya da uygula.
-            App.ApplyBusinessRules(bzz, cad);
-            App.ApplyCostMethod(cai, cad);
+            AppComposition.ApplyBusinessRules(_sales, _settings);
+            AppComposition.ApplyCostMethod(_purchases, _settings);
         }
 
         return StoreSettings();
@@ -540,8 +540,8 @@ public sealed partial class PosBridge
         JsonElement p, PaymentKind kind)
     {
         if (OptionalLong(p, "aracId") is { } id)
-            return cbi.Find(id);
-        var matches = cbi.List(activeOnly: true)
+            return _methods.Find(id);
+        var matches = _methods.List(onlyActive: true)
             .Where(row => row.Kind == kind)
             .ToList();
         return matches.Count == 1 ? matches[0] : null;

@@ -17,17 +17,17 @@ public sealed partial class PosBridge
     private object Dispatch(string method, JsonElement p) => method switch
     {
         "sepet.durum" => CartState(null),
-        "sepet.barkod" => Ensure(bzz.AddByBarcode(String(p, "barkod"))),
-        "sepet.urunEkle" => Ensure(bzz.AddByProductId(Long(p, "urunId"), Long(p, "miktarMilli"))),
-        "sepet.miktar" => Ensure(bzz.SetQuantity(Int(p, "satir"), Long(p, "miktarMilli"))),
-        "sepet.fiyat" => Ensure(bzz.SetUnitPrice(Int(p, "satir"), Long(p, "birimFiyatKurus"))),
-        "sepet.sil" => Ensure(bzz.RemoveLine(Int(p, "satir"), OptionalLong(p, "sebepId"), OptionalString(p, "not"))),
-        "sepet.indirim" => Ensure(bzz.SetSaleDiscount(Long(p, "indirimKurus"), OptionalLong(p, "sebepId"))),
+        "sepet.barkod" => Ensure(_sales.AddByBarcode(String(p, "barkod"))),
+        "sepet.urunEkle" => Ensure(_sales.AddByProductId(Long(p, "urunId"), Long(p, "miktarMilli"))),
+        "sepet.miktar" => Ensure(_sales.SetQuantity(Int(p, "satir"), Long(p, "miktarMilli"))),
+        "sepet.fiyat" => Ensure(_sales.SetUnitPrice(Int(p, "satir"), Long(p, "birimFiyatKurus"))),
+        "sepet.sil" => Ensure(_sales.RemoveLine(Int(p, "satir"), OptionalLong(p, "sebepId"), OptionalString(p, "not"))),
+        "sepet.indirim" => Ensure(_sales.SetSaleDiscount(Long(p, "indirimKurus"), OptionalLong(p, "sebepId"))),
         "sepet.temizle" => Clear(p),
         "sepet.dara" => SetTare(Long(p, "daraMilli")),
-        "sepet.yasOnayi" => Ensure(bzz.ConfirmAgeAndAdd(Long(p, "urunId"), Long(p, "miktarMilli"), Bool(p, "teraziden"))),
+        "sepet.yasOnayi" => Ensure(_sales.ConfirmAgeAndAdd(Long(p, "urunId"), Long(p, "miktarMilli"), Bool(p, "teraziden"))),
         "sepet.odemeEkle" => AddPayment(p),
-        "sepet.odemeSil" => Ensure(bzz.RemovePayment(Int(p, "sira"))),
+        "sepet.odemeSil" => Ensure(_sales.RemovePayment(Int(p, "sira"))),
         "sepet.fiyatListeSec" => SetCartPriceList(p),
         "beklet.al" => Park(p),
         "beklet.liste" => ParkedList(),
@@ -276,13 +276,13 @@ public sealed partial class PosBridge
 
     private object SetTare(long tareMilli)
     {
-        SaleResult result = bzz.SetTare(tareMilli);
+        SaleResult result = _sales.SetTare(tareMilli);
         if (!result.Ok)
             throw new BridgeException(result.Error);
 
         if (tareMilli > 0)
         {
-            ccf.Write("dara.ayarla", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+            _audit.Write("dara.ayarla", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
                 null, null, null, Quantity.Format(tareMilli, Unit.Kilogram), null, null);
         }
         return CartState(null);
@@ -290,7 +290,7 @@ public sealed partial class PosBridge
 
     private object Clear(JsonElement p)
     {
-        SaleResult result = bzz.CancelCurrent(OptionalLong(p, "sebepId"));
+        SaleResult result = _sales.CancelCurrent(OptionalLong(p, "sebepId"));
         if (result.NeedsPermission != null)
             return PermissionResponse(result.NeedsPermission);
         if (!result.Ok)
@@ -299,7 +299,7 @@ public sealed partial class PosBridge
     }
 
     private object BackupList() =>
-        cak.List()
+        _backups.List()
             .Select(item => new
             {
                 yol = item.Path,
@@ -314,10 +314,10 @@ public sealed partial class PosBridge
         if (!CheckPermission("kullanici"))
             return PermissionResponse("kullanici");
 
-        BackupInfo backup = cak.Create("elle");
-        ccf.Write("yedek.al", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        BackupInfo backup = _backups.Create("elle");
+        _audit.Write("yedek.al", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             null, null, null, Path.GetFileName(backup.Path), null, null);
-        cci.LogInformation("Yedek alindi: {Path}", backup.Path);
+        _logger.LogInformation("Yedek alindi: {Path}", backup.Path);
         return BackupList();
     }
 
@@ -327,18 +327,18 @@ public sealed partial class PosBridge
             return PermissionResponse("kullanici");
 
         string path = String(p, "yol");
-        if (!cak.List().Any(item => item.Path == path))
+        if (!_backups.List().Any(item => item.Path == path))
             throw new BridgeException("Gecersiz yedek dosyasi.");
 
-        string safetyBackup = cak.Restore(path);
-        ccf.Write("yedek.geriYukle", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        string safetyBackup = _backups.Restore(path);
+        _audit.Write("yedek.geriYukle", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             null, null, null, Path.GetFileName(path), null, null);
-        cci.LogWarning("Geri yukleme yapildi: {Path} (geri yukleme oncesi guvenlik yedegi: {Safety})", path, safetyBackup);
+        _logger.LogWarning("Geri yukleme yapildi: {Path} (geri yukleme oncesi guvenlik yedegi: {Safety})", path, safetyBackup);
         return new { ok = true, guvenlikYedegi = Path.GetFileName(safetyBackup) };
     }
 
     private object KurtarmaState() =>
-        new { tamamlandi = KurtarmaDeposu.TamamlandiMi(KurtarmaZarfYolu), yetkili = cal.Can("kullanici") };
+        new { tamamlandi = KurtarmaDeposu.TamamlandiMi(KurtarmaZarfYolu), yetkili = _session.Can("kullanici") };
 
     private object KurtarmaKur()
     {
@@ -350,9 +350,9 @@ public sealed partial class PosBridge
             throw new BridgeException("Kurtarma kodu zaten olusturulmus - yenilemek icin ayri islem kullanilmali.");
 
         string kod = KurtarmaDeposu.Kur(KurtarmaVeriAnahtari, zarfYolu);
-        ccf.Write("kurtarma.kuruldu", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        _audit.Write("kurtarma.kuruldu", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             null, null, null, null, null, null);
-        cci.LogInformation("Kurtarma kodu ilk kez olusturuldu (onay bekleniyor).");
+        _logger.LogInformation("Kurtarma kodu ilk kez olusturuldu (onay bekleniyor).");
         return new { kod };
     }
 
@@ -366,7 +366,7 @@ public sealed partial class PosBridge
             throw new BridgeException("Once kurtarma kodu olusturulmali.");
 
         KurtarmaDeposu.Onayla(zarfYolu);
-        ccf.Write("kurtarma.onaylandi", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        _audit.Write("kurtarma.onaylandi", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             null, null, null, null, null, null);
         return new { ok = true };
     }
@@ -377,9 +377,9 @@ public sealed partial class PosBridge
             return PermissionResponse("kullanici");
 
         string kod = KurtarmaDeposu.Kur(KurtarmaVeriAnahtari, KurtarmaZarfYolu);
-        ccf.Write("kurtarma.yenilendi", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId,
+        _audit.Write("kurtarma.yenilendi", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,
             null, null, null, null, null, null);
-        cci.LogWarning("Kurtarma kodu YENILENDI - eski koda gomulu eski MPBAK2 yedekler artik yeni kodla acilmaz.");
+        _logger.LogWarning("Kurtarma kodu YENILENDI - eski koda gomulu eski MPBAK2 yedekler artik yeni kodla acilmaz.");
         return new { kod };
     }
 }

@@ -16,8 +16,30 @@ public sealed partial class PosBridge
             return PermissionResponse("rapor");
         }
         (var start, var end) = LocalDayRange();
-        var status = cau.ForRange(cad.TerminalId(), start, end);
-        return new ff<string, string, string, string, string, string, string, string, string, string, long, string, string, string, int, string, long?, string, int, List<string>>(Money.Format(status.CarriedOverCents), Money.Format(status.CashSalesCents), Money.Format(status.CardSalesCents), Money.Format(status.CreditSalesCents), Money.Format(status.CashRefundsCents), Money.Format(status.CashInCents), Money.Format(status.CashOutCents), Money.Format(status.ExpenseCashCents), Money.Format(status.ExpenseOtherCents), Money.Format(status.TransferCents), status.ExpectedCashCents, Money.Format(status.ExpectedCashCents), Money.Format(status.SupplierDebtCents), Money.Format(status.CustomerReceivableCents), status.CustomerCount, Money.Format(status.StockValueCents), status.GrossProfitCents, status.GrossProfitCents.HasValue ? Money.Format(status.GrossProfitCents.Value) : null, status.UnknownCostLineCount, cau.ExpenseCategories(20));
+        var status = _cashStatus.ForRange(_settings.TerminalId(), start, end);
+        return new
+        {
+            devir = Money.Format(status.CarriedOverCents),
+            nakitSatis = Money.Format(status.CashSalesCents),
+            kartSatis = Money.Format(status.CardSalesCents),
+            veresiyeSatis = Money.Format(status.CreditSalesCents),
+            nakitIade = Money.Format(status.CashRefundsCents),
+            kasayaGiren = Money.Format(status.CashInCents),
+            kasadanCikan = Money.Format(status.CashOutCents),
+            nakitGider = Money.Format(status.ExpenseCashCents),
+            digerGider = Money.Format(status.ExpenseOtherCents),
+            transfer = Money.Format(status.TransferCents),
+            beklenenNakitKurus = status.ExpectedCashCents,
+            beklenenNakit = Money.Format(status.ExpectedCashCents),
+            tedarikciBorcu = Money.Format(status.SupplierDebtCents),
+            musteriAlacagi = Money.Format(status.CustomerReceivableCents),
+            musteriSayisi = status.CustomerCount,
+            stokDegeri = Money.Format(status.StockValueCents),
+            brutKarKurus = status.GrossProfitCents,
+            brutKar = status.GrossProfitCents.HasValue ? Money.Format(status.GrossProfitCents.Value) : null,
+            maliyetsizSatir = status.UnknownCostLineCount,
+            giderKategorileri = _cashStatus.ExpenseCategories(20)
+        };
     }
 
     private object ExpenseBreakdown()
@@ -27,8 +49,8 @@ public sealed partial class PosBridge
             return PermissionResponse("rapor");
         }
         (var start, var end) = LocalDayRange();
-        return cau.Expenses(cad.TerminalId(), start, end)
-            .Select(row => new fg<string, string, int>(row.Category, Money.Format(row.AmountCents), row.Count))
+        return _cashStatus.Expenses(_settings.TerminalId(), start, end)
+            .Select(row => new { kategori = row.Category, tutar = Money.Format(row.AmountCents), adet = row.Count })
             .ToArray();
     }
 
@@ -40,10 +62,22 @@ public sealed partial class PosBridge
 
     private object CountState()
     {
-        var open = cat.FindOpen();
-        if (open is null) return new fh<bool>(false);
-        (var lines, var counted, var differences, var expected) = cat.Summary(open.Id);
-        return new fi<bool, long, string, string, string, int, int, int, long, string>(true, open.Id, open.Note, open.UserName, open.CreatedAt.ToLocalTime().ToString("dd.MM.yyyy HH:mm"), lines, counted, differences, expected, Money.Format(expected));
+        var open = _stockCounts.FindOpen();
+        if (open is null) return new { acik = false };
+        (var lines, var counted, var differences, var expected) = _stockCounts.Summary(open.Id);
+        return new
+        {
+            acik = true,
+            id = open.Id,
+            aciklama = open.Note,
+            kullanici = open.UserName,
+            tarih = open.CreatedAt.ToLocalTime().ToString("dd.MM.yyyy HH:mm"),
+            satir = lines,
+            sayilan = counted,
+            farkli = differences,
+            farkKurus = expected,
+            farkTutar = Money.Format(expected)
+        };
     }
 
     private object OpenCount(JsonElement p)
@@ -52,20 +86,35 @@ public sealed partial class PosBridge
         {
             return PermissionResponse("urun");
         }
-        if (cat.FindOpen() is not null)
+        if (_stockCounts.FindOpen() is not null)
         {
             throw new BridgeException("Zaten acik bir sayim var. Once onu tamamlayin veya iptal edin.");
         }
-        var id = cat.Open(OptionalLong(p, "kategoriId"), OptionalString(p, "aciklama"), cad.TerminalId(), cal.CurrentUserId, cal.CurrentUserName);
-        ccf.Write("sayim.ac", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId, "stock_count", id);
+        var id = _stockCounts.Open(OptionalLong(p, "kategoriId"), OptionalString(p, "aciklama"), _settings.TerminalId(), _session.CurrentUserId, _session.CurrentUserName);
+        _audit.Write("sayim.ac", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId, "stock_count", id);
         return CountState();
     }
 
     private object CountLines(JsonElement p)
     {
         var id = Long(p, "id");
-        return cat.Lines(id, Bool(p, "sadeceFarkli"), OptionalString(p, "terim")).Take(500)
-            .Select(line => new fj<long, string, string, string, bool, long, string, long?, string, long, string?, string?, bool>(line.ProductId, line.Name, line.Barcode, Quantity.UnitSuffix(line.Unit), line.Unit != QuantityMode.Unit, line.ExpectedMilli, Quantity.Format(line.ExpectedMilli, line.Unit), line.CountedMilli, line.CountedMilli.HasValue ? Quantity.Format(line.CountedMilli.Value, line.Unit) : null, line.DifferenceMilli, line.Counted ? Quantity.Format(line.DifferenceMilli, line.Unit) : null, line.Counted ? Money.Format(line.DifferenceCents) : null, line.Counted))
+        return _stockCounts.Lines(id, Bool(p, "sadeceFarkli"), OptionalString(p, "terim")).Take(500)
+            .Select(line => new
+            {
+                urunId = line.ProductId,
+                ad = line.Name,
+                barkod = line.Barcode,
+                birim = Quantity.UnitSuffix(line.Unit),
+                teraziMi = line.Unit != Unit.Piece,
+                beklenenMilli = line.ExpectedMilli,
+                beklenen = Quantity.Format(line.ExpectedMilli, line.Unit),
+                sayilanMilli = line.CountedMilli,
+                sayilan = line.CountedMilli.HasValue ? Quantity.Format(line.CountedMilli.Value, line.Unit) : null,
+                farkMilli = line.DifferenceMilli,
+                fark = line.Counted ? Quantity.Format(line.DifferenceMilli, line.Unit) : null,
+                farkTutar = line.Counted ? Money.Format(line.DifferenceCents) : null,
+                sayildi = line.Counted
+            })
             .ToArray();
     }
 
@@ -78,7 +127,7 @@ public sealed partial class PosBridge
         {
             throw new BridgeException("Sayim miktari negatif olamaz.");
         }
-        cat.SetCounted(id, productId, milli);
+        _stockCounts.SetCounted(id, productId, milli);
         return CountState();
     }
 
@@ -95,7 +144,9 @@ public sealed partial class PosBridge
             CheckFileExists = true,
         };
         var ok = Application.Current.Dispatcher.Invoke(() => dialog.ShowDialog()) == true;
-        return ok ? new fk<bool, string, string>(true, dialog.FileName, Path.GetFileName(dialog.FileName)) : new fk<bool, string, string>(false, null, null);
+        return ok
+            ? new { ok = true, yol = (string?)dialog.FileName, ad = (string?)Path.GetFileName(dialog.FileName) }
+            : new { ok = false, yol = (string?)null, ad = (string?)null };
     }
 
     private object ImportCount(JsonElement p)
@@ -105,7 +156,7 @@ public sealed partial class PosBridge
             return PermissionResponse("urun");
         }
         var id = Long(p, "id");
-        var count = cat.Find(id) ?? throw new BridgeException("Sayim bulunamadi.");
+        var count = _stockCounts.Find(id) ?? throw new BridgeException("Sayim bulunamadi.");
         if (count.IsCompleted)
         {
             throw new BridgeException("Tamamlanmis sayima aktarim yapilamaz.");
@@ -122,13 +173,20 @@ public sealed partial class PosBridge
         {
             throw new BridgeException("Dosya okunamadi: " + exception.Message);
         }
-        result = cbn.Read(rows);
+        result = _countImport.Read(rows);
         foreach ((var productId, var milli) in result.Totals)
         {
-            cat.SetCounted(id, productId, milli);
+            _stockCounts.SetCounted(id, productId, milli);
         }
-        ccf.Write("sayim.iceriAktar", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId, "stock_count", id, detail: $"{result.Totals.Count} urun", reason: Path.GetFileName(path));
-        return new fl<int, string[], int, int, object>(result.Totals.Count, result.Missing.ToArray(), result.Missing.Count, result.Invalid, CountState());
+        _audit.Write("sayim.iceriAktar", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId, "stock_count", id, detail: $"{result.Totals.Count} urun", reason: Path.GetFileName(path));
+        return new
+        {
+            aktarilan = result.Totals.Count,
+            bulunamayan = result.Missing.ToArray(),
+            bulunamayanAdet = result.Missing.Count,
+            hatali = result.Invalid,
+            durum = CountState()
+        };
     }
 
     private object ExportCount(JsonElement p)
@@ -138,8 +196,8 @@ public sealed partial class PosBridge
             return PermissionResponse("rapor");
         }
         var id = Long(p, "id");
-        var count = cat.Find(id) ?? throw new BridgeException("Sayim bulunamadi.");
-        var lines = cat.Lines(id, count.IsCompleted);
+        var count = _stockCounts.Find(id) ?? throw new BridgeException("Sayim bulunamadi.");
+        var lines = _stockCounts.Lines(id, count.IsCompleted);
         var dialog = new Microsoft.Win32.SaveFileDialog
         {
             Title = "Sayim listesini kaydet",
@@ -149,7 +207,7 @@ public sealed partial class PosBridge
         };
         if (Application.Current.Dispatcher.Invoke(() => dialog.ShowDialog()) != true)
         {
-            return new fm<bool>(false);
+            return new { ok = false };
         }
         var headers = count.IsCompleted
             ? new[] { "Barkod", "Urun", "Beklenen", "Sayilan", "Fark", "Fark Tutari" }
@@ -182,7 +240,7 @@ public sealed partial class PosBridge
         {
             throw new BridgeException("Dosya yazilamadi: " + exception.Message);
         }
-        return new fn<bool, int, string>(true, rowsOut.Count, dialog.FileName);
+        return new { ok = true, adet = rowsOut.Count, yol = dialog.FileName };
     }
 
     private object CompleteCount(JsonElement p)
@@ -192,10 +250,10 @@ public sealed partial class PosBridge
             return PermissionResponse("urun");
         }
         var id = Long(p, "id");
-        (var updated, var difference) = cat.Complete(id);
-        ccf.Write("sayim.tamamla", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId, "stock_count", id, detail: $"{updated} urun, fark {Money.Format(difference)}");
-        cci.LogInformation("Sayim tamamlandi: {Count}, {Updated} urun, fark {Difference} kurus", id, updated, difference);
-        return new fo<int, long, string>(updated, difference, Money.Format(difference));
+        (var updated, var difference) = _stockCounts.Complete(id);
+        _audit.Write("sayim.tamamla", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId, "stock_count", id, detail: $"{updated} urun, fark {Money.Format(difference)}");
+        _logger.LogInformation("Sayim tamamlandi: {Count}, {Updated} urun, fark {Difference} kurus", id, updated, difference);
+        return new { guncellenen = updated, farkKurus = difference, fark = Money.Format(difference) };
     }
 
     private object CancelCount(long countId)
@@ -204,8 +262,8 @@ public sealed partial class PosBridge
         {
             return PermissionResponse("urun");
         }
-        cat.Cancel(countId);
-        ccf.Write("sayim.iptal", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId, "stock_count", countId);
+        _stockCounts.Cancel(countId);
+        _audit.Write("sayim.iptal", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId, "stock_count", countId);
         return CountState();
     }
 
@@ -238,7 +296,7 @@ public sealed partial class PosBridge
         };
         if (Application.Current.Dispatcher.Invoke(() => dialog.ShowDialog()) != true)
         {
-            return new fm<bool>(false);
+            return new { ok = false };
         }
         try
         {
@@ -255,15 +313,15 @@ public sealed partial class PosBridge
         {
             throw new BridgeException("Dosya yazilamadi: " + exception.Message);
         }
-        ccf.Write("disa.aktar", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId, detail: $"{kind}: {rows.Count} kayit");
-        return new fp<bool, string, int>(true, Path.GetFileName(dialog.FileName), rows.Count);
+        _audit.Write("disa.aktar", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId, detail: $"{kind}: {rows.Count} kayit");
+        return new { ok = true, dosya = Path.GetFileName(dialog.FileName), adet = rows.Count };
     }
 
     private (List<string> headers, List<IReadOnlyList<string>> rows, string title) ProductExport()
     {
         List<string> headers = ["Barkod", "Kod", "Urun Adi", "Kategori", "Birim", "Satis Fiyati", "Alis Fiyati", "KDV", "Stok", "Kritik Stok", "Mensei", "SKT"];
-        var groupNames = cac.All().ToDictionary(g => g.Id, g => g.Name);
-        var all = cab.Search(null, null, 20000)
+        var groupNames = _groups.All().ToDictionary(g => g.Id, g => g.Name);
+        var all = _products.Search(null, null, 20000)
             .Select(product => new List<string>
             {
                 product.Barcode ?? "",
@@ -286,7 +344,7 @@ public sealed partial class PosBridge
     private (List<string> headers, List<IReadOnlyList<string>> rows, string title) CustomerExport(PartyKind kind)
     {
         List<string> headers = ["Ad", "Telefon", "Vergi No", "Adres", "Bakiye", "Limit", "Puan", "Aciklama"];
-        var rows = cah.Search(null, false, 20000, kind)
+        var rows = _customers.Search(null, false, 20000, kind)
             .Select(customer => new List<string>
             {
                 customer.Name,
@@ -306,7 +364,7 @@ public sealed partial class PosBridge
     {
         List<string> headers = ["Barkod", "Urun Adi", "Birim", "Stok", "Birim Maliyet", "Stok Degeri", "Kritik"];
         var overrides = CurrentStoreOverrides();
-        var rows = cab.Search(null, null, 20000)
+        var rows = _products.Search(null, null, 20000)
             .Where(product => product.TracksStock)
             .Select(product =>
             {
@@ -328,7 +386,23 @@ public sealed partial class PosBridge
 
     private object ScaleFormats()
     {
-        return new fq<fr<string, string, bool, string, string, int, bool, string>[], IReadOnlyList<string>, string, string>(car.AllFormats.Select(f => new fr<string, string, bool, string, string, int, bool, string>(f.Key, f.DisplayName, f.Custom, f.FileName, f.Separator.ToString(), f.CodePage, f.PriceInCents, f.Fields)).ToArray(), ScaleExportService.GecerliAlanlar, car.CurrentFormat.Key, car.Folder);
+        return new
+        {
+            markalar = _scaleExport.AllFormats.Select(f => new
+            {
+                kod = f.Key,
+                ad = f.DisplayName,
+                ozel = f.Custom,
+                dosyaAdi = f.FileName,
+                ayrac = f.Separator.ToString(),
+                kodSayfasi = f.CodePage,
+                fiyatKurus = f.PriceInCents,
+                alanlar = f.Fields
+            }).ToArray(),
+            gecerliAlanlar = ScaleExportService.GecerliAlanlar,
+            secili = _scaleExport.CurrentFormat.Key,
+            klasor = _scaleExport.Folder
+        };
     }
 
     private object SaveScaleProfile(JsonElement p)
@@ -350,7 +424,7 @@ public sealed partial class PosBridge
         };
         try
         {
-            car.SaveProfile(profile);
+            _scaleExport.SaveProfile(profile);
         }
         catch (InvalidOperationException exception)
         {
@@ -368,7 +442,7 @@ public sealed partial class PosBridge
         var key = OptionalString(p, "kod") ?? string.Empty;
         try
         {
-            car.DeleteProfile(key);
+            _scaleExport.DeleteProfile(key);
         }
         catch (InvalidOperationException exception)
         {
@@ -386,14 +460,20 @@ public sealed partial class PosBridge
         ScaleExportService.ExportResult result;
         try
         {
-            result = car.Export();
+            result = _scaleExport.Export();
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
-            throw new BridgeException("Terazi klasorune yazilamadi (" + car.Folder + "): " + exception.Message);
+            throw new BridgeException("Terazi klasorune yazilamadi (" + _scaleExport.Folder + "): " + exception.Message);
         }
-        ccf.Write("terazi.aktar", cad.TerminalId(), cal.CurrentUserName, cal.CurrentUserId, detail: $"{result.Count} urun -> {result.Path}");
-        cci.LogInformation("Terazi aktarimi: {Count} urun, {Path}", result.Count, result.Path);
-        return new fs<int, string, int, string[]>(result.Count, result.Path, result.Skipped.Count, result.Skipped.Take(20).ToArray());
+        _audit.Write("terazi.aktar", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId, detail: $"{result.Count} urun -> {result.Path}");
+        _logger.LogInformation("Terazi aktarimi: {Count} urun, {Path}", result.Count, result.Path);
+        return new
+        {
+            adet = result.Count,
+            yol = result.Path,
+            atlanan = result.Skipped.Count,
+            atlananlar = result.Skipped.Take(20).ToArray()
+        };
     }
 }
