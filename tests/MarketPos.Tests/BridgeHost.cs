@@ -1,0 +1,64 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using MarketPos.App;
+using MarketPos.App.Bridge;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace MarketPos.Tests;
+
+/// <summary>PosBridge as the App composes it (AppComposition), on a temporary database; one per test.</summary>
+public sealed class BridgeHost : IDisposable
+{
+    private int _id;
+
+    public BridgeHost()
+    {
+        Folder = Directory.CreateTempSubdirectory("marketpos-").FullName;
+        var key = RandomNumberGenerator.GetBytes(32);
+        var services = new ServiceCollection();
+        services.AddLogging();
+        AppComposition.AddServices(services, Path.Combine(Folder, "marketpos.db"), () => key);
+        Services = services.BuildServiceProvider();
+        AppComposition.Prepare(Services);
+        Bridge = Services.GetRequiredService<PosBridge>();
+    }
+
+    public string Folder { get; }
+    public ServiceProvider Services { get; }
+    public PosBridge Bridge { get; }
+
+    public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    /// <summary>Sends one frame and returns the whole reply (id, isSuccessful, result, errorMessage).</summary>
+    public async Task<JsonElement> Call(string method, object? parameters = null)
+    {
+        var frame = JsonSerializer.Serialize(new { id = ++_id, method, @params = parameters ?? new { } });
+        using var reply = JsonDocument.Parse(await Bridge.HandleAsync(frame));
+        return reply.RootElement.Clone();
+    }
+
+    /// <summary>Calls a method that must succeed and returns its result.</summary>
+    public async Task<JsonElement> Ok(string method, object? parameters = null)
+    {
+        var reply = await Call(method, parameters);
+        Assert.True(reply.GetProperty("isSuccessful").GetBoolean(),
+            method + ": " + (reply.TryGetProperty("errorMessage", out var e) ? e.ToString() : ""));
+        return reply.GetProperty("result");
+    }
+
+    /// <summary>Calls a method that must fail and returns its error message.</summary>
+    public async Task<string> Error(string method, object? parameters = null)
+    {
+        var reply = await Call(method, parameters);
+        Assert.False(reply.GetProperty("isSuccessful").GetBoolean(), method + " should have failed");
+        return reply.GetProperty("errorMessage").GetString()!;
+    }
+
+    public void Dispose()
+    {
+        Services.Dispose();
+        SqliteConnection.ClearAllPools();
+        try { Directory.Delete(Folder, recursive: true); } catch (IOException) { }
+    }
+}
