@@ -20,8 +20,8 @@ public static class AlanSifreleme
     private static byte[] AltAnahtar(byte[] veriAnahtari, string amac)
         => HKDF.DeriveKey(HashAlgorithmName.SHA256, veriAnahtari, 32, salt: null, info: Encoding.UTF8.GetBytes(amac));
 
-    // Alan degeri sifreleme (CustomerRepository telefonu). Bicim SettingsRepository'deki gizli
-    // ayar bicimiyle ayni: "enc:v1:" + base64(nonce 12 | tag 16 | sifreli metin), ek veri = baglam.
+    // Alan degeri sifreleme (SettingsRepository gizli ayarlari, CustomerRepository telefonu):
+    // "enc:v1:" + base64(nonce 12 | tag 16 | sifreli metin), ek veri = baglam.
     internal const string SifreliOnek = "enc:v1:";
 
     internal static bool SifreliMi(string saklanan) => saklanan.StartsWith(SifreliOnek, StringComparison.Ordinal);

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
 using MarketPos.Domain;
 
 namespace MarketPos.Data;
@@ -12,10 +10,7 @@ namespace MarketPos.Data;
 /// </summary>
 public sealed class SettingsRepository
 {
-    private const string SifreliOnek = "enc:v1:";
     private const string TerminalKey = "terminal.id";
-    private const int NonceSize = 12;
-    private const int TagSize = 16;
 
     /// <summary>Sifreli saklanan ve denetim kaydina maskeli yazilan ayarlar.</summary>
     private static readonly HashSet<string> SecretKeys = new(StringComparer.Ordinal)
@@ -45,7 +40,7 @@ public sealed class SettingsRepository
         var value = command.ExecuteScalar() as string;
         if (value is null) return null;
 
-        if (value.StartsWith(SifreliOnek, StringComparison.Ordinal))
+        if (AlanSifreleme.SifreliMi(value))
         {
             return Coz(key, value);
         }
@@ -136,32 +131,13 @@ public sealed class SettingsRepository
                 throw new InvalidOperationException($"'{key}' gizli ayari icin sifreleme anahtari yok; kesin modda duz yazilamaz.");
             return value;
         }
-        var plain = Encoding.UTF8.GetBytes(value);
-        var nonce = RandomNumberGenerator.GetBytes(NonceSize);
-        var tag = new byte[TagSize];
-        var cipher = new byte[plain.Length];
-        using (var aes = new AesGcm(alanSifrelemeAnahtari(), TagSize))
-            aes.Encrypt(nonce, plain, cipher, tag, Encoding.UTF8.GetBytes(key));
-        return SifreliOnek + Convert.ToBase64String([.. nonce, .. tag, .. cipher]);
+        return AlanSifreleme.Sifrele(alanSifrelemeAnahtari(), value, key);
     }
 
     private string Coz(string key, string stored)
     {
         if (alanSifrelemeAnahtari is null)
             throw new InvalidOperationException($"'{key}' ayari sifreli; sifreleme anahtari yok.");
-        var bytes = Convert.FromBase64String(stored[SifreliOnek.Length..]);
-        if (bytes.Length < NonceSize + TagSize)
-            throw new InvalidOperationException($"'{key}' ayarinin sifreli degeri bozuk.");
-        var plain = new byte[bytes.Length - NonceSize - TagSize];
-        try
-        {
-            using var aes = new AesGcm(alanSifrelemeAnahtari(), TagSize);
-            aes.Decrypt(bytes.AsSpan(0, NonceSize), bytes.AsSpan(NonceSize + TagSize), bytes.AsSpan(NonceSize, TagSize), plain, Encoding.UTF8.GetBytes(key));
-        }
-        catch (CryptographicException ex)
-        {
-            throw new InvalidOperationException($"'{key}' ayari cozulemedi (anahtar yanlis veya deger bozuk).", ex);
-        }
-        return Encoding.UTF8.GetString(plain);
+        return AlanSifreleme.Coz(alanSifrelemeAnahtari(), stored, key);
     }
 }
