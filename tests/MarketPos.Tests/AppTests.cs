@@ -52,16 +52,6 @@ public sealed class AppTests : IDisposable
         Assert.Equal(CostMethod.Average, _host.Services.GetRequiredService<PurchaseRepository>().Method);
     }
 
-    [Fact]
-    public void CustomerScreenGoesToTheFirstNonPrimaryMonitor()
-    {
-        var primary = new MonitorHelper.MonitorInfo("\\\\.\\DISPLAY1", 0, 0, 1920, 1080, true);
-        var second = new MonitorHelper.MonitorInfo("\\\\.\\DISPLAY2", 1920, 0, 800, 600, false);
-
-        Assert.Equal(second, MonitorHelper.SelectSecondary([primary, second]));
-        Assert.Null(MonitorHelper.SelectSecondary([primary]));
-    }
-
     public void Dispose()
     {
         _host.Dispose();

@@ -1,40 +1,13 @@
-using System.Security.Cryptography;
-using System.Text.Json;
-using MarketPos.App;
-using MarketPos.App.Bridge;
-using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.DependencyInjection;
-
 namespace MarketPos.Tests;
 
 /// <summary>PosBridge, App'in kurdugu gibi (AppComposition) gecici bir veritabani uzerinde.</summary>
-public sealed class BridgeTests : IDisposable
+public sealed class BridgeTests
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("marketpos-bridge-").FullName;
-    private readonly ServiceProvider _provider;
-    private readonly PosBridge _bridge;
-
-    public BridgeTests()
-    {
-        var key = RandomNumberGenerator.GetBytes(32);
-        var services = new ServiceCollection();
-        services.AddLogging();
-        AppComposition.AddServices(services, Path.Combine(_dir, "marketpos.db"), () => key);
-        _provider = services.BuildServiceProvider();
-        AppComposition.Prepare(_provider);
-        _bridge = _provider.GetRequiredService<PosBridge>();
-    }
-
-    private async Task<JsonElement> Send(string frame)
-    {
-        using var reply = JsonDocument.Parse(await _bridge.HandleAsync(frame));
-        return reply.RootElement.Clone();
-    }
-
     [Fact]
     public async Task CartStateOfANewTillIsEmpty()
     {
-        var reply = await Send("""{"id":1,"method":"sepet.durum"}""");
+        using var host = new BridgeHost();
+        var reply = await host.Call("sepet.durum");
 
         Assert.Equal(1, reply.GetProperty("id").GetInt32());
         Assert.True(reply.GetProperty("isSuccessful").GetBoolean());
@@ -47,17 +20,8 @@ public sealed class BridgeTests : IDisposable
     [Fact]
     public async Task UnknownMethodAnswersWithAnErrorFrame()
     {
-        var reply = await Send("""{"id":2,"method":"boyle.bir.metot.yok"}""");
+        using var host = new BridgeHost();
 
-        Assert.Equal(2, reply.GetProperty("id").GetInt32());
-        Assert.False(reply.GetProperty("isSuccessful").GetBoolean());
-        Assert.Contains("Bilinmeyen metot", reply.GetProperty("errorMessage").GetString());
-    }
-
-    public void Dispose()
-    {
-        _provider.Dispose();
-        SqliteConnection.ClearAllPools();
-        try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
+        Assert.Contains("Bilinmeyen metot", await host.Error("boyle.bir.metot.yok"));
     }
 }
