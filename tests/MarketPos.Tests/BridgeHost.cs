@@ -2,12 +2,19 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using MarketPos.App;
 using MarketPos.App.Bridge;
+using MarketPos.Data;
+using MarketPos.Services;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 
 namespace MarketPos.Tests;
 
-/// <summary>PosBridge as the App composes it (AppComposition), on a temporary database; one per test.</summary>
+/// <summary>
+/// PosBridge as the App composes it (AppComposition), on a temporary database; one per test. The folders the App
+/// keeps under the user's profile (backups, recovery envelope, customer-screen ads) go to the test's own folder,
+/// through the constructor parameters those classes already have.
+/// </summary>
 public sealed class BridgeHost : IDisposable
 {
     private int _id;
@@ -15,16 +22,23 @@ public sealed class BridgeHost : IDisposable
     public BridgeHost()
     {
         Folder = Directory.CreateTempSubdirectory("marketpos-").FullName;
-        var key = RandomNumberGenerator.GetBytes(32);
+        var database = Path.Combine(Folder, "marketpos.db");
         var services = new ServiceCollection();
         services.AddLogging();
-        AppComposition.AddServices(services, Path.Combine(Folder, "marketpos.db"), () => key);
+        AppComposition.AddServices(services, database, () => Key);
+        services.AddSingleton(sp => new BackupService(sp.GetRequiredService<Database>(), Path.Combine(Folder, "backups"),
+            database, () => Key, () => KurtarmaDeposu.ZarfBaytlariniOkuVarsa(ZarfYolu)));
+        services.AddSingleton(sp => new CustomerScreenAdStore(
+            sp.GetRequiredService<ILogger<CustomerScreenAdStore>>(), Path.Combine(Folder, "ekran-reklam")));
+        services.AddSingleton(sp => ActivatorUtilities.CreateInstance<PosBridge>(sp, (Func<byte[]?>)(() => Key), ZarfYolu));
         Services = services.BuildServiceProvider();
         AppComposition.Prepare(Services);
         Bridge = Services.GetRequiredService<PosBridge>();
     }
 
     public string Folder { get; }
+    public byte[] Key { get; } = RandomNumberGenerator.GetBytes(32);
+    public string ZarfYolu => Path.Combine(Folder, "anahtar", "veri-anahtari.kurtarma.bin");
     public ServiceProvider Services { get; }
     public PosBridge Bridge { get; }
 

@@ -132,7 +132,7 @@ public static class AppComposition
     {
         services.GetRequiredService<Database>().Migrate();
         services.GetRequiredService<PaymentMethodRepository>().EnsureDefaults();
-        Log.Information("Veritabani hazir: {Path}", AppPaths.DatabasePath);
+        Log.Information("Veritabani hazir: {Path}", services.GetRequiredService<Database>().Path);
 
         ShiftRepository shiftStore = services.GetRequiredService<ShiftRepository>();
         SettingsRepository settingsStore = services.GetRequiredService<SettingsRepository>();
@@ -160,6 +160,8 @@ public static class AppComposition
             Log.Error(ex, "Gunluk yedek alinamadi");
         }
         services.GetRequiredService<DeliverySyncTimer>();
+        // Yazarkasa etkinse acilista baglanilir; baglanamazsa uygulama calismayi surdurur (OkcService).
+        _ = services.GetRequiredService<OkcService>().TryConnectAsync();
 
         SeedData.EnsureDemoData(
             services.GetRequiredService<ProductRepository>(),
