@@ -74,13 +74,13 @@ public sealed class SmsRepository
         return command.ExecuteNonQuery() == 1;
     }
 
-    public List<SmsRow> Pending(string batchId)
+    public List<SmsRow> Pending(string? batchId)
     {
         using var connection = _database.OpenConnection();
         using var command = connection.CreateCommand();
         command.CommandText = Select +
-            " WHERE m.batch_id = $b AND m.status = 'kuyruk' ORDER BY m.id";
-        command.Parameters.AddWithValue("$b", batchId);
+            " WHERE ($b IS NULL OR m.batch_id = $b) AND m.status = 'kuyruk' ORDER BY m.id";
+        command.Parameters.AddWithValue("$b", (object?)batchId ?? DBNull.Value);
         return Read(command);
     }
 
