@@ -103,7 +103,8 @@ public sealed class ProductImportService
         return new ImportRow(LineNo: lineNo, Barcode: barcode.Length > 0 ? barcode : null, Code: code.Length > 0 ? code : null,
             Name: name, PriceCents: price ?? 0, PurchasePriceCents: purchase ?? 0,
             VatRate: vat, Unit: unit, StockMilli: stock ?? 0, CategoryName: map.Category >= 0 && row[map.Category].Trim().Length > 0 ? row[map.Category].Trim() : null,
-            ExistingProductId: existing, Error: error, PurchaseCostEntered: (purchaseText.Length > 0));
+            ExistingProductId: existing, Error: error, PurchaseCostEntered: (purchaseText.Length > 0),
+            PriceEntered: priceText.Length > 0, VatEntered: vatText.Length > 0, UnitEntered: unitText.Length > 0);
     }
 
     private static Unit ParseUnit(string text)
@@ -158,9 +159,10 @@ public sealed class ProductImportService
                 Product? p = _products.FindById(existing.Value);
                 if (p == null) { skipped++; continue; }
                 p.Name = r.Name;
-                p.PriceCents = r.PriceCents;
-                p.VatRate = r.VatRate;
-                p.Unit = r.Unit;
+                // dosyada olmayan sutunlar mevcut degeri silmez
+                if (r.PriceEntered) p.PriceCents = r.PriceCents;
+                if (r.VatEntered) p.VatRate = r.VatRate;
+                if (r.UnitEntered) p.Unit = r.Unit;
                 if (groupId != null) p.GroupId = groupId;
                 if (r.PurchaseCostEntered)
                 {
@@ -201,7 +203,8 @@ public sealed class ProductImportService
 
     public sealed record ImportRow(int LineNo, string? Barcode, string? Code, string Name,
         long PriceCents, long PurchasePriceCents, int VatRate, Unit Unit, long StockMilli,
-        string? CategoryName, long? ExistingProductId, string? Error, bool PurchaseCostEntered = false);
+        string? CategoryName, long? ExistingProductId, string? Error, bool PurchaseCostEntered = false,
+        bool PriceEntered = false, bool VatEntered = false, bool UnitEntered = false);
 
     public sealed record PreviewResult(List<ImportRow> Rows, int NewCount, int UpdateCount, int ErrorCount, List<string> Columns);
 }
