@@ -118,6 +118,7 @@ public partial class App : System.Windows.Application
     {
         if (_host is not null)
         {
+            _host.Services.GetRequiredService<OkcService>().Shutdown();
             await _host.StopAsync(TimeSpan.FromSeconds(3));
             _host.Dispose();
         }

@@ -242,13 +242,14 @@ public sealed partial class PosBridge
         var today = DateTime.Now.Date;
         var from = today.ToUniversalTime();
         var to = today.AddDays(1).ToUniversalTime();
-        var (saleCount, cash) = _saleStore.DailySummary(from, to);
+        var (saleCount, _) = _saleStore.DailySummary(from, to);
         var byKind = _reports.ByPaymentKind(from, to);
         long K(params PaymentKind[] ks) => ks.Select(k => byKind.FirstOrDefault(r => r.Kind == k).AmountCents).Sum();
+        var cash = K(PaymentKind.Cash);
         var card = K(PaymentKind.CreditCard);
         var community = K(PaymentKind.MealCard);
         var total = byKind.Sum(row => row.AmountCents);
-        var other = total - card - community;
+        var other = total - cash - card - community;
         return new
         {
             fisSayisi = saleCount,
