@@ -19,7 +19,8 @@ public sealed class BridgeHost : IDisposable
 {
     private int _id;
 
-    public BridgeHost()
+    /// <param name="configure">Replaces registrations that cannot run here (e.g. the Windows label spooler).</param>
+    public BridgeHost(Action<IServiceCollection>? configure = null)
     {
         Folder = Directory.CreateTempSubdirectory("marketpos-").FullName;
         var database = Path.Combine(Folder, "marketpos.db");
@@ -31,6 +32,7 @@ public sealed class BridgeHost : IDisposable
         services.AddSingleton(sp => new CustomerScreenAdStore(
             sp.GetRequiredService<ILogger<CustomerScreenAdStore>>(), Path.Combine(Folder, "ekran-reklam")));
         services.AddSingleton(sp => ActivatorUtilities.CreateInstance<PosBridge>(sp, (Func<byte[]?>)(() => Key), ZarfYolu));
+        configure?.Invoke(services);
         Services = services.BuildServiceProvider();
         AppComposition.Prepare(Services);
         Bridge = Services.GetRequiredService<PosBridge>();

@@ -244,8 +244,8 @@ public sealed partial class PosBridge
         RequireHeadquarters();
         return _chain.AnnouncementReaders(Long(p, "id")).Select(reader => new
         {
-            personel = reader.Item1,
-            magaza = reader.Item2,
+            personel = reader.Item2,
+            magaza = reader.Item1,
             tarih = reader.Item3.ToLocalTime().ToString("dd.MM.yyyy HH:mm"),
         }).ToArray();
     }

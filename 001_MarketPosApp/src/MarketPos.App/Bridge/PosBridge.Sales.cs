@@ -136,6 +136,8 @@ public sealed partial class PosBridge
                 // geri alinmazsa raporlanan brut kar satilmayan malin maliyetine
                 // gore yuksek cikar.
                 CostCents = AllocateRefundCost(line, quantity, usedQuantity, usedAmount),
+                CostBasisMilli = line.CostBasisMilli,
+                CostSource = line.CostSource,
                 DiscountCents = Allocation.CumulativeShare(
                     Math.Abs(line.DiscountCents) + map.GetValueOrDefault(line.Id, 0L),
                     line.QuantityMilli, quantity, usedQuantity, usedDiscount),

@@ -13,8 +13,8 @@ public static class LeaveBalance
         if (birthDate is { } b)
         {
             var bd = b.Date;
-            bool underAge = at < bd.AddYears(18);
-            bool overAge = at > bd.AddYears(50);
+            bool underAge = at < bd.AddYears(19);
+            bool overAge = at >= bd.AddYears(50);
             if (underAge || overAge) days = Math.Max(days, 20);
         }
 

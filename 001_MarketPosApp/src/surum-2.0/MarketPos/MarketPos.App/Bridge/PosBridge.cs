@@ -442,6 +442,7 @@ public sealed partial class PosBridge
         var manager = Bool(p, "yonetici");
         var perms = ReadPermissions(p);
         var username = NormalizeUsername(p, null);
+        var headquarters = CurrentScope() == "merkez"; // eklemeden once: ilk kullanici PIN'siz kurulumu kapatir
         var id = _users.Insert(new AppUser
         {
             Name = name,
@@ -451,7 +452,7 @@ public sealed partial class PosBridge
         if (username is not null)
             _users.SetUsername(id, username);
         // Kapsam yalnız merkez kullanıcının elindedir.
-        if (CurrentScope() == "merkez" && OptionalString(p, "kapsam") is { } newScope)
+        if (headquarters && OptionalString(p, "kapsam") is { } newScope)
             SetScope(id, newScope);
         _audit.Write("personel.ekle", _settings.TerminalId(), _session.CurrentUserName,
             _session.CurrentUserId, "app_user", id, newValue: name);
