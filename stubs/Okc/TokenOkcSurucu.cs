@@ -27,9 +27,6 @@ public sealed class TokenOkcSurucu : IOkcSurucu
 
     public IReadOnlyList<OkcSection> Sections { get; private set; } = [];
 
-    /// <summary>Bağlanırken bildirilen işyeri adı.</summary>
-    public string? CompanyName { get; private set; }
-
     /// <summary>Kesilen fişler (fiş numarası ve sepet), kesilme sırasıyla.</summary>
     public IReadOnlyList<(string ReceiptNo, OkcBasket Basket)> Receipts
     {
@@ -41,7 +38,6 @@ public sealed class TokenOkcSurucu : IOkcSurucu
         ct.ThrowIfCancellationRequested();
         if (string.IsNullOrWhiteSpace(driverPath))
             throw new OkcSurucuException("Yazarkasa surucu yolu tanimli degil (okc.surucuYolu).");
-        CompanyName = companyName;
         FiscalId = "TK" + "00000001";
         Sections = DefaultSections;
         IsConnected = true;

@@ -5,6 +5,7 @@ using MarketPos.Hardware.PaymentTerminal;
 using MarketPos.Hardware.Printing;
 using MarketPos.Hardware.Scale;
 using MarketPos.Stubs;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace MarketPos.Tests;
 
@@ -47,6 +48,26 @@ public class DeviceDetectionTests
 
         Assert.Equal(["COM1"], probe.Probed);
         Assert.Single(result.Notes, note => note.StartsWith("COM3"));
+    }
+
+    [Fact]
+    public async Task DriverInstalledPendingReboot_IsSuccessButDeviceNotReady()
+    {
+        using var host = new BridgeHost(s => s.AddSingleton<IWindowsUpdateSource>(new RebootingUpdate()));
+
+        var reply = await host.Ok("donanim.surucuKur", new { idler = new[] { "u1" } });
+
+        Assert.Equal("YenidenBaslatmaGerekli", reply.GetProperty("result").GetString());
+        Assert.True(reply.GetProperty("isSuccess").GetBoolean());
+        Assert.False(reply.GetProperty("deviceReady").GetBoolean());
+    }
+
+    private sealed class RebootingUpdate : IWindowsUpdateSource
+    {
+        public IReadOnlyList<AvailableDriver> SearchDrivers(CancellationToken ct = default) => [];
+
+        public WindowsUpdateInstallReport Install(IReadOnlyList<string> updateIds, CancellationToken ct = default) =>
+            new(2, true, null, ["FTDI"]);
     }
 
     private sealed class NoDevices : IPnpDeviceSource
@@ -124,6 +145,28 @@ public class EscPosTests
 
         for (var i = 0; i < 50 && printer.Received.Length < bytes.Length; i++) await Task.Delay(20);
         Assert.Equal(bytes, printer.Received);
+    }
+
+    [Fact]
+    public void LabelEan13_LeftHalfParityCarriesFirstDigit()
+    {
+        var template = new LabelTemplateDocument
+        {
+            Ad = "barkod", Bicim = "barkod", Kagit = new() { GenislikMm = 40 },
+            Ogeler = [new LabelTemplateElement { Tip = "barkod", Alan = "barkod" }],
+        };
+        var raster = LabelPdfBuilder.BuildFromTemplate(template, new ShelfLabelPayload { Barkod = "8690000000001" },
+            new DotRenderer(), null, null, showBarcode: true).Raster;
+
+        // 40 mm = 320 dots, 2 dots a module: the 95 modules (190 dots) are centred from x = 65.
+        var parity = string.Concat(Enumerable.Range(0, 6).Select(digit =>
+            Enumerable.Range(3 + digit * 7, 7).Count(m => raster[65 + m * 2, 0]) % 2 == 1 ? 'L' : 'G'));
+        Assert.Equal("LGLGGL", parity);
+    }
+
+    private sealed class DotRenderer : ILabelTextRenderer
+    {
+        public LabelRaster Render(string text, double fontSizePt, bool bold) => new(1, 1);
     }
 }
 

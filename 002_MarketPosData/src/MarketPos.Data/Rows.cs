@@ -186,14 +186,7 @@ public sealed record ColdReading(
     long Id, long PointId, string PointName, int CelsiusX10, int MinAtReading, int MaxAtReading, bool InRange,
     string? Note, string? UserName, DateTime CreatedAt);
 
-public sealed record ColdPointStatus(ColdPoint Point, ColdReading? Last, int TodayCount, int TodayBreaches)
-{
-    public long PointId => Point.Id;
-    public string Name => Point.Name;
-    public int MinX10 => Point.MinX10;
-    public int MaxX10 => Point.MaxX10;
-    public bool Active => Point.IsActive;
-}
+public sealed record ColdPointStatus(ColdPoint Point, ColdReading? Last, int TodayCount, int TodayBreaches);
 
 public sealed record DeliveryOrder(
     long Id, string Provider, string ExternalNo, string Status, string? CustomerName, string? CustomerNote,

@@ -129,7 +129,7 @@ public sealed partial class PosBridge
             result = outcome.Outcome.ToString(),
             message = outcome.Message,
             deviceReady = outcome.DeviceReady,
-            isSuccess = outcome.Outcome == DriverInstallOutcome.Kuruldu,
+            isSuccess = outcome.Outcome is DriverInstallOutcome.Kuruldu or DriverInstallOutcome.YenidenBaslatmaGerekli or DriverInstallOutcome.ZatenGuncel,
             titles = outcome.Titles,
         };
     }

@@ -210,7 +210,7 @@ public static class LabelPdfBuilder
 
     // EAN-13'te ilk hanenin belirledigi sol yari parite dizisi.
     private static readonly string[] EanParite =
-        ["LLLLLL", "LLGLGG", "LLGGLG", "LLGGGL", "LGLLGG", "LGGLLG", "LGGGLG", "LGGGGL", "LGLGLG", "LGLGGL"];
+        ["LLLLLL", "LLGLGG", "LLGGLG", "LLGGGL", "LGLLGG", "LGGLLG", "LGGGLL", "LGLGLG", "LGLGGL", "LGGLGL"];
 
     /// <summary>13 ya da 8 haneli sayisal kodu EAN cubuklari olarak cizer; baska kodlarda <c>null</c>.</summary>
     private static LabelRaster? Ean(string kod, int genislik)

@@ -98,7 +98,6 @@ public sealed partial class PosBridge
         "teslimat.elleEkle" => AddManualDeliveryOrder(p),
         "teslimat.esle" => MapDeliveryProduct(p),
         "teslimat.durumDegistir" => SetDeliveryStatus(p),
-        "teslimat.hazirlandiTekrar" => RetryDeliveryInvoice(p),
         "denetim.kasiyer" => CashierBehaviour(p),
         "rapor.sepetAnalizi" => BasketAnalysis(p),
         "rapor.motor" => ReportEngineRun(p),
