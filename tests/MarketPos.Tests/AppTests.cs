@@ -31,11 +31,18 @@ public sealed class AppTests : IDisposable
         AppComposition.Prepare(_host.Services);
         var bridge = _host.Services.GetRequiredService<PosBridge>();
 
-        using var reply = JsonDocument.Parse(await bridge.HandleAsync("""{"id":5,"method":"musteriEkran.sepet"}"""));
+        using var reply = JsonDocument.Parse(await bridge.HandleAsync("""{"id":1,"method":"sepet.durum"}"""));
+        using var screen = JsonDocument.Parse(await bridge.HandleAsync("""{"id":5,"method":"musteriEkran.sepet"}"""));
 
         Assert.True(File.Exists(Path.Combine(_dir, "marketpos.db")));
+        Assert.Equal(1, reply.RootElement.GetProperty("id").GetInt32());
         Assert.True(reply.RootElement.GetProperty("isSuccessful").GetBoolean());
-        Assert.False(reply.RootElement.GetProperty("result").GetProperty("satirVar").GetBoolean());
+        var cart = reply.RootElement.GetProperty("result");
+        Assert.Equal(0, cart.GetProperty("satirlar").GetArrayLength());
+        Assert.Equal(0, cart.GetProperty("odemeler").GetArrayLength());
+        Assert.Equal(0, cart.GetProperty("toplamKurus").GetInt64());
+        Assert.True(screen.RootElement.GetProperty("isSuccessful").GetBoolean());
+        Assert.False(screen.RootElement.GetProperty("result").GetProperty("satirVar").GetBoolean());
     }
 
     [Fact]

@@ -1,9 +1,11 @@
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using MarketPos.App;
 using MarketPos.App.Bridge;
 using MarketPos.Data;
 using MarketPos.Services;
+using MarketPos.Stubs;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -69,6 +71,24 @@ public sealed class BridgeHost : IDisposable
         var reply = await Call(method, parameters);
         Assert.False(reply.GetProperty("isSuccessful").GetBoolean(), method + " should have failed");
         return reply.GetProperty("errorMessage").GetString()!;
+    }
+
+    /// <summary>A network-printer stand-in that the receipt printer settings point at; the test disposes it.</summary>
+    public NetworkPrinterStub NetworkPrinter()
+    {
+        var printer = new NetworkPrinterStub();
+        var settings = Get<SettingsRepository>();
+        settings.Set("yazici.baglanti", "ag");
+        settings.Set("yazici.adres", "127.0.0.1:" + printer.Port);
+        return printer;
+    }
+
+    /// <summary>The bytes the printer stand-in got so far (as text), once they hold <paramref name="expected"/> (at most 2.5 s).</summary>
+    public static async Task<string> Printed(NetworkPrinterStub printer, string expected)
+    {
+        for (int i = 0; i < 50 && !Encoding.Latin1.GetString(printer.Received).Contains(expected); i++)
+            await Task.Delay(50);
+        return Encoding.Latin1.GetString(printer.Received);
     }
 
     public void Dispose()

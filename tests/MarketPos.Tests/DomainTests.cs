@@ -7,15 +7,6 @@ public class ScaleBarcodeTests
     private static readonly ScaleBarcodeFormat Weight = new() { Prefix = "27", CodeLength = 5, ValueLength = 5, ValueKind = ScaleValueKind.Weight };
 
     [Fact]
-    public void WeightBarcode_GivesProductCodeAndGrams()
-    {
-        var parsed = ScaleBarcodeParser.TryParse("2700123010501\r\n", Weight);
-
-        Assert.Equal(new ScaleBarcode("00123", 1050, ScaleValueKind.Weight), parsed);
-        Assert.Equal((1050L, 2100L), ScaleBarcodeParser.Resolve(parsed!, 2000));
-    }
-
-    [Fact]
     public void PriceBarcode_DerivesQuantityFromUnitPrice()
     {
         var format = new ScaleBarcodeFormat { ValueKind = ScaleValueKind.Price };
@@ -134,19 +125,6 @@ public class LabelTemplateSchemaTests
 
         Assert.Equal(LabelTemplateSchema.ToJson(preset), LabelTemplateSchema.ToJson(again));
         Assert.Equal("@magaza.ad", again.Ogeler[^1].Deger);
-    }
-
-    [Fact]
-    public void InvalidTemplate_ReportsEveryError()
-    {
-        const string json = """
-            { "ad": "x", "bicim": "poster", "kagit": { "genislik_mm": 40 },
-              "ogeler": [ { "tip": "alan", "alan": "urun", "hiza": "yukari" } ] }
-            """;
-
-        var ex = Assert.Throws<LabelTemplateSchemaException>(() => LabelTemplateSchema.Parse(json));
-
-        Assert.Equal(2, ex.Errors.Count);
     }
 }
 

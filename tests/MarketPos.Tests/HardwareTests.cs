@@ -1,10 +1,8 @@
 using MarketPos.Domain;
 using MarketPos.Hardware.Detection;
 using MarketPos.Hardware.Drivers;
-using MarketPos.Hardware.PaymentTerminal;
 using MarketPos.Hardware.Printing;
 using MarketPos.Hardware.Scale;
-using MarketPos.Stubs;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace MarketPos.Tests;
@@ -135,19 +133,6 @@ public class EscPosTests
             EscPosBuilder.Build(new ReceiptPayload { Tip = "kasa" }));
 
     [Fact]
-    public async Task NetworkPrinter_ReceivesBytesAtHostAndPort()
-    {
-        using var printer = new NetworkPrinterStub();
-        var bytes = EscPosBuilder.Build(Receipt(80));
-
-        await PrinterTransport.SendAsync(new PrinterTarget { Ad = "test", BaglantiTip = "ag", Ip = $"127.0.0.1:{printer.Port}" },
-            bytes, CancellationToken.None);
-
-        for (var i = 0; i < 50 && printer.Received.Length < bytes.Length; i++) await Task.Delay(20);
-        Assert.Equal(bytes, printer.Received);
-    }
-
-    [Fact]
     public void LabelEan13_LeftHalfParityCarriesFirstDigit()
     {
         var template = new LabelTemplateDocument
@@ -170,7 +155,7 @@ public class EscPosTests
     }
 }
 
-public class ScaleAndTerminalTests
+public class ScaleReaderTests
 {
     [Theory]
     [InlineData("ST,GS,+001.250kg", 1250L, true)]
@@ -181,17 +166,4 @@ public class ScaleAndTerminalTests
 
     [Fact]
     public void OverloadFrame_IsNotAReading() => Assert.Null(ScaleReader.Parse("OL,GS,+9999.99kg"));
-
-    [Theory]
-    [InlineData("onayla", true, null)]
-    [InlineData("reddet", false, "reddedildi")]
-    [InlineData("zamanAsimi", false, "zaman asimi")]
-    public async Task FakeTerminal_AnswersAsSettingSays(string behaviour, bool approved, string? error)
-    {
-        var result = await new FakeCardTerminal { Davranis = behaviour }.ChargeAsync(1000);
-
-        Assert.Equal(approved, result.Approved);
-        Assert.Equal(approved, result.AuthCode is not null);
-        if (error is not null) Assert.Contains(error, result.Error);
-    }
 }

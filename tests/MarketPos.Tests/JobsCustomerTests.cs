@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Text;
 using System.Text.Json;
 using MarketPos.Data;
 using MarketPos.Services;
@@ -80,10 +79,7 @@ public sealed class JobsCustomerTests
     public async Task J32_destruction_report_is_made_from_waste_and_printed()
     {
         using var host = await HostWithProducts();
-        using var printer = new NetworkPrinterStub();
-        var settings = host.Get<SettingsRepository>();
-        settings.Set("yazici.baglanti", "ag");
-        settings.Set("yazici.adres", "127.0.0.1:" + printer.Port);
+        using var printer = host.NetworkPrinter();
         await host.Ok("fire.kaydet", new { urunId = 1, miktarMilli = 2000, neden = "bozulma" });
         await host.Ok("fire.kaydet", new { urunId = 2, miktarMilli = 1000, neden = "skt" });
         await host.Ok("fire.kaydet", new { urunId = 2, miktarMilli = 1000, neden = "numune" });
@@ -102,7 +98,7 @@ public sealed class JobsCustomerTests
         Assert.Equal(0, (await host.Ok("imha.adaylar")).GetProperty("kayitlar").GetArrayLength());
 
         await host.Ok("imha.yazdir", new { id = report.Id });
-        var printed = await Printed(printer, report.ReportNo);
+        var printed = await BridgeHost.Printed(printer, report.ReportNo);
         Assert.Contains("IMHA TUTANAGI", printed);
         Assert.Contains("Mehmet Yilmaz", printed);
     }
@@ -320,13 +316,6 @@ public sealed class JobsCustomerTests
                       {"barcode":"TGO-77","price":10,"product":{"name":"Ekmek"},"items":[{"isCancelled":false},{"isCancelled":true}]}]}
             """);
         return tgo;
-    }
-
-    private static async Task<string> Printed(NetworkPrinterStub printer, string expected)
-    {
-        for (int i = 0; i < 50 && !Encoding.Latin1.GetString(printer.Received).Contains(expected); i++)
-            await Task.Delay(50);
-        return Encoding.Latin1.GetString(printer.Received);
     }
 
     private static long Kurus(JsonElement formatted) =>

@@ -1,13 +1,8 @@
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using MarketPos.App;
-using MarketPos.App.Bridge;
 using MarketPos.Data;
 using MarketPos.Domain;
 using MarketPos.Hardware.Printing;
-using MarketPos.Stubs;
-using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace MarketPos.Tests;
@@ -124,24 +119,23 @@ public class JobsReportTests
     [Fact]
     public async Task J40_PriceChangeQueuesAShelfLabelThatPrintsOnTheReceiptPrinter()
     {
-        using var printer = new NetworkPrinterStub();
         using var host = new BridgeHost();
         var (milk, bread) = await Seed(host);
-        PointPrinterAt(host, printer);
+        using var printer = host.NetworkPrinter();
         await host.Ok("urun.guncelle", new { id = milk, ad = "Sut", barkod = Milk, fiyatKurus = 2250, alisKurus = 1500, kdv = 1, aktif = true });
 
         var pending = Assert.Single((await host.Ok("etiket.bekleyen")).GetProperty("liste").EnumerateArray());
         Assert.Equal(("22,50", "25,00"), (pending.GetProperty("fiyat").GetString(), pending.GetProperty("eskiFiyat").GetString()));
         await host.Ok("etiket.yazdir", new { urunId = milk });
         Assert.Equal(0, (await host.Ok("etiket.bekleyen")).GetProperty("adet").GetInt32());
-        Assert.Contains("22,50 TL", await Received(printer, "Birim fiyat"));
+        Assert.Contains("22,50 TL", await BridgeHost.Printed(printer, "Birim fiyat"));
 
         Assert.Equal("Urun secilmedi.", await host.Error("etiket.toplu", new { urunler = Array.Empty<long>() }));
         Assert.Equal(2, (await host.Ok("etiket.toplu", new { urunler = new[] { milk, bread } })).GetProperty("adet").GetInt32());
         Assert.Equal(1, (await host.Ok("etiket.basildi", new { urunId = milk })).GetProperty("adet").GetInt32());
         var all = await host.Ok("etiket.tumunuYazdir");
         Assert.Equal((1, 0), (all.GetProperty("basilan").GetInt32(), all.GetProperty("bekleyen").GetProperty("adet").GetInt32()));
-        Assert.Contains("Ekmek", await Received(printer, "10,00 TL"));
+        Assert.Contains("Ekmek", await BridgeHost.Printed(printer, "10,00 TL"));
     }
 
     // ---- J41 Label templates (and template printing of J40) -------------------------------------
@@ -184,10 +178,10 @@ public class JobsReportTests
     [Fact]
     public async Task J42_DefaultReceiptTemplateIsPrintedOnTheSaleReceipt()
     {
-        using var printer = new NetworkPrinterStub();
         using var host = new BridgeHost();
         await Seed(host);
-        PointPrinterAt(host, printer);
+        using var printer = host.NetworkPrinter();
+        host.Get<SettingsRepository>().Set("magaza.ad", "DENEME MARKET");
 
         Assert.Equal("Sablon adi bos olamaz.", await host.Error("sablon.kaydet", new { ad = " " }));
         long id = (await host.Ok("sablon.kaydet", new
@@ -203,11 +197,11 @@ public class JobsReportTests
         await host.Ok("sepet.barkod", new { barkod = Bread });
         await host.Ok("sepet.odemeEkle", new { odemeTipi = 1, tutarKurus = 3500 });
         Assert.True((await host.Ok("sepet.kapat", new { yazdir = true })).GetProperty("printed").GetBoolean());
-        var receipt = await Received(printer, "YINE BEKLERIZ");
+        var receipt = await BridgeHost.Printed(printer, "YINE BEKLERIZ");
         Assert.True(receipt.IndexOf("DENEME MARKET") < receipt.IndexOf("HOSGELDINIZ") && receipt.IndexOf("HOSGELDINIZ") < receipt.IndexOf("Ekmek"));
 
         await host.Ok("yazici.test");
-        Assert.Contains("TEST FISI", await Received(printer, "TEST FISI"));
+        Assert.Contains("TEST FISI", await BridgeHost.Printed(printer, "TEST FISI"));
         await host.Ok("sablon.sil", new { id });
         Assert.Empty((await host.Ok("sablon.liste", new { })).GetProperty("sablonlar").EnumerateArray());
     }
@@ -322,24 +316,8 @@ public class JobsReportTests
         await host.Ok("sepet.kapat", new { });
     }
 
-    private static void PointPrinterAt(BridgeHost host, NetworkPrinterStub printer)
-    {
-        var settings = host.Get<SettingsRepository>();
-        settings.Set("yazici.baglanti", "ag");
-        settings.Set("yazici.adres", "127.0.0.1:" + printer.Port);
-        settings.Set("magaza.ad", "DENEME MARKET");
-    }
-
-    /// <summary>The bytes the printer got so far (as text), once they hold <paramref name="expected"/>.</summary>
-    private static async Task<string> Received(NetworkPrinterStub printer, string expected)
-    {
-        for (int i = 0; i < 50 && !Encoding.Latin1.GetString(printer.Received).Contains(expected); i++) await Task.Delay(20);
-        return Encoding.Latin1.GetString(printer.Received);
-    }
-
-    /// <summary>PosBridge composed as BridgeHost does, but with the Windows GDI text renderer and spooler
-    /// (not available here) replaced by in-memory ones, so template labels are tested up to the artifact.</summary>
-    /// <summary>Draws every text as a solid block about as large as a glyph run of that size.</summary>
+    /// <summary>Stands in for the Windows GDI text renderer (not available here): draws every text as a solid block
+    /// about as large as a glyph run of that size, so template labels are tested up to the artifact.</summary>
     private sealed class BlockRenderer : ILabelTextRenderer
     {
         public LabelRaster Render(string text, double fontSizePt, bool bold)

@@ -20,6 +20,13 @@ public sealed class JobsStockTests
 
     private static async Task<JsonElement> Detail(BridgeHost host, long id) => await host.Ok("urun.detay", new { id });
 
+    private static async Task<long> Stock(BridgeHost host, long id) => (await Detail(host, id)).GetProperty("stockMilli").GetInt64();
+
+    /// <summary>Cay (50,00, cost 40,00, 10 in stock) and Seker (30,00, cost 20,00, 5 in stock).</summary>
+    private static async Task<(long Tea, long Sugar)> TeaAndSugar(BridgeHost host) =>
+        (await AddProduct(host, "Cay", "8690000000028", 5000, cost: 4000, stock: 10000),
+            await AddProduct(host, "Seker", "8690000000035", 3000, cost: 2000, stock: 5000));
+
     /// <summary>urun.dosyaSec shows a WPF dialog and previews the chosen file; this does that with the path,
     /// then runs urun.iceriAktar through the bridge.</summary>
     private static async Task<JsonElement> ImportFile(BridgeHost host, string path)
@@ -121,8 +128,7 @@ public sealed class JobsStockTests
     public async Task J23_list_export_writes_products_to_xlsx_and_csv()
     {
         using var host = new BridgeHost();
-        await AddProduct(host, "Cay", "8690000000028", 5000, cost: 4000, stock: 10000);
-        await AddProduct(host, "Seker", "8690000000035", 3000, cost: 2000, stock: 5000);
+        await TeaAndSugar(host);
 
         // disa.aktar builds the rows, then asks for a path in a WPF dialog and writes them there.
         var (headers, rows, title) = ((List<string>, List<IReadOnlyList<string>>, string))typeof(PosBridge)
@@ -164,8 +170,7 @@ public sealed class JobsStockTests
     public async Task J25_stock_count_lines_import_and_cancel()
     {
         using var host = new BridgeHost();
-        var tea = await AddProduct(host, "Cay", "8690000000028", 5000, cost: 4000, stock: 10000);
-        await AddProduct(host, "Seker", "8690000000035", 3000, cost: 2000, stock: 5000);
+        var (tea, _) = await TeaAndSugar(host);
         var id = (await host.Ok("sayim.ac", new { aciklama = "Ay sonu" })).GetProperty("id").GetInt64();
         Assert.StartsWith("Zaten acik bir sayim var", await host.Error("sayim.ac", new { }));
 
@@ -182,15 +187,14 @@ public sealed class JobsStockTests
         Assert.Equal(2, (await host.Ok("sayim.satirlar", new { id, sadeceFarkli = true })).GetArrayLength());
 
         Assert.False((await host.Ok("sayim.iptal", new { id })).GetProperty("acik").GetBoolean());
-        Assert.Equal(10000, (await Detail(host, tea)).GetProperty("stockMilli").GetInt64());
+        Assert.Equal(10000, await Stock(host, tea));
     }
 
     [Fact]
     public async Task J26_purchases_preview_save_list_and_quick_entry()
     {
         using var host = new BridgeHost();
-        var tea = await AddProduct(host, "Cay", "8690000000028", 5000, cost: 4000, stock: 10000);
-        var sugar = await AddProduct(host, "Seker", "8690000000035", 3000, cost: 2000, stock: 5000);
+        var (tea, sugar) = await TeaAndSugar(host);
         var supplier = (await host.Ok("cari.ekle", new { ad = "Toptanci A", tip = 1 })).GetProperty("id").GetInt64();
         var lines = new object[] { new { urunId = tea, miktarMilli = 10000, alisKurus = 4400 }, new { urunId = sugar, miktarMilli = 5000, alisKurus = 2000, iskonto = 10 } };
 
@@ -206,7 +210,7 @@ public sealed class JobsStockTests
         var detail = await host.Ok("alis.detay", new { id = purchaseId });
         Assert.Equal("Toptanci A", detail.GetProperty("fatura").GetProperty("tedarikci").GetString());
         Assert.Equal(2, detail.GetProperty("satirlar").GetArrayLength());
-        Assert.Equal(11000, (await Detail(host, sugar)).GetProperty("stockMilli").GetInt64());
+        Assert.Equal(11000, await Stock(host, sugar));
     }
 
     [Fact]
@@ -376,8 +380,7 @@ public sealed class JobsStockTests
     public async Task Completed_count_adjusts_stock_by_the_difference_keeping_later_movements()
     {
         using var host = new BridgeHost();
-        var tea = await AddProduct(host, "Cay", "8690000000028", 5000, cost: 4000, stock: 10000);
-        var sugar = await AddProduct(host, "Seker", "8690000000035", 3000, cost: 2000, stock: 5000);
+        var (tea, sugar) = await TeaAndSugar(host);
         var id = (await host.Ok("sayim.ac", new { })).GetProperty("id").GetInt64();
         await host.Ok("sayim.yaz", new { id, urunId = tea, miktarMilli = 8000 });
         await host.Ok("stok.hizliGiris", new { urunId = tea, miktarMilli = 2000, alisKurus = 4000 });
@@ -385,8 +388,8 @@ public sealed class JobsStockTests
         var done = await host.Ok("sayim.tamamla", new { id });
 
         Assert.Equal((1, -8000L), (done.GetProperty("guncellenen").GetInt32(), done.GetProperty("farkKurus").GetInt64()));
-        Assert.Equal(10000, (await Detail(host, tea)).GetProperty("stockMilli").GetInt64());
-        Assert.Equal(5000, (await Detail(host, sugar)).GetProperty("stockMilli").GetInt64());
+        Assert.Equal(10000, await Stock(host, tea));
+        Assert.Equal(5000, await Stock(host, sugar));
         Assert.False((await host.Ok("sayim.durum")).GetProperty("acik").GetBoolean());
     }
 
@@ -424,8 +427,8 @@ public sealed class JobsStockTests
 
         var purchaseId = purchase.GetProperty("id").GetInt64();
         Assert.Equal(2, (await host.Ok("alis.detay", new { id = purchaseId })).GetProperty("satirlar").GetArrayLength());
-        Assert.Equal(7000, (await Detail(host, tea)).GetProperty("stockMilli").GetInt64());
-        Assert.Equal((4000L, 1900L), ((await Detail(host, sugar)).GetProperty("stockMilli").GetInt64(), (await Detail(host, sugar)).GetProperty("purchasePriceCents").GetInt64()));
+        Assert.Equal(7000, await Stock(host, tea));
+        Assert.Equal((4000L, 1900L), (await Stock(host, sugar), (await Detail(host, sugar)).GetProperty("purchasePriceCents").GetInt64()));
         var closed = (await host.Ok("siparis.detay", new { id = order })).GetProperty("order");
         Assert.Equal(("Kapandi", purchaseId), (closed.GetProperty("durumAdi").GetString(), closed.GetProperty("alisFisi").GetInt64()));
         Assert.Equal("Yalnizca acik siparis faturaya donusturulebilir.", await host.Error("siparis.faturaYap", new { id = order }));
@@ -467,8 +470,7 @@ public sealed class JobsStockTests
         Assert.Equal(2400, (await host.Ok("uretim.onizle", run)).GetProperty("inputCostCents").GetInt64());
         await host.Ok("uretim.uygula", run);
 
-        Assert.Equal((9500L, 4800L, 600L), ((await Detail(host, flour)).GetProperty("stockMilli").GetInt64(),
-            (await Detail(host, sugar)).GetProperty("stockMilli").GetInt64(), (await Detail(host, cake)).GetProperty("stockMilli").GetInt64()));
+        Assert.Equal((9500L, 4800L, 600L), (await Stock(host, flour), await Stock(host, sugar), await Stock(host, cake)));
         var entry = Assert.Single((await host.Ok("uretim.liste", new { })).EnumerateArray());
         Assert.Equal(("Kek", "24,00", 3), (entry.GetProperty("recipe").GetString(), entry.GetProperty("cost").GetString(), entry.GetProperty("lines").GetArrayLength()));
         Assert.Equal("Bir urun hem girdi hem cikti olamaz.", await host.Error("uretim.uygula", new

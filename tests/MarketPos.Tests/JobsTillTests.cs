@@ -1,9 +1,7 @@
-using System.Text;
 using System.Text.Json;
 using MarketPos.Data;
 using MarketPos.Domain;
 using MarketPos.Fiscal;
-using MarketPos.Stubs;
 
 namespace MarketPos.Tests;
 
@@ -22,6 +20,16 @@ public sealed class JobsTillTests
             StockMilli = 10_000, Unit = unit
         });
 
+    /// <summary>Sut 25,00 ve Ekmek 10,00 (KDV %10).</summary>
+    private static (long Sut, long Ekmek) SutAndBread(BridgeHost host) =>
+        (Product(host, Sut, "Sut", 2500), Product(host, Ekmek, "Ekmek", 1000));
+
+    private static async Task ScanSutAndBread(BridgeHost host)
+    {
+        await host.Ok("sepet.barkod", new { barkod = Sut });
+        await host.Ok("sepet.barkod", new { barkod = Ekmek });
+    }
+
     private static long Stock(BridgeHost host, long id) => host.Get<ProductRepository>().FindById(id)!.StockMilli;
 
     private static bool AsksPermission(JsonElement result) =>
@@ -30,19 +38,10 @@ public sealed class JobsTillTests
     /// <summary>Sut + 3 ekmek (55,00) nakit 100,00 ile kapatilir.</summary>
     private static async Task<JsonElement> SellSutAndBread(BridgeHost host)
     {
-        await host.Ok("sepet.barkod", new { barkod = Sut });
-        await host.Ok("sepet.barkod", new { barkod = Ekmek });
+        await ScanSutAndBread(host);
         await host.Ok("sepet.miktar", new { satir = 1, miktarMilli = 3000 });
         await host.Ok("sepet.odemeEkle", new { odemeTipi = (int)PaymentKind.Cash, tutarKurus = 10000, alinanKurus = 10000 });
         return await host.Ok("sepet.kapat", new { });
-    }
-
-    /// <summary>Yazici stand-in'inin aldigi baytlar (metin beklenene kadar en fazla 2 sn).</summary>
-    private static async Task<string> Printed(NetworkPrinterStub printer, string expected)
-    {
-        for (int i = 0; i < 40 && !Encoding.Latin1.GetString(printer.Received).Contains(expected); i++)
-            await Task.Delay(50);
-        return Encoding.Latin1.GetString(printer.Received);
     }
 
     private static async Task SignIn(BridgeHost host, UserRole role, string pin)
@@ -56,10 +55,7 @@ public sealed class JobsTillTests
     public async Task SaleAtTheTillStoresLowersStockSendsToOkcAndPrints()
     {
         using var host = new BridgeHost();
-        using var printer = new NetworkPrinterStub();
-        var settings = host.Get<SettingsRepository>();
-        settings.Set("yazici.baglanti", "ag");
-        settings.Set("yazici.adres", "127.0.0.1:" + printer.Port);
+        using var printer = host.NetworkPrinter();
         long sut = Product(host, Sut, "Sut", 2500, vatRate: 1);
         long peynir = Product(host, "8690000000035", "Peynir", 20000, unit: Unit.Kilogram, code: "00001");
         await host.Ok("okc.ayarKaydet", new { etkin = true, surucuYolu = "C:/okc" });
@@ -79,7 +75,7 @@ public sealed class JobsTillTests
         Assert.Equal("okc", closed.GetProperty("mode").GetString());
         Assert.NotNull(closed.GetProperty("okcReceiptNo").GetString());
         Assert.True(closed.GetProperty("printed").GetBoolean());
-        Assert.Contains("FIS NO: 1", await Printed(printer, "FIS NO: 1"));
+        Assert.Contains("FIS NO: 1", await BridgeHost.Printed(printer, "FIS NO: 1"));
         var okcBasket = Assert.Single(((TokenOkcSurucu)host.Get<IOkcSurucu>()).Receipts).Basket;
         Assert.Equal(14500, okcBasket.TotalCents);
         Assert.Equal(14500, host.Get<SaleRepository>().FindByReceiptNo(host.Get<SettingsRepository>().TerminalId(), 1)!.TotalCents);
@@ -109,21 +105,26 @@ public sealed class JobsTillTests
         Assert.Single((await host.Ok("sepet.durum")).GetProperty("satirlar").EnumerateArray());
     }
 
-    // J01: a cashier without the permissions is asked for them
+    // J01 / J05: a cashier without the permissions is asked for them at the till and at the drawer
     [Fact]
-    public async Task CashierIsAskedForPermissionToChangePriceDiscountOrRemoveALine()
+    public async Task CashierIsAskedForPermissionForPriceDiscountLineRemovalCashMovementsAndDayEnd()
     {
         using var host = new BridgeHost();
-        Product(host, Sut, "Sut", 2500);
-        Product(host, Ekmek, "Ekmek", 1000);
+        SutAndBread(host);
         await SignIn(host, UserRole.Cashier, "1234");
-        await host.Ok("sepet.barkod", new { barkod = Sut });
-        await host.Ok("sepet.barkod", new { barkod = Ekmek });
+        await host.Ok("vardiya.ac", new { acilisKurus = 10000 });
+        await ScanSutAndBread(host);
 
-        Assert.True(AsksPermission(await host.Ok("sepet.fiyat", new { satir = 0, birimFiyatKurus = 100 })));
+        var price = await host.Ok("sepet.fiyat", new { satir = 0, birimFiyatKurus = 100 });
+        Assert.True(AsksPermission(price));
+        Assert.Equal(Permissions.PriceOverride, price.GetProperty("yetki").GetString());
         Assert.True(AsksPermission(await host.Ok("sepet.indirim", new { indirimKurus = 100 })));
         Assert.True(AsksPermission(await host.Ok("sepet.sil", new { satir = 0 })));
         Assert.Equal(3500, (await host.Ok("sepet.durum")).GetProperty("toplamKurus").GetInt64());
+        Assert.True(AsksPermission(await host.Ok("kasa.hareket", new { tip = "cikis", tutarKurus = 500, aciklama = "banka" })));
+        Assert.True(AsksPermission(await host.Ok("gunsonu.ozet", new { })));
+        Assert.True(AsksPermission(await host.Ok("kasa.ac")));
+        Assert.Equal(10000, (await host.Ok("vardiya.rapor")).GetProperty("beklenenKurus").GetInt64());
     }
 
     // J02
@@ -131,11 +132,9 @@ public sealed class JobsTillTests
     public async Task ParkedCartResumesWithItsLines()
     {
         using var host = new BridgeHost();
-        Product(host, Sut, "Sut", 2500);
-        Product(host, Ekmek, "Ekmek", 1000);
+        SutAndBread(host);
         Assert.Equal("Sepet bos.", await host.Error("beklet.al", new { etiket = "bos" }));
-        await host.Ok("sepet.barkod", new { barkod = Sut });
-        await host.Ok("sepet.barkod", new { barkod = Ekmek });
+        await ScanSutAndBread(host);
         long id = (await host.Ok("beklet.al", new { etiket = "Ayse" })).GetProperty("id").GetInt64();
         await host.Ok("sepet.barkod", new { barkod = Ekmek });
 
@@ -172,8 +171,7 @@ public sealed class JobsTillTests
     public async Task PartialRefundFindsTheReceiptReturnsStockAndCash()
     {
         using var host = new BridgeHost();
-        Product(host, Sut, "Sut", 2500);
-        long ekmek = Product(host, Ekmek, "Ekmek", 1000);
+        var (_, ekmek) = SutAndBread(host);
         long receiptNo = (await SellSutAndBread(host)).GetProperty("receiptNo").GetInt64();
 
         var found = await host.Ok("iade.fisBul", new { fisNo = receiptNo });
@@ -197,8 +195,7 @@ public sealed class JobsTillTests
     public async Task RefundNeedsReasonTextAndPermissionAndApprovalLetsOneThrough()
     {
         using var host = new BridgeHost();
-        Product(host, Sut, "Sut", 2500);
-        Product(host, Ekmek, "Ekmek", 1000);
+        SutAndBread(host);
         long receiptNo = (await SellSutAndBread(host)).GetProperty("receiptNo").GetInt64();
         var one = new { fisNo = receiptNo, gerekce = "bayat", satirlar = new[] { new { satir = 1, miktarMilli = 1000 } } };
         Assert.Equal("Iade gerekcesi yazilmali.", await host.Error("iade.yap",
@@ -245,11 +242,8 @@ public sealed class JobsTillTests
     public async Task ShiftOpensTakesCashMovementsAndClosesWithACount()
     {
         using var host = new BridgeHost();
-        using var printer = new NetworkPrinterStub();
-        host.Get<SettingsRepository>().Set("yazici.baglanti", "ag");
-        host.Get<SettingsRepository>().Set("yazici.adres", "127.0.0.1:" + printer.Port);
-        Product(host, Sut, "Sut", 2500);
-        Product(host, Ekmek, "Ekmek", 1000);
+        using var printer = host.NetworkPrinter();
+        SutAndBread(host);
         await host.Ok("vardiya.ac", new { acilisKurus = 10000 });
         Assert.Equal("Zaten acik bir vardiya var.", await host.Error("vardiya.ac", new { acilisKurus = 0 }));
         await SellSutAndBread(host);
@@ -261,7 +255,7 @@ public sealed class JobsTillTests
         Assert.Equal(17000, report.GetProperty("beklenenKurus").GetInt64());
         Assert.Equal(1, report.GetProperty("satisFisi").GetInt32());
         Assert.Equal("temizlik", (await host.Ok("kasa.masraflar"))[0].GetProperty("kategori").GetString());
-        Assert.Contains("\u001bp", await Printed(printer, "\u001bp"));
+        Assert.Contains("\u001bp", await BridgeHost.Printed(printer, "\u001bp"));
         Assert.Equal("Kupur dokumu girilmeden vardiya kapatilamaz.", await host.Error("vardiya.kapat", new { kupurler = Array.Empty<object>() }));
         var closed = await host.Ok("vardiya.kapat", new { kupurler = new[] { new { kupurKurus = 10000, adet = 1 }, new { kupurKurus = 5000, adet = 1 } } });
         Assert.Equal(-2000, closed.GetProperty("farkKurus").GetInt64());
@@ -273,10 +267,8 @@ public sealed class JobsTillTests
     public async Task DaySummarySplitsCashAndCard()
     {
         using var host = new BridgeHost();
-        Product(host, Sut, "Sut", 2500);
-        Product(host, Ekmek, "Ekmek", 1000);
-        await host.Ok("sepet.barkod", new { barkod = Sut });
-        await host.Ok("sepet.barkod", new { barkod = Ekmek });
+        SutAndBread(host);
+        await ScanSutAndBread(host);
         await host.Ok("sepet.odemeEkle", new { odemeTipi = (int)PaymentKind.CreditCard, tutarKurus = 2000 });
         await host.Ok("sepet.odemeEkle", new { odemeTipi = (int)PaymentKind.Cash, tutarKurus = 5000, alinanKurus = 5000 });
         await host.Ok("sepet.kapat", new { });
@@ -289,20 +281,6 @@ public sealed class JobsTillTests
         Assert.Equal(0, day.GetProperty("digerKurus").GetInt64());
         Assert.Equal("15,00", dayEnd.GetProperty("nakitSatis").GetString());
         Assert.Equal("20,00", dayEnd.GetProperty("kasa").GetProperty("kartSatis").GetString());
-    }
-
-    // J05: a cashier needs the drawer permission for cash movements and the report permission for the day end
-    [Fact]
-    public async Task CashierNeedsPermissionForCashMovementsAndDayEnd()
-    {
-        using var host = new BridgeHost();
-        await SignIn(host, UserRole.Cashier, "1234");
-        await host.Ok("vardiya.ac", new { acilisKurus = 10000 });
-
-        Assert.True(AsksPermission(await host.Ok("kasa.hareket", new { tip = "cikis", tutarKurus = 500, aciklama = "banka" })));
-        Assert.True(AsksPermission(await host.Ok("gunsonu.ozet", new { })));
-        Assert.True(AsksPermission(await host.Ok("kasa.ac")));
-        Assert.Equal(10000, (await host.Ok("vardiya.rapor")).GetProperty("beklenenKurus").GetInt64());
     }
 
     // J06
@@ -349,8 +327,7 @@ public sealed class JobsTillTests
     public async Task PaymentMethodSavedAndItsSettlementAccountBooksTheSale()
     {
         using var host = new BridgeHost();
-        Product(host, Sut, "Sut", 2500);
-        Product(host, Ekmek, "Ekmek", 1000);
+        SutAndBread(host);
         var customers = host.Get<CustomerRepository>();
         long account = customers.Insert(new Customer { Name = "Edenred", IsSettlementAccount = true });
         Assert.Equal("Kod ve ad bos olamaz.", await host.Error("odeme.aracKaydet", new { kod = "", ad = "Bos" }));
@@ -359,8 +336,7 @@ public sealed class JobsTillTests
         long methodId = methods.GetProperty("yontemler").EnumerateArray().Single(m => m.GetProperty("code").GetString() == "edenred").GetProperty("id").GetInt64();
         Assert.Contains("Bu kod baska bir aracta kayitli", await host.Error("odeme.aracKaydet", new { kod = "edenred", ad = "Ikinci" }));
         Assert.Equal(account, Assert.Single((await host.Ok("odeme.tahsilatCarileri")).EnumerateArray()).GetProperty("id").GetInt64());
-        await host.Ok("sepet.barkod", new { barkod = Sut });
-        await host.Ok("sepet.barkod", new { barkod = Ekmek });
+        await ScanSutAndBread(host);
         var cart = await host.Ok("sepet.odemeEkle", new { odemeTipi = (int)PaymentKind.MealCard, tutarKurus = 3500, aracId = methodId });
         await host.Ok("sepet.kapat", new { });
 
@@ -373,15 +349,13 @@ public sealed class JobsTillTests
     public async Task GiftVoucherPaysPartOfASale()
     {
         using var host = new BridgeHost();
-        Product(host, Sut, "Sut", 2500);
-        Product(host, Ekmek, "Ekmek", 1000);
+        SutAndBread(host);
         await host.Ok("hediyeCeki.olustur", new { kod = "HC-100", tutarKurus = 2000 });
         Assert.Equal("Tutar sıfırdan büyük olmalı.", await host.Error("hediyeCeki.olustur", new { kod = "HC-0", tutarKurus = 0 }));
         Assert.Contains("başka bir çekte kayıtlı", await host.Error("hediyeCeki.olustur", new { kod = "HC-100", tutarKurus = 500 }));
         Assert.True((await host.Ok("hediyeCeki.dogrula", new { kod = "HC-100" })).GetProperty("kullanilabilir").GetBoolean());
 
-        await host.Ok("sepet.barkod", new { barkod = Sut });
-        await host.Ok("sepet.barkod", new { barkod = Ekmek });
+        await ScanSutAndBread(host);
         await host.Ok("sepet.odemeEkle", new { odemeTipi = (int)PaymentKind.GiftVoucher, tutarKurus = 1500, hediyeKodu = "HC-100" });
         await host.Ok("sepet.odemeEkle", new { odemeTipi = (int)PaymentKind.Cash, tutarKurus = 2000 });
         var closed = await host.Ok("sepet.kapat", new { });
@@ -412,8 +386,7 @@ public sealed class JobsTillTests
     public async Task ReasonsAreSavedListedByTypeAndRequiredWhenMandatory()
     {
         using var host = new BridgeHost();
-        Product(host, Sut, "Sut", 2500);
-        Product(host, Ekmek, "Ekmek", 1000);
+        SutAndBread(host);
         Assert.Equal("Zorunluluk icin once en az bir aktif sebep tanimlanmali.", await host.Error("sebep.zorunlulukAyarla", new { aktif = true }));
         Assert.Equal("Sebep adi bos olamaz.", await host.Error("sebep.kaydet", new { tip = "iptal", ad = "  " }));
         await host.Ok("sebep.kaydet", new { tip = "iptal", ad = "Yanlis okutma" });
@@ -423,8 +396,7 @@ public sealed class JobsTillTests
         await host.Ok("sebep.kaydet", new { id = iptal, ad = "Yanlis urun" });
         Assert.Equal("Yanlis urun", (await host.Ok("sebep.aktifListe")).GetProperty("iptal")[0].GetProperty("ad").GetString());
         Assert.True((await host.Ok("sebep.zorunlulukAyarla", new { aktif = true })).GetProperty("zorunluluk").GetBoolean());
-        await host.Ok("sepet.barkod", new { barkod = Sut });
-        await host.Ok("sepet.barkod", new { barkod = Ekmek });
+        await ScanSutAndBread(host);
 
         Assert.Contains("sebep secilmeli", await host.Error("sepet.sil", new { satir = 0 }));
         Assert.Contains("Sebep turu uyusmuyor", await host.Error("sepet.sil", new { satir = 0, sebepId = indirim }));

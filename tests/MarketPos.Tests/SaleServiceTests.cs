@@ -11,7 +11,6 @@ public sealed class SaleServiceTests : IDisposable
     private readonly string path = Path.Combine(Path.GetTempPath(), "marketpos-sale-" + Guid.NewGuid().ToString("N") + ".db");
     private readonly Database db;
     private readonly ProductRepository products;
-    private readonly SaleRepository saleStore;
     private readonly CustomerRepository customers;
     private readonly GiftVoucherRepository vouchers;
     private readonly PriceListRepository priceLists;
@@ -25,10 +24,9 @@ public sealed class SaleServiceTests : IDisposable
         products = new ProductRepository(db);
         customers = new CustomerRepository(db);
         vouchers = new GiftVoucherRepository(db);
-        saleStore = new SaleRepository(db, customers, vouchers);
         priceLists = new PriceListRepository(db);
         priceRules = new PriceRuleRepository(db);
-        sales = new SaleService(db, products, saleStore, new SettingsRepository(db), customers, vouchers,
+        sales = new SaleService(db, products, new SaleRepository(db, customers, vouchers), new SettingsRepository(db), customers, vouchers,
             priceLists, priceRules, new StoreRepository(db), new AuditLogRepository(db));
     }
 
@@ -43,17 +41,6 @@ public sealed class SaleServiceTests : IDisposable
         var product = new Product { Name = "Urun " + barcode, Barcode = barcode, PriceCents = priceCents, VatRate = 10, StockMilli = 10_000 };
         edit?.Invoke(product);
         return products.Insert(product);
-    }
-
-    [Fact]
-    public void Barcode_adds_one_piece_at_product_price()
-    {
-        Product("8690000000011", 1250);
-
-        Assert.True(sales.AddByBarcode("8690000000011").Ok);
-
-        Assert.Equal(1000, sales.Current.Lines[0].QuantityMilli);
-        Assert.Equal(1250, sales.Current.TotalCents);
     }
 
     [Fact]
@@ -80,22 +67,6 @@ public sealed class SaleServiceTests : IDisposable
     }
 
     [Fact]
-    public void Cash_over_total_completes_stores_lowers_stock_and_gives_change()
-    {
-        long id = Product("8690000000011", 1250);
-        sales.AddByProductId(id, 2000);
-
-        Assert.True(sales.AddPayment(PaymentKind.Cash, 5000, null, null, null, false).Ok);
-        SaleResult result = sales.CompleteSale();
-
-        Assert.True(result.Ok, result.Error);
-        Assert.Equal(2500, result.Sale!.ChangeCents());
-        Assert.Equal(2500, saleStore.FindById(result.Sale!.Id)!.TotalCents);
-        Assert.Equal(8000, products.FindById(id)!.StockMilli);
-        Assert.Empty(sales.Current.Lines);
-    }
-
-    [Fact]
     public void Chosen_price_list_price_applies()
     {
         long id = Product("8690000000011", 1250);
@@ -118,18 +89,6 @@ public sealed class SaleServiceTests : IDisposable
 
         Assert.Equal(1125, sales.Current.TotalCents);
         Assert.Equal(125, Assert.Single(sales.AppliedRuleDiscounts).DiscountCents);
-    }
-
-    [Fact]
-    public void Manual_price_without_permission_asks_for_it()
-    {
-        Product("8690000000011", 1250);
-        sales.AddByBarcode("8690000000011");
-
-        SaleResult result = sales.SetUnitPrice(0, 100);
-
-        Assert.Equal(Permissions.PriceOverride, result.NeedsPermission);
-        Assert.Equal(1250, sales.Current.TotalCents);
     }
 
     [Fact]

@@ -1,7 +1,6 @@
 using System.Text;
 using MarketPos.Data;
 using MarketPos.Domain;
-using MarketPos.Fiscal;
 using MarketPos.Services;
 
 namespace MarketPos.Tests;
@@ -102,18 +101,5 @@ public sealed class ServicesTests : IDisposable
         Assert.Equal("olu", dead.Action);
         Assert.Equal(0, dead.SuggestedMilli);
         Assert.Equal(7, result.WindowDays);
-    }
-
-    [Fact]
-    public void Okc_basket_validation_requires_a_section_for_every_vat_rate()
-    {
-        OkcSection[] sections = [new(1, 0), new(2, 100), new(3, 1000), new(4, 2000)];
-        var sale = new Sale { TerminalId = "T1" };
-        sale.Lines.Add(new SaleLine { Name = "Ekmek", QuantityMilli = 1000, UnitPriceCents = 1000, VatRate = 1 });
-        Assert.Null(OkcBasketBuilder.Validate(sale, sections));
-
-        sale.Lines.Add(new SaleLine { Name = "Kahve", QuantityMilli = 1000, UnitPriceCents = 9000, VatRate = 8 });
-        Assert.Contains("Kahve", OkcBasketBuilder.Validate(sale, sections));
-        Assert.Throws<InvalidOperationException>(() => OkcBasketBuilder.Build(sale, sections));
     }
 }

@@ -42,14 +42,9 @@ public sealed partial class PosBridge
         if (basketError != null)
             throw new BridgeException(basketError);
 
-        // Yazarkasa fisi kesilemezse satis kaydedilmez (OkcService).
-        string? okcReceiptNo = null;
-        if (_okc.IsEnabled)
-        {
-            var outcome = await _okc.SendSaleAsync(_sales.Current, default);
-            if (!outcome.Ok) throw new BridgeException(outcome.Error);
-            okcReceiptNo = outcome.ReceiptNo;
-        }
+        // Yazarkasa fisi kesilemezse satis kaydedilmez (OkcService; kapaliysa fis no bos doner).
+        var okcOutcome = await _okc.SendSaleAsync(_sales.Current, default);
+        if (!okcOutcome.Ok) throw new BridgeException(okcOutcome.Error);
 
         var appliedRules = _sales.AppliedRuleDiscounts.ToList();
         SaleResult result = _sales.CompleteSale();
@@ -86,7 +81,7 @@ public sealed partial class PosBridge
             ok = true, mode = Mode(),
             receiptNo = sale.ReceiptNo,
             totalCents = sale.TotalCents,
-            okcReceiptNo,
+            okcReceiptNo = okcOutcome.ReceiptNo,
             change = sale.ChangeCents(),
             printed = printResult is { Ok: true },
             warning = result.Warning,

@@ -18,7 +18,7 @@ public partial class GirisPenceresi : Window
         InitializeComponent();
     }
 
-    public bool GirisBasarili { get; private set; }
+    public bool GirisBasarili => DialogResult == true;
 
     /// <summary>
     /// Aktivasyon sunucusunun adresi: aktivasyon kaydinin yanindaki market-sunucu.txt dosyasindan
@@ -74,7 +74,6 @@ public partial class GirisPenceresi : Window
                 eposta,
                 DateTimeOffset.UtcNow + Aktivasyon.Sure,
                 sonuc.Token));
-            GirisBasarili = true;
             DialogResult = true;
         }
         catch (Exception ex)

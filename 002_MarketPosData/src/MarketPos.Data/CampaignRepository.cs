@@ -115,7 +115,7 @@ public sealed class CampaignRepository
         return result;
     }
 
-    /// <summary>Planlanmis yeni kampanya. Bos ad ya da bitisi baslangictan once ise ArgumentException.</summary>
+    /// <summary>Planlanmis yeni kampanya. Bos ad ya da <see cref="CampaignLimits"/> hatasi ArgumentException.</summary>
     public long Create(string name, DateTime startsOn, DateTime endsOn, string terminalId, string? userName,
         CampaignReason reason)
     {
@@ -124,9 +124,9 @@ public sealed class CampaignRepository
             throw new ArgumentException("Kampanya adi bos olamaz.", nameof(name));
         }
 
-        if (endsOn.Date < startsOn.Date)
+        if (CampaignLimits.Validate(reason, startsOn, endsOn) is { } error)
         {
-            throw new ArgumentException("Kampanya bitisi baslangictan once olamaz.", nameof(endsOn));
+            throw new ArgumentException(error, nameof(endsOn));
         }
 
         using SqliteConnection connection = _db.OpenConnection();
@@ -160,7 +160,10 @@ public sealed class CampaignRepository
 
         using SqliteConnection connection = _db.OpenConnection();
         using SqliteTransaction transaction = connection.BeginTransaction();
-        RequirePlanned(connection, transaction, campaignId);
+        if (ReadStatus(connection, transaction, campaignId) != CampaignStatus.Planned)
+        {
+            throw new InvalidOperationException("Yalniz planlanmis kampanyanin urunleri degistirilebilir.");
+        }
 
         using (SqliteCommand command = connection.CreateCommand())
         {
@@ -208,21 +211,7 @@ public sealed class CampaignRepository
     {
         using SqliteConnection connection = _db.OpenConnection();
         using SqliteTransaction transaction = connection.BeginTransaction();
-        CampaignStatus status;
-        using (SqliteCommand command = connection.CreateCommand())
-        {
-            command.Transaction = transaction;
-            command.CommandText = "SELECT status FROM campaign WHERE id = $id";
-            command.Parameters.AddWithValue("$id", campaignId);
-            object? value = command.ExecuteScalar();
-            if (value is null)
-            {
-                throw new InvalidOperationException("Kampanya bulunamadi.");
-            }
-
-            status = (CampaignStatus)Convert.ToInt32(value);
-        }
-
+        CampaignStatus status = ReadStatus(connection, transaction, campaignId);
         if (status is not (CampaignStatus.Planned or CampaignStatus.Running))
         {
             throw new InvalidOperationException("Bitmis ya da iptal edilmis kampanya iptal edilemez.");
@@ -424,7 +413,7 @@ ON CONFLICT(product_id) DO UPDATE SET
         return true;
     }
 
-    private static void RequirePlanned(SqliteConnection connection, SqliteTransaction transaction, long campaignId)
+    private static CampaignStatus ReadStatus(SqliteConnection connection, SqliteTransaction transaction, long campaignId)
     {
         using SqliteCommand command = connection.CreateCommand();
         command.Transaction = transaction;
@@ -436,10 +425,7 @@ ON CONFLICT(product_id) DO UPDATE SET
             throw new InvalidOperationException("Kampanya bulunamadi.");
         }
 
-        if ((CampaignStatus)Convert.ToInt32(value) != CampaignStatus.Planned)
-        {
-            throw new InvalidOperationException("Yalniz planlanmis kampanyanin urunleri degistirilebilir.");
-        }
+        return (CampaignStatus)Convert.ToInt32(value);
     }
 
     private static void SetStatus(SqliteConnection connection, SqliteTransaction transaction, long campaignId,

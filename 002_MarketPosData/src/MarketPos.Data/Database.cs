@@ -29,8 +29,6 @@ public sealed class Database
         }.ToString();
     }
 
-    public static Database Default() => new(AppPaths.DatabasePath);
-
     public SqliteConnection OpenConnection()
     {
         MaintenanceGate.AcquireLease(LeaseTimeout);
@@ -47,10 +45,7 @@ public sealed class Database
 
         try
         {
-            connection.Open();
-            using var command = connection.CreateCommand();
-            command.CommandText = "PRAGMA foreign_keys = ON;";
-            command.ExecuteNonQuery();
+            connection.Open(); // ForeignKeys = true: PRAGMA foreign_keys = 1 her acilista gonderilir
             return connection;
         }
         catch

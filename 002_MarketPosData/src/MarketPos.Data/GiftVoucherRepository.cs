@@ -111,7 +111,7 @@ public sealed class GiftVoucherRepository
             }
 
             if (!reader.IsDBNull(3)
-                && ParseTime(reader.GetString(3)) < DateTime.Parse(nowIso, null, DateTimeStyles.RoundtripKind))
+                && ParseTime(reader.GetString(3)) < ParseTime(nowIso))
             {
                 throw new InvalidOperationException("Hediye cekinin suresi dolmus.");
             }

@@ -18,7 +18,7 @@ public sealed class ProductImportService
         ColumnMap map = new ColumnMap();
         for (int c = 0; c < header.Cells.Count; c++)
         {
-            string h = header[c].ToLowerInvariant().Replace("ı", "i").Replace("İ", "i").Replace("ş", "s").Replace("ç", "c").Replace("ğ", "g").Replace("ö", "o").Replace("ü", "u").Trim();
+            string h = SmsText.ToGsm7(header[c]).ToLowerInvariant().Trim();
             if (map.Barcode < 0 && (h.Contains("barkod") || h.Contains("barcode"))) { map.Barcode = c; continue; }
             if (map.Code < 0 && (h.Contains("plu") || h == "kod" || h.Contains("urun kod"))) { map.Code = c; continue; }
             if (map.Name < 0 && (h.Contains("ad") || h.Contains("isim") || h.Contains("name"))) { map.Name = c; continue; }

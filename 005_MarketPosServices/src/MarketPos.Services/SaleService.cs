@@ -28,9 +28,7 @@ public sealed class SaleService
     // Tarti etiketindeki tutar ile birim fiyattan hesaplanan tutar farki (satir basina);
     // kural indirimleri bunun ustune eklenir.
     private readonly Dictionary<SaleLine, long> adjustments = [];
-    private long? chosenPriceListId;
     private bool ageConfirmed;
-    private long tareMilli;
 
     public SaleService(Database database, ProductRepository products, SaleRepository sales,
         SettingsRepository settings, CustomerRepository customers, GiftVoucherRepository giftVouchers,
@@ -80,10 +78,10 @@ public sealed class SaleService
     public IEnumerable<RuleDiscount> AppliedRuleDiscounts { get; private set; } = [];
 
     /// <summary>Ayarlanan dara (binde bir); kasa ekrani gosterir.</summary>
-    public long TareMilli => tareMilli;
+    public long TareMilli { get; private set; }
 
     /// <summary>Elle secilen fiyat listesi (null = otomatik).</summary>
-    public long? ChosenPriceListId => chosenPriceListId;
+    public long? ChosenPriceListId { get; private set; }
 
     public static NegativeStockAction ParseNegativeStockAction(string? text) => text switch
     {
@@ -173,7 +171,7 @@ public sealed class SaleService
         if (priceCents <= 0 && !AllowZeroPrice) return SaleResult.Fail("Fiyati olmayan urun satilamaz: " + product.Name);
 
         // Dara yalniz kasada tartilan agirliktan duser; tarti etiketi zaten net agirligi tasir.
-        long tare = !fromScale && product.Unit != Unit.Piece ? tareMilli : 0;
+        long tare = !fromScale && product.Unit != Unit.Piece ? TareMilli : 0;
         quantityMilli -= tare;
         if (quantityMilli <= 0) return SaleResult.Fail("Miktar sifirdan buyuk olmali.");
 
@@ -201,8 +199,8 @@ public sealed class SaleService
         Current.Lines.Add(line);
         // Tutarli tarti etiketinde etiketteki tutar alinir: miktar yuvarlandigi icin
         // hesaplanan tutar birkac kurus sapabilir.
-        if (printedTotalCents is { } printed && Quantity.LineTotal(priceCents, quantityMilli) != printed)
-            adjustments[line] = Quantity.LineTotal(priceCents, quantityMilli) - printed;
+        long labelDifference = printedTotalCents is { } printed ? Quantity.LineTotal(priceCents, quantityMilli) - printed : 0;
+        if (labelDifference != 0) adjustments[line] = labelDifference;
         Recalculate();
         return SaleResult.Success(warning);
     }
@@ -302,17 +300,9 @@ public sealed class SaleService
         long ceiling = Current.SubtotalCents * settings.GetInt("indirim.tavan_yuzde", 100) / 100;
         if (discountCents > ceiling) return SaleResult.Fail("Indirim en fazla " + Money.Format(ceiling) + " olabilir.");
         if (!Authorize(Permissions.Discount)) return SaleResult.Permission(Permissions.Discount);
-
-        var (userName, userId) = CurrentUser();
-        try
-        {
-            audit.Write(AuditActions.SaleDiscount, settings.TerminalId(), userName: userName, userId: userId,
-                oldValue: Money.Format(Current.DiscountCents), newValue: Money.Format(discountCents), reasonId: reasonId);
-        }
-        catch (ArgumentException ex)
-        {
-            return SaleResult.Fail(ex.Message);
-        }
+        if (WriteAudit(AuditActions.SaleDiscount, Money.Format(Current.DiscountCents), Money.Format(discountCents),
+                reasonId: reasonId) is { } error)
+            return SaleResult.Fail(error);
 
         Current.DiscountCents = discountCents;
         return SaleResult.Success();
@@ -321,7 +311,7 @@ public sealed class SaleService
     public SaleResult SetTare(long tareMilli)
     {
         if (tareMilli < 0) return SaleResult.Fail("Dara negatif olamaz.");
-        this.tareMilli = tareMilli;
+        TareMilli = tareMilli;
         return SaleResult.Success();
     }
 
@@ -345,7 +335,7 @@ public sealed class SaleService
     {
         if (listId is { } id && priceLists.Find(id) is not { IsActive: true })
             return SaleResult.Fail("Fiyat listesi bulunamadi ya da pasif.");
-        chosenPriceListId = listId;
+        ChosenPriceListId = listId;
 
         foreach (SaleLine line in Current.Lines)
         {
@@ -430,16 +420,9 @@ public sealed class SaleService
         }
         else if (kind is PaymentKind.Complimentary or PaymentKind.Free)
         {
-            var (userName, userId) = CurrentUser();
-            try
-            {
-                audit.Write(AuditActions.Complimentary, settings.TerminalId(), userName: userName, userId: userId,
-                    newValue: Money.Format(amountCents), note: methodName, reasonId: sebepId);
-            }
-            catch (ArgumentException ex)
-            {
-                return SaleResult.Fail(ex.Message);
-            }
+            if (WriteAudit(AuditActions.Complimentary, newValue: Money.Format(amountCents), note: methodName,
+                    reasonId: sebepId) is { } error)
+                return SaleResult.Fail(error);
         }
 
         sale.Payments.Add(payment);
@@ -461,16 +444,9 @@ public sealed class SaleService
         if (Current.Lines.Count > 0)
         {
             if (!Authorize(Permissions.SaleCancel)) return SaleResult.Permission(Permissions.SaleCancel);
-            var (userName, userId) = CurrentUser();
-            try
-            {
-                audit.Write(AuditActions.SaleCancel, settings.TerminalId(), userName: userName, userId: userId,
-                    oldValue: Money.Format(Current.TotalCents), note: Current.Lines.Count + " kalem", reasonId: reasonId);
-            }
-            catch (ArgumentException ex)
-            {
-                return SaleResult.Fail(ex.Message);
-            }
+            if (WriteAudit(AuditActions.SaleCancel, Money.Format(Current.TotalCents), note: Current.Lines.Count + " kalem",
+                    reasonId: reasonId) is { } error)
+                return SaleResult.Fail(error);
         }
         StartNewSale();
         return SaleResult.Success();
@@ -500,7 +476,7 @@ public sealed class SaleService
         try
         {
             sales.CompleteWithSideEffects(sale, customers,
-                creditCents > 0 ? sale.CustomerId : null, creditCents, userId, userName, terminalId,
+                sale.CustomerId, creditCents, userId, userName, terminalId,
                 sale.CustomerId, points, userName, out wasNew);
         }
         catch (InvalidOperationException ex)
@@ -522,7 +498,7 @@ public sealed class SaleService
         };
 
         StartNewSale();
-        if (ResetTareAfterSale) tareMilli = 0;
+        if (ResetTareAfterSale) TareMilli = 0;
         return result;
     }
 
@@ -551,11 +527,28 @@ public sealed class SaleService
         ClientUid = Guid.NewGuid().ToString(),
     };
 
+    /// <summary>Denetim kaydi yazar; sebep gecersizse (zorunlu, turu ya da durumu tutmuyor) hata metnini doner.</summary>
+    private string? WriteAudit(string action, string? oldValue = null, string? newValue = null, string? note = null,
+        long? reasonId = null)
+    {
+        var (userName, userId) = CurrentUser();
+        try
+        {
+            audit.Write(action, settings.TerminalId(), userName: userName, userId: userId,
+                oldValue: oldValue, newValue: newValue, note: note, reasonId: reasonId);
+            return null;
+        }
+        catch (ArgumentException ex)
+        {
+            return ex.Message;
+        }
+    }
+
     private void StartNewSale()
     {
         current = NewSale();
         adjustments.Clear();
-        chosenPriceListId = null;
+        ChosenPriceListId = null;
         ageConfirmed = false;
         AppliedRuleDiscounts = [];
     }
@@ -563,7 +556,7 @@ public sealed class SaleService
     /// <summary>Birim fiyat: etkin fiyat listesinde tanimliysa o, degilse urun fiyati.</summary>
     private long PriceOf(Product product)
     {
-        long? listId = chosenPriceListId ?? PriceListEngine.AutomaticId(priceLists.List(true), DateTime.Now);
+        long? listId = ChosenPriceListId ?? PriceListEngine.AutomaticId(priceLists.List(true), DateTime.Now);
         return listId is { } id ? priceLists.PriceFor(id, product.Id) ?? product.PriceCents : product.PriceCents;
     }
 

@@ -171,8 +171,9 @@ public sealed class ScaleExportService
             text.Append(format.LineEnding);
         }
 
-        Directory.CreateDirectory(Folder);
-        var path = Path.Combine(Folder, format.FileName);
+        var folder = Folder;
+        Directory.CreateDirectory(folder);
+        var path = Path.Combine(folder, format.FileName);
         File.WriteAllBytes(path, FileEncoding(format.CodePage).GetBytes(text.ToString()));
         return new ExportResult(items.Count, path, skipped);
     }

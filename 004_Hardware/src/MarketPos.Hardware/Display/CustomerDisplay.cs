@@ -1,5 +1,6 @@
 using System.IO.Ports;
 using System.Text;
+using MarketPos.Domain;
 
 namespace MarketPos.Hardware.Display;
 
@@ -48,21 +49,9 @@ public sealed class CustomerDisplay : IDisposable
         return ascii.Length > Width ? ascii[..Width] : ascii.PadRight(Width);
     }
 
-    private static string Ascii(string text)
-    {
-        var sb = new StringBuilder(text.Length);
-        foreach (var ch in text)
-        {
-            sb.Append(ch switch
-            {
-                'ç' => 'c', 'Ç' => 'C', 'ğ' => 'g', 'Ğ' => 'G', 'ı' => 'i', 'İ' => 'I',
-                'ö' => 'o', 'Ö' => 'O', 'ş' => 's', 'Ş' => 'S', 'ü' => 'u', 'Ü' => 'U',
-                _ when ch < 0x20 || ch > 0x7E => '?',
-                _ => ch,
-            });
-        }
-        return sb.ToString();
-    }
+    /// <summary>Turkce harfler SMS metnindeki gibi ASCII karsiligina, basilamayan karakterler '?'e doner.</summary>
+    private static string Ascii(string text) =>
+        new(SmsText.ToGsm7(text).Select(ch => ch < 0x20 || ch > 0x7E ? '?' : ch).ToArray());
 
     public void Dispose() => _port.Dispose();
 }

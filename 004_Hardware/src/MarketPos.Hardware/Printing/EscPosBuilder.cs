@@ -152,7 +152,7 @@ public static class EscPosBuilder
                     if (string.IsNullOrEmpty(metin)) break;
                     var size = oge.Buyuk ? 2 : 1;
                     if (oge.Tasma == "kucult" && metin.Length > w.Columns / size) size = 1;
-                    w.Align(Hiza(oge.Hiza));
+                    w.Align(LabelFields.Align(oge.Hiza));
                     w.Style(oge.Kalin, size);
                     if (oge.Tasma == "satir_kaydir") w.Wrapped(metin);
                     else w.Line(metin);
@@ -300,13 +300,6 @@ public static class EscPosBuilder
             }
         }
     }
-
-    private static BlockAlign Hiza(string? hiza) => hiza switch
-    {
-        "sol" => BlockAlign.Left,
-        "sag" => BlockAlign.Right,
-        _ => BlockAlign.Center,
-    };
 
     private static string OdemeAdi(PaymentKind tip) => tip switch
     {

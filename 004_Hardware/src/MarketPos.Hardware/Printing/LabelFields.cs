@@ -24,4 +24,12 @@ internal static class LabelFields
             "metin" => element.Deger is { } deger && deger.StartsWith('@') ? placeholder?.Invoke(deger) : element.Deger,
             _ => null,
         };
+
+    /// <summary>Ogenin hizasi: "sol", "sag"; digerleri orta.</summary>
+    public static BlockAlign Align(string? hiza) => hiza switch
+    {
+        "sol" => BlockAlign.Left,
+        "sag" => BlockAlign.Right,
+        _ => BlockAlign.Center,
+    };
 }

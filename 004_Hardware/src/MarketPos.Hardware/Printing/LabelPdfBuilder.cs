@@ -96,7 +96,7 @@ public static class LabelPdfBuilder
                     if (string.IsNullOrEmpty(metin)) break;
                     var pt = oge.Buyuk ? normalPt * 2.5 : normalPt;
                     foreach (var satir in Satirlar(metin, pt, oge, kullanilir, renderer))
-                        parcalar.Add((satir, Hiza(oge.Hiza)));
+                        parcalar.Add((satir, LabelFields.Align(oge.Hiza)));
                     break;
             }
         }
@@ -136,13 +136,6 @@ public static class LabelPdfBuilder
 
     private static LabelTemplateElement Alan(string alan, bool kalin, bool buyuk, string tasma) =>
         new() { Tip = "alan", Alan = alan, Hiza = "orta", Kalin = kalin, Buyuk = buyuk, Tasma = tasma };
-
-    private static BlockAlign Hiza(string? hiza) => hiza switch
-    {
-        "sol" => BlockAlign.Left,
-        "sag" => BlockAlign.Right,
-        _ => BlockAlign.Center,
-    };
 
     /// <summary>
     /// Metni tasma kuralina gore satirlara cizer: "satir_kaydir" kelimeleri alt satira atar,
