@@ -177,17 +177,19 @@ public sealed class JobsCustomerTests
     }
 
     [Fact]
-    public async Task Loyalty_points_are_earned_by_a_sale_and_spent_within_the_balance()
+    public async Task Loyalty_points_are_earned_by_a_sale_taken_back_by_a_refund_and_spent_within_the_balance()
     {
         using var host = await HostWithProducts();
         long id = await Customer(host, "Ali Veli", "05321234567");
-        await SellOnAccount(host, id); // milk 3 points + bread 1 point
+        long receiptNo = await SellOnAccount(host, id); // milk 3 points + bread 1 point
+        await SellOnAccount(host, id);
+        await host.Ok("iade.yap", new { fisNo = receiptNo, gerekce = "bozuk", satirlar = new[] { new { satir = 0, miktarMilli = 1000 } } });
 
-        Assert.Equal(1, (await host.Ok("cari.puan", new { id, puan = -3, aciklama = "Hediye" })).GetProperty("bakiye").GetInt32());
-        Assert.Contains("Yetersiz puan", await host.Error("cari.puan", new { id, puan = -2 }));
+        Assert.Equal(5, host.Get<CustomerRepository>().FindById(id)!.Points);
+        Assert.Equal(2, (await host.Ok("cari.puan", new { id, puan = -3, aciklama = "Hediye" })).GetProperty("bakiye").GetInt32());
+        Assert.Contains("Yetersiz puan", await host.Error("cari.puan", new { id, puan = -3 }));
         var history = (await host.Ok("cari.puanGecmis", new { id })).EnumerateArray().ToList();
-        Assert.Equal(new[] { -3, 4 }, history.Select(r => r.GetProperty("puan").GetInt32()));
-        Assert.Equal(1, host.Get<CustomerRepository>().FindById(id)!.Points);
+        Assert.Equal(new[] { -3, -3, 4, 4 }, history.Select(r => r.GetProperty("puan").GetInt32()));
     }
 
     [Fact]
@@ -278,13 +280,13 @@ public sealed class JobsCustomerTests
     }
 
     /// <summary>Milk and bread (35,00) sold on account to the customer.</summary>
-    private static async Task SellOnAccount(BridgeHost host, long customerId)
+    private static async Task<long> SellOnAccount(BridgeHost host, long customerId)
     {
         await host.Ok("sepet.musteri", new { musteriId = customerId });
         await host.Ok("sepet.barkod", new { barkod = Milk });
         await host.Ok("sepet.barkod", new { barkod = Bread });
         await host.Ok("sepet.odemeEkle", new { odemeTipi = 10, tutarKurus = 3500 });
-        await host.Ok("sepet.kapat");
+        return (await host.Ok("sepet.kapat")).GetProperty("receiptNo").GetInt64();
     }
 
     private static SmsProviderStub SmsProvider(BridgeHost host)

@@ -545,7 +545,8 @@ VALUES ($sale, $kind, $method, $amount, $tendered, $voucher, $created)";
                 @"SELECT id, product_id, name, barcode, unit, quantity_milli, unit_price_cents,
        discount_cents, vat_rate, from_scale, tare_milli, cost_cents,
        refund_of_line_id, added_by_user_id, added_by_name,
-       cost_basis_milli, cost_source, price_overridden, price_before_override_cents
+       cost_basis_milli, cost_source, price_overridden, price_before_override_cents,
+       (SELECT loyalty_points FROM product WHERE product.id = sale_line.product_id)
 FROM sale_line WHERE sale_id = $s ORDER BY line_no";
             command.Parameters.AddWithValue("$s", sale.Id);
             using var reader = command.ExecuteReader();
@@ -573,6 +574,7 @@ FROM sale_line WHERE sale_id = $s ORDER BY line_no";
                     CostSource = reader.IsDBNull(16) ? null : reader.GetString(16),
                     PriceOverridden = reader.GetInt32(17) == 1,
                     PriceBeforeOverrideCents = reader.IsDBNull(18) ? null : reader.GetInt64(18),
+                    LoyaltyPoints = reader.IsDBNull(19) ? 0 : reader.GetInt32(19),
                 });
             }
         }

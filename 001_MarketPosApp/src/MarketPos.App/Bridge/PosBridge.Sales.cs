@@ -145,6 +145,7 @@ public sealed partial class PosBridge
                 VatRate = line.VatRate,
                 FromScale = line.FromScale,
                 TareMilli = line.TareMilli,
+                LoyaltyPoints = line.LoyaltyPoints,
                 AddedByUserId = _session.CurrentUserId,
                 AddedByName = _session.CurrentUserName
             });
