@@ -144,15 +144,17 @@ public class JobsReportTests
     public async Task J41_SavedLabelTemplateIsPreviewedAndPrintedThroughTheSpooler()
     {
         var spooler = new RecordingSpooler();
+        var renderer = new BlockRenderer();
         using var host = new BridgeHost(services =>
         {
-            services.AddSingleton<ILabelTextRenderer, BlockRenderer>();
+            services.AddSingleton<ILabelTextRenderer>(renderer);
             services.AddSingleton<ILabelSpooler>(spooler);
         });
         var bread = host.Get<ProductRepository>().Insert(new Product { Name = "Ekmek", Barcode = Bread, PriceCents = 1000, VatRate = 10 });
         host.Get<SettingsRepository>().Set("yazici.miniafis", "Afis");
         host.Get<SettingsRepository>().Set("yazici.etiketbarkod", "Barkod");
-        const string json = """{"ad":"Raf 50x30","bicim":"raf","kagit":{"genislik_mm":50,"yukseklik_mm":30},"ogeler":[{"tip":"alan","alan":"urun"},{"tip":"alan","alan":"satis","buyuk":true}]}""";
+        host.Get<SettingsRepository>().Set("magaza.ad", "Deniz Bakkal");
+        const string json = """{"ad":"Raf 50x30","bicim":"raf","kagit":{"genislik_mm":50,"yukseklik_mm":30},"ogeler":[{"tip":"alan","alan":"urun"},{"tip":"alan","alan":"satis","buyuk":true},{"tip":"metin","deger":"@magaza.ad"}]}""";
 
         Assert.Contains("Hazir sablonlar duzenlenemez", await host.Error("etiketSablon.kaydet", new { id = "hazir-1", sablonJson = json }));
         var id = (await host.Ok("etiketSablon.kaydet", new { sablonJson = json })).GetProperty("id").GetString()!;
@@ -164,7 +166,9 @@ public class JobsReportTests
 
         await host.Ok("etiket.toplu", new { urunler = new[] { bread } });
         await host.Ok("etiket.yazdir", new { urunId = bread, bicim = "barkod" });
+        renderer.Texts.Clear();
         var printed = await host.Ok("etiketSablon.yazdir", new { urunId = bread, sablonId = id });
+        Assert.Contains("Deniz Bakkal", renderer.Texts); // the store-name placeholder is resolved on the printed label
         Assert.Equal(["Barkod", "Afis"], spooler.Jobs.Select(job => job.Printer));
         Assert.Equal(50 * 8, spooler.Jobs[1].Raster.Width);
         Assert.Equal(0, printed.GetProperty("adet").GetInt32()); // a shelf ("raf") template closes the queue row
@@ -320,8 +324,11 @@ public class JobsReportTests
     /// about as large as a glyph run of that size, so template labels are tested up to the artifact.</summary>
     private sealed class BlockRenderer : ILabelTextRenderer
     {
+        public List<string> Texts { get; } = [];
+
         public LabelRaster Render(string text, double fontSizePt, bool bold)
         {
+            Texts.Add(text);
             int width = Math.Max(1, text.Length) * (int)Math.Ceiling(fontSizePt * 1.5);
             int height = (int)Math.Ceiling(fontSizePt * 2.8);
             return new LabelRaster(width, height, Enumerable.Repeat((byte)0xFF, (width + 7) / 8 * height).ToArray());

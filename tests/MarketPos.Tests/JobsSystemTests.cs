@@ -92,6 +92,21 @@ public sealed class JobsSystemTests
         Assert.True((await host.Ok("sistem.durum")).GetProperty("terazi").GetBoolean());
         SpinWait.SpinUntil(() => Encoding.ASCII.GetString(pole.Received).Contains("MARKET"), 5000);
         Assert.Contains("MARKET", Encoding.ASCII.GetString(pole.Received));
+
+        // The till drives the pole display: each line added, the total once paid, the change, idle when emptied.
+        var products = host.Get<ProductRepository>();
+        products.Insert(new Product { Name = "Kola", Barcode = "8690000000011", PriceCents = 3000, VatRate = 10 });
+        long biskuvi = products.Insert(new Product { Name = "Biskuvi", Barcode = "8690000000028", PriceCents = 1000, VatRate = 10 });
+        await host.Ok("sepet.barkod", new { barkod = "8690000000011" });
+        await host.Ok("sepet.urunEkle", new { urunId = biskuvi, miktarMilli = 1000 });
+        await host.Ok("sepet.odemeEkle", new { odemeTipi = (int)PaymentKind.Cash, tutarKurus = 4000, alinanKurus = 5000 });
+        await host.Ok("sepet.kapat", new { });
+        await host.Ok("sepet.barkod", new { barkod = "8690000000011" });
+        await host.Ok("sepet.temizle", new { });
+        string[] Screens() => Encoding.ASCII.GetString(pole.Received).Split('\f', StringSplitOptions.RemoveEmptyEntries)
+            .Select(screen => string.Join(' ', screen.Split(' ', StringSplitOptions.RemoveEmptyEntries))).ToArray();
+        SpinWait.SpinUntil(() => Screens().Length >= 7, 5000);
+        Assert.Equal(["MARKET", "Kola 30,00", "Biskuvi 10,00", "TOPLAM 40,00", "PARA USTU 10,00", "Kola 30,00", "MARKET"], Screens());
     }
 
     // J48

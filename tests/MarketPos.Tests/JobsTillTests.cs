@@ -13,11 +13,11 @@ public sealed class JobsTillTests
     private const string Ekmek = "8690000000028";
 
     private static long Product(BridgeHost host, string barcode, string name, long priceCents, int vatRate = 10,
-        Unit unit = Unit.Piece, string? code = null) =>
+        Unit unit = Unit.Piece, string? code = null, int points = 0) =>
         host.Get<ProductRepository>().Insert(new Product
         {
             Name = name, Barcode = barcode, Code = code, PriceCents = priceCents, VatRate = vatRate,
-            StockMilli = 10_000, Unit = unit
+            StockMilli = 10_000, Unit = unit, LoyaltyPoints = points
         });
 
     /// <summary>Sut 25,00 ve Ekmek 10,00 (KDV %10).</summary>
@@ -129,10 +129,11 @@ public sealed class JobsTillTests
 
     // J02
     [Fact]
-    public async Task ParkedCartResumesWithItsLines()
+    public async Task ParkedCartResumesWithItsLinesAndEarnsTheirPoints()
     {
         using var host = new BridgeHost();
-        SutAndBread(host);
+        Product(host, Sut, "Sut", 2500, points: 5);
+        Product(host, Ekmek, "Ekmek", 1000);
         Assert.Equal("Sepet bos.", await host.Error("beklet.al", new { etiket = "bos" }));
         await ScanSutAndBread(host);
         long id = (await host.Ok("beklet.al", new { etiket = "Ayse" })).GetProperty("id").GetInt64();
@@ -146,6 +147,12 @@ public sealed class JobsTillTests
         Assert.Equal(["Sut", "Ekmek"], lines.EnumerateArray().Select(line => line.GetProperty("ad").GetString()));
         Assert.Equal(3500, resumed.GetProperty("state").GetProperty("toplamKurus").GetInt64());
         Assert.Equal(1, resumed.GetProperty("parked").GetInt32());
+
+        long customer = host.Get<CustomerRepository>().Insert(new Customer { Name = "Ayse" });
+        await host.Ok("sepet.musteri", new { musteriId = customer });
+        await host.Ok("sepet.odemeEkle", new { odemeTipi = (int)PaymentKind.Cash, tutarKurus = 3500 });
+        await host.Ok("sepet.kapat", new { });
+        Assert.Equal(5, host.Get<CustomerRepository>().FindById(customer)!.Points);
     }
 
     // J02 / J10: discarding a parked cart needs a reason once reasons are mandatory

@@ -56,6 +56,21 @@ public sealed class SaleServiceTests : IDisposable
     }
 
     [Fact]
+    public void Sale_discount_stays_under_its_ceiling_when_a_line_is_removed()
+    {
+        Product("8690000000011", 3000);
+        Product("8690000000028", 1000);
+        sales.Authorize = _ => true;
+        sales.AddByBarcode("8690000000011");
+        sales.AddByBarcode("8690000000028");
+        Assert.True(sales.SetSaleDiscount(4000, null).Ok);
+
+        Assert.True(sales.RemoveLine(0, null, null).Ok);
+
+        Assert.Equal((1000, 0), (sales.Current.DiscountCents, sales.Current.TotalCents));
+    }
+
+    [Fact]
     public void Carton_barcode_adds_carton_multiplier_pieces()
     {
         Product("8690000000035", 500, p => { p.CartonBarcode = "18690000000032"; p.CartonMultiplier = 12; });

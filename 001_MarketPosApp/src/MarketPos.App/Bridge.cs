@@ -30,6 +30,7 @@ public sealed partial class PosBridge
             method?.Id, method?.Name, method?.BlocksRestricted ?? false,
             sebepId: OptionalLong(p, "sebepId"), hediyeKodu: OptionalString(p, "hediyeKodu"));
         if (!res.Ok) throw new BridgeException(res.Error);
+        _peripherals.ShowTotal(_sales.Current.TotalCents);
         return CartState(res.Warning);
     }
 
@@ -52,6 +53,7 @@ public sealed partial class PosBridge
 
         var sale = result.Sale!;
         _logger.LogInformation("Satis tamamlandi. Fis No {ReceiptNo}, tutar {TotalCents} kurus", sale.ReceiptNo, sale.TotalCents);
+        _peripherals.ShowChange(sale.ChangeCents());
 
         if (appliedRules.Count > 0)
         {
@@ -415,7 +417,7 @@ public sealed partial class PosBridge
         if (string.IsNullOrWhiteSpace(printerName))
             throw new BridgeException("Mini afis yazicisi tanimlanmamis (Ayarlar > Yazici > Mini afis).");
 
-        var result = await Task.Run(() => _labelPrintOrchestrator.PrintQueued(product, sablon, printerName));
+        var result = await Task.Run(() => PrintQueuedLabel(product, sablon, printerName));
         if (!result.Ok) throw new BridgeException(result.Error);
 
         _audit.Write("etiket.bas", _settings.TerminalId(), _session.CurrentUserName, _session.CurrentUserId,

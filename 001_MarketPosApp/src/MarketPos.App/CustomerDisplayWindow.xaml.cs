@@ -7,10 +7,10 @@ namespace MarketPos.App;
 /// <summary>Musteri ekrani: ikinci monitorde musteri sayfasi (sepet ve reklamlar).</summary>
 public partial class CustomerDisplayWindow : Window
 {
-    public CustomerDisplayWindow(PosBridge bridge, ImageStore images, CustomerScreenAdStore adStore)
+    public CustomerDisplayWindow(PosBridge bridge, CustomerScreenAdStore adStore)
     {
         InitializeComponent();
-        Loaded += async (_, _) => await MainWindow.SayfayiAcAsync(Web, "musteri.html", bridge, images, adStore);
+        Loaded += async (_, _) => await MainWindow.SayfayiAcAsync(Web, "musteri.html", bridge, adStore);
     }
 
     /// <summary>Pencereyi verilen monitore tasir ve tam ekran acar.</summary>

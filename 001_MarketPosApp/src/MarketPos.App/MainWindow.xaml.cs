@@ -12,19 +12,19 @@ public partial class MainWindow : Window
 {
     internal const string UygulamaAdresi = "https://uygulama.marketpos.local/";
 
-    public MainWindow(PosBridge bridge, ImageStore images, CustomerScreenAdStore adStore)
+    public MainWindow(PosBridge bridge, CustomerScreenAdStore adStore)
     {
         InitializeComponent();
-        Loaded += async (_, _) => await SayfayiAcAsync(Web, "index.html", bridge, images, adStore);
+        Loaded += async (_, _) => await SayfayiAcAsync(Web, "index.html", bridge, adStore);
     }
 
     /// <summary>
-    /// WebView2'yi hazirlar: sayfa (uygulama klasoru/wwwroot), musteri ekrani reklamlari
-    /// (ekran-reklam.marketpos.local) ve urun gorselleri (urun-gorsel.marketpos.local) sanal
-    /// adreslerden sunulur; her web mesaji PosBridge.HandleAsync'e gider, cevabi sayfaya doner.
+    /// WebView2'yi hazirlar: sayfa (uygulama klasoru/wwwroot) ve musteri ekrani reklamlari
+    /// (ekran-reklam.marketpos.local) sanal adreslerden sunulur; her web mesaji
+    /// PosBridge.HandleAsync'e gider, cevabi sayfaya doner.
     /// </summary>
     internal static async Task SayfayiAcAsync(
-        WebView2 web, string sayfa, PosBridge bridge, ImageStore images, CustomerScreenAdStore adStore)
+        WebView2 web, string sayfa, PosBridge bridge, CustomerScreenAdStore adStore)
     {
         try
         {
@@ -36,14 +36,11 @@ public partial class MainWindow : Window
             };
             await web.EnsureCoreWebView2Async();
             CoreWebView2 core = web.CoreWebView2;
-            Directory.CreateDirectory(images.Folder);
             Directory.CreateDirectory(adStore.Folder);
             core.SetVirtualHostNameToFolderMapping("uygulama.marketpos.local",
                 Path.Combine(AppContext.BaseDirectory, "wwwroot"), CoreWebView2HostResourceAccessKind.Allow);
             core.SetVirtualHostNameToFolderMapping("ekran-reklam.marketpos.local",
                 adStore.Folder, CoreWebView2HostResourceAccessKind.Allow);
-            core.SetVirtualHostNameToFolderMapping("urun-gorsel.marketpos.local",
-                images.Folder, CoreWebView2HostResourceAccessKind.Allow);
             core.WebMessageReceived += async (_, args) =>
             {
                 string reply = await bridge.HandleAsync(args.TryGetWebMessageAsString());

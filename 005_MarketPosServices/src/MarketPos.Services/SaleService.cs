@@ -297,7 +297,7 @@ public sealed class SaleService
     public SaleResult SetSaleDiscount(long discountCents, long? reasonId)
     {
         if (discountCents < 0) return SaleResult.Fail("Indirim negatif olamaz.");
-        long ceiling = Current.SubtotalCents * settings.GetInt("indirim.tavan_yuzde", 100) / 100;
+        long ceiling = DiscountCeilingCents;
         if (discountCents > ceiling) return SaleResult.Fail("Indirim en fazla " + Money.Format(ceiling) + " olabilir.");
         if (!Authorize(Permissions.Discount)) return SaleResult.Permission(Permissions.Discount);
         if (WriteAudit(AuditActions.SaleDiscount, Money.Format(Current.DiscountCents), Money.Format(discountCents),
@@ -510,11 +510,14 @@ public sealed class SaleService
         return sale;
     }
 
-    /// <summary>Bekletilen fisi acik sepet yapar; kampanyalar yeniden hesaplanir.</summary>
+    /// <summary>Bekletilen fisi acik sepet yapar; kampanyalar yeniden hesaplanir. Bekletme kaydi
+    /// sadakat puanini tutmaz: satis kaydinin yuklenmesindeki gibi urunden alinir.</summary>
     public void ResumeSale(Sale sale)
     {
         StartNewSale();
         current = sale;
+        foreach (SaleLine line in sale.Lines)
+            line.LoyaltyPoints = products.FindById(line.ProductId)?.LoyaltyPoints ?? 0;
         Recalculate();
     }
 
@@ -553,6 +556,9 @@ public sealed class SaleService
         AppliedRuleDiscounts = [];
     }
 
+    /// <summary>Fis alti indirim tavani: ara toplamin indirim.tavan_yuzde kadari.</summary>
+    private long DiscountCeilingCents => Current.SubtotalCents * settings.GetInt("indirim.tavan_yuzde", 100) / 100;
+
     /// <summary>Birim fiyat: etkin fiyat listesinde tanimliysa o, degilse urun fiyati.</summary>
     private long PriceOf(Product product)
     {
@@ -560,13 +566,15 @@ public sealed class SaleService
         return listId is { } id ? priceLists.PriceFor(id, product.Id) ?? product.PriceCents : product.PriceCents;
     }
 
-    /// <summary>Kampanya indirimlerini yeniden hesaplar: satir indirimi = etiket farki + kural indirimleri.</summary>
+    /// <summary>Kampanya indirimlerini yeniden hesaplar: satir indirimi = etiket farki + kural indirimleri;
+    /// fis alti indirim satirlar degisince de tavanini asmaz.</summary>
     private void Recalculate()
     {
         List<SaleLine> lines = Current.Lines;
         if (lines.Count == 0)
         {
             AppliedRuleDiscounts = [];
+            Current.DiscountCents = 0;
             return;
         }
 
@@ -589,5 +597,6 @@ public sealed class SaleService
                 + discounts.Where(d => d.LineIndex == index).Sum(d => d.DiscountCents);
         }
         AppliedRuleDiscounts = discounts;
+        Current.DiscountCents = Math.Min(Current.DiscountCents, DiscountCeilingCents);
     }
 }

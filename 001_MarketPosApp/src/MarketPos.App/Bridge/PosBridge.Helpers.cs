@@ -98,6 +98,17 @@ public sealed partial class PosBridge
         return CartState(result.Warning);
     }
 
+    /// <summary>Eklenen satırı (sepetin sonuncusu) müşteri ekranına yazar, sonra <see cref="Ensure"/>.</summary>
+    private object EnsureAdded(SaleResult result)
+    {
+        if (result.Ok)
+        {
+            SaleLine added = _sales.Current.Lines[^1];
+            _peripherals.ShowLine(added.Name, added.LineTotalCents);
+        }
+        return Ensure(result);
+    }
+
     /// <summary>Kasa ekranının gösterdiği sepet.</summary>
     private object CartState(string? warning = null)
     {

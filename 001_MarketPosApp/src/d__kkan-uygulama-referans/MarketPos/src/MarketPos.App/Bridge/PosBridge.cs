@@ -17,15 +17,15 @@ public sealed partial class PosBridge
     private object Dispatch(string method, JsonElement p) => method switch
     {
         "sepet.durum" => CartState(null),
-        "sepet.barkod" => Ensure(_sales.AddByBarcode(String(p, "barkod"))),
-        "sepet.urunEkle" => Ensure(_sales.AddByProductId(Long(p, "urunId"), Long(p, "miktarMilli"))),
+        "sepet.barkod" => EnsureAdded(_sales.AddByBarcode(String(p, "barkod"))),
+        "sepet.urunEkle" => EnsureAdded(_sales.AddByProductId(Long(p, "urunId"), Long(p, "miktarMilli"))),
         "sepet.miktar" => Ensure(_sales.SetQuantity(Int(p, "satir"), Long(p, "miktarMilli"))),
         "sepet.fiyat" => Ensure(_sales.SetUnitPrice(Int(p, "satir"), Long(p, "birimFiyatKurus"))),
         "sepet.sil" => Ensure(_sales.RemoveLine(Int(p, "satir"), OptionalLong(p, "sebepId"), OptionalString(p, "not"))),
         "sepet.indirim" => Ensure(_sales.SetSaleDiscount(Long(p, "indirimKurus"), OptionalLong(p, "sebepId"))),
         "sepet.temizle" => Clear(p),
         "sepet.dara" => SetTare(Long(p, "daraMilli")),
-        "sepet.yasOnayi" => Ensure(_sales.ConfirmAgeAndAdd(Long(p, "urunId"), Long(p, "miktarMilli"), Bool(p, "teraziden"))),
+        "sepet.yasOnayi" => EnsureAdded(_sales.ConfirmAgeAndAdd(Long(p, "urunId"), Long(p, "miktarMilli"), Bool(p, "teraziden"))),
         "sepet.odemeEkle" => AddPayment(p),
         "sepet.odemeSil" => Ensure(_sales.RemovePayment(Int(p, "sira"))),
         "sepet.fiyatListeSec" => SetCartPriceList(p),
@@ -294,6 +294,7 @@ public sealed partial class PosBridge
             return PermissionResponse(result.NeedsPermission);
         if (!result.Ok)
             throw new BridgeException(result.Error);
+        _peripherals.ShowIdle();
         return CartState(null);
     }
 
