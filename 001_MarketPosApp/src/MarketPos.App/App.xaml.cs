@@ -114,16 +114,17 @@ public partial class App : System.Windows.Application
         }
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         if (_host is not null)
         {
             _host.Services.GetRequiredService<OkcService>().Shutdown();
-            await _host.StopAsync(TimeSpan.FromSeconds(3));
+            IHost host = _host;
+            Task.Run(() => host.StopAsync(TimeSpan.FromSeconds(3))).GetAwaiter().GetResult();
             _host.Dispose();
         }
         Log.Information("Uygulama kapandi");
-        await Log.CloseAndFlushAsync();
+        Log.CloseAndFlush();
         base.OnExit(e);
     }
 }
