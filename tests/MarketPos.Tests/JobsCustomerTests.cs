@@ -239,7 +239,7 @@ public sealed class JobsCustomerTests
     }
 
     [Fact]
-    public async Task A_delivery_order_that_cannot_be_marked_prepared_takes_no_payment()
+    public async Task A_delivery_order_that_cannot_be_marked_prepared_closes_with_a_warning()
     {
         using var host = await HostWithProducts();
         using var tgo = Trendyol(host);
@@ -253,7 +253,8 @@ public sealed class JobsCustomerTests
         await host.Ok("sepet.odemeEkle", new { odemeTipi = 1, tutarKurus = 6000 });
         var settings = host.Get<SettingsRepository>();
         settings.Set("tgo.api_secret", "expired");
-        Assert.Contains("odeme alinmaz", await host.Error("sepet.kapat"));
+        var closed = await host.Ok("sepet.kapat");
+        Assert.Contains("odeme alinmaz", closed.GetProperty("warning").GetString());
         Assert.Equal("Picking", tgo.StatusOf("P1"));
         Assert.Empty(tgo.Invoices);
 

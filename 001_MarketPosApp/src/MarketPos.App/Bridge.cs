@@ -67,9 +67,10 @@ public sealed partial class PosBridge
             }
         }
 
-        // Pazaryeri siparisi: "hazirlandi" bildirimi gonderilemezse odeme alinmaz.
+        // Pazaryeri siparisi: "hazirlandi" bildirimi gonderilemezse satis tamamlanmis olarak uyariyla doner.
         string? deliveryFailure = await CompleteDeliveryOrderAsync(sale);
-        if (deliveryFailure is not null) throw new BridgeException(deliveryFailure);
+        string? saleWarning = deliveryFailure is null ? result.Warning
+            : string.IsNullOrEmpty(result.Warning) ? deliveryFailure : result.Warning + " " + deliveryFailure;
 
         MarketPos.Services.PrintService.PrintResult? printResult = null;
         if (p.TryGetProperty("yazdir", out var pr) && pr.ValueKind == JsonValueKind.True &&
@@ -86,7 +87,7 @@ public sealed partial class PosBridge
             okcReceiptNo = okcOutcome.ReceiptNo,
             change = sale.ChangeCents(),
             printed = printResult is { Ok: true },
-            warning = result.Warning,
+            warning = saleWarning,
             giftVoucher = result.GiftVoucher,
             printError = printResult is { Ok: false } ? printResult.Error : null
         };
