@@ -192,6 +192,7 @@ public class JobsStaffTests
         Assert.Equal("M01", reader.GetProperty("magaza").GetString());
         var panel = await host.Ok("merkez.panel", new { gun = 7 });
         Assert.Equal("M01", panel.GetProperty("magazalar")[0].GetProperty("magaza").GetString());
+        Assert.Equal(1, panel.GetProperty("bekleyenMagaza").GetInt32());
     }
 
     // ---------- rules

@@ -99,7 +99,7 @@ public sealed partial class PosBridge
                 fis = metric.ReceiptCount,
                 ortalamaSepet = Money.Format(metric.AverageBasketCents),
                 brut = metric.GrossProfitCents,
-                marj = metric.CostCents == 0 ? null : Money.Format(metric.GrossProfitCents),
+                marj = metric.CostCents == 0 || metric.SalesCents == 0 ? null : (100d * metric.GrossProfitCents / metric.SalesCents).ToString("0.00", TrCulture) + "%",
                 fire = Money.Format(metric.WasteCents),
                 fireOran = (metric.WasteBasisPoints / 100d).ToString("0.00", TrCulture) + "%",
                 fireBasis = metric.WasteBasisPoints,
@@ -131,7 +131,7 @@ public sealed partial class PosBridge
             toplamFis = magazalar.Sum(row => row.fis),
             toplamIzinli = magazalar.Sum(row => row.izinli),
             magazaSayisi = magazalar.Length,
-            bekleyenMagaza = stores.Count,
+            bekleyenMagaza = stores.Count(s => !metrics.Any(m => string.Equals(m.StoreCode, s.Code, StringComparison.OrdinalIgnoreCase))),
         };
     }
 
