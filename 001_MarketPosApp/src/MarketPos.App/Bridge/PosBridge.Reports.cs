@@ -90,7 +90,7 @@ public sealed partial class PosBridge
             .ToArray();
 
         return new { gun = days, urunler = rows, toplamFark = rows.Length != 0
-            ? Money.Format(rows[0].fark) : Money.Format(0) };
+            ? Money.Format(rows.Sum(row => row.fark)) : Money.Format(0) };
     }
 
     /// <summary>Kasiyer davranisi — iade/indirim/iptal tablosu.</summary>
