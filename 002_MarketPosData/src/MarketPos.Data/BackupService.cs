@@ -154,7 +154,6 @@ public sealed class BackupService
         // The staged file is created next to the live database so the final
         // File.Replace stays on the same volume.
         var databaseDirectory = Path.GetDirectoryName(Path.GetFullPath(databasePath))!;
-        Directory.CreateDirectory(databaseDirectory);
         var staged = Path.Combine(databaseDirectory, $"{Prefix}restore-staging-{Guid.NewGuid():N}{Extension}");
         // A temp copy of the decrypted source, created only when the source needs
         // migrating; the migration runs on this copy, never on the live database.
@@ -163,12 +162,15 @@ public sealed class BackupService
         // Cross-process mutex shared by Create and Restore so a second running
         // instance cannot race a backup or restore; the wait is bounded so a stuck
         // owner yields a TimeoutException instead of a hang.
-        bool mutexAcquired = AcquireMaintenanceLock();
-        if (!mutexAcquired) throw new TimeoutException("Baska bir bakim/geri yukleme islemi surüyor, tekrar deneyin.");
+        bool mutexAcquired = false;
 
         bool maintenanceGateEntered = false;
         try
         {
+            Directory.CreateDirectory(databaseDirectory);
+            mutexAcquired = AcquireMaintenanceLock();
+            if (!mutexAcquired) throw new TimeoutException("Baska bir bakim/geri yukleme islemi surüyor, tekrar deneyin.");
+
             if (sourceSchemaVersion < Migrations.CurrentVersion)
             {
                 migrationTempCopy = Path.Combine(Path.GetTempPath(), $"{Prefix}restore-migrate-{Guid.NewGuid():N}{Extension}");
