@@ -12,6 +12,10 @@ public sealed class DeliveryRepository
 {
     private readonly Database _database;
 
+    // PendingStockUpdates ile okunan (gonderilecek) urun durumu; kuyruk yalnizca
+    // urun hala bu durumdaysa temizlenir, sonradan gelen degisim kuyrukta kalir.
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<long, (long PriceCents, long StockMilli)> _readState = new();
+
     public DeliveryRepository(Database database) => _database = database;
 
     /// <summary>Siparisi kaydeder - zaten varsa mevcut kayit doner, Created false olur.</summary>
@@ -309,6 +313,7 @@ LIMIT $l
         {
             rows.Add((reader.GetInt64(0), reader.GetString(1),
                       reader.GetInt64(2), reader.GetInt64(3)));
+            _readState[reader.GetInt64(0)] = (reader.GetInt64(2), reader.GetInt64(3));
         }
 
         return rows;
@@ -327,7 +332,22 @@ LIMIT $l
         {
             using var command = connection.CreateCommand();
             command.Transaction = transaction;
-            command.CommandText = "DELETE FROM delivery_stock_queue WHERE product_id = $id";
+            if (_readState.TryRemove(id, out var read))
+            {
+                command.CommandText = """
+DELETE FROM delivery_stock_queue
+WHERE product_id = $id
+  AND EXISTS (SELECT 1 FROM product
+               WHERE id = $id AND price_cents = $pc AND stock_milli = $sm)
+""";
+                command.Parameters.AddWithValue("$pc", read.PriceCents);
+                command.Parameters.AddWithValue("$sm", read.StockMilli);
+            }
+            else
+            {
+                command.CommandText = "DELETE FROM delivery_stock_queue WHERE product_id = $id";
+            }
+
             command.Parameters.AddWithValue("$id", id);
             command.ExecuteNonQuery();
         }
