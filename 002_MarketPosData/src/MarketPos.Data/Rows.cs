@@ -94,7 +94,7 @@ public sealed record StoreMetric(
 {
     public long AverageBasketCents => ReceiptCount == 0 ? 0 : (long)Math.Round((decimal)SalesCents / ReceiptCount, MidpointRounding.AwayFromZero);
 
-    public long GrossProfitCents => SalesCents - CostCents;
+    public long GrossProfitCents => SalesCents - RefundCents - CostCents;
 
     /// <summary>Fire / ciro, on binde (10000 = %100).</summary>
     public long WasteBasisPoints => SalesCents == 0 ? 0 : WasteCents * 10000 / SalesCents;

@@ -32,7 +32,8 @@ public sealed class StoreMetricRepository
         using var connection = _database.OpenConnection();
 
         var (sales, receipts, cost) = DaySales(connection, from, to, 0, storeCode, ownStore);
-        var refunds = DaySales(connection, from, to, 1, storeCode, ownStore).Sales;
+        var (refunds, _, refundCost) = DaySales(connection, from, to, 1, storeCode, ownStore);
+        cost -= refundCost;
         // Waste is stock that left the building, so only the store's own rows
         // read as its - a figure attributed to another branch is not a fact.
         var waste = ownStore ? DayWaste(connection, from, to) : 0L;
