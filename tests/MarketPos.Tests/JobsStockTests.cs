@@ -473,6 +473,12 @@ public sealed class JobsStockTests
         Assert.Equal((9500L, 4800L, 600L), (await Stock(host, flour), await Stock(host, sugar), await Stock(host, cake)));
         var entry = Assert.Single((await host.Ok("uretim.liste", new { })).EnumerateArray());
         Assert.Equal(("Kek", "24,00", 3), (entry.GetProperty("recipe").GetString(), entry.GetProperty("cost").GetString(), entry.GetProperty("lines").GetArrayLength()));
+        await host.Ok("uretim.uygula", new
+        {
+            girdiler = new object[] { new { urunId = flour, miktarMilli = 100 }, new { urunId = flour, miktarMilli = 100 } },
+            ciktilar = new object[] { new { urunId = cake, miktarMilli = 100 } },
+        });
+        Assert.Equal(9300L, await Stock(host, flour));
         Assert.Equal("Bir urun hem girdi hem cikti olamaz.", await host.Error("uretim.uygula", new
         {
             girdiler = new object[] { new { urunId = flour, miktarMilli = 1 } }, ciktilar = new object[] { new { urunId = flour, miktarMilli = 1 } },

@@ -295,16 +295,16 @@ VALUES ($pr, $p, $n, $u, $role, $q, $c, $cb, $no)
             return;
         }
 
-        var balance = product.StockMilli + deltaMilli;
+        long balance;
 
         using (var command = connection.CreateCommand())
         {
             command.Transaction = transaction;
-            command.CommandText = "UPDATE product SET stock_milli = $s, updated_at = $at WHERE id = $id";
-            command.Parameters.AddWithValue("$s", balance);
+            command.CommandText = "UPDATE product SET stock_milli = stock_milli + $d, updated_at = $at WHERE id = $id; SELECT stock_milli FROM product WHERE id = $id;";
+            command.Parameters.AddWithValue("$d", deltaMilli);
             command.Parameters.AddWithValue("$at", DateTime.UtcNow.ToString("O"));
             command.Parameters.AddWithValue("$id", product.Id);
-            command.ExecuteNonQuery();
+            balance = Convert.ToInt64(command.ExecuteScalar());
         }
 
         using (var command = connection.CreateCommand())
