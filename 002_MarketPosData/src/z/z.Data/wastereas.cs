@@ -58,15 +58,15 @@ SELECT last_insert_rowid();";
 
         if (product.TracksStock)
         {
-            long balance = product.StockMilli - quantityMilli;
+            long balance;
             using (var cmd = connection.CreateCommand())
             {
                 cmd.Transaction = tx;
-                cmd.CommandText = "UPDATE product SET stock_milli = $s, updated_at = $at WHERE id = $id";
-                cmd.Parameters.AddWithValue("$s", balance);
+                cmd.CommandText = "UPDATE product SET stock_milli = stock_milli - $q, updated_at = $at WHERE id = $id; SELECT stock_milli FROM product WHERE id = $id;";
+                cmd.Parameters.AddWithValue("$q", quantityMilli);
                 cmd.Parameters.AddWithValue("$at", DateTime.UtcNow.ToString("O"));
                 cmd.Parameters.AddWithValue("$id", product.Id);
-                cmd.ExecuteNonQuery();
+                balance = System.Convert.ToInt64(cmd.ExecuteScalar());
             }
 
             using (var cmd = connection.CreateCommand())
