@@ -55,7 +55,7 @@ public sealed class Purchase
         VatCents = Lines.Sum(line => line.VatCents);
         TotalCents = SubtotalCents - DiscountCents + VatCents;
         if (PaidCents < 0) throw new InvalidOperationException("Odenen tutar negatif olamaz.");
-        if (PaidCents > TotalCents) throw new InvalidOperationException(
+        if (PaidCents > TotalCents && (SupplierId is not null || PaymentEntered)) throw new InvalidOperationException(
             $"Odenen tutar fatura toplamini asamaz (toplam {Money.Format(TotalCents)}, odenen {Money.Format(PaidCents)}).");
         if (SupplierId is null)
         {
