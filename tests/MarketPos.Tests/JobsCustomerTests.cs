@@ -6,7 +6,7 @@ using MarketPos.Stubs;
 
 namespace MarketPos.Tests;
 
-/// <summary>Jobs J29–J34 through the bridge: customers, SMS, waste, destruction reports, cold chain, deliveries.</summary>
+/// <summary>Jobs through the bridge: customers, SMS, waste, destruction reports, cold chain, deliveries.</summary>
 public sealed class JobsCustomerTests
 {
     private const string Milk = "8690000000011";
@@ -15,7 +15,7 @@ public sealed class JobsCustomerTests
     // ------------------------------------------------------------------ one test per job
 
     [Fact]
-    public async Task J29_customers_are_added_found_updated_and_summed()
+    public async Task customers_are_added_found_updated_and_summed()
     {
         using var host = await HostWithProducts();
         Assert.Contains("2 karakter", await host.Error("cari.ekle", new { ad = "A" }));
@@ -38,7 +38,7 @@ public sealed class JobsCustomerTests
     }
 
     [Fact]
-    public async Task J30_sms_batch_is_queued_and_sent_to_the_provider()
+    public async Task sms_batch_is_queued_and_sent_to_the_provider()
     {
         using var host = await HostWithProducts();
         using var provider = SmsProvider(host);
@@ -61,7 +61,7 @@ public sealed class JobsCustomerTests
     }
 
     [Fact]
-    public async Task J31_waste_lowers_stock_and_is_reported_by_reason()
+    public async Task waste_lowers_stock_and_is_reported_by_reason()
     {
         using var host = await HostWithProducts();
         Assert.Contains("daha fazlasi", await host.Error("fire.kaydet", new { urunId = 1, miktarMilli = 50000, neden = "bozulma" }));
@@ -76,7 +76,7 @@ public sealed class JobsCustomerTests
     }
 
     [Fact]
-    public async Task J32_destruction_report_is_made_from_waste_and_printed()
+    public async Task destruction_report_is_made_from_waste_and_printed()
     {
         using var host = await HostWithProducts();
         using var printer = host.NetworkPrinter();
@@ -104,7 +104,7 @@ public sealed class JobsCustomerTests
     }
 
     [Fact]
-    public async Task J33_cold_points_take_readings()
+    public async Task cold_points_take_readings()
     {
         using var host = await HostWithProducts();
         Assert.Contains("Alt sinir", await host.Error("soguk.noktaKaydet", new { ad = "Sut dolabi", min = "soguk", max = "6" }));
@@ -121,7 +121,7 @@ public sealed class JobsCustomerTests
     }
 
     [Fact]
-    public async Task J34_manual_and_trendyol_orders_go_through_the_till()
+    public async Task manual_and_trendyol_orders_go_through_the_till()
     {
         using var host = await HostWithProducts();
         var items = new[] { new { urunId = 1, miktarMilli = 1000 }, new { urunId = 2, miktarMilli = 2000 } };

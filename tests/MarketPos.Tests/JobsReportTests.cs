@@ -7,16 +7,16 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace MarketPos.Tests;
 
-/// <summary>Jobs J35–J38, J40–J42 (issue 15): audit, reports, report engine, saved reports, labels, receipt templates.</summary>
+/// <summary>Jobs through the bridge: audit, reports, report engine, saved reports, labels, receipt templates.</summary>
 public class JobsReportTests
 {
     private const string Milk = "8690000000011";
     private const string Bread = "8690000000028";
 
-    // ---- J35 Cashier audit -------------------------------------------------------------------
+    // ---- Cashier audit -------------------------------------------------------------------
 
     [Fact]
-    public async Task J35_CashierAuditListsVoidsRefundsAndPerCashierCounts()
+    public async Task CashierAuditListsVoidsRefundsAndPerCashierCounts()
     {
         using var host = new BridgeHost();
         await Seed(host);
@@ -42,10 +42,10 @@ public class JobsReportTests
         Assert.True((await host.Ok("denetim.supheli", new { gun = 1 })).GetProperty("izinGerekli").GetBoolean());
     }
 
-    // ---- J36 Fixed reports & analyses ----------------------------------------------------------
+    // ---- Fixed reports & analyses ----------------------------------------------------------
 
     [Fact]
-    public async Task J36_FixedReportsAndAnalysesReadTheSalesAndPurchases()
+    public async Task FixedReportsAndAnalysesReadTheSalesAndPurchases()
     {
         using var host = new BridgeHost();
         var (milk, _) = await Seed(host);
@@ -71,10 +71,10 @@ public class JobsReportTests
         Assert.Equal(("Toptanci A", "2,00"), (prices.GetProperty("urunler")[0].GetProperty("ucuz").GetString(), prices.GetProperty("toplamFark").GetString()));
     }
 
-    // ---- J37 Report engine & presets -----------------------------------------------------------
+    // ---- Report engine & presets -----------------------------------------------------------
 
     [Fact]
-    public async Task J37_ReportEngineAndPresetsGroupTheSales()
+    public async Task ReportEngineAndPresetsGroupTheSales()
     {
         using var host = new BridgeHost();
         await Seed(host);
@@ -93,10 +93,10 @@ public class JobsReportTests
         Assert.Equal("Hazir rapor bulunamadi: 'yok'.", await host.Error("rapor.hazirCalistir", new { id = "yok" }));
     }
 
-    // ---- J38 Saved reports ---------------------------------------------------------------------
+    // ---- Saved reports ---------------------------------------------------------------------
 
     [Fact]
-    public async Task J38_SavedReportIsListedRunAndDeleted()
+    public async Task SavedReportIsListedRunAndDeleted()
     {
         using var host = new BridgeHost();
         await Seed(host);
@@ -114,10 +114,10 @@ public class JobsReportTests
         Assert.Contains("bulunamadi", await host.Error("rapor.kayitliCalistir", new { id }));
     }
 
-    // ---- J40 Shelf labels (queue & print) ------------------------------------------------------
+    // ---- Shelf labels (queue & print) ------------------------------------------------------
 
     [Fact]
-    public async Task J40_PriceChangeQueuesAShelfLabelThatPrintsOnTheReceiptPrinter()
+    public async Task PriceChangeQueuesAShelfLabelThatPrintsOnTheReceiptPrinter()
     {
         using var host = new BridgeHost();
         var (milk, bread) = await Seed(host);
@@ -138,10 +138,10 @@ public class JobsReportTests
         Assert.Contains("Ekmek", await BridgeHost.Printed(printer, "10,00 TL"));
     }
 
-    // ---- J41 Label templates (and template printing of J40) -------------------------------------
+    // ---- Label templates (and template printing of shelf labels) -------------------------------------
 
     [Fact]
-    public async Task J41_SavedLabelTemplateIsPreviewedAndPrintedThroughTheSpooler()
+    public async Task SavedLabelTemplateIsPreviewedAndPrintedThroughTheSpooler()
     {
         var spooler = new RecordingSpooler();
         var renderer = new BlockRenderer();
@@ -177,10 +177,10 @@ public class JobsReportTests
         Assert.Equal(5, (await host.Ok("etiketSablon.liste")).GetProperty("sablonlar").GetArrayLength());
     }
 
-    // ---- J42 Receipt templates & printer -------------------------------------------------------
+    // ---- Receipt templates & printer -------------------------------------------------------
 
     [Fact]
-    public async Task J42_DefaultReceiptTemplateIsPrintedOnTheSaleReceipt()
+    public async Task DefaultReceiptTemplateIsPrintedOnTheSaleReceipt()
     {
         using var host = new BridgeHost();
         await Seed(host);

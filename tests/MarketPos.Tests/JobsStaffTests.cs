@@ -4,7 +4,7 @@ using MarketPos.Domain;
 
 namespace MarketPos.Tests;
 
-/// <summary>Jobs J11–J18 (sign-in, staff, payroll, attendance, documents, store team, stores, HQ) through the bridge.</summary>
+/// <summary>Jobs (sign-in, staff, payroll, attendance, documents, store team, stores, HQ) through the bridge.</summary>
 public class JobsStaffTests
 {
     // ---------- setup: HQ manager (1, PIN 1111), store manager Ali (2, 3333), cashier Ayse (3, 2222);
@@ -38,7 +38,7 @@ public class JobsStaffTests
     // ---------- one test per job
 
     [Fact]
-    public async Task J11_SignIn_ByPinAndPassword_AndSignOut()
+    public async Task SignIn_ByPinAndPassword_AndSignOut()
     {
         using var host = await Chain();
         await host.Ok("vardiya.ac", new { acilisKurus = 10000, kullanici = "Merkez Mudur" });
@@ -56,7 +56,7 @@ public class JobsStaffTests
     }
 
     [Fact]
-    public async Task J12_StaffAccounts_AddUpdateList()
+    public async Task StaffAccounts_AddUpdateList()
     {
         using var host = await Chain();
         Assert.Equal("PIN en az 4 hane olmali.", await host.Error("personel.ekle", new { ad = "Veli", pin = "12" }));
@@ -74,7 +74,7 @@ public class JobsStaffTests
     }
 
     [Fact]
-    public async Task J13_Payroll_ProfilePaymentsAndSummary()
+    public async Task Payroll_ProfilePaymentsAndSummary()
     {
         using var host = await Chain();
         await host.Ok("personel.ozluk", new { id = 3, maasKurus = 2250000, iseGiris = "2020-03-01", telefon = "5551112233" });
@@ -92,7 +92,7 @@ public class JobsStaffTests
     }
 
     [Fact]
-    public async Task J14_Attendance_StartEndAndSummary()
+    public async Task Attendance_StartEndAndSummary()
     {
         using var host = await Chain();
         await host.Ok("mesai.basla", new { not = "sabah" });
@@ -109,7 +109,7 @@ public class JobsStaffTests
     }
 
     [Fact]
-    public async Task J15_StaffDocuments_SaveListDelete()
+    public async Task StaffDocuments_SaveListDelete()
     {
         using var host = await Chain();
         var health = (await host.Ok("evrak.kaydet", new { personelId = 3, tur = "saglik_raporu", no = "S1", bitis = "2030-01-01" })).GetProperty("id").GetInt64();
@@ -122,7 +122,7 @@ public class JobsStaffTests
     }
 
     [Fact]
-    public async Task J16_StoreTeam_RolesLeaveRoster()
+    public async Task StoreTeam_RolesLeaveRoster()
     {
         using var host = await Chain();
         await host.Ok("personel.ozluk", new { id = 3, maasKurus = 0, iseGiris = "2020-03-01" });
@@ -150,7 +150,7 @@ public class JobsStaffTests
     }
 
     [Fact]
-    public async Task J17_Stores_SaveAndBindTerminal()
+    public async Task Stores_SaveAndBindTerminal()
     {
         using var host = await Chain();
         await host.Error("magaza.kaydet", new { kod = "", ad = "Bos" });
@@ -169,7 +169,7 @@ public class JobsStaffTests
     }
 
     [Fact]
-    public async Task J18_Headquarters_StaffPasswordsAnnouncements()
+    public async Task Headquarters_StaffPasswordsAnnouncements()
     {
         using var host = await Chain();
         Assert.Equal("Magaza sifresi en az 6 karakter olmali.", await host.Error("merkez.magazaSifre", new { magazaId = 2, sifre = "abc" }));

@@ -7,7 +7,7 @@ using MarketPos.Services;
 
 namespace MarketPos.Tests;
 
-/// <summary>Jobs J19–J28, J39, J43 (issue 13) through PosBridge on a temporary database.</summary>
+/// <summary>Stock and product jobs through PosBridge on a temporary database.</summary>
 public sealed class JobsStockTests
 {
     private static async Task<long> AddProduct(BridgeHost host, string name, string? barcode, long price, long cost = 0,
@@ -40,7 +40,7 @@ public sealed class JobsStockTests
     // ---- one test per job ----
 
     [Fact]
-    public async Task J19_products_and_categories()
+    public async Task products_and_categories()
     {
         using var host = new BridgeHost();
         await host.Ok("urun.kategoriEkle", new { ad = "Sut" });
@@ -62,7 +62,7 @@ public sealed class JobsStockTests
     }
 
     [Fact]
-    public async Task J20_price_lists_and_lines()
+    public async Task price_lists_and_lines()
     {
         using var host = new BridgeHost();
         var tea = await AddProduct(host, "Cay", "8690000000028", 5000);
@@ -86,7 +86,7 @@ public sealed class JobsStockTests
     }
 
     [Fact]
-    public async Task J21_import_adds_products_from_an_xlsx_file_and_skips_faulty_rows()
+    public async Task import_adds_products_from_an_xlsx_file_and_skips_faulty_rows()
     {
         using var host = new BridgeHost();
         var path = Path.Combine(host.Folder, "urunler.xlsx");
@@ -110,7 +110,7 @@ public sealed class JobsStockTests
     }
 
     [Fact]
-    public async Task J22_barcode_catalogue_finds_a_saved_barcode()
+    public async Task barcode_catalogue_finds_a_saved_barcode()
     {
         using var host = new BridgeHost();
         await AddProduct(host, "Cay Siyah", "8690000000028", 5000);
@@ -125,7 +125,7 @@ public sealed class JobsStockTests
     }
 
     [Fact]
-    public async Task J23_list_export_writes_products_to_xlsx_and_csv()
+    public async Task list_export_writes_products_to_xlsx_and_csv()
     {
         using var host = new BridgeHost();
         await TeaAndSugar(host);
@@ -147,7 +147,7 @@ public sealed class JobsStockTests
     }
 
     [Fact]
-    public async Task J24_scale_profiles_and_export()
+    public async Task scale_profiles_and_export()
     {
         using var host = new BridgeHost();
         await host.Ok("ayar.yaz", new { anahtar = "terazi.klasor", deger = Path.Combine(host.Folder, "terazi") });
@@ -167,7 +167,7 @@ public sealed class JobsStockTests
     }
 
     [Fact]
-    public async Task J25_stock_count_lines_import_and_cancel()
+    public async Task stock_count_lines_import_and_cancel()
     {
         using var host = new BridgeHost();
         var (tea, _) = await TeaAndSugar(host);
@@ -191,7 +191,7 @@ public sealed class JobsStockTests
     }
 
     [Fact]
-    public async Task J26_purchases_preview_save_list_and_quick_entry()
+    public async Task purchases_preview_save_list_and_quick_entry()
     {
         using var host = new BridgeHost();
         var (tea, sugar) = await TeaAndSugar(host);
@@ -214,7 +214,7 @@ public sealed class JobsStockTests
     }
 
     [Fact]
-    public async Task J27_supplier_orders_and_suggestions()
+    public async Task supplier_orders_and_suggestions()
     {
         using var host = new BridgeHost();
         var tea = await AddProduct(host, "Cay", "8690000000028", 5000, cost: 4000, stock: 2000, minStock: 10000);
@@ -242,7 +242,7 @@ public sealed class JobsStockTests
     }
 
     [Fact]
-    public async Task J28_campaigns_lines_and_list()
+    public async Task campaigns_lines_and_list()
     {
         using var host = new BridgeHost();
         var flour = await AddProduct(host, "Un", "8690000000028", 5000);
@@ -263,7 +263,7 @@ public sealed class JobsStockTests
     }
 
     [Fact]
-    public async Task J39_recipes_saved_listed_and_deleted()
+    public async Task recipes_saved_listed_and_deleted()
     {
         using var host = new BridgeHost();
         var flour = await AddProduct(host, "Un", "8690000000028", 5000, unit: 1);
@@ -287,7 +287,7 @@ public sealed class JobsStockTests
     }
 
     [Fact]
-    public async Task J43_quick_buttons_assigned_listed_and_cleared()
+    public async Task quick_buttons_assigned_listed_and_cleared()
     {
         using var host = new BridgeHost();
         var tea = await AddProduct(host, "Cay", "8690000000028", 5000);

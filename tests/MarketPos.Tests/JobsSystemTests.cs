@@ -14,12 +14,11 @@ using Microsoft.Extensions.Logging;
 namespace MarketPos.Tests;
 
 /// <summary>
-/// J44-J49: settings and status, backups, recovery code, hardware, customer screen and ads, start-up and
+/// Settings and status, backups, recovery code, hardware, customer screen and ads, start-up and
 /// background work; through PosBridge as the App composes it.
 /// </summary>
 public sealed class JobsSystemTests
 {
-    // J44
     [Fact]
     public async Task RuleWrittenInSettingsChangesWhatTheTillDoesNext()
     {
@@ -35,7 +34,6 @@ public sealed class JobsSystemTests
         Assert.Equal(80, (await host.Ok("ayar.oku")).GetProperty("kagitGenislik").GetInt32());
     }
 
-    // J45
     [Fact]
     public async Task BackupTakenIsRestoredOverLaterChanges()
     {
@@ -52,7 +50,6 @@ public sealed class JobsSystemTests
         Assert.Equal(2, (await host.Ok("yedek.liste")).GetArrayLength());
     }
 
-    // J46
     [Fact]
     public async Task RecoveryCodeOpensABackupWithoutTheDataKeyFile()
     {
@@ -71,7 +68,7 @@ public sealed class JobsSystemTests
         Assert.Equal("Kurtarilan adres", new SettingsRepository(new Database(opened)).Get("magaza.adres"));
     }
 
-    // J47 (through socat pseudo-terminals; without socat it returns at once)
+    // Through socat pseudo-terminals; without socat it returns at once
     [Fact]
     public async Task PeripheralsConnectOnTheConfiguredSerialPorts()
     {
@@ -109,7 +106,6 @@ public sealed class JobsSystemTests
         Assert.Equal(["MARKET", "Kola 30,00", "Biskuvi 10,00", "TOPLAM 40,00", "PARA USTU 10,00", "Kola 30,00", "MARKET"], Screens());
     }
 
-    // J48
     [Fact]
     public async Task AdsAreOrderedAndWindowedBesideTheCustomerCart()
     {
@@ -137,7 +133,6 @@ public sealed class JobsSystemTests
         Assert.Equal("50,00", screen.GetProperty("toplam").GetString());
     }
 
-    // J49
     [Fact]
     public async Task StartUpStepsRunOnceOnANewDatabase()
     {
@@ -156,7 +151,7 @@ public sealed class JobsSystemTests
         Assert.EndsWith("-gunluk.db", Assert.Single((await host.Ok("yedek.liste")).EnumerateArray()).GetProperty("ad").GetString());
     }
 
-    // J49: the run DeliverySyncTimer makes every two minutes
+    // The run DeliverySyncTimer makes every two minutes
     [Fact]
     public async Task DeliveryRunFetchesNewTrendyolGoPackagesOnce()
     {

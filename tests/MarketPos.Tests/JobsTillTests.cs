@@ -5,7 +5,7 @@ using MarketPos.Fiscal;
 
 namespace MarketPos.Tests;
 
-/// <summary>Kasa isleri J01-J10 kopru uzerinden: satis, bekletme, iade, fis arsivi, vardiya ve kasa,
+/// <summary>Kasa isleri kopru uzerinden: satis, bekletme, iade, fis arsivi, vardiya ve kasa,
 /// kart terminali, yazarkasa (OKC stand-in), odeme araclari, hediye cekleri, sebepler.</summary>
 public sealed class JobsTillTests
 {
@@ -50,7 +50,6 @@ public sealed class JobsTillTests
         await host.Ok("oturum.ac", new { pin });
     }
 
-    // J01
     [Fact]
     public async Task SaleAtTheTillStoresLowersStockSendsToOkcAndPrints()
     {
@@ -84,7 +83,7 @@ public sealed class JobsTillTests
         Assert.Empty((await host.Ok("sepet.durum")).GetProperty("satirlar").EnumerateArray());
     }
 
-    // J01 / J07: a sale is not closed (nor stored) while unpaid, empty, or refused by the OKC's VAT table
+    // A sale is not closed (nor stored) while unpaid, empty, or refused by the OKC's VAT table
     [Fact]
     public async Task SaleIsNotClosedWhenEmptyUnpaidOrOutsideTheOkcVatTable()
     {
@@ -105,7 +104,7 @@ public sealed class JobsTillTests
         Assert.Single((await host.Ok("sepet.durum")).GetProperty("satirlar").EnumerateArray());
     }
 
-    // J01 / J05: a cashier without the permissions is asked for them at the till and at the drawer
+    // A cashier without the permissions is asked for them at the till and at the drawer
     [Fact]
     public async Task CashierIsAskedForPermissionForPriceDiscountLineRemovalCashMovementsAndDayEnd()
     {
@@ -127,7 +126,6 @@ public sealed class JobsTillTests
         Assert.Equal(10000, (await host.Ok("vardiya.rapor")).GetProperty("beklenenKurus").GetInt64());
     }
 
-    // J02
     [Fact]
     public async Task ParkedCartResumesWithItsLinesAndEarnsTheirPoints()
     {
@@ -155,7 +153,7 @@ public sealed class JobsTillTests
         Assert.Equal(5, host.Get<CustomerRepository>().FindById(customer)!.Points);
     }
 
-    // J02 / J10: discarding a parked cart needs a reason once reasons are mandatory
+    // Discarding a parked cart needs a reason once reasons are mandatory
     [Fact]
     public async Task DiscardingAParkedCartNeedsAReasonWhenMandatory()
     {
@@ -173,7 +171,6 @@ public sealed class JobsTillTests
         Assert.Equal(0, list.GetProperty("adet").GetInt32());
     }
 
-    // J03
     [Fact]
     public async Task PartialRefundFindsTheReceiptReturnsStockAndCash()
     {
@@ -197,7 +194,7 @@ public sealed class JobsTillTests
             await host.Error("iade.fisBul", new { fisNo = refund.GetProperty("fisNo").GetInt64() }));
     }
 
-    // J03: a refund needs a written reason and the refund permission; a manager's approval lets one through
+    // A refund needs a written reason and the refund permission; a manager's approval lets one through
     [Fact]
     public async Task RefundNeedsReasonTextAndPermissionAndApprovalLetsOneThrough()
     {
@@ -216,7 +213,6 @@ public sealed class JobsTillTests
         Assert.True(AsksPermission(await host.Ok("iade.yap", one)));
     }
 
-    // J04
     [Fact]
     public async Task ReceiptArchiveDetailAndInfoInvoiceShowTheSale()
     {
@@ -244,7 +240,6 @@ public sealed class JobsTillTests
         Assert.Equal("Fis bulunamadi: 99", await host.Error("fis.detay", new { fisNo = 99 }));
     }
 
-    // J05
     [Fact]
     public async Task ShiftOpensTakesCashMovementsAndClosesWithACount()
     {
@@ -269,7 +264,7 @@ public sealed class JobsTillTests
         Assert.False((await host.Ok("vardiya.durum")).GetProperty("acik").GetBoolean());
     }
 
-    // J05: the day summary splits the takings by payment kind
+    // The day summary splits the takings by payment kind
     [Fact]
     public async Task DaySummarySplitsCashAndCard()
     {
@@ -290,7 +285,6 @@ public sealed class JobsTillTests
         Assert.Equal("20,00", dayEnd.GetProperty("kasa").GetProperty("kartSatis").GetString());
     }
 
-    // J06
     [Fact]
     public async Task CardTerminalChargesAsTheSettingSays()
     {
@@ -311,7 +305,6 @@ public sealed class JobsTillTests
         Assert.Equal("Tutar sifirdan buyuk olmali.", await host.Error("odeme.kartCihaziTahsilat", new { tutarKurus = 0 }));
     }
 
-    // J07
     [Fact]
     public async Task FiscalDeviceConnectsAndReportsItsVatSections()
     {
@@ -329,7 +322,6 @@ public sealed class JobsTillTests
         Assert.Equal([0, 1, 10, 20], status.GetProperty("bolumler").EnumerateArray().Select(b => b.GetProperty("oran").GetInt32()));
     }
 
-    // J08
     [Fact]
     public async Task PaymentMethodSavedAndItsSettlementAccountBooksTheSale()
     {
@@ -351,7 +343,6 @@ public sealed class JobsTillTests
         Assert.Equal(3500, customers.FindById(account)!.BalanceCents);
     }
 
-    // J09
     [Fact]
     public async Task GiftVoucherPaysPartOfASale()
     {
@@ -373,7 +364,7 @@ public sealed class JobsTillTests
         Assert.Equal("Hediye çeki bulunamadı: 'YOK'.", await host.Error("hediyeCeki.dogrula", new { kod = "YOK" }));
     }
 
-    // J09: an expired voucher is not usable; making vouchers needs the user-admin permission
+    // An expired voucher is not usable; making vouchers needs the user-admin permission
     [Fact]
     public async Task ExpiredVoucherIsNotUsableAndCashierCannotMakeVouchers()
     {
@@ -388,7 +379,6 @@ public sealed class JobsTillTests
         Assert.True(AsksPermission(await host.Ok("hediyeCeki.olustur", new { kod = "YENI", tutarKurus = 1000 })));
     }
 
-    // J10
     [Fact]
     public async Task ReasonsAreSavedListedByTypeAndRequiredWhenMandatory()
     {
