@@ -40,7 +40,7 @@ public static class CloudSchemaMap
     {
         ["setting"] =
         [
-            new ColumnRename("key", "anahtar", "Yerelde PK tek kolon (key/value); bulutta store_id+terminal_id+anahtar bileşik yapıya geçince Türkçeleşti (BIRLESIK-PLAN.md Dilim 5)."),
+            new ColumnRename("key", "anahtar", "Yerelde PK tek kolon (key/value); bulutta store_id+terminal_id+anahtar bileşik yapıya geçince Türkçeleşti."),
             new ColumnRename("value", "deger", "bkz. yukarı."),
         ],
         ["label_queue"] =

@@ -145,7 +145,7 @@ public static class DemandForecast
         if (dayCount <= 0) return 0;
         var kapsam = Math.Min(1d, dayCount / 28d);                       // 28 gunde tam
         var duzen = Math.Max(0, 1d - cv / 1.5);                            // CV arttikca duser
-        var stokDolu = dayCount > 0 ? Math.Min(1d, stockoutDays / (double)dayCount) : 0;
-        return (int)Math.Round(Math.Clamp(100d * kapsam * (0.35 + 0.65 * duzen) * (1 - 0.5 * stokDolu), 0, 100));
+        var stoksuzOran = dayCount > 0 ? Math.Min(1d, stockoutDays / (double)dayCount) : 0;
+        return (int)Math.Round(Math.Clamp(100d * kapsam * (0.35 + 0.65 * duzen) * (1 - 0.5 * stoksuzOran), 0, 100));
     }
 }

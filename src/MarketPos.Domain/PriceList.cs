@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace MarketPos.Domain;
 
-/// <summary>Fiyat listesi (price_list satiri). HH-01: istege bagli happy-hour penceresi
+/// <summary>Fiyat listesi (price_list satiri). Istege bagli happy-hour penceresi
 /// ("SS:DD" baslangic/bitis, gunler ISO numaralari "1,2,...7"; bos = her gun).</summary>
 public sealed class PriceList
 {

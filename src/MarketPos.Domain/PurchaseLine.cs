@@ -46,7 +46,7 @@ public sealed class PurchaseLine
         : (long)Math.Round((decimal)NetCents * VatRate / 100m, MidpointRounding.AwayFromZero);
 
     /// <summary>Birim başına net maliyet, kuruş (1000 mili = 1 birim).</summary>
-    public long UnitNetCents => QuantityMilli <= 0 ? 0 : (long)Math.Round((decimal)NetCents * 1000 / QuantityMilli, MidpointRounding.AwayFromZero);
+    public long UnitNetCents => QuantityMilli <= 0 ? 0 : (long)Math.Round((decimal)NetCents * Quantity.Scale / QuantityMilli, MidpointRounding.AwayFromZero);
 
     public int? MarginPercent => SalePriceCents is { } sale && UnitNetCents > 0
         ? (int)Math.Round((sale - UnitNetCents) * 100d / UnitNetCents)

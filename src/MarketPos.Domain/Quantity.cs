@@ -51,10 +51,10 @@ public static class Quantity
     /// <summary>Satır net tutarından birim maliyet (kuruş x 1000).</summary>
     public static long CostBasis(long lineNetCents, long quantityMilli) => quantityMilli <= 0
         ? 0
-        : (long)Math.Round((decimal)lineNetCents * 1000 * 1000 / quantityMilli, MidpointRounding.AwayFromZero);
+        : (long)Math.Round((decimal)lineNetCents * CostScale * Scale / quantityMilli, MidpointRounding.AwayFromZero);
 
     public static long LineCost(long costBasisMilli, long quantityMilli) =>
-        (long)Math.Round((decimal)costBasisMilli * quantityMilli / 1000 / 1000, MidpointRounding.AwayFromZero);
+        (long)Math.Round((decimal)costBasisMilli * quantityMilli / Scale / CostScale, MidpointRounding.AwayFromZero);
 
     /// <summary>Mevcut stok ile gelen malın miktar ağırlıklı ortalama birim maliyeti.</summary>
     public static long AverageCostBasis(long stockBeforeMilli, long currentBasisMilli, long incomingMilli, long incomingNetCents)
@@ -66,8 +66,8 @@ public static class Quantity
     }
 
     public static long CostToDisplayCents(long costBasisMilli) =>
-        (long)Math.Round((decimal)costBasisMilli / 1000, MidpointRounding.AwayFromZero);
+        (long)Math.Round((decimal)costBasisMilli / CostScale, MidpointRounding.AwayFromZero);
 
     public static long LineTotal(long unitPriceCents, long quantityMilli) =>
-        (long)Math.Round((decimal)unitPriceCents * quantityMilli / 1000, MidpointRounding.AwayFromZero);
+        (long)Math.Round((decimal)unitPriceCents * quantityMilli / Scale, MidpointRounding.AwayFromZero);
 }

@@ -1,6 +1,6 @@
 namespace MarketPos.Domain;
 
-/// <summary>Hazir rapor sablonu (PRD C.2): metrikler, birincil/ikincil (pivot) boyut ve varsayilan gun sayisi.</summary>
+/// <summary>Hazir rapor sablonu: metrikler, birincil/ikincil (pivot) boyut ve varsayilan gun sayisi.</summary>
 public sealed class ReportPreset
 {
     public ReportPreset(string id, string name, IReadOnlyList<ReportMetric> metrics,

@@ -2,7 +2,7 @@ namespace MarketPos.Domain;
 
 public static class ReportPresetCatalog
 {
-    /// <summary>Hazir sablonlar (PRD C.2). Kullanici bunlardan birini secip
+    /// <summary>Hazir sablonlar. Kullanici bunlardan birini secip
     /// gerekirse uzerinde duzenleme yapar.</summary>
     public static readonly IReadOnlyList<ReportPreset> All =
     [

@@ -1,6 +1,6 @@
 namespace MarketPos.Domain;
 
-/// <summary>Satis kalemi/satis nedenlerinin kategorisi (PRD A.3.1):
+/// <summary>Satis kalemi/satis nedenlerinin kategorisi:
 /// Ikram (hediye), Iptal, Indirim.</summary>
 public static class SaleReasonType
 {

@@ -1,6 +1,6 @@
 namespace MarketPos.Domain;
 
-/// <summary>PRD A.2.3 satis kisitlari: alkollu icki 22:00-06:00 arasi satilamaz,
+/// <summary>Satis kisitlari: alkollu icki 22:00-06:00 arasi satilamaz,
 /// yas kisitli urunlerde yas kontrolu istenir. Kurallar 4250 sayili Kanun (m.6)
 /// ile ayni pencereyi kullanir.</summary>
 public static class SaleRestrictions

@@ -1,6 +1,6 @@
 namespace MarketPos.Domain;
 
-/// <summary>Kaydedilmis bir rapor tanimi: hazir sablondan (S.36.1) yapilan
+/// <summary>Kaydedilmis bir rapor tanimi: hazir sablondan yapilan
 /// duzenleme ya da bastan olusturulan sablon.</summary>
 public sealed class SavedReport
 {

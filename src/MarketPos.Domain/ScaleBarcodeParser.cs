@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace MarketPos.Domain;
 
-/// <summary>Tarti barkodu cozucu (PRD A.7.2).
+/// <summary>Tarti barkodu cozucu.
 ///
 /// prefix || code(codeLength) || value(valueLength) ornegi:
 ///   "21" || "00001" || "01050" = "210000101050"
@@ -46,7 +46,7 @@ public static class ScaleBarcodeParser
         // Fiyat: lineTotal = value, qty = round(value * 1000 / unit).
         if (unitPriceCents <= 0) return (0, parsed.Value);
         long qty = (long)Math.Round(
-            (decimal)parsed.Value * 1000m / unitPriceCents,
+            (decimal)parsed.Value * Quantity.Scale / unitPriceCents,
             MidpointRounding.AwayFromZero);
         return (qty, parsed.Value);
     }

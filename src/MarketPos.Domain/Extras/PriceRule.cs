@@ -1,6 +1,6 @@
 namespace MarketPos.Domain;
 
-/// <summary>PLU-04 fiyat kurali (price_rule satiri). Tutarlar kurus, miktarlar milli.</summary>
+/// <summary>Fiyat kurali (price_rule satiri). Tutarlar kurus, miktarlar milli.</summary>
 public sealed class PriceRule
 {
     public long Id { get; set; }

@@ -83,9 +83,9 @@ public static class PriceRuleEngine
     private static long FixedPrice(PriceRule rule, RuleLine line)
     {
         if (line.QuantityMilli <= 0L) return 0L;
-        long normal = (long)Math.Round(
-            (decimal)rule.Value * line.QuantityMilli / 1000m, MidpointRounding.AwayFromZero);
-        return Math.Max(0L, line.LineTotalCents - normal);
+        long target = (long)Math.Round(
+            (decimal)rule.Value * line.QuantityMilli / Quantity.Scale, MidpointRounding.AwayFromZero);
+        return Math.Max(0L, line.LineTotalCents - target);
     }
 
     /// <remarks>N al M öde: her tam buy adetlik grupta (buy − pay) adet ücretsiz; indirim =
@@ -95,7 +95,7 @@ public static class PriceRuleEngine
         if (rule.BuyQuantity <= 0 || rule.PayQuantity <= 0) return 0L;
         if (rule.PayQuantity >= rule.BuyQuantity) return 0L;
 
-        long units = line.QuantityMilli / 1000L; // kesirli ağırlık grubu sayılmaz
+        long units = line.QuantityMilli / Quantity.Scale; // kesirli ağırlık grubu sayılmaz
         if (units < rule.BuyQuantity) return 0L;
 
         long groups = units / rule.BuyQuantity;
