@@ -64,7 +64,7 @@ public sealed partial class PosBridge
     {
         var open = _stockCounts.FindOpen();
         if (open is null) return new { acik = false };
-        (var lines, var counted, var differences, var expected) = _stockCounts.Summary(open.Id);
+        (var lines, var counted, var differences, var differenceCents) = _stockCounts.Summary(open.Id);
         return new
         {
             acik = true,
@@ -75,8 +75,8 @@ public sealed partial class PosBridge
             satir = lines,
             sayilan = counted,
             farkli = differences,
-            farkKurus = expected,
-            farkTutar = Money.Format(expected)
+            farkKurus = differenceCents,
+            farkTutar = Money.Format(differenceCents)
         };
     }
 

@@ -250,8 +250,8 @@ public sealed partial class PosBridge
             toplam = Money.Format(sale.TotalCents),
             kalemler = sale.Lines.Select((line, i) =>
             {
-                long now = RefundedQuantityMilli(line, refundedByLine, legacyByProduct);
-                long max = line.QuantityMilli - now;
+                long refundedMilli = RefundedQuantityMilli(line, refundedByLine, legacyByProduct);
+                long max = line.QuantityMilli - refundedMilli;
                 return new
                 {
                     sira = i, urunId = line.ProductId, ad = line.Name,
@@ -277,7 +277,7 @@ public sealed partial class PosBridge
             PaymentKind.Cash
         };
         var distribution = new List<SaleRepository.RefundablePayment>();
-        var used = new HashSet<(PaymentKind Kind, long? MethodId, long? MethodPayment)>();
+        var used = new HashSet<(PaymentKind Kind, long? MethodId, long? GiftVoucherId)>();
         long remaining = amount;
         foreach (var kind in order)
             foreach (var entry in refundable.Where(entry => entry.Kind == kind))
@@ -336,7 +336,7 @@ public sealed partial class PosBridge
         var rates = groups.Keys.ToList();
         var groupDiscounts = Allocation.Distribute(
             eligibleDiscount,
-            rates.Select(rate => (IReadOnlyList<long>)groups[rate].Select(x => x.Amount).ToList())
+            rates.Select(rate => groups[rate].Select(x => x.Amount).ToList())
                 .Select(x => x.Sum())
                 .ToList());
         for (int i = 0; i < rates.Count; i++)
@@ -344,7 +344,7 @@ public sealed partial class PosBridge
             var lines = groups[rates[i]];
             var lineDiscounts = Allocation.Distribute(
                 groupDiscounts[i],
-                (IReadOnlyList<long>)lines.Select(x => x.Amount).ToList());
+                lines.Select(x => x.Amount).ToList());
             for (int j = 0; j < lines.Count; j++)
                 allocations[lines[j].SaleLineId] = lineDiscounts[j];
         }

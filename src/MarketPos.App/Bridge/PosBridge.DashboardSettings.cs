@@ -169,13 +169,13 @@ public sealed partial class PosBridge
     {
         if (!CheckPermission("rapor")) return PermissionResponse("rapor");
         var days = Math.Clamp((int)(OptionalLong(p, "gun") ?? 30), 1, 365);
-        var from = DateTime.Now.Date.AddDays(1).ToUniversalTime();
-        var start = DateTime.Now.Date.AddDays(-days + 1).ToUniversalTime();
+        var to = DateTime.Now.Date.AddDays(1).ToUniversalTime();
+        var from = DateTime.Now.Date.AddDays(-days + 1).ToUniversalTime();
         var productId = OptionalLong(p, "urunId");
         var kind = Trimmed(p, "tip");
         var limit = 500;
-        var all = _reports.Movements(start, from, productId, kind, limit);
-        var summary = _reports.MovementSummary(start, from, productId);
+        var all = _reports.Movements(from, to, productId, kind, limit);
+        var summary = _reports.MovementSummary(from, to, productId);
         var capped = all.Count > limit;
         var movements = capped ? all.Take(limit).ToList() : all;
         return new
@@ -244,12 +244,12 @@ public sealed partial class PosBridge
         var to = today.AddDays(1).ToUniversalTime();
         var (saleCount, _) = _saleStore.DailySummary(from, to);
         var byKind = _reports.ByPaymentKind(from, to);
-        long K(params PaymentKind[] ks) => ks.Select(k => byKind.FirstOrDefault(r => r.Kind == k).AmountCents).Sum();
-        var cash = K(PaymentKind.Cash);
-        var card = K(PaymentKind.CreditCard);
-        var community = K(PaymentKind.MealCard);
+        long AmountOf(params PaymentKind[] kinds) => kinds.Select(kind => byKind.FirstOrDefault(r => r.Kind == kind).AmountCents).Sum();
+        var cash = AmountOf(PaymentKind.Cash);
+        var card = AmountOf(PaymentKind.CreditCard);
+        var mealCard = AmountOf(PaymentKind.MealCard);
         var total = byKind.Sum(row => row.AmountCents);
-        var other = total - cash - card - community;
+        var other = total - cash - card - mealCard;
         return new
         {
             fisSayisi = saleCount,
@@ -257,8 +257,8 @@ public sealed partial class PosBridge
             nakit = Money.Format(cash),
             kartKurus = card,
             kart = Money.Format(card),
-            toplulukKurus = community,
-            topluluk = Money.Format(community),
+            toplulukKurus = mealCard,
+            topluluk = Money.Format(mealCard),
             digerKurus = other,
             diger = Money.Format(other),
             sonFis = _saleStore.LastReceiptNo(_settings.TerminalId()),

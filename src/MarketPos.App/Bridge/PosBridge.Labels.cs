@@ -60,7 +60,7 @@ public sealed partial class PosBridge
         => _labelPrintOrchestrator.PrintQueued(product, sablon, printerName, _labelPlaceholders.Resolve);
 
     private static int LoyaltyPointsOf(SaleLine line)
-        => line.LoyaltyPoints * (int)(Math.Abs(line.QuantityMilli) / 1000L);
+        => line.LoyaltyPoints * (int)(Math.Abs(line.QuantityMilli) / Quantity.Scale);
 
     private static long RefundedQuantityMilli(
         SaleLine line,

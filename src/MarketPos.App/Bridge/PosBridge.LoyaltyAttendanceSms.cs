@@ -132,11 +132,11 @@ public sealed partial class PosBridge
         if (!CheckPermission("kullanici")) return PermissionResponse("kullanici");
         var days = Math.Clamp((int)(OptionalLong(p, "gun") ?? 30), 1, 366);
         var periodFrom = DateTime.Now.Date.AddDays(-days + 1).ToUniversalTime();
-        var today = DateTime.Now.Date.AddDays(1).ToUniversalTime();
+        var periodTo = DateTime.Now.Date.AddDays(1).ToUniversalTime();
         var weekFrom = WorkTime.StartOfIsoWeek(DateTime.Now.Date.AddDays(-days + 1));
-        var weekTo = weekFrom.ToUniversalTime();
+        var weekFromUtc = weekFrom.ToUniversalTime();
         var weekExtendedShifts = _attendance
-            .Shifts(weekTo, today, OptionalLong(p, "personelId"))
+            .Shifts(weekFromUtc, periodTo, OptionalLong(p, "personelId"))
             .Where(shift => shift.EndedAt is not null)
             .ToList();
         var shifts = weekExtendedShifts

@@ -39,14 +39,14 @@ public sealed partial class PosBridge
         product.Unit = unit;
         product.PriceCents = OptionalLong(p, "fiyatKurus") ?? 0;
 
-        long purchase = OptionalLong(p, "alisKurus") ?? 0;
-        if (purchase != product.PurchasePriceCents)
+        long purchasePriceCents = OptionalLong(p, "alisKurus") ?? 0;
+        if (purchasePriceCents != product.PurchasePriceCents)
         {
-            product.CostBasisMilli = checked(purchase * 1000);
+            product.CostBasisMilli = checked(purchasePriceCents * Quantity.CostScale);
             product.CostSource = "urun_karti";
         }
 
-        product.PurchasePriceCents = purchase;
+        product.PurchasePriceCents = purchasePriceCents;
         product.VatRate = vat;
         product.StockMilli = OptionalLong(p, "stokMilli") ?? product.StockMilli;
         product.TracksStock = Bool(p, "stokTakip");

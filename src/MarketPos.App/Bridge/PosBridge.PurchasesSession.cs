@@ -86,7 +86,7 @@ public sealed partial class PosBridge
                 l.DiscountPercent,
                 l.VatRate,
                 satis = l.SalePriceCents is { } sale ? Money.Format(sale) : null,
-                // S29: kampanya/iskonto SONRASI satır — web önizleme kaçak-sayacı böyle okur.
+                // Kampanya/iskonto SONRASI satır — web önizleme kaçak-sayacı böyle okur.
                 l.MarginPercent,
                 brut = Money.Format(l.NetCents),
                 l.SellsAtLoss,
@@ -100,10 +100,10 @@ public sealed partial class PosBridge
 
     /// <summary>'gir' düzeltme butonu (urun_stok_girisi.js): barkod→ürün→miktar, daha önce
     /// hiç fiş yoktu — ürünün son alış maliyetiyle tek satırlık bir fatura üretiyoruz ki
-    /// her stok girişi Faturalar sekmesinde izlenebilir olsun (K5/F4). Maliyet gerçekten
-    /// yazılmalı (fiziksel stok basitliğiyle birlikte S16). Miktar ana birimde (ondalık
+    /// her stok girişi Faturalar sekmesinde izlenebilir olsun. Maliyet gerçekten
+    /// yazılmalı (fiziksel stok basitliğiyle birlikte). Miktar ana birimde (ondalık
     /// integer milli: ad-gram/gram/ml/350 gram paketi/5 adet/2.500 kg, nokta binlik ayırıcı).
-    /// S29: "kapat" (stok_girisi.js, verilen fiş iki kez basıldı): para kutuları boş gelebilir.
+    /// "kapat" (stok_girisi.js, verilen fiş iki kez basıldı): para kutuları boş gelebilir.
     /// Sayı gönderiliyorsa kullanılır (tercih kutusu işaretiliyken); yoksa maliyetsiz — eski
     /// son-alışla-kapatma, tercih kutusunda olanlar için çift basit faturasının KÖKÜ.</summary>
     private object QuickStockEntry(JsonElement p)
@@ -132,7 +132,7 @@ public sealed partial class PosBridge
             Unit = product.Unit,
             QuantityMilli = quantity,
             CostCents = cost ?? product.PurchasePriceCents,
-            // S29: cost=null = maliyetsiz kapatma (kapat butonu): son alış olduğu gibi korunur;
+            // cost=null = maliyetsiz kapatma (kapat butonu): son alış olduğu gibi korunur;
             // göndermeyen eski çağıranda davranış aynı kalır.
             KeepCostBasis = cost is null,
             VatRate = (int)(OptionalLong(p, "kdv") ?? product.VatRate),
@@ -164,7 +164,7 @@ public sealed partial class PosBridge
         var rows = _purchases.List(from, until, supplier, limit + 1);
         var truncated = rows.Count > limit;
         if (truncated) rows.RemoveRange(limit, rows.Count - limit);
-        // S24: özet, yüklenen rows listesinden DEĞİL tamamından hesaplanır (tavan şeffaf).
+        // Özet, yüklenen rows listesinden DEĞİL tamamından hesaplanır (tavan şeffaf).
         var (count, totalCents) = _purchases.Summary(from, until, supplier);
         return new
         {
@@ -196,7 +196,7 @@ public sealed partial class PosBridge
                 l.VatRate,
                 satisMilli = l.SalePriceCents,
                 satis = l.SalePriceCents is { } sale ? Money.Format(sale) : null,
-                // S29: iskonto uygulanmış birim maliyet + kâr yüzdesi — fatura düzenle
+                // İskonto uygulanmış birim maliyet + kâr yüzdesi — fatura düzenle
                 // (duzenleByGuid) ve envanter kaçak-sayacı bunu kullanır.
                 brutMilli = l.NetCents,
                 brut = Money.Format(l.NetCents),
@@ -228,7 +228,7 @@ public sealed partial class PosBridge
 
     #endregion
 
-    /// <summary>{musteriId|null} — sepetteki (park dahil) FATURA CARİ müşterisi (S34 F1).
+    /// <summary>{musteriId|null} — sepetteki (park dahil) FATURA CARİ müşterisi.
     /// Servisin SetCustomer'ı aktif cart'a yazar; yeni satış varsayılanı buradan inşa edilir.</summary>
     private object SetCartCustomer(JsonElement p)
     {
@@ -247,7 +247,7 @@ public sealed partial class PosBridge
         return v.ValueKind == JsonValueKind.Number ? v.GetInt64() : null;
     }
 
-    /// <summary>Bundle v4 — KASIYER: U.ad / U.yonetici / U.ilkHarfler pencere="kasiyer'dan alınıyor.
+    /// <summary>KASIYER: U.ad / U.yonetici / U.ilkHarfler pencere="kasiyer'dan alınıyor.
     /// Öncesinde boot state bu alanı göndermediğinden kasiyer ekranı SIMGE GELMIYORDU ('—'
     /// hep görünüyordu).</summary>
     private object SessionState()
@@ -475,7 +475,7 @@ public sealed partial class PosBridge
         if (pin is not null && pin.Trim().Length > 0 && pin.Trim().Length < 4)
             throw new BridgeException("PIN en az 4 hane olmali.");
         var username = NormalizeUsername(p, id);
-        // 2025_isletmelesme.txt "en az bir kullanıcı kapsamlı 'merkez' kalsın" kuralı:
+        // "En az bir kullanıcı kapsamlı 'merkez' kalsın" kuralı:
         // son merkez kapsamlı kullanıcı şubeye çevrilemez VE pasifleştirilemez (ikisi
         // de aynı sonucu verir — yetim kalmış merkez kullanıcı).
         var before = ScopeOf(id);

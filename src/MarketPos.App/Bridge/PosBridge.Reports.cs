@@ -17,7 +17,7 @@ public sealed partial class PosBridge
         var days = Math.Clamp((int)(OptionalLong(p, "gun") ?? 30), 1, 365);
         var start = DateTime.Now.Date.AddDays(-days + 1).ToUniversalTime();
         var end = DateTime.Now.Date.AddDays(1).ToUniversalTime();
-        var rows = _production.List(start, end, 100)
+        return _production.List(start, end, 100)
             .Select(entry => new
             {
                 id = entry.Id,
@@ -38,7 +38,6 @@ public sealed partial class PosBridge
                     .ToArray(),
             })
             .ToArray();
-        return rows;
     }
 
     /// <summary>
@@ -106,10 +105,10 @@ public sealed partial class PosBridge
         return new
         {
             gun = days,
-            kisitlamaVar = receipts.Count(x => x.Value >= 20) >= 2,
-            esik = 20,
+            kisitlamaVar = receipts.Count(x => x.Value >= BehaviourStats.MinSales) >= 2,
+            esik = BehaviourStats.MinSales,
             satislar = receipts
-                .Select(row => new { kullanici = row.Key, fis = row.Value, kisitli = row.Value >= 20 })
+                .Select(row => new { kullanici = row.Key, fis = row.Value, kisitli = row.Value >= BehaviourStats.MinSales })
                 .OrderByDescending(row => row.fis)
                 .ToArray(),
             satirlar = rows.Select(row => new

@@ -105,7 +105,7 @@ public sealed partial class PosBridge
         }
 
         var refundLines = new List<SaleLine>();
-        var map = AllocateInvoiceDiscount(original);
+        var invoiceDiscounts = AllocateInvoiceDiscount(original);
 
         foreach (var (slot, quantity) in requested)
         {
@@ -139,7 +139,7 @@ public sealed partial class PosBridge
                 CostBasisMilli = line.CostBasisMilli,
                 CostSource = line.CostSource,
                 DiscountCents = Allocation.CumulativeShare(
-                    Math.Abs(line.DiscountCents) + map.GetValueOrDefault(line.Id, 0L),
+                    Math.Abs(line.DiscountCents) + invoiceDiscounts.GetValueOrDefault(line.Id, 0L),
                     line.QuantityMilli, quantity, usedQuantity, usedDiscount),
                 RefundOfLineId = line.Id,
                 VatRate = line.VatRate,
@@ -181,15 +181,15 @@ public sealed partial class PosBridge
         var creditRefund = refundPayments.Where(payment => payment.Kind == PaymentKind.OnAccount).Sum(payment => payment.AmountCents);
         if (creditRefund > 0)
         {
-            var refundCustomer = original.CustomerId
+            var refundCustomerId = original.CustomerId
                 ?? throw new BridgeException("Veresiye iadesi icin fise bagli musteri yok.");
-            _customers.AddTransaction(refundCustomer, "tahsilat", creditRefund, refund.Id,
+            _customers.AddTransaction(refundCustomerId, "tahsilat", creditRefund, refund.Id,
                 $"Iade fisi {refund.ReceiptNo}", _session.CurrentUserId, _session.CurrentUserName, _settings.TerminalId());
         }
         // Iade edilen urunlerin puani da geri alinmali
         if (original.CustomerId is { } refundCustId)
         {
-            int refundPoints = refundLines.Sum(line => line.LoyaltyPoints * (int)(Math.Abs(line.QuantityMilli) / 1000));
+            int refundPoints = refundLines.Sum(LoyaltyPointsOf);
             if (refundPoints > 0)
             {
                 try { _customers.AddPoints(refundCustId, -refundPoints, refund.Id, $"Iade fisi {refund.ReceiptNo}", _session.CurrentUserName ?? ""); }

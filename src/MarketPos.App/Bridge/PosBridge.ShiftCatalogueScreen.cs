@@ -157,10 +157,9 @@ public sealed partial class PosBridge
             return PermissionResponse("rapor");
         var days = (int)(OptionalLong(p, "gun") ?? 1);
         var firstDay = DateTime.Now.Date.AddDays(-Math.Abs(days) + 1);
-        var repository = _audit;
         var fromUtc = firstDay.ToUniversalTime();
         var toUtc = DateTime.Now.Date.AddDays(1).ToUniversalTime();
-        return repository.Suspicious(fromUtc, toUtc, 500).Select(entry => new
+        return _audit.Suspicious(fromUtc, toUtc, 500).Select(entry => new
         {
             tarih = entry.At.ToLocalTime().ToString("dd.MM HH:mm"),
             saat = entry.At.ToLocalTime().ToString("HH:mm"),

@@ -276,15 +276,15 @@ public sealed partial class PosBridge
     private object PreviewProduction(JsonElement p)
     {
         var (inputs, outputs) = ReadProductionItems(p);
-        var basis = inputs.Sum(item => Quantity.LineCost(item.Product.CostBasisMilli, item.QuantityMilli));
-        var shares = CostAllocation.Distribute(basis, [.. outputs.Select(o => (Weight: o.QuantityMilli, Price: o.Product.PriceCents))]);
+        var inputCostCents = inputs.Sum(item => Quantity.LineCost(item.Product.CostBasisMilli, item.QuantityMilli));
+        var shares = CostAllocation.Distribute(inputCostCents, [.. outputs.Select(o => (Weight: o.QuantityMilli, Price: o.Product.PriceCents))]);
         var unitsMatch = inputs.Select(x => x.Product.Unit).Concat(outputs.Select(x => x.Product.Unit)).Distinct().Count() == 1;
         var inputTotal = inputs.Sum(x => x.QuantityMilli);
         var outputTotal = outputs.Sum(x => x.QuantityMilli);
         return new
         {
-            inputCost = Money.Format(basis),
-            inputCostCents = basis,
+            inputCost = Money.Format(inputCostCents),
+            inputCostCents,
             yield = unitsMatch ? CostAllocation.Yield(inputTotal, outputTotal) : (double?)null,
             loss = unitsMatch ? Math.Max(0, inputTotal - outputTotal) : 0,
             lossLabel = unitsMatch && inputs.Count > 0 ? Quantity.Format(Math.Max(0, inputTotal - outputTotal), inputs[0].Product.Unit) : null,

@@ -408,7 +408,7 @@ public sealed partial class PosBridge
             return bloklar;
         foreach (var e in dizi.EnumerateArray())
         {
-            if (bloklar.Count >= 20)
+            if (bloklar.Count >= PrintBlocks.MaxBlocks)
                 break;
             if (e.ValueKind != JsonValueKind.Object)
                 continue;
