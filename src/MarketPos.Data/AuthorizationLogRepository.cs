@@ -5,7 +5,7 @@ using Microsoft.Data.Sqlite;
 using MarketPos.Domain;
 
 /// <summary>
-/// Daimi hesap sifresiyle yetkilendirilen islemlerin kaniti (b-31): kim
+/// Daimi hesap sifresiyle yetkilendirilen islemlerin kaniti: kim
 /// onayladi, kim istedi, ne icin. Silme/guncelleme yolu yok.
 /// </summary>
 public sealed class AuthorizationLogRepository

@@ -228,7 +228,7 @@ public sealed class BackupService
                 {
                     var liveSidecar = databasePath + suffix;
                     if (!File.Exists(liveSidecar)) continue;
-                    var safekeepPath = liveSidecar + $".tur5-oldsidecar-{Guid.NewGuid():N}";
+                    var safekeepPath = liveSidecar + $".oldsidecar-{Guid.NewGuid():N}";
                     File.Move(liveSidecar, safekeepPath);
                     movedAsideLiveSidecars.Add((liveSidecar, safekeepPath));
                 }
@@ -374,7 +374,7 @@ public sealed class BackupService
     // 82-byte recovery envelope between the magic and the nonce.
     internal static void EncryptFileWithRecovery(string sourcePath, string destPath, byte[] key, byte[] kurtarmaZarfi)
     {
-        if (kurtarmaZarfi.Length != 82)
+        if (kurtarmaZarfi.Length != KurtarmaAnahtari.ZarfBoyutu)
         {
             throw new ArgumentException("Kurtarma zarfi beklenen boyutta degil.", nameof(kurtarmaZarfi));
         }
@@ -430,12 +430,12 @@ public sealed class BackupService
         if (fileBytes.Length >= EncryptedMagicV2Bytes.Length
             && fileBytes.AsSpan(0, EncryptedMagicV2Bytes.Length).SequenceEqual(EncryptedMagicV2Bytes))
         {
-            var minLength = EncryptedMagicV2Bytes.Length + 82 + NonceSizeBytes + TagSizeBytes;
+            var minLength = EncryptedMagicV2Bytes.Length + KurtarmaAnahtari.ZarfBoyutu + NonceSizeBytes + TagSizeBytes;
             if (fileBytes.Length < minLength)
             {
                 throw new InvalidDataException("Yedek dosyasi taninan sifreli MarketPos formatinda degil (MPBAK2 govdesi eksik): " + sourcePath);
             }
-            var offset = EncryptedMagicV2Bytes.Length + 82;
+            var offset = EncryptedMagicV2Bytes.Length + KurtarmaAnahtari.ZarfBoyutu;
             var nonce = fileBytes.AsSpan(offset, NonceSizeBytes);
             offset += NonceSizeBytes;
             var tag = fileBytes.AsSpan(offset, TagSizeBytes);
@@ -470,13 +470,13 @@ public sealed class BackupService
     public static byte[] ExtractRecoveryEnvelope(string sourcePath)
     {
         var fileBytes = File.ReadAllBytes(sourcePath);
-        var minLength = EncryptedMagicV2Bytes.Length + 82 + NonceSizeBytes + TagSizeBytes;
+        var minLength = EncryptedMagicV2Bytes.Length + KurtarmaAnahtari.ZarfBoyutu + NonceSizeBytes + TagSizeBytes;
         if (fileBytes.Length < minLength
             || !fileBytes.AsSpan(0, EncryptedMagicV2Bytes.Length).SequenceEqual(EncryptedMagicV2Bytes))
         {
             throw new InvalidDataException("Bu yedekte gomulu bir kurtarma zarfi yok (MPBAK2 degil): " + sourcePath);
         }
-        return fileBytes.AsSpan(EncryptedMagicV2Bytes.Length, 82).ToArray();
+        return fileBytes.AsSpan(EncryptedMagicV2Bytes.Length, KurtarmaAnahtari.ZarfBoyutu).ToArray();
     }
 
     // Same as DecryptFile for an MPBAK2 container, but the payload key comes
@@ -484,15 +484,15 @@ public sealed class BackupService
     public static void DecryptFileWithRecoveryCode(string sourcePath, string destPath, string kurtarmaKodu)
     {
         var fileBytes = File.ReadAllBytes(sourcePath);
-        var minLength = EncryptedMagicV2Bytes.Length + 82 + NonceSizeBytes + TagSizeBytes;
+        var minLength = EncryptedMagicV2Bytes.Length + KurtarmaAnahtari.ZarfBoyutu + NonceSizeBytes + TagSizeBytes;
         if (fileBytes.Length < minLength
             || !fileBytes.AsSpan(0, EncryptedMagicV2Bytes.Length).SequenceEqual(EncryptedMagicV2Bytes))
         {
             throw new InvalidDataException("Bu yedekte gomulu bir kurtarma zarfi yok (MPBAK2 degil): " + sourcePath);
         }
         var offset = EncryptedMagicV2Bytes.Length;
-        var zarf = fileBytes.AsSpan(offset, 82).ToArray();
-        offset += 82;
+        var zarf = fileBytes.AsSpan(offset, KurtarmaAnahtari.ZarfBoyutu).ToArray();
+        offset += KurtarmaAnahtari.ZarfBoyutu;
         var key = KurtarmaAnahtari.GeriYukle(kurtarmaKodu, zarf);
         var nonce = fileBytes.AsSpan(offset, NonceSizeBytes);
         offset += NonceSizeBytes;
@@ -588,7 +588,7 @@ public sealed class BackupService
             {
                 command.CommandText = "PRAGMA application_id";
                 var applicationId = Convert.ToInt64(command.ExecuteScalar());
-                if (applicationId != 0 && applicationId != 1296781395)
+                if (applicationId != 0 && applicationId != Database.ApplicationId)
                 {
                     throw new InvalidDataException($"Yedek dosyasi MarketPos'a ait degil (application_id: {applicationId}): {path}");
                 }

@@ -19,8 +19,8 @@ public sealed class CashStatusRepository
         var carriedOver = CarriedOver(connection, terminalId, fromUtc);
 
         var sales = 0L;
-        var sales_credit = 0L;
-        var collections = 0L;
+        var sales_card = 0L;
+        var sales_on_account = 0L;
         var refunds = 0L;
 
         using (var command = connection.CreateCommand())
@@ -51,10 +51,10 @@ public sealed class CashStatusRepository
                         break;
                     case PaymentKind.CreditCard:
                     case PaymentKind.MealCard:
-                        sales_credit += positive - negative;
+                        sales_card += positive - negative;
                         break;
                     case PaymentKind.OnAccount:
-                        collections += positive - negative;
+                        sales_on_account += positive - negative;
                         break;
                 }
             }
@@ -63,7 +63,7 @@ public sealed class CashStatusRepository
         var cash_in = 0L;
         var cash_out = 0L;
         var expense = 0L;
-        var bank_to_cash = 0L;
+        var expense_other = 0L;
         var virement = 0L;
 
         using (var command = connection.CreateCommand())
@@ -96,7 +96,7 @@ public sealed class CashStatusRepository
                         expense += amount;
                         break;
                     case "masraf":
-                        bank_to_cash += amount;
+                        expense_other += amount;
                         break;
                     case "virman" when cash:
                         virement += amount;
@@ -114,8 +114,8 @@ public sealed class CashStatusRepository
         var (gross, missing) = GrossProfit(connection, terminalId, fromUtc, toUtc);
 
         return new CashStatus(
-            carriedOver, sales, sales_credit, collections, refunds,
-            cash_in, cash_out, expense, bank_to_cash, virement,
+            carriedOver, sales, sales_card, sales_on_account, refunds,
+            cash_in, cash_out, expense, expense_other, virement,
             cashOnHand, credit, owed, stock, creditCount, gross, missing);
     }
 

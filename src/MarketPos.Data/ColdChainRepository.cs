@@ -156,7 +156,7 @@ public sealed class ColdChainRepository
     }
 
     /// <summary>Her noktanın bugünkü son okuması — vitrin gezisinde "hangi dolap ölçüldü, hangisi
-    /// dolmadı" bakışı (V13). Bugün için henüz okuma yoksa o noktanın en son okuması döner
+    /// dolmadı" bakışı. Bugün için henüz okuma yoksa o noktanın en son okuması döner
     /// (hiç okuma yoksa <c>TodayReading: null</c>).</summary>
     public List<ColdPointStatus> TodayStatus(DateTime localDay)
     {

@@ -10,7 +10,7 @@ namespace MarketPos.Data;
 public sealed class Database
 {
     // "MKPS" - BackupService yalnizca 0 ya da bu degeri kabul eder.
-    private const int ApplicationId = 1296781395;
+    internal const int ApplicationId = 1296781395;
     private static readonly TimeSpan LeaseTimeout = TimeSpan.FromSeconds(30);
 
     private readonly string connectionString;

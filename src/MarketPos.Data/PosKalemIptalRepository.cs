@@ -72,8 +72,8 @@ public sealed class PosKalemIptalRepository
             LEFT JOIN pos_sebep s ON s.id = k.reason_id
             -- `k.id DESC` ESIT ZAMAN DAMGASI icin belirleyici: `removed_at`
             -- ISO-8601 metin ve ayni tick'te iki satir olusabilir (hizli ard
-            -- arda iptal). Tek basina `removed_at` ile sira BELIRSIZ kalirdi
-            -- (denetci bulgusu, low). `id` AUTOINCREMENT oldugu icin ekleme
+            -- arda iptal). Tek basina `removed_at` ile sira BELIRSIZ kalirdi.
+            -- `id` AUTOINCREMENT oldugu icin ekleme
             -- sirasini kesin verir.
             ORDER BY k.removed_at DESC, k.id DESC LIMIT $l
             """;

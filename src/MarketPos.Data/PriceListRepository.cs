@@ -5,7 +5,7 @@ using Microsoft.Data.Sqlite;
 
 namespace MarketPos.Data;
 
-/// <summary>PLU-01 fiyat listeleri ve urun-listesi fiyat satirlari.</summary>
+/// <summary>Fiyat listeleri ve urun-listesi fiyat satirlari.</summary>
 public sealed class PriceListRepository
 {
     private readonly Database _db;
@@ -21,7 +21,7 @@ public sealed class PriceListRepository
         _db = database;
     }
 
-    /// <summary>HH-01 — happy-hour pencere validasyonu: ya HEP BIRLIKTE (ikisi de
+    /// <summary>Happy-hour pencere validasyonu: ya HEP BIRLIKTE (ikisi de
     /// verilmeli veya ikisi de null — dokumandaki SetHappyHour kontratla birebir),
     /// formati dogru, gunler YALNIZ pencere varkiyken anlamli (aksi hayaletlik).</summary>
     private static void ValidateHappyHour(string? baslangic, string? bitis, string? gunler)
@@ -180,7 +180,7 @@ public sealed class PriceListRepository
         return value is null or DBNull ? null : Convert.ToInt64(value);
     }
 
-    /// <summary>HH-01 — happy-hour penceresini ayarla/sil (hepsi null ise temizle).</summary>
+    /// <summary>Happy-hour penceresini ayarla/sil (hepsi null ise temizle).</summary>
     /// <exception cref="InvalidOperationException">Validator: saat bicimi SS:DD,
     /// gunler "1-7" araliginda ISO numaralar, pencere verilmeden gun olmaz.</exception>
     public void SetHappyHour(long id, string? baslangic, string? bitis, string? gunler)

@@ -3,7 +3,7 @@ using Microsoft.Data.Sqlite;
 
 namespace MarketPos.Data;
 
-/// <summary>PLU-04 kural adaylari, kural CRUD ve uygulanan kampanya izi.</summary>
+/// <summary>Kural adaylari, kural CRUD ve uygulanan kampanya izi.</summary>
 public sealed class PriceRuleRepository
 {
     private readonly Database _db;
@@ -21,7 +21,7 @@ public sealed class PriceRuleRepository
         _db = database;
     }
 
-    /// <summary>PLU-04 — o anki magaza baglami icin AKTIF kural adaylari (oncelik sirali).
+    /// <summary>O anki magaza baglami icin AKTIF kural adaylari (oncelik sirali).
     /// Tarih/saat/gun filtresi karar motorunda — burada yalniz is_active + KAPSAM
     /// (sube/bolge/sehir/format/grup kurallari Store + grup baglamindan suzulur).</summary>
     public List<PriceRule> ActiveFor(Store? store, IEnumerable<long>? groupIds = null)
@@ -178,7 +178,7 @@ public sealed class PriceRuleRepository
         transaction.Commit();
     }
 
-    /// <summary>PLU-04 — Z raporu kampanya dokumu: tarih araliginda (tamamlanan fisler)
+    /// <summary>Z raporu kampanya dokumu: tarih araliginda (tamamlanan fisler)
     /// kural bazli toplam indirim ve kullanim sayisi, azalan tutar. Arsiv/iade haric.</summary>
     public List<(string RuleName, long TotalCents, int UsageCount)> AppliedSummary(
         DateTime fromUtc, DateTime toUtc)

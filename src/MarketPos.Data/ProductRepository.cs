@@ -480,7 +480,7 @@ ORDER BY CAST(code AS INTEGER)";
 
     private static Product Map(SqliteDataReader r)
     {
-        var p = new Product
+        return new Product
         {
             Id = r.GetInt64(0),
             Barcode = r.IsDBNull(1) ? null : r.GetString(1),
@@ -524,6 +524,5 @@ ORDER BY CAST(code AS INTEGER)";
             MaxStockMilli = r.GetInt64(39),
             OptimalStockMilli = r.GetInt64(40),
         };
-        return p;
     }
 }

@@ -201,13 +201,11 @@ VALUES ($r, $p, $role, $q, $no)
         // Tuketilen toplam maliyet: urun basina maliyet tabani x harcanan miktar.
         var inputCost = inputs.Sum(item => Quantity.LineCost(item.Product.CostBasisMilli, item.QuantityMilli));
 
-        var totalInput = inputCost;
-
         // Paylastirma agirligi: ciktinin miktari ve satis fiyati.
         var shares = new List<(long Quantity, long Value)>();
         shares.AddRange(outputs.Select(o => (o.QuantityMilli, o.Product.PriceCents)));
 
-        var distributed = CostAllocation.Distribute(totalInput, shares);
+        var distributed = CostAllocation.Distribute(inputCost, shares);
         var now = DateTime.UtcNow.ToString("O");
 
         using var connection = _database.OpenConnection();

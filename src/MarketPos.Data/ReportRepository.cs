@@ -1400,8 +1400,7 @@ public sealed class ReportRepository
         // Day/HourOfDay/Weekday: tek kolonluk ham anahtar
         object? rawKeyValue = reader.IsDBNull(index) ? null : reader.GetValue(index);
         index += 1;
-        var (key, label) = LabelFor(dimension, rawKeyValue, null, fallbackName: "");
-        return (key, label);
+        return LabelFor(dimension, rawKeyValue, null, fallbackName: "");
     }
 
     private List<PivotCellRow> RunPaymentGrainPivot(IReadOnlyList<ReportMetric> metrics, ReportDimension rowDimension, ReportDimension columnDimension, ReportFilter filter)

@@ -5,10 +5,10 @@ using MarketPos.Domain;
 namespace MarketPos.Data;
 
 /// <summary>
-/// Kayitli raporlar (P2-B) -- kursun sistemin GERCEK ilk DURABLE analitik nesnesi. Bilincli bir ayrim
+/// Kayitli raporlar -- kursun sistemin GERCEK ilk DURABLE analitik nesnesi. Bilincli bir ayrim
 /// (degismemesi ICIN): kayit, RAPORUN KENDISI (metrik + boyut + filtre DESENI + varsayilan donem),
 /// o anki SONUCU DEGIL -- "Calistir" her seferinde ReportRepository.RunEngine/RunEnginePivot'u
-/// GUNCEL canli veriyle tekrar cagirir (durable run-history bu dilimin kapsaminda DEGIL; rapora
+/// GUNCEL canli veriyle tekrar cagirir (calistirma gecmisi tutulmaz; rapora
 /// su an neye baktigimiz soruluyor, cevabi degisiyor diye rapor tanimi degisebilir). Grain degeri/
 /// boyutun gecerliligi, RunEngine/RunEnginePivot'un kendi ValidatePivotDimensions/grain denetimiyle ayni
 /// katalog kurallari -- Save()'de kontrol edilir, grain Run()'da da yeniden kontrol edilir (motor degisse bile

@@ -93,10 +93,10 @@ public sealed class ShiftRepository(Database database)
             check.Transaction = tx;
             check.CommandText = "SELECT closed_at FROM shift WHERE id = $id";
             check.Parameters.AddWithValue("$id", shiftId);
-            var close = check.ExecuteScalar();
-            if (close is null)
+            var closedAt = check.ExecuteScalar();
+            if (closedAt is null)
                 throw new InvalidOperationException("Acik vardiya bulunamadi.");
-            if (close is not DBNull)
+            if (closedAt is not DBNull)
                 throw new InvalidOperationException("Vardiya zaten kapatilmis.");
         }
 
@@ -214,8 +214,8 @@ public sealed class ShiftRepository(Database database)
     public ShiftReport Report(Shift shift)
     {
         using var conn = database.OpenConnection();
-        int salesCount = 0, invoiceCount = 0;
-        long salesTotal = 0, invoiceTotal = 0;
+        int salesCount = 0, refundCount = 0;
+        long salesTotal = 0, refundTotal = 0;
 
         using (var cmd = conn.CreateCommand())
         {
@@ -227,7 +227,7 @@ public sealed class ShiftRepository(Database database)
             using var r = cmd.ExecuteReader();
             while (r.Read())
             {
-                if (r.GetInt32(0) == 1) { invoiceCount = r.GetInt32(1); invoiceTotal = r.GetInt64(2); }
+                if ((SaleKind)r.GetInt32(0) == SaleKind.Refund) { refundCount = r.GetInt32(1); refundTotal = r.GetInt64(2); }
                 else { salesCount = r.GetInt32(1); salesTotal = r.GetInt64(2); }
             }
         }
@@ -258,7 +258,7 @@ public sealed class ShiftRepository(Database database)
         }
 
         // KDV kirilimi: her satis icin ayri hesaplanir, orana gore toplanir
-        var printedLines = new List<(int Rate, long LineExcl, long LineVat)>();
+        var byVatRate = new List<(int Rate, long LineExcl, long LineVat)>();
         {
             using var cmd = conn.CreateCommand();
             cmd.CommandText = """
@@ -290,7 +290,7 @@ public sealed class ShiftRepository(Database database)
                 rateVat[group.Rate] = rateVat.GetValueOrDefault(group.Rate) + group.VatCents;
             }
             foreach (var (rate, exclCents) in byRate)
-                printedLines.Add((rate, exclCents, rateVat.GetValueOrDefault(rate)));
+                byVatRate.Add((rate, exclCents, rateVat.GetValueOrDefault(rate)));
         }
 
         // Nakit kasa hareketleri: giris disindaki her tur kasadan cikistir
@@ -309,9 +309,9 @@ public sealed class ShiftRepository(Database database)
         }
 
         var expected = shift.OpeningCents + cashGross - cashRefund + moveIn - moveOut;
-        return new ShiftReport(shift, salesCount, invoiceCount, salesTotal, invoiceTotal,
+        return new ShiftReport(shift, salesCount, refundCount, salesTotal, refundTotal,
             cashGross, cashRefund, moveIn, moveOut, expected,
-            payments, printedLines);
+            payments, byVatRate);
     }
 
     public List<Shift> Recent(string terminalId, int limit = 30)

@@ -189,7 +189,7 @@ public sealed class StockCountRepository
 
             // Satir sayildiktan sonra yazilan hareketler: sayilan deger o anki
             // stogu gosterir, sonraki hareketler anlik stoktan geri alinir.
-            long soldSince = 0;
+            long movedSince = 0;
             if (line.CountedAt is { } since)
             {
                 using var s = c.CreateCommand();
@@ -200,10 +200,10 @@ public sealed class StockCountRepository
                     """;
                 s.Parameters.AddWithValue("$p", line.ProductId);
                 s.Parameters.AddWithValue("$after", since.ToString("O"));
-                soldSince = Convert.ToInt64(s.ExecuteScalar());
+                movedSince = Convert.ToInt64(s.ExecuteScalar());
             }
 
-            long expected = current - soldSince;
+            long expected = current - movedSince;
             using (var u = c.CreateCommand())
             {
                 u.Transaction = t;

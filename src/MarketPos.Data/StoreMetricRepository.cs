@@ -1,3 +1,5 @@
+using MarketPos.Domain;
+
 namespace MarketPos.Data;
 
 /// <summary>
@@ -31,8 +33,8 @@ public sealed class StoreMetricRepository
 
         using var connection = _database.OpenConnection();
 
-        var (sales, receipts, cost) = DaySales(connection, from, to, 0, storeCode, ownStore);
-        var (refunds, _, refundCost) = DaySales(connection, from, to, 1, storeCode, ownStore);
+        var (sales, receipts, cost) = DaySales(connection, from, to, (int)SaleKind.Sale, storeCode, ownStore);
+        var (refunds, _, refundCost) = DaySales(connection, from, to, (int)SaleKind.Refund, storeCode, ownStore);
         cost -= refundCost;
         // Waste is stock that left the building, so only the store's own rows
         // read as its - a figure attributed to another branch is not a fact.

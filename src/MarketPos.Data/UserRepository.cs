@@ -125,8 +125,7 @@ public sealed class UserRepository
         using var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT id FROM app_user WHERE username = $u COLLATE NOCASE LIMIT 1";
         cmd.Parameters.AddWithValue("$u", username.Trim());
-        var scalar = cmd.ExecuteScalar();
-        return scalar is long id ? id : null;
+        return cmd.ExecuteScalar() is long id ? id : null;
     }
 
     public void SetUsername(long userId, string? username)

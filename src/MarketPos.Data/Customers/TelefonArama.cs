@@ -10,7 +10,7 @@ internal static class TelefonArama
     /// <summary>
     /// Telefon numarasının HMAC-SHA256 özeti. Normalizasyon yapılamıyorsa
     /// (geçersiz girdi) null döner; böylece "geçersiz girilen telefon" ile
-    /// "hiç telefonu olmayan kayıt" birbirinden ayırt edilebilir (T7.0 R7).
+    /// "hiç telefonu olmayan kayıt" birbirinden ayırt edilebilir.
     /// </summary>
     internal static string? Ozet(byte[] hmacAnahtari, string telefon)
     {
