@@ -75,14 +75,13 @@ public sealed class ImageStore
                     throw new InvalidOperationException(
                         $"Gorsel dosyasi bozuk veya gecersiz: icerik '{ext}' uzantisiyla uyusmuyor.");
 
-                int r;
-                while ((r = read) > 0) // ilk okuma imza kontrolu icin yapildi
+                while (read > 0) // ilk okuma imza kontrolu icin yapildi
                 {
-                    total += r;
+                    total += read;
                     if (total > MaxBytes)
                         throw new InvalidOperationException(
                             $"Gorsel cok buyuk. En fazla {MaxBytes / 1024 / 1024} MB olmali.");
-                    dstStream.Write(buffer, 0, r);
+                    dstStream.Write(buffer, 0, read);
                     read = src.Read(buffer);
                 }
             }
@@ -97,8 +96,7 @@ public sealed class ImageStore
         // Uzanti degistiyse eski (farkli uzantili) dosyayi temizle — tek kayit kurali.
         foreach (var other in AllowedExtensions)
         {
-            var otherName = productId.ToString() + other;
-            var otherPath = Path.Combine(Folder, otherName);
+            var otherPath = Path.Combine(Folder, productId.ToString() + other);
             if (other != ext && File.Exists(otherPath)) File.Delete(otherPath);
         }
         _logger.LogInformation("Urun gorseli kaydedildi: {File}", fileName);

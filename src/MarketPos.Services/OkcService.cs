@@ -105,11 +105,11 @@ public sealed class OkcService(IOkcSurucu surucu, SettingsRepository settings,
             if (Sections.Count == 0)
                 return new OkcOutcome(false, null, "Cihaz kisim (KDV) tablosunu henuz bildirmedi.");
 
-            var items = OkcBasketBuilder.Build(sale, Sections);
+            var basket = OkcBasketBuilder.Build(sale, Sections);
             var timeout = TimeSpan.FromSeconds(settings.GetInt(KeyTimeoutSeconds,
                 DefaultTimeoutSeconds));
 
-            var result = await surucu.SendBasketAndAwaitResultAsync(items, timeout, ct);
+            var result = await surucu.SendBasketAndAwaitResultAsync(basket, timeout, ct);
             if (result is null)
                 return new OkcOutcome(false, null, "Cihazdan sonuc gelmedi (zaman asimi ya da sepet iletilemedi).");
             if (!result.Ok)

@@ -1,7 +1,7 @@
 using MarketPos.Data;
 using MarketPos.Domain;
 using Microsoft.Extensions.Logging;
-using CusDisplayLib = MarketPos.Hardware.Display.CustomerDisplay;
+using CustomerDisplay = MarketPos.Hardware.Display.CustomerDisplay;
 using ScaleReader = MarketPos.Hardware.Scale.ScaleReader;
 using ScaleReading = MarketPos.Hardware.Scale.ScaleReading;
 
@@ -20,7 +20,7 @@ public sealed class PeripheralService : IDisposable
     private readonly ILogger<PeripheralService> _logger;
 
     private ScaleReader? _scale;
-    private CusDisplayLib? _display;
+    private CustomerDisplay? _display;
 
     public PeripheralService(SettingsRepository settings, ILogger<PeripheralService> logger)
     {
@@ -68,7 +68,7 @@ public sealed class PeripheralService : IDisposable
         {
             try
             {
-                _display = new CusDisplayLib(displayPort,
+                _display = new CustomerDisplay(displayPort,
                     _settings.GetInt("musteri_ekran.baud", 9600));
                 _display.Open();
                 _display.ShowIdle(_settings.GetOrDefault("magaza.ad", "MARKET"));

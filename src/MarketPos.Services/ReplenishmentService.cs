@@ -59,19 +59,19 @@ public sealed class ReplenishmentService
         var output = new List<ReplenishmentRow>();
         foreach (var product in rows)
         {
-            var day = FillDays(demand.GetValueOrDefault(product.ProductId), fromDate, today);
-            var sold = day.Sum(x => x.qty);
+            var daily = FillDays(demand.GetValueOrDefault(product.ProductId), fromDate, today);
+            var sold = daily.Sum(x => x.qty);
 
             var baseline = demandBase.GetValueOrDefault(product.ProductId)?.Sum(x => x.QuantityMilli) ?? 0L;
-            var series = day.Select(x => x.qty).ToList();
+            var series = daily.Select(x => x.qty).ToList();
             var level = DemandForecast.Level(series, windowDays);
             var stdDev = DemandForecast.StdDev(series);
             var cv = DemandForecast.CoefficientOfVariation(series);
-            var factors = DemandForecast.WeekdayFactors(day);
+            var factors = DemandForecast.WeekdayFactors(daily);
 
             // Teslimat süresi: geçmişten ölçüldüyse o, yoksa sabit varsayım.
-            var (leadTime, leadVariance) = leadTimes.GetValueOrDefault(product.ProductId, (FallbackLeadTimeDays, 0d));
-            var safety = DemandForecast.SafetyStock(zFactor, leadTime, leadVariance, level, stdDev);
+            var (leadTime, leadStdDev) = leadTimes.GetValueOrDefault(product.ProductId, (FallbackLeadTimeDays, 0d));
+            var safety = DemandForecast.SafetyStock(zFactor, leadTime, leadStdDev, level, stdDev);
             var horizonNeed = DemandForecast.HorizonDemand(level, factors, today, horizonDays + (int)Math.Ceiling(leadTime));
             var reorder = DemandForecast.ReorderPoint(leadTime, level, safety);
             var pending = onOrder.GetValueOrDefault(product.ProductId, 0L);
@@ -90,7 +90,7 @@ public sealed class ReplenishmentService
                 product.StockMilli, pending, sold, baseline,
                 observed, level, horizonNeed,
                 safety, reorder, roundedOrder,
-                supply, leadTime, leadVariance, stockouts,
+                supply, leadTime, leadStdDev, stockouts,
                 DemandForecast.Confidence(historyDays, cv, stockouts),
                 DemandForecast.Pattern(cv), classByProduct.GetValueOrDefault(product.ProductId, DemandForecast.ValueClass.C),
                 action, reason,
@@ -143,16 +143,16 @@ public sealed class ReplenishmentService
 
     /// <summary>Teslimat suresi gozlemlerini urun basina olcer; tek gozlemli urunlerde
     /// sapma olarak tum gozlemlerden hesaplanan degeri kullanir.</summary>
-    private static Dictionary<long, (double leadTime, double leadVariance)> BuildLeadTimes(List<LeadTimeObservation> observations)
+    private static Dictionary<long, (double leadTime, double leadStdDev)> BuildLeadTimes(List<LeadTimeObservation> observations)
     {
         var result = new Dictionary<long, (double, double)>();
         if (observations.Count == 0) return result;
-        var overallVariance = StdDev(observations.Select(x => x.Days).ToList());
+        var overallStdDev = StdDev(observations.Select(x => x.Days).ToList());
         foreach (var group in observations.GroupBy(x => x.ProductId))
         {
             var days = group.Select(x => x.Days).ToList();
             // Tek gozlemle sapma hesaplanamaz; genel sapma kullanilir.
-            result[group.Key] = days.Count >= 2 ? (days.Average(), StdDev(days)) : (days.Average(), overallVariance);
+            result[group.Key] = days.Count >= 2 ? (days.Average(), StdDev(days)) : (days.Average(), overallStdDev);
         }
         return result;
     }

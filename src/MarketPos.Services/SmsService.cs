@@ -104,7 +104,7 @@ public sealed partial class SmsService
     /// Borc hatirlatmasi borcu olanlara ya da tanitim izni olanlara; kampanya yalnizca tanitim
     /// izni olanlara gider.
     /// </summary>
-    public SmsPreview Preview(IReadOnlyList<(long? CustomerId, string Name, string? Phone, long BalanceScale, bool PromoConsent)> people,
+    public SmsPreview Preview(IReadOnlyList<(long? CustomerId, string Name, string? Phone, long BalanceCents, bool PromoConsent)> people,
         string template, string kind, string? storeName)
     {
         var recipients = new List<SmsRecipient>();
