@@ -208,7 +208,7 @@ SELECT last_insert_rowid();";
         // fiyatindan turetilir.
         if (product.CostBasisMilli == 0 && product.PurchasePriceCents > 0)
         {
-            product.CostBasisMilli = checked(product.PurchasePriceCents * 1000);
+            product.CostBasisMilli = checked(product.PurchasePriceCents * Quantity.CostScale);
             product.CostSource = "urun_karti";
         }
 

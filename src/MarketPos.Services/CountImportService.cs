@@ -42,7 +42,7 @@ public sealed class CountImportService
             // A blank count cell is one scan, not zero.
             var raw = rows[i][1].Trim();
             var amount = raw.Length == 0
-                ? 1000L
+                ? Quantity.Scale
                 : Quantity.TryParse(raw, product.Unit);
             if (amount is null or <= 0)
             {

@@ -167,7 +167,7 @@ public sealed class ProductImportService
                 if (r.PurchaseCostEntered)
                 {
                     p.PurchasePriceCents = r.PurchasePriceCents;
-                    p.CostBasisMilli = checked(r.PurchasePriceCents * 1000L);
+                    p.CostBasisMilli = checked(r.PurchasePriceCents * Quantity.CostScale);
                     p.CostSource = "ice_aktarim";
                 }
                 _products.Update(p, userId, "Excel aktarimi");

@@ -76,7 +76,7 @@ public sealed class ReplenishmentService
             var reorder = DemandForecast.ReorderPoint(leadTime, level, safety);
             var pending = onOrder.GetValueOrDefault(product.ProductId, 0L);
             var suggested = DemandForecast.SuggestedOrder(horizonNeed, safety, product.StockMilli, pending);
-            var roundedOrder = product.Unit == Unit.Piece ? (long)(Math.Ceiling(suggested / 1000d) * 1000d) : (long)Math.Ceiling(suggested);
+            var roundedOrder = product.Unit == Unit.Piece ? (long)(Math.Ceiling(suggested / Quantity.Scale) * Quantity.Scale) : (long)Math.Ceiling(suggested);
             var supply = DemandForecast.DaysOfSupply(product.StockMilli, level);
             var stockouts = stockoutDays.GetValueOrDefault(product.ProductId, 0);
 

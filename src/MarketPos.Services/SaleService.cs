@@ -116,17 +116,17 @@ public sealed class SaleService
         }
 
         Product? product = products.FindByBarcode(code);
-        if (product is not null) return Add(product, 1000, fromScale: false, code, null, ageChecked: false);
+        if (product is not null) return Add(product, Quantity.Scale, fromScale: false, code, null, ageChecked: false);
 
         product = products.FindByCartonBarcode(code);
         if (product is not null)
         {
             int multiplier = product.CartonMultiplier <= 0 ? 1 : product.CartonMultiplier;
-            return Add(product, multiplier * 1000L, fromScale: false, code, null, ageChecked: false);
+            return Add(product, multiplier * Quantity.Scale, fromScale: false, code, null, ageChecked: false);
         }
 
         product = products.FindByCode(code);
-        if (product is not null) return Add(product, 1000, fromScale: false, product.Barcode, null, ageChecked: false);
+        if (product is not null) return Add(product, Quantity.Scale, fromScale: false, product.Barcode, null, ageChecked: false);
 
         return SaleResult.Fail("Urun bulunamadi: " + code);
     }
@@ -471,7 +471,7 @@ public sealed class SaleService
             line.CostCents = Quantity.LineCost(line.CostBasisMilli ?? 0, line.QuantityMilli);
 
         long creditCents = sale.Payments.Where(p => p.Kind == PaymentKind.OnAccount).Sum(p => p.AmountCents);
-        int points = sale.Lines.Sum(line => line.LoyaltyPoints * (int)(Math.Abs(line.QuantityMilli) / 1000L));
+        int points = sale.Lines.Sum(line => line.LoyaltyPoints * (int)(Math.Abs(line.QuantityMilli) / Quantity.Scale));
         bool wasNew;
         try
         {

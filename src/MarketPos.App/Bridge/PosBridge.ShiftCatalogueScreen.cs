@@ -141,7 +141,7 @@ public sealed partial class PosBridge
             r.Id,
             tarih = r.RemovedAt.ToLocalTime().ToString("dd.MM HH:mm"),
             urun = r.Name,
-            miktar = r.QuantityMilli / 1000m,
+            miktar = Quantity.ToDecimal(r.QuantityMilli),
             birim = r.UnitPriceCents / 100m,
             kdv = r.VatRate,
             terminal = r.TerminalId,

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.IO.Ports;
 using System.Text;
+using MarketPos.Domain;
 
 namespace MarketPos.Hardware.Scale;
 
@@ -57,7 +58,7 @@ public sealed class ScaleReader : IDisposable
             return null;
 
         // Mili-kilogram: kg x 1000; gram zaten mili-kilogramdir.
-        var milli = kg ? value * 1000m : value;
+        var milli = kg ? value * Quantity.Scale : value;
         return new ScaleReading((long)Math.Round(milli, MidpointRounding.AwayFromZero), stable);
     }
 

@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using MarketPos.Data;
+using MarketPos.Domain;
 
 namespace MarketPos.Services;
 
@@ -246,29 +247,29 @@ public sealed class TgoConnector : IDeliveryConnector
     {
         if (product.ValueKind != JsonValueKind.Object)
         {
-            return count * 1000L;
+            return count * Quantity.Scale;
         }
 
         var value = Decimal(product, "saleUnitValue");
         var unit = Text(product, "saleUnitType");
         if (value is null || string.IsNullOrWhiteSpace(unit))
         {
-            return count * 1000L;
+            return count * Quantity.Scale;
         }
 
         decimal? perItem = unit.Trim().ToLowerInvariant() switch
         {
             "gr" or "gram" or "g" => value.Value,
-            "kg" => value.Value * 1000m,
+            "kg" => value.Value * Quantity.Scale,
             "ml" => value.Value,
-            "lt" or "l" => value.Value * 1000m,
+            "lt" or "l" => value.Value * Quantity.Scale,
             _ => null,
         };
 
         if (perItem is null)
         {
             log?.LogWarning("Trendyol Carsi: bilinmeyen satis birimi '{Type}' — urun adet olarak sayildi.", unit);
-            return count * 1000L;
+            return count * Quantity.Scale;
         }
 
         return (long)Math.Round(perItem.Value * count, MidpointRounding.AwayFromZero);
@@ -420,7 +421,7 @@ public sealed class TgoConnector : IDeliveryConnector
                 {
                     barcode = item.Barcode,
                     unitPrice = item.UnitPriceCents / 100m,
-                    stock = item.StockMilli / 1000,
+                    stock = item.StockMilli / Quantity.Scale,
                     storeId = long.TryParse(config.StoreId, out var sid) ? sid : 0L,
                 }).ToArray(),
             });
