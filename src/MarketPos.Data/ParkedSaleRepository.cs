@@ -3,7 +3,7 @@ namespace MarketPos.Data;
 using Microsoft.Data.Sqlite;
 using MarketPos.Domain;
 
-/// <summary>Tuotu: pysäytetyt myyntikorit (park/resume) terminaalikohtaisesti.</summary>
+/// <summary>Bekletilen satis sepetleri (park/resume), terminal bazinda.</summary>
 public sealed class ParkedSaleRepository(Database database)
 {
     public long Park(Sale sale, string? label)
@@ -113,7 +113,7 @@ public sealed class ParkedSaleRepository(Database database)
         return Convert.ToInt32(command.ExecuteScalar());
     }
 
-    /// <summary>Palauttaa korin ja poistaa pysäytetyn (atomisesti).</summary>
+    /// <summary>Sepeti geri getirir ve bekletilen kaydi siler (atomik).</summary>
     public Sale? Resume(long parkedId, string terminalId)
     {
         using SqliteConnection connection = database.OpenConnection();
