@@ -12,10 +12,6 @@ public sealed class DeliveryRepository
 {
     private readonly Database _database;
 
-    // PendingStockUpdates ile okunan (gonderilecek) urun durumu; kuyruk yalnizca
-    // urun hala bu durumdaysa temizlenir, sonradan gelen degisim kuyrukta kalir.
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<long, (long PriceCents, long StockMilli)> _readState = new();
-
     public DeliveryRepository(Database database) => _database = database;
 
     /// <summary>Siparisi kaydeder - zaten varsa mevcut kayit doner, Created false olur.</summary>
@@ -313,42 +309,37 @@ LIMIT $l
         {
             rows.Add((reader.GetInt64(0), reader.GetString(1),
                       reader.GetInt64(2), reader.GetInt64(3)));
-            _readState[reader.GetInt64(0)] = (reader.GetInt64(2), reader.GetInt64(3));
         }
 
         return rows;
     }
 
-    public void ClearStockQueue(IReadOnlyCollection<long> productIds)
+    /// <summary>
+    /// Gonderilen satirlari kuyruktan siler; gonderildikten sonra fiyati ya da stogu
+    /// degisen urun kuyrukta kalir.
+    /// </summary>
+    public void ClearStockQueue(IReadOnlyCollection<(long ProductId, long PriceCents, long StockMilli)> sent)
     {
-        if (productIds.Count == 0)
+        if (sent.Count == 0)
         {
             return;
         }
 
         using var connection = _database.OpenConnection();
         using var transaction = connection.BeginTransaction();
-        foreach (var id in productIds)
+        foreach (var (id, priceCents, stockMilli) in sent)
         {
             using var command = connection.CreateCommand();
             command.Transaction = transaction;
-            if (_readState.TryRemove(id, out var read))
-            {
-                command.CommandText = """
+            command.CommandText = """
 DELETE FROM delivery_stock_queue
 WHERE product_id = $id
   AND EXISTS (SELECT 1 FROM product
                WHERE id = $id AND price_cents = $pc AND stock_milli = $sm)
 """;
-                command.Parameters.AddWithValue("$pc", read.PriceCents);
-                command.Parameters.AddWithValue("$sm", read.StockMilli);
-            }
-            else
-            {
-                command.CommandText = "DELETE FROM delivery_stock_queue WHERE product_id = $id";
-            }
-
             command.Parameters.AddWithValue("$id", id);
+            command.Parameters.AddWithValue("$pc", priceCents);
+            command.Parameters.AddWithValue("$sm", stockMilli);
             command.ExecuteNonQuery();
         }
 

@@ -112,7 +112,7 @@ public sealed class DeliverySyncService
 
         // Yalniz basariyla kabul edilen paketteki satirlari temizle — diger
         // kuyruk icerigi (bu donguden sonra gelenler) bozulmasin.
-        _delivery.ClearStockQueue(batch.Select(x => x.ProductId).ToList());
+        _delivery.ClearStockQueue(batch.Select(x => (x.ProductId, x.PriceCents, x.StockMilli)).ToList());
         _logger.LogInformation("Pazaryerine {Count} urun stok/fiyati gonderildi", batch.Count);
         return batch.Count;
     }
