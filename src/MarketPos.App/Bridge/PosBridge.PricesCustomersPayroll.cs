@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using MarketPos.Data;
@@ -188,13 +187,8 @@ public sealed partial class PosBridge
         if (percent is < -90 or > 500) throw new BridgeException("Yuzde -90 ile 500 arasinda olmali.");
         long? groupId = OptionalLong(p, "kategoriId");
 
-        var products = new List<Product>();
-        for (int offset = 0; ; offset += 5000)
-        {
-            var page = _products.Search(null, groupId, 5000, offset);
-            products.AddRange(page);
-            if (page.Count < 5000) break;
-        }
+        // Sayfalamasiz: kategorideki (ya da tum) aktif urunlerin hepsi.
+        var products = _products.Search(null, groupId, int.MaxValue, 0);
         int changed = 0;
         foreach (Product product in products)
         {
