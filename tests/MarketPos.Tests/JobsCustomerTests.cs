@@ -129,6 +129,10 @@ public sealed class JobsCustomerTests
         Assert.Contains("zaten kayitli", await host.Error("teslimat.elleEkle", new { saglayici = "elle", no = "E-1", kalemler = items }));
         var manual = await host.Ok("teslimat.detay", new { id = 1 });
         Assert.Equal("45,00", manual.GetProperty("total").GetString());
+        await host.Ok("urun.ekle", new { ad = "Bira", barkod = "8690000000035", fiyatKurus = 5000, kdv = 1, yasSinirli = true });
+        await host.Ok("teslimat.elleEkle", new { saglayici = "elle", no = "E-2", kalemler = new[] { items[0], new { urunId = 3, miktarMilli = 1000 } } });
+        Assert.Contains("Yas kontrolu", await host.Error("teslimat.sepeteAktar", new { id = 2 }));
+        Assert.Empty(host.Get<SaleService>().Current.Lines);
 
         using var tgo = Trendyol(host);
         Assert.True((await host.Ok("teslimat.durum")).GetProperty("connectors").EnumerateArray()

@@ -315,7 +315,13 @@ public sealed partial class PosBridge
         foreach (var line in lines)
         {
             var result = _sales.AddByProductId(line.ProductId!.Value, line.QuantityMilli);
-            if (!result.Ok) throw new BridgeException($"{line.Name}: {result.Error}");
+            if (!result.Ok)
+            {
+                // Sepet bos basladi: aktarilan kalemler geri alinir, fiyat listesi ve musteri kalir.
+                _sales.Current.Lines.Clear();
+                _sales.SetPriceList(_sales.ChosenPriceListId);
+                throw new BridgeException($"{line.Name}: {result.Error}");
+            }
         }
         _delivery.SetStatus(id, "hazirlaniyor");
         activeDeliveryOrderId = id;
