@@ -317,7 +317,7 @@ public sealed partial class PosBridge
             var result = _sales.AddByProductId(line.ProductId!.Value, line.QuantityMilli);
             if (!result.Ok)
             {
-                // Sepet bos basladi: aktarilan kalemler geri alinir, fiyat listesi ve musteri kalir.
+                // Sepet bos basladi: aktarilan kalemler geri alinir; ayni fiyat listesiyle sepet yeniden hesaplanir, musteri kalir.
                 _sales.Current.Lines.Clear();
                 _sales.SetPriceList(_sales.ChosenPriceListId);
                 throw new BridgeException($"{line.Name}: {result.Error}");
